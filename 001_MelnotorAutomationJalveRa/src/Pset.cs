@@ -1,0 +1,11 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum Pset
+    {
+        Table,
+        DrawFillAttr,
+        Caption,
+        PageDef,
+        BulletShape
+    }
+}

@@ -1,0 +1,8 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetDocumentInfo_
+    {
+        DetailInfo,
+        DetailCurPrtPage
+    }
+}

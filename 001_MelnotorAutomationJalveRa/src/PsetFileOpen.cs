@@ -1,0 +1,10 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetFileOpen
+    {
+        OpenFlag,
+        FileName,
+        OpenReadOnly,
+        Attributes
+    }
+}

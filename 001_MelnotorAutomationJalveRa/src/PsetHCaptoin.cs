@@ -1,0 +1,10 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetHCaptoin
+    {
+        Side,
+        Width,
+        Gap,
+        CapFullSize
+    }
+}

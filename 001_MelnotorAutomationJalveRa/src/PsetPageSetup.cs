@@ -1,0 +1,7 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetPageSetup
+    {
+        PageDef = 0
+    }
+}

@@ -1,0 +1,11 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetParagraphShape
+    {
+        BreakNonLatinWord,
+        LeftMargin,
+        AlignType,
+        HeadingType,
+        Level
+    }
+}

@@ -1,0 +1,8 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetShapeObjDialog
+    {
+        ShapeCaption,
+        TreatAsChar
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetStyleEx
+    {
+        Apply,
+        Type
+    }
+}

@@ -1,0 +1,11 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetTableCreate
+    {
+        Rows,
+        Cols,
+        HeightType,
+        WidthType,
+        TableProperties
+    }
+}

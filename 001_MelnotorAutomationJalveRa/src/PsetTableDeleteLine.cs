@@ -1,0 +1,9 @@
+using System;
+
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetTableDeleteLine
+    {
+        Type
+    }
+}

@@ -1,0 +1,11 @@
+namespace Melnotor.Automation.JalveRa
+{
+    public enum PsetTablePropertyDialog
+    {
+        OutsideMarginLeft,
+        OutsideMarginRight,
+        OutsideMarginTop,
+        OutsideMarginBottom,
+        ShapeCaption
+    }
+}

@@ -1,0 +1,169 @@
+using System.IO;
+using System.IO.Compression;
+using System.Text.Json;
+using System.Xml.Linq;
+using Melnotor.Automation.JalveRa;
+using ValsaNix.Models;
+
+namespace ValsaNix.Services;
+
+public partial class HwpComService : IHwpComService, IHwpDocumentWindows
+{
+private sealed partial class alu
+{
+internal IReadOnlyList<AddMemoResult> ozj()
+{
+int ix;
+int iy;
+int iz;
+alv alvVar = new alv();
+alvVar.ozk = this;
+alvVar.before = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, ozi.doc.DocumentId, "jalvera_memo", ReadMemos);
+List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
+		.Select(ahz.nvh.okj)
+		.Distinct()
+		.ToList();
+		// Cell lists are bound once for all distinct requested cells; cellBinding stays null when
+		// no request names a table cell, and then no request reaches the lookup below.
+		CellBinding cellBinding = ((cellsNeeded.Count <= 0) ? null : ozi.oze.BindCells(hwp, ozi.doc.Key, null, cellsNeeded));
+		alvVar.lists = new int[ozi.requests.Count];
+		for (int i = 0; i < ozi.requests.Count; i++)
+		{
+			MemoRequest memoRequest = ozi.requests[i];
+			if (memoRequest.TableIndex == null || memoRequest.CellIndex == null)
+			{
+				alvVar.lists[i] = memoRequest.List.Value;
+				continue;
+			}
+			int table = memoRequest.TableIndex.Value;
+			int cell = memoRequest.CellIndex.Value;
+			if (!cellBinding.Positions.TryGetValue((table, cell), out var value))
+			{
+				throw new ArgumentException(Item(ozi.requests, i) + $"표 {table} 칸 {cell}이(가) 없습니다(get_tables로 확인하세요).");
+			}
+			alvVar.lists[i] = value.List;
+		}
+		// Requests run in descending order so each insertion happens after the text of later
+		// requests has already been handled, keeping earlier positions in the same list from
+		// shifting before they are used.
+		List<int> source = Enumerable.Range(0, ozi.requests.Count).OrderByDescending(alvVar.ozl)
+			.ThenByDescending(ozi.ozh).ToList();
+		alvVar.h = hwp.hwp.hwp;
+		((dynamic)alvVar.h).GetPos(out ix, out iy, out iz);
+		alvVar.memosBefore = MemoControls(alvVar.h).Count;
+		ValueTuple<int, int, int>[] array2 = new ValueTuple<int, int, int>[ozi.requests.Count];
+		ValueTuple<int, int, int>? value2 = null;
+		int current = -1;
+		int done = 0;
+		try
+		{
+			foreach (int item in source)
+			{
+				current = item;
+				MemoRequest memoRequest3 = ozi.requests[item];
+				int list2 = alvVar.lists[item];
+				string text = Item(ozi.requests, item);
+				ValueTuple<int, int, int, int> valueTuple2 = LocateText(alvVar.h, list2, memoRequest3.Paragraph, memoRequest3.Find, memoRequest3.Occurrence);
+				int item2 = valueTuple2.Item1;
+				int item3 = valueTuple2.Item2;
+				int item4 = valueTuple2.Item3;
+				int item5 = valueTuple2.Item4;
+				if (item2 < 0)
+				{
+					throw new ArgumentException(text + ((item5 == 0) ? ("\"" + Clip(memoRequest3.Find) + "\"이(가) 그곳에 없습니다. get_cell_lines·get_document_layout으로 글을 확인하세요.") : ($"\"{Clip(memoRequest3.Find)}\"은(는) 그곳에 {item5}번 있습니다. occurrence를 1~{item5}로 주세요.")));
+				}
+				((dynamic)alvVar.h).SetPos(list2, item2, item3);
+				if (!(bool)((dynamic)alvVar.h).SelectText(item2, item3, item2, item4))
+				{
+					throw new InvalidOperationException($"{text}문단 {list2}:{item2}의 글을 고르지 못했습니다.");
+				}
+				string arg = (string)((dynamic)alvVar.h).GetTextFile("UNICODE", "saveblock") ?? "";
+				// The selected block is compared with the requested text after normalization and
+				// without regard to case, so a position that drifted fails before any memo is
+				// inserted.
+				if (!string.Equals(OriginalFormJob.Normalize(arg), OriginalFormJob.Normalize(memoRequest3.Find), StringComparison.OrdinalIgnoreCase))
+				{
+					((dynamic)alvVar.h).HAction.Run("Cancel");
+					throw new InvalidDataException($"{text}\"{Clip(memoRequest3.Find)}\"을(를) 고르려 했지만 \"{Clip(arg.Trim())}\"이(가) 골라졌습니다. 메모를 넣지 않았습니다.");
+				}
+				if (!(bool)((dynamic)alvVar.h).HAction.Run("InsertFieldMemo"))
+				{
+					((dynamic)alvVar.h).HAction.Run("Cancel");
+					throw new InvalidOperationException(text + "한글이 메모 넣기(InsertFieldMemo)를 거절했습니다.");
+				}
+				int memoList;
+				int memoPara;
+				int memoPos;
+				((dynamic)alvVar.h).GetPos(out memoList, out memoPara, out memoPos);
+				// After InsertFieldMemo the caret must be inside the new memo's own list; if it is
+				// still in the anchor list, writing the text would edit the document body.
+				if (memoList == list2)
+				{
+					throw new InvalidOperationException(text + "메모를 넣었지만 커서가 메모 안으로 가지 않았습니다.");
+				}
+				WriteMemoListAndLeave(alvVar.h, ozi.texts[item], list2);
+				array2[item] = new ValueTuple<int, int, int>(item2, item3, item4);
+				done++;
+			}
+			current = -1;
+			IReadOnlyList<HwpMemo> source2 = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, ozi.doc.DocumentId, "jalvera_memo", ReadMemos);
+			// The count is checked against a fresh saved copy, so every request must add exactly
+			// one memo; duplicates or losses fail the whole batch.
+			if (source2.Count != alvVar.before.Count + ozi.requests.Count)
+			{
+				throw new InvalidDataException($"메모를 넣었지만 사본에서 확인되지 않았습니다(메모 {alvVar.before.Count} → {source2.Count}개, 넣은 것 {ozi.requests.Count}개).");
+			}
+			List<HwpMemo> pool = source2.Where(alvVar.ozm).ToList();
+			AddMemoResult[] array3 = new AddMemoResult[ozi.requests.Count];
+			alx match = new alx();
+			match.ozp = alvVar;
+			for (match.i = 0; match.i < ozi.requests.Count; match.i++)
+			{
+				HwpMemo hwpMemo = pool.FirstOrDefault(match.ozq)
+					?? throw new InvalidDataException(Item(ozi.requests, match.i) + "메모를 넣었지만 사본에서 확인되지 않았습니다.");
+				// Each matched memo is removed from the pool, so two requests with the same anchor
+				// cannot claim the same memo.
+				pool.Remove(hwpMemo);
+				array3[match.i] = new AddMemoResult(hwpMemo, alvVar.lists[match.i], array2[match.i].Item1, array2[match.i].Item2, array2[match.i].Item3, source2.Count);
+			}
+			// The last request processed determines where the caret is left after success.
+			int item6 = source[source.Count - 1];
+			value2 = new ValueTuple<int, int, int>(alvVar.lists[item6], array2[item6].Item1, array2[item6].Item3);
+			return array3;
+		}
+		catch (Exception ex)
+		{
+			try
+			{
+				if (IsInMemo(alvVar.h))
+				{
+					((dynamic)alvVar.h).HAction.Run("CloseEx");
+				}
+				if (MemoControls(alvVar.h).Count != alvVar.memosBefore)
+				{
+					// Undo is capped at two steps per request plus four, so a rollback that never
+					// restores the memo count stops instead of looping.
+					UndoUntil(alvVar.h, new Func<bool>(alvVar.ozn), "메모를 되돌리려 했지만 메모 수가 원래대로 돌아오지 않았습니다. 한글에서 확인하세요(Ctrl+Z).", 2 * ozi.requests.Count + 4);
+				}
+			}
+			catch (Exception ex2)
+			{
+				throw new InvalidOperationException(ex2.Message + " (처음 오류: " + ex.Message + ")", ex);
+			}
+			if (ozi.requests.Count > 1)
+			{
+				string text2 = BatchFailure(ozi.requests, alvVar.lists, current, done, ex.Message);
+				// The batch message keeps the original exception kind, so callers can still tell
+				// bad input from a failed check.
+				Exception ex3 = (ex is ArgumentException) ? new ArgumentException(text2, ex) : (ex is InvalidDataException) ? new InvalidDataException(text2, ex) : new InvalidOperationException(text2, ex);
+				throw ex3;
+			}
+			throw;
+		}
+		finally
+		{
+			LeaveCaret(alvVar.h, value2, new ValueTuple<int, int, int>(ix, iy, iz));
+		}
+	}
+	}
+}

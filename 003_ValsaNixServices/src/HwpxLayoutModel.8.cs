@@ -1,0 +1,5 @@
+namespace ValsaNix.Services;
+
+public sealed partial class HwpxLayoutModel
+{
+}

@@ -1,0 +1,5 @@
+namespace ValsaNix.Services;
+
+public static partial class OutlineGrader
+{
+}

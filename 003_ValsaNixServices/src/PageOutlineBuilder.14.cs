@@ -1,0 +1,11 @@
+using System.Windows;
+using Docnet.Core;
+using Docnet.Core.Models;
+using JalveRa;
+
+namespace ValsaNix.Services;
+
+/// <summary>Places auditable text lines and rendered images on a PDF page.</summary>
+public static partial class PageOutlineBuilder
+{
+}
