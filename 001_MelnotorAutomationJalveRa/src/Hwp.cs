@@ -622,7 +622,7 @@ namespace Melnotor.Automation.JalveRa
         {
             // For an unknown type the value is taken from ctrlElem, which fails with a null
             // reference on text elements.
-            get { if (type != HwpElemType.unknown) return type; else { ctrlElem.GetElemType(); type = ctrlElem.type; return type; } }
+            get { if (type != HwpElemType.undefined) return type; else { ctrlElem.GetElemType(); type = ctrlElem.type; return type; } }
             set { type = value; }
         }
 

@@ -81,7 +81,7 @@ namespace Melnotor.Automation.JalveRa
             }
         }
 
-        public object Properties
+        public dynamic Properties
         {
             get
             {

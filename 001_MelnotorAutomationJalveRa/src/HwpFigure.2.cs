@@ -1,7 +1,5 @@
 using System.Windows.Forms;
 using System.Runtime.CompilerServices;
-using Melnotor.Automation.JalveRa.Library;
-using static Melnotor.Automation.JalveRa.Library.ModifyObjectFigure;
 
 namespace Melnotor.Automation.JalveRa
 {

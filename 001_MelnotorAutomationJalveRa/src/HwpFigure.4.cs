@@ -2,14 +2,8 @@ using Melnotor.Automation.JalveRa;
 
 namespace Melnotor.Automation.JalveRa
 {
-    public class HwpFigure : HwpCtrl
+    public partial class HwpFigure : HwpCtrl
     {
-        /// <summary>
-        /// 개체 세로 위치의 배치 기준(77)
-        /// 0(용지), 1(쪽), 2(문단)
-        /// </summary>
-        internal int HeightRelTo { get; set; }
-
         /// <summary>
         /// 개체 가로 위치의 배치 기준(77)
         /// 0(용지), 1(쪽), 2(단), 4(cell or column), 5(paper?)

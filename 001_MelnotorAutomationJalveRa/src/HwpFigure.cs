@@ -1,9 +1,7 @@
 namespace Melnotor.Automation.JalveRa
 {
-    public class HwpFigure : HwpCtrl
+    public partial class HwpFigure : HwpCtrl
     {
-        internal double OriginalSizeX { get; }
-
         internal double ZoomX
         {
             get
@@ -36,8 +34,6 @@ namespace Melnotor.Automation.JalveRa
                 code!.Properties = p;
             }
         }
-
-        internal double Width { get; set; }
 
         public HwpFigure(object code, JalveRa hwp) : base(code, hwp)
         {

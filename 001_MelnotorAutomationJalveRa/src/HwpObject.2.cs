@@ -48,9 +48,9 @@ namespace Melnotor.Automation.JalveRa
             return (string)hwp.GetFieldList(Number, option);
         }
 
-        public bool MovePos(dynamic moveID, dynamic Para, dynamic pos)
+        public bool MovePos(dynamic moveID, dynamic? Para = null, dynamic? pos = null)
         {
-            return (bool)hwp.MovePos(moveID, Para, pos);
+            return (bool)hwp.MovePos(moveID, Para ?? Type.Missing, pos ?? Type.Missing);
         }
 
         /// <summary>

@@ -1,11 +1,8 @@
-using Melnotor.ExtensionMethods;
 using System;
 
 namespace Melnotor.Automation.JalveRa
 {
     using static JalveRa;
-    using static HwpRun;
-    using static HwpSet;
 
     /// <summary>
     /// 표 객체

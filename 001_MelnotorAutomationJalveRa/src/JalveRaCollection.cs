@@ -84,7 +84,7 @@ namespace Melnotor.Automation.JalveRa
                 // and would move the rest under an ascending index.
                 for (int i = hwp.Documents.Count - 1; i >= 0; i--)
                 {
-                    HwpDocument d = hwp.Documents.get_Item(i);
+                    HwpDocument d = hwp.Documents[i];
                     // An empty full name marks a document that was never saved to a file.
                     if (d.FullName.Equals(String.Empty))
                     {

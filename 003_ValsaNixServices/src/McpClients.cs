@@ -9,20 +9,20 @@ namespace ValsaNix.Services;
 public sealed record McpClientState(string Id, string Name, bool Available, bool Registered, bool Current);
 
 /// <summary>
-/// MCP 등록 표면(<c>JalveRaServer.exe --mcp-status/--mcp-register</c>)의 GUI쪽 소비자.
+/// MCP 등록 표면(<c>TorneLin.exe --mcp-status/--mcp-register</c>)의 GUI쪽 소비자.
 /// GUI는 두 명령의 결과(clients 배열)만 읽는다.
 /// </summary>
 public static class McpClients
 {
-    /// <summary>MCP 프록시(JalveRaServer.exe).</summary>
+    /// <summary>MCP 프록시(TorneLin.exe).</summary>
     public static string? Proxy =>
         Environment.GetEnvironmentVariable("JALVERA_MCP_PROXY") is { Length: > 0 } over
             ? (File.Exists(over) ? over : null)   // 오버라이드가 있으면 그것만 본다 — 없어도 폴백하지 않는다.
             : (new[]
             {
-                Path.Combine(AppContext.BaseDirectory, "mcp", "JalveRaServer.exe"),   // 실행 파일 옆 mcp 폴더
-                Path.Combine(AppContext.BaseDirectory, "JalveRaServer.exe"),          // 실행 파일 옆
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreRel", "JalveRa", "Proxy", "JalveRaServer.exe"),
+                Path.Combine(AppContext.BaseDirectory, "mcp", "TorneLin.exe"),   // 실행 파일 옆 mcp 폴더
+                Path.Combine(AppContext.BaseDirectory, "TorneLin.exe"),          // 실행 파일 옆
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreRel", "MelnotorHWP", "Proxy", "TorneLin.exe"),
             }).FirstOrDefault(File.Exists);
 
     /// <summary>트레이가 같은 폴더에서 관리하는 설치면 true.</summary>
@@ -50,7 +50,7 @@ public static class McpClients
     {
         // Proxy is read once here. Since the property checks the file system on each read, reading
         // it twice could give different results.
-        var psi = new ProcessStartInfo(Proxy ?? throw new FileNotFoundException("MCP 프록시(JalveRaServer.exe)를 찾지 못했습니다."))
+        var psi = new ProcessStartInfo(Proxy ?? throw new FileNotFoundException("MCP 프록시(TorneLin.exe)를 찾지 못했습니다."))
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true,

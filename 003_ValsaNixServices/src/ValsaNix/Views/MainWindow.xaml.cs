@@ -278,7 +278,7 @@ public partial class MainWindow : Window
                     ["ok"] = true,
                     ["version"] = McpCallLog.Runtime,
                     ["path"] = AppContext.BaseDirectory,
-                    ["install"] = ZalreRel.Mcp.JalveRaInstall.Kind(AppContext.BaseDirectory),
+                    ["install"] = ZalreRel.Mcp.MelnotorHwpInstall.Kind(AppContext.BaseDirectory),
                     ["documents"] = docs,
                     ["selected"] = vm.SelectedDocument?.FullName,
                     ["reading"] = vm.IsLayoutReading,
