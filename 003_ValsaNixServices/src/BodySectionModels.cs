@@ -1,4 +1,4 @@
-using BckHwp;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services

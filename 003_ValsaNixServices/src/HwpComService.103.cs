@@ -1,8 +1,6 @@
 using System.Xml;
 using System.Xml.Linq;
-using JalveRa;
-using JalveRa.Services;
-using MoveData;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

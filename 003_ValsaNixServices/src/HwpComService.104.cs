@@ -78,7 +78,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         public IReadOnlyList<InsertLineSpec> specs;
 
-        public BckHwp hwp;
+        public JalveRa hwp;
 
         public ValsaNix.Models.HwpDocumentInfo doc;
 

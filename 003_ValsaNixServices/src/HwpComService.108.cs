@@ -1,8 +1,5 @@
 using System.Buffers.Binary;
 using Melnotor.Automation.JalveRa;
-using Melnotor.Automation.JalveRa._001;
-using Melnotor.Automation.JalveRa._001.Patterns;
-using Melnotor.Automation.JalveRa._001.Server;
 using System.IO;
 using ValsaNix.Models;
 

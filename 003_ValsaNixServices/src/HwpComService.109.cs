@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 using Melnotor.Automation.JalveRa;
-using Melnotor.Automation.JalveRa.DTO;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

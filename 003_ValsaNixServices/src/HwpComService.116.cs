@@ -5,8 +5,6 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using ValsaNix.Models;
-using SLayout = JalveRa.Layout;
-using SLayoutPdf = JalveRa.Layout.LayoutPdf;
 
 namespace ValsaNix.Services;
 

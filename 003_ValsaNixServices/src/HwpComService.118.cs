@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using JalveRa.Listing;
-using JalveRa.Listing.PdfPig;
-using HWPXLib;
 
 namespace ValsaNix.Services;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using ValsaNix.Models;
-using ValsaNix.Services.Infrastructure;
 
 namespace ValsaNix.Services;
 

@@ -4,8 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using JalveRa;
-using JalveRa.Expressions;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 using ValsaNix.ViewModels;
 

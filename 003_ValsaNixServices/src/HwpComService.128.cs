@@ -1,5 +1,3 @@
-using JalveRa.Core;
-using JalveRa.Core.Hwp;
 
 namespace ValsaNix.Services;
 

@@ -96,7 +96,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// 원본 양식의 표 칸을 문서 위치에 결속해 보관하고, 칸마다 그 목록(List) 번호를 돌려준다.
     /// 작업 뒤에는 사용자 커서를 원래 자리로 되돌린다.
     /// </summary>
-    internal Dictionary<(int, int), int> CellLists(Melnotor.Automation.JalveRa.BckHwp hwp, HwpDocumentKey document, OriginalFormSnapshot snapshot)
+    internal Dictionary<(int, int), int> CellLists(Melnotor.Automation.JalveRa.JalveRa hwp, HwpDocumentKey document, OriginalFormSnapshot snapshot)
     {
         if (snapshot.Tables.Count == 0) return new Dictionary<(int, int), int>();
 

@@ -1,6 +1,5 @@
 using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
-using ValsaNix.Messages;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections.Concurrent;

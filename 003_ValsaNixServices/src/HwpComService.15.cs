@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Windows;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using Microsoft.Win32;
 using ValsaNix.Models;
 

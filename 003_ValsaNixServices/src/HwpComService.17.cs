@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
-using JalveRa.FlatJson;
 
 namespace ValsaNix.Services;
 

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ValsaNix.Models;
-using ValsaNix.Services.Pdf;
 using Docnet.Core;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;

@@ -9,8 +9,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     public const int OutlineNumberingLevels = 10;
 
-    // 이 프로그램이 CreateDocument로 띄운 한글 인스턴스의 PID.
-    private readonly ConcurrentDictionary<int, byte> _createdApps = new();
 
     /// <summary>
     /// 문서의 XHwpFind를 직접 구동해 한 번에 찾아 바꿉니다.

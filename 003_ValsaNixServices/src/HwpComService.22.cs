@@ -16,7 +16,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// 이 한글의 맨 앞 문서가 연 문서이면 그 정보를 돌려주고 문서 창을 기억해 둔다.
     /// 읽지 못하거나 다른 문서이면 null을 돌려준다.
     /// </summary>
-    private HwpDocumentInfo? OpenedIn(Melnotor.Automation.JalveRa.BckHwp hwp, string filePath, int pid)
+    private HwpDocumentInfo? OpenedIn(Melnotor.Automation.JalveRa.JalveRa hwp, string filePath, int pid)
     {
         try
         {
@@ -82,10 +82,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             if (existing is not null) return existing;
 
             // 미리 띄운 한글, 떠 있는 한글, 새로 띄운 한글 순으로 열 곳을 고른다.
-            Melnotor.Automation.JalveRa.BckHwp? picked = TakePreparedHancom(out int openIn);
+            Melnotor.Automation.JalveRa.JalveRa? picked = TakePreparedHancom(out int openIn);
             string how = "미리 띄운 한글";
             if (picked is null) { picked = HancomToOpenIn(); openIn = picked is null ? 0 : AppProcessId(picked); how = "떠 있는 한글"; }
-            Melnotor.Automation.JalveRa.BckHwp? hancom = picked ?? StartHancomForUser(out openIn);
+            Melnotor.Automation.JalveRa.JalveRa? hancom = picked ?? StartHancomForUser(out openIn);
             if (picked is null) how = "새로 띄운 한글";
             if (hancom is null) { ComLog.Warn("열기: 한글을 띄우지 못했습니다"); return null; }
             if (openIn == 0) openIn = AppProcessId(hancom);

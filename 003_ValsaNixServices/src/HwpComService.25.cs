@@ -14,7 +14,6 @@ namespace ValsaNix.Services;
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     static readonly XNamespace _hh = "http://www.hancom.co.kr/hwpml/2011/head";
-    public const int OutlineNumberingLevels = 10;
     static void Activate(JalveRa hwp, int documentId)
     {
         HwpDocument active = FindDocument(hwp, documentId) ?? throw new InvalidOperationException($"문서 {documentId}을(를) 찾을 수 없습니다.");

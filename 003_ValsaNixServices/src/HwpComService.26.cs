@@ -11,7 +11,7 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    private static void ApplyBullet(BckHwp hwp, int bulletChar)
+    private static void ApplyBullet(JalveRa hwp, int bulletChar)
     {
         // Any automation failure is swallowed, so the paragraph is left unchanged and no error
         // reaches the caller.
@@ -32,7 +32,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private static void RemoveBullet(BckHwp hwp)
+    private static void RemoveBullet(JalveRa hwp)
     {
         try
         {
@@ -47,7 +47,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private static void ApplyItalic(BckHwp hwp, bool italic)
+    private static void ApplyItalic(JalveRa hwp, bool italic)
     {
         try
         {
@@ -66,7 +66,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         return TraceCom<IReadOnlyList<HwpTableData>>("GetTables(" + docInfo.FileName + ")", delegate
         {
-            Melnotor.Automation.JalveRa.BckHwp bckHwp = FindHwpForDocument(docInfo.Key);
+            Melnotor.Automation.JalveRa.JalveRa bckHwp = FindHwpForDocument(docInfo.Key);
             // If no open window holds this document, an empty list is returned rather than an
             // error.
             if ((object)bckHwp == null)
@@ -178,7 +178,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         return TraceCom<IReadOnlyList<HwpStyleInfo>>("GetStyleSheet(" + docInfo.FileName + ")", delegate
         {
-            Melnotor.Automation.JalveRa.BckHwp bckHwp = FindHwpForDocument(docInfo.Key);
+            Melnotor.Automation.JalveRa.JalveRa bckHwp = FindHwpForDocument(docInfo.Key);
             if ((object)bckHwp == null)
             {
                 return Array.Empty<HwpStyleInfo>();

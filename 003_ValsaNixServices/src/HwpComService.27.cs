@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Xml.Linq;
 using Melnotor.Automation.JalveRa;
-using JalveRa.Updater;
-using ValsaNix.Interop;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

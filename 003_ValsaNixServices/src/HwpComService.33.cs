@@ -1,7 +1,7 @@
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

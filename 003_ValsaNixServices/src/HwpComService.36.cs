@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melnotor.Automation.JalveRa;
-using JalveRa.Services.OriginalForm;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

@@ -1,7 +1,5 @@
 using System.Linq;
-using Melnotor.Automation.JalveRa.Models;
 using HwpDocumentInfo = ValsaNix.Models.HwpDocumentInfo;
-using HwpTableInfo = Melnotor.Automation.JalveRa.Models.HwpTableInfo;
 using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 

@@ -3,13 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Docnet.Core.Models;
 using Docnet.Core;
-using JalveRa.Search;
-using HwpFile;
 using ValsaNix.Models;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig;
-using RhwpImage = ValsaNix.Models.NativeRhwpImage;
 
 
 namespace ValsaNix.Services;

@@ -8,7 +8,7 @@ using System.Runtime.Versioning;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 

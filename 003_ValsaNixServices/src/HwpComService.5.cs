@@ -1,11 +1,8 @@
 using Melnotor.Automation.JalveRa;
-using HwpFileAutomation.OriginalForm;
-using HwpFileAutomation.Pure;
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Threading;
 using ValsaNix.Models;
-using HWPAutomationClass = JalveRa.HWPAutomationClass;
 
 namespace ValsaNix.Services;
 

@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using Melnotor.Automation.JalveRa;
-using Melnotor.Hwp.Open;
-using ValsaNix.Hwp;
 using ValsaNix.Models;
 using System.IO;
 using System.Net.Sockets;

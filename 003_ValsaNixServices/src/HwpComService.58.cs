@@ -1,5 +1,4 @@
 using Melnotor.Automation.JalveRa;
-using Melnotor.Automation.JalveRa.Core;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using JalveRa;
-using JalveRa.Models;
+using Melnotor.Automation.JalveRa;
 using PdfSharp.Drawing;
 
 namespace ValsaNix.Services;

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using JalveRa.Core;
-using JalveRaApp.Contracts;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

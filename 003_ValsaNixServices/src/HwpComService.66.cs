@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
-using JalveRa;
-using OrigForm;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -12,7 +12,7 @@ using Docnet.Core.Models;
 
 namespace ValsaNix.Services
 {
-    public class HwpComService : IHwpComService, IHwpDocumentWindows
+    public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         /// <summary>문서(또는 대표 창)의 저장 필요 여부. 모르면 null.</summary>
         public bool? IsModified(HwpDocumentInfo doc)

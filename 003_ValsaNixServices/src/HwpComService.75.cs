@@ -26,7 +26,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         if (obj is null)
             return new ScannedHancom(entry, 0, false, Array.Empty<HwpDocumentInfo>(), Answered: true);
 
-        var hwp = new BckHwp(obj);
+        var hwp = new JalveRa(obj);
 
         int pid = 0;
         bool visible = false;
@@ -70,7 +70,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     }
 
     // 스캔해 둔 후보 중 이 앱 소유가 아닌 한글을 고른다. 보이는 창을 우선한다.
-    private BckHwp? HancomToOpenIn()
+    private JalveRa? HancomToOpenIn()
     {
         // Only instances with a known process that this app does not own are chosen. Visible ones
         // are tried first.
@@ -81,7 +81,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             // The ROT is queried again because the scanned object may be gone. A null result moves
             // on to the next candidate.
             object? obj = HancomRot.Get(h.Entry);
-            if (obj is not null) return new BckHwp(obj);
+            if (obj is not null) return new JalveRa(obj);
         }
         return null;
     }

@@ -13,7 +13,6 @@ namespace ValsaNix.Services;
 /// </summary>
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    private readonly Dictionary<HwpDocumentKey, CellBinding> _cellBindings = [];
 
     // 캐럿이 놓인 표 셀이나 주어진 표 앵커가 저장된 바인딩의 앵커와 일치할 때만 그 바인딩을 돌려준다.
     private CellBinding? TrustedBinding(HwpDocumentInfo doc, dynamic h, int? caretList, (int Sec, int Para, int CharPos)? tableAnchor)

@@ -2,8 +2,6 @@
   using System.Collections.Generic;
   using System.Runtime.InteropServices;
   using System.Windows.Threading;
-  using JalveRa.Pdf;
-  using JalveRa.TableModel;
   
   namespace ValsaNix.Services;
   

@@ -1,7 +1,5 @@
 using Melnotor.Automation.JalveRa;
-using JalveRa;
 using ValsaNix.Models;
-using JalveRaService.Models;
 
 namespace ValsaNix.Services;
 

@@ -1,5 +1,5 @@
 using System;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.ViewModels;
 using Microsoft.Win32;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using ValsaNix.Eef;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

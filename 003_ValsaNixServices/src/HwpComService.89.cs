@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using ValsaNix.Models;
-using ValsaNix.Review;
 
 namespace ValsaNix.Services;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows.Threading;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services
 {

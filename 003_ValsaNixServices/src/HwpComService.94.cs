@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
-using BckHwp;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ValsaNix.Models;
-using ValsaNix.Services.Themes;
 using Microsoft.CSharp.RuntimeBinder;
 
 using Tools = Melnotor.Automation.JalveRa;

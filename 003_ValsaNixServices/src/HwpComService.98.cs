@@ -51,7 +51,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     }
 
     internal static string FingerprintOrEmpty(string x) => x != null ? FingerprintOf(x) : "";
-    internal static string StripWhitespace(string s) => new(s.Where(c => !char.IsWhiteSpace(c)).ToArray());
 
     /// <summary>Elides text to a 40-char prefix.</summary>
     internal static string Elide(string s) => s.Length > 40 ? s[..40] + "…" : s;

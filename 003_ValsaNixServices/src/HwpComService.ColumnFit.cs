@@ -55,7 +55,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         return empty >= 2 || (empty == 1 && empty * 20 >= cells.Count);
     }
 
-    private static int RowHeight(HwpxTable t, int r) => t.Cells.Where(c => c.Row == r && c.RowSpan <= 1).Select(c => (int?)c.Height).Max() ?? 0;
 
     internal static Dictionary<int, int> RowPadding(HwpxTable table, IReadOnlyList<FitCell> cells, ColumnFitPlan plan, IReadOnlyList<(int Row, HwpxCell Cell)> rows, string mode = "uniform")
     {

@@ -1,4 +1,3 @@
-using JalveRa.Models;
 using ValsaNix.Models;
 using System.IO;
 using System.IO.Compression;

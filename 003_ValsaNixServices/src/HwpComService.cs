@@ -21,19 +21,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// make a write fail on purpose.
     /// </summary>
     internal static int? FailWriteAtForTests;
-    private static readonly XNamespace _hh;
     private static readonly XNamespace _hp;
     private static readonly Dictionary<string, string> _alignKo;
     private static readonly ConcurrentDictionary<HwpDocumentKey, string> HwpSnapshotFallbacks;
-    private static readonly XNamespace _ht;
     private const int MaxEditLayoutParagraphs = 120;
-    private const int MatchContextChars = 12;
-    /// <summary>
-    /// FitStop is thread-static, so a stop callback set on one thread is seen only by fitting work
-    /// running on that same thread.
-    /// </summary>
-    [ThreadStatic]
-    internal static Func<bool> FitStop;
     public const int MinFitSpacing = -50;
     public const int MaxFitSpacing = 50;
     public const int MinFitWidth = 50;
@@ -55,7 +46,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     private const int FieldControlWidth = 8;
     private const int MaxMemosPerCall = 50;
     public static readonly string[] OutlineNumberTypes;
-    public const int OutlineNumberingLevels = 10;
     private static readonly HashSet<string> PageNumberCtrlIds;
     private const int PageNumberSamples = 80;
     public const int MaxReadParagraphs = 80;
@@ -67,8 +57,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// units.
     /// </summary>
     private const double HwpPerMm = 283.46456692913387;
-    private const double HancomPictureDpi = 96d;
-    private const double CaptionReserveMm = 15d;
     private const int MaxListedPictures = 300;
     private static readonly string[] KeptPictureItems;
     private int _preparedPid;
@@ -85,9 +73,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     private const int MaxUndoXmlChars = 8000000;
     private const int MaxReviewItems = 300;
 
-    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
     [DllImport("user32.dll")] private static extern bool IsWindow(nint window);
-    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
     [DllImport("user32.dll")] private static extern bool IsIconic(nint window);
     [DllImport("user32.dll")] private static extern bool ShowWindowAsync(nint window, int command);
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint window);

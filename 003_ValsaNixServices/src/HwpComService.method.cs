@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

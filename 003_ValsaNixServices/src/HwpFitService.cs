@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using JalveRa.Models;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using JalveRa.Ir;
 
 namespace ValsaNix.Services;
 

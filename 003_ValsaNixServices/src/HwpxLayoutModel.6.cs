@@ -3,8 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Xml;
 using System.Xml.Linq;
-using JalveRa;
-using JalveRa.Reconstruct;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
-using ValsaNix.Pdf;
 
 namespace ValsaNix.Services;
 

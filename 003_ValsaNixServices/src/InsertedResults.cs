@@ -1,4 +1,3 @@
-using JalveRa.Hwp;
 
 namespace ValsaNix.Services;
 

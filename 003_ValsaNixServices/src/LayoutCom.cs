@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using JalveRa.Core.Services;
 
 namespace ValsaNix.Services;
 

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Linq;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ZalreRel.Mcp;
 
 namespace ValsaNix.Services;

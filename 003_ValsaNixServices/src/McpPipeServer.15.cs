@@ -7,9 +7,7 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using JalveRa;
-using JalveRa.HwpDataModel;
-using JalveRa.Simple;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

@@ -5,9 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Application = System.Windows.Application;
 using ValsaNix.Models;
-using ValsaNix.Services.Hwpx;
 using ValsaNix.Services.Outline;
-using ValsaNix.Services.Review;
 
 namespace ValsaNix.Services;
 

@@ -12,7 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using ValsaNix.Models;
 using ValsaNix.Services.Balance;
-using ValsaNix.Services.Etl;
 
 namespace ValsaNix.Services;
 

@@ -23,12 +23,12 @@ public sealed partial class McpPipeServer : IDisposable
         /// Maps each key to its body text as it was before the outline step was applied, so
         /// restoring writes these values back.
         /// </summary>
-        public Dictionary<string, string> Before { get; init; }
+        public Dictionary<string, string> Before { get; init; } = Before;
 
         /// <summary>
         /// Time the snapshot was taken.
         /// </summary>
-        public DateTime At { get; init; }
+        public DateTime At { get; init; } = At;
 
         /// <summary>되돌림을 한 번만 수행한다(이중 되돌림이 사용자 편집 본문을 덮어쓰는 것을 막음).</summary>
         public bool Restored { get; set; }

@@ -4,11 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Xml;
 using ValsaNix.Models;
-using ValsaNix.Banding;
-using ValsaNix.Metadata;
-using ValsaNix.Native;
-using ValsaNix.Source;
-using ValsaNix.Templates;
 
 namespace ValsaNix.Services;
 

@@ -3,7 +3,6 @@ using System.IO.Pipes;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Threading;
-using JalveRa.Digital;
 using ValsaNix.Models;
 
 namespace ValsaNix.Services;

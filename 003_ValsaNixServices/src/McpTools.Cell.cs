@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using JalveRa.Editor;
 using ValsaNix.Models;
 using ValsaNix.Services;
-using ValsaNix.Services.AnswerSheets;
 
 namespace ValsaNix.Services;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using Docnet.Core;
 using Docnet.Core.Models;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ValsaNix.Services;

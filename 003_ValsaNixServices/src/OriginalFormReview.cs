@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using ValsaNix;
-using ValsaNix.Replacements;
 using ValsaNix.Views;
-using CSharpBridge;
 
 namespace ValsaNix.Services;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Globalization;
 
-using JalveRa;
-using JalveRa.Hwp;
-using JalveRa.Pdf;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

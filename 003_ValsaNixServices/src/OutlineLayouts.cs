@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using BckHwp.Models;
 
 namespace ValsaNix.Services;
 

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Threading;
-using JalveRa.Hwp;
 
 namespace ValsaNix.Services;
 

@@ -1,4 +1,3 @@
-using JalveRa.Document;
 
 namespace ValsaNix.Services;
 

@@ -1,4 +1,3 @@
-using JalveRa.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

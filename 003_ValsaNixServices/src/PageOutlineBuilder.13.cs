@@ -1,6 +1,4 @@
 using ValsaNix.ViewModels;
-using ValsaNix.Rendering;
-using JalveRa.Analysis;
 
 namespace ValsaNix.Services;
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using Docnet.Core;
 using Docnet.Core.Models;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -1,5 +1,4 @@
 using ValsaNix.ViewModels;
-using ValsaNix.XmlModel;
 
 namespace ValsaNix.Services;
 

@@ -1,5 +1,4 @@
-using BckHwp;
-using BckHwp.Xml;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services
 {

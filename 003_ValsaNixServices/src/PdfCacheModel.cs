@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

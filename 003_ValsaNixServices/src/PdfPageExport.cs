@@ -1,4 +1,4 @@
-using HiddenPdfConversion;
+using static ValsaNix.Services.HiddenPdfConversion;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 

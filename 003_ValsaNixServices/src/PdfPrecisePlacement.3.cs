@@ -9,7 +9,6 @@ using UglyToad.PdfPig.Graphics.Operations.ClippingPaths;
 using UglyToad.PdfPig.Graphics.Operations.PathConstruction;
 using UglyToad.PdfPig.Graphics.Operations.PathPainting;
 using UglyToad.PdfPig.Graphics.Operations.SpecialGraphicsState;
-using UglyToad.PdfPig.Graphics.Operations.XObjects;
 
 namespace ValsaNix.Services;
 

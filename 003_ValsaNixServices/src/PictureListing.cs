@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BckHwp;
+using Melnotor.Automation.JalveRa;
 
 namespace ValsaNix.Services;
 

@@ -1,7 +1,7 @@
 namespace ValsaNix.Services;
 
 using System.Text.RegularExpressions;
-using BckHwp;
+using Melnotor.Automation.JalveRa;
 
 /// <summary>The reader's calibration input: whether reading-time judgement applies, and its basis.</summary>
 /// <remarks>

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using JalveRa.Diag;
 
 namespace ValsaNix.Services;
 

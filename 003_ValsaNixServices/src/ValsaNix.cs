@@ -17,7 +17,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using BckHwp;
+using Melnotor.Automation.JalveRa;
 using Microsoft.Win32;
 namespace ValsaNix.Services;
 public sealed record HwpxLayoutContext(string Path,string Sha256,int SectionIndex,int? TableIndex,int? CellIndex,int ParagraphIndex,string Text,ParagraphLayoutStyle Style,string[] Warnings);

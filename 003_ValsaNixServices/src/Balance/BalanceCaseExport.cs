@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using ValsaNix.Reports;
 
 namespace ValsaNix.Services.Balance;
 

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using JalveRa.Models;
-using ValsaNix.Services.Paginate;
 using ValsaNix.ViewModels;
 
 namespace ValsaNix.Services.Fit;

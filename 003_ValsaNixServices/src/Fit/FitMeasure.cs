@@ -1,4 +1,3 @@
-using ValsaNix.Services.Layout;
 
 namespace ValsaNix.Services.Fit;
 

@@ -5,11 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ValsaNix.ViewModels;
 
-public partial class MainViewModel : ObservableObject
-{
-    private sealed partial record TimingLine;
-}
-
 public sealed record LayoutRow(ValsaNix.Services.LayoutAuditParagraph Paragraph)
 {
     public string Location => Paragraph.Location;

@@ -1,4 +1,4 @@
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Services;
 using ValsaNix.Models;
 using System.Collections.ObjectModel;

@@ -3,7 +3,7 @@ using System.Windows;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalveRa;
+using Melnotor.Automation.JalveRa;
 using ValsaNix.Models;
 using ValsaNix.Services;
 
