@@ -10,7 +10,7 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    void IHwpComService.NavigateToLayout(OriginalFormDocument doc, OriginalFormPageRemember target)
+    void IHwpComService.NavigateToLayout(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target)
     {
         string? note = null;
         SafePlugin(() =>

@@ -19,7 +19,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// </summary>
     /// <param name="captureUndoBefore">삽입 Undo 묶음 기록 콜백(null이면 생략).</param>
     public InsertAfterResult InsertAfter(
-        JalveRa hwp, HwpDocumentInfo doc, ScanScope scope, string marker, string[] lines,
+        JalveRa hwp, HwpDocumentInfo doc, InsertScope scope, string marker, string[] lines,
         int count, bool answerStyle, ParagraphShapeRequest? paraShape, IReadOnlyList<InsertLineSpec>? specs,
         int? color, bool colorHead, bool hangingIndent,
         Func<int, int, UndoBlockBefore?>? captureUndoBefore = null)

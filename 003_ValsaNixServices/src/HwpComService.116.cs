@@ -19,7 +19,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     public (ParagraphFit Fit, bool Applied, HangingIndentResult? HangingIndent, ParagraphShapeChange? ParaShape, List<StyleFix>? Styles)
         FitParagraph(int doc, int list, int paragraph, string text, int? color, bool colorHead,
             int? maxLines, bool answerStyle = false, bool keepCommon = false, bool hangingIndent = false,
-            ParaShapeRequest? paraShape = null, string? expectedText = null)
+            ParagraphShapeRequest? paraShape = null, string? expectedText = null)
     {
         EnsureHwp();
         object hwp = _hwp;

@@ -11,8 +11,8 @@ public static partial class PageOutlineBuilder
     /// text of the line that holds them. All geometry is converted to millimetres through Mm, and y
     /// values are measured from origin.
     /// </summary>
-    static IEnumerable<OutlinePicture> CellPictures(HwpxTable table, HwpxTableCell cell, LayoutAudit audit, int page, HwpxPage? geometry,
-        HwpxModel model, int? bodyIndex, double contentX, double contentY, int origin)
+    static IEnumerable<OutlinePicture> CellPictures(HwpxTable table, HwpxCell cell, IReadOnlyList<LayoutAuditParagraph> audit, int page, HwpxPage? geometry,
+        HwpxLayoutModel model, int? bodyIndex, double contentX, double contentY, int origin)
     {
         foreach (var picture in cell.Pictures)
         {

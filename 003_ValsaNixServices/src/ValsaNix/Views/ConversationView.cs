@@ -407,14 +407,14 @@ namespace ValsaNix.Views
         private void UpdateActions(ChatItem item, MessageView view)
         {
             // Every button is rebuilt on any change to the action list, whatever kind of change it
-            // was, so a button always matches its action's current label and Primary flag.
+            // was, so a button always matches its action's current label and Default flag.
             view.Buttons.Children.Clear();
             foreach (var action in item.Actions)
             {
                 var button = new Button
                 {
                     Content = action.Label,
-                    Style = TryFindResource(action.Primary ? "Primary" : "Ghost") as Style,
+                    Style = TryFindResource(action.Default ? "Primary" : "Ghost") as Style,
                     Margin = new Thickness(0, 0, 6, 4),
                     Command = (DataContext as AssistantViewModel)?.CardActionCommand,
                     CommandParameter = action,
