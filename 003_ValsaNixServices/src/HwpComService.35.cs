@@ -120,6 +120,9 @@ namespace ValsaNix.Services
             return (result.Inserted, result.Indents);
         }
 
+        public int InsertParagraphAfter(HwpDocumentInfo doc, string marker, string content) =>
+            InsertAfterMarker(doc, marker, content).Inserted;
+
         public InsertAfterResult InsertAfter(HwpDocumentInfo doc, string marker, InsertScope scope, string content,
             bool hangingIndent = true, int? color = null, bool colorHead = false,
             ParagraphShapeRequest paraShape = null, bool answerStyle = true,
