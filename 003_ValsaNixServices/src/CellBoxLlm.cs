@@ -334,8 +334,8 @@ public static class CellBoxLlm
             FinishReason: (string?)choice?["finish_reason"],
             Model: Hd("X-LLM-Model", response) is { Length: > 0 } tier ? tier : (string?)node?["model"],
             RequestId: Hd("X-LLM-Request-ID", response) is { Length: > 0 } rid ? rid : null,
-            InputTokens: (int?)node?["usage"]?["prompt_tokens"] ?? 0,
-            OutputTokens: (int?)node?["usage"]?["completion_tokens"] ?? 0,
+            PromptTokens: (int?)node?["usage"]?["prompt_tokens"] ?? 0,
+            CompletionTokens: (int?)node?["usage"]?["completion_tokens"] ?? 0,
             Cache: Hd("X-LLM-Cache", response) is { Length: > 0 } cache ? cache : null);
     }
 

@@ -98,7 +98,7 @@ public sealed class ComPagePeekSource : IPagePeekSource
     /// 못하게 한다(지시 중간에서 자리·view가 흔들리지 않게).
     /// </summary>
     public Task<LayoutAuditReport> ReadLayoutAsync(HwpDocumentInfo doc)
-        => Run(() => _service.AuditLayout(doc, moveCursor: false), exclusive: true);
+        => Run(() => _service.AuditLayout(doc), exclusive: true);
 
     public Task<string?> NavigateAsync(HwpDocumentInfo doc, LayoutNavigationTarget target)
         => Run(() => _service.MoveCursorToLayoutLine(doc, target), exclusive: true);

@@ -27,7 +27,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         if (target.CaptionOwnerText is null || (bool)native.SetPos(target.List, 0, 0) is false) throw new InvalidOperationException("캡션의 표 위치를 확인하지 못했습니다.");
         // Compares the list's current text with the text read earlier, ignoring whitespace and
         // U+FEFF, so that layout-only changes still match.
-        if (Clean(ParagraphFitReader.ReadLines(native, target.List, 0).Select(l => l.Text).Aggregate(string.Empty, (a, b) => a + b)) != Clean(target.CaptionOwnerText)) throw new InvalidOperationException("캡션의 표 내용이 바뀌었습니다. 다시 읽어 주세요.");
+        if (Clean(ParagraphFitReader.ReadLines((object)native, target.List, 0).Select(l => l.Text).Aggregate(string.Empty, (a, b) => a + b)) != Clean(target.CaptionOwnerText)) throw new InvalidOperationException("캡션의 표 내용이 바뀌었습니다. 다시 읽어 주세요.");
         // Reading lines may move the cursor, so it is placed back at the list start before
         // ParentCtrl is queried.
         native.SetPos(target.List, 0, 0);

@@ -48,7 +48,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         {
             throw new InvalidOperationException("들어간 캡션이 그 개체의 것인지 확인하지 못했습니다.");
         }
-        (int p, int q, int r) = OriginalFormComRunner.Anchor(((dynamic)parent).GetAnchorPos(0));
+        (int p, int q, int r) = OriginalFormComRunner.Anchor((object)((dynamic)parent).GetAnchorPos(0));
         var (X, Y, Z) = anchorBefore;
         if (p != X || q != Y || r != Z) throw new InvalidOperationException("들어간 캡션이 그 개체의 것인지 확인하지 못했습니다.");
         return list;

@@ -353,6 +353,6 @@ public sealed partial class HwpxLayoutModel {
         // still counts as empty.
         return string.IsNullOrWhiteSpace(p.Text.Replace("\uFEFF", "")) && !p.HasLayoutObject &&
             LineSpacings.TryGetValue(p.ParaShapeId, out var ls) &&
-            HwpxParaShape.IsCollapsedGapShape(ls.Type, ls.Value, _headings.TryGetValue(p.ParaShapeId, out var hg) ? hg.Name : null);
+            HwpxParaShape.IsCollapsedGapShape(ls.Type, ls.Value, _headings.TryGetValue(p.ParaShapeId, out var hg) ? hg.Type : null);
     }
 }

@@ -132,7 +132,7 @@ public sealed partial class HwpxLayoutModel
                                     CultureInfo.InvariantCulture, out double mm) ? mm : 0.12,
                     (string?)x?.Attribute("color") ?? "#000000");
             }
-            // Slash and backSlash are read through ReadDiagonal together with whether the diagonal
+            // Slash and backSlash are read through DrawnLineType together with whether the diagonal
             // element has a type other than NONE.
             bool diagDrawn = (string?)e.Element(Hh + "diagonal")?.Attribute("type") is var dt
                              && dt != null && dt != "NONE";
@@ -141,11 +141,11 @@ public sealed partial class HwpxLayoutModel
             {
                 // 대각선은 '대각선 그리기' 설정(CellDiagonals)일 때만 그려진다
                 Slash = CellDiagonals
-                        ? ReadDiagonal(e.Element(Hh + "slash"), diagDrawn) : null,
+                        ? DrawnLineType(e.Element(Hh + "slash"), diagDrawn) : null,
                 BackSlash = CellDiagonals
-                        ? ReadDiagonal(e.Element(Hh + "backSlash"), diagDrawn) : null,
-                Diagonal = CellDiagonals && (ReadDiagonal(e.Element(Hh + "slash"), diagDrawn)
-                                                ?? ReadDiagonal(e.Element(Hh + "backSlash"), diagDrawn)) != null
+                        ? DrawnLineType(e.Element(Hh + "backSlash"), diagDrawn) : null,
+                Diagonal = CellDiagonals && (DrawnLineType(e.Element(Hh + "slash"), diagDrawn)
+                                                ?? DrawnLineType(e.Element(Hh + "backSlash"), diagDrawn)) != null
                                ? Line("diagonal") : null,
             };
         }

@@ -46,8 +46,8 @@ public sealed partial class HwpxLayoutModel
                     is { } inside)
             {
                 var margin = text!.Element(Hp + "textMargin");
-                x = cb.x + Attr(margin, "left", 0) + inside.x + outer.x;
-                y = cb.y + Attr(margin, "top", 0) + inside.y + outer.y;
+                x = cb.x + Attr(margin, "left", 0) + inside.X + outer.x;
+                y = cb.y + Attr(margin, "top", 0) + inside.Y + outer.y;
             }
             else if (text?.Parent is { } obstacleCell && DrawnBox(obstacleCell) is { } obstacle
                 && segment is not null
@@ -83,8 +83,8 @@ public sealed partial class HwpxLayoutModel
                     && CellInBox(owner, text, paragraph!, segment, learnedWidth, learnedHeight)
                         is { } learnedInside)
                 {
-                    x = obstacle.x + Attr(margin, "left", 0) + learnedInside.x + outer.x;
-                    y = obstacle.y + Attr(margin, "top", 0) + rise + learnedInside.y + outer.y;
+                    x = obstacle.x + Attr(margin, "left", 0) + learnedInside.X + outer.x;
+                    y = obstacle.y + Attr(margin, "top", 0) + rise + learnedInside.Y + outer.y;
                 }
             }
             else if (GroupFloatingFromBox && localX == 0 && localY == 0
@@ -198,12 +198,12 @@ public sealed partial class HwpxLayoutModel
                 // With 5 matrices this loop visits i = 3 then i = 1, so a point goes through [3],
                 // [4], [1], [2] and finally [0]; an even count leaves the last element unused.
                 for (var i = matrices.Count - 2; i >= 1; i -= 2)
-                    point = Apply(matrices[i + 1], Apply(matrices[i], point));
-                return Apply(matrices[0], point);
+                    point = Transform(matrices[i + 1], Transform(matrices[i], point));
+                return Transform(matrices[0], point);
             }).ToList();
         // Matrix order is fixed: pairs from the end of renderingInfo are applied first, each pair
         // as [i] then [i+1], and matrices[0] (the transMatrix) is applied last to every corner.
-        return (points.Min(p => p.x), points.Min(p => p.y), points.Max(p => p.x), points.Max(p => p.y));
+        return (points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
     }
 
     private static int ParsedPosition(XElement paragraph, XElement pic)

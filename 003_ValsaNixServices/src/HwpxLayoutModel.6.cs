@@ -279,7 +279,7 @@ public sealed partial class HwpxLayoutModel
 	static int ObjectHeight(XElement obj)
 	{
 		int height = ObjectHeightRelative
-			? (ObjectHeightGrown ? GrownShapeHeight(obj, ObjectSize(obj).height) : ObjectSize(obj).height)
+			? (ObjectHeightGrown ? GrownShapeHeight(obj, ObjectSize(obj).Height) : ObjectSize(obj).Height)
 			: GrownShapeHeight(obj, Attr(obj.Element(Hp + "sz"), "height", 0));
 		var caption = ObjectHeightWithCaption ? obj.Element(Hp + "caption") : null;
 		// Left and right captions do not add height. A missing side counts as bottom.
@@ -346,7 +346,7 @@ public sealed partial class HwpxLayoutModel
 	/// Math.Round rounds half to even, giving 12), and an absent or unparsable attribute gives the
 	/// fallback.
 	/// </summary>
-	static int Attr(XElement? e, string name, int fallback)
+	static int Attr(XElement? e, string name, int fallback = 0)
 	{
 		if (long.TryParse((string?)e?.Attribute(name), out long value))
 			// Values written as unsigned 32-bit numbers wrap back to their signed value.

@@ -120,10 +120,10 @@ public sealed partial class HwpxLayoutModel
 					{
 						Caption = Caption(run.Element(Hp + "caption"), section),
 						ControlPosition = runOffset,
-						MarginLeft = InlineSquareNoSideMargin && InlineSquare(run) ? 0 : Attr(run.Element(Hp + "outMargin"), "left") + Shadow(run).Left,
-						MarginRight = InlineSquareNoSideMargin && InlineSquare(run) ? 0 : Attr(run.Element(Hp + "outMargin"), "right") + Shadow(run).Right,
-						MarginBottom = Attr(run.Element(Hp + "outMargin"), "bottom") + Shadow(run).Bottom,
-						MarginTop = Attr(run.Element(Hp + "outMargin"), "top") + Shadow(run).Top,
+						MarginLeft = InlineSquareNoSideMargin && InlineSquare(run) ? 0 : Attr(run.Element(Hp + "outMargin"), "left") + Shadow(run).left,
+						MarginRight = InlineSquareNoSideMargin && InlineSquare(run) ? 0 : Attr(run.Element(Hp + "outMargin"), "right") + Shadow(run).right,
+						MarginBottom = Attr(run.Element(Hp + "outMargin"), "bottom") + Shadow(run).bottom,
+						MarginTop = Attr(run.Element(Hp + "outMargin"), "top") + Shadow(run).top,
 						HorzRelTo = (string?)pos?.Attribute("horzRelTo") ?? "COLUMN",
 						VertRelTo = (string?)pos?.Attribute("vertRelTo") ?? "PARA",
 						VertAlign = (string?)pos?.Attribute("vertAlign") ?? "TOP",
@@ -264,8 +264,8 @@ public sealed partial class HwpxLayoutModel
 		var line2 = table.Ancestors(Hp + "p").FirstOrDefault()?.Element(Hp + "linesegarray")?.Elements(Hp + "lineseg").FirstOrDefault();
 		var tableX = (int)Math.Round(drawLeft) + Attr(parent.Element(Hp + "textMargin"), "left") + Attr(pos, "horzOffset") + Attr(text.Element(Hp + "textMargin"), "left") + Attr(table.Element(Hp + "outMargin"), "left");
 		// Negative vertical offsets of the inner box are clamped to zero; both boxes add their own
-		// vertical text alignment through jit.
-		var tableY = (int)Math.Round(drawTop) + jit(parent, drawBottom - drawTop) + Attr(line, "vertpos") + Math.Max(0, Attr(pos, "vertOffset")) + jit(text, height) + Attr(line2, "vertpos") + Attr(table.Element(Hp + "outMargin"), "top");
+		// vertical text alignment through DrawTextTop.
+		var tableY = (int)Math.Round(drawTop) + DrawTextTop(parent, drawBottom - drawTop) + Attr(line, "vertpos") + Math.Max(0, Attr(pos, "vertOffset")) + DrawTextTop(text, height) + Attr(line2, "vertpos") + Attr(table.Element(Hp + "outMargin"), "top");
 		// The returned index counts only the paragraph siblings before the group's paragraph.
 		return group.Ancestors(Hp + "p").FirstOrDefault() is { } target
 			? (tableX, tableY, target.ElementsBeforeSelf(Hp + "p").Count())

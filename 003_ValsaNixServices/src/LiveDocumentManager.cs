@@ -163,7 +163,7 @@ public sealed class LiveDocumentManager
                 // Verification compares the restored file against the source backup with no
                 // ranges, no bold value and no rows, so it checks that the content matches and
                 // nothing more.
-                new LiveHwpxAnalysis(src.BackupPath).VerifyMutation(after.Path, Array.Empty<AuthoredRange>(), null, new());
+                new LiveHwpxAnalysis(src.BackupPath).VerifyMutation(after.Path, Array.Empty<AuthoredRange>(), null, new HashSet<(int, int)>());
             }
             else if (op.Request.Kind == "checkpoint") op = op with { AfterPath = before.Path, AfterSha256 = before.Snapshot.OriginalSha256 };
             else

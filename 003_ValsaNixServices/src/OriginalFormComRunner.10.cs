@@ -49,6 +49,7 @@ public sealed partial class OriginalFormComRunner
     {
         var expected = new Dictionary<(int Row, int Col), OriginalFormCell>();
         foreach (var cell in table.Cells) expected[(cell.Row, cell.Col)] = cell;
+        var BindMatchingTable = CreateTableCandidateMatcher((object)hwp, expected);
         var sw = System.Diagnostics.Stopwatch.StartNew();
 
         object? body = bodyParagraph is { } p ? TableInBodyParagraph(hwp, p.Paragraph, p.Line) : null;

@@ -32,7 +32,7 @@ public sealed partial class OriginalFormComRunner
             Stage("opening");
             HashSet<int> allowedTables = job.Changes.Select(c => c.TableIndex).ToHashSet();
             List<string> skippedChangedTables = new();
-            var opened = OpenAndBind(working, job.Tables, mutateNonTarget: true, yieldToSharedSession, allowedTables, skippedChangedTables);
+            var opened = OpenAndBind(working, job.Tables, false, yieldToSharedSession, allowedTables, skippedChangedTables);
             app = opened.Item1;
             var map = opened.Item2;
             int? beforePages = ReadPageCount(app);
@@ -121,6 +121,13 @@ public sealed partial class OriginalFormComRunner
             app.Clear(1);
             if (!(bool)app.Open(candidate, "HWPX", "")) throw new IOException("Could not reopen saved candidate");
             List<OriginalFormTable> expected = job.Tables.Select(NormalizeTargetTable).ToList();
+            // The saved copy must hold the original tables with each target cell holding the text
+            // written into it.
+            OriginalFormTable NormalizeTargetTable(OriginalFormTable table) => table with
+            {
+                Cells = table.Cells.Select(c => job.Changes.FirstOrDefault(x => x.TableIndex == table.Index && x.CellIndex == c.Index) is { } change
+                    ? c with { Text = change.Text } : c).ToList(),
+            };
             Stage("verifying-saved-copy");
             Bind(app, expected, null, true, allowedTables, new List<string>());
             int? afterPages = ReadPageCount(app);

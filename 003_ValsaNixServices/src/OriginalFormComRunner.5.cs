@@ -104,7 +104,7 @@ public sealed partial class OriginalFormComRunner
 
         int totalCells = tables.Sum(t => t.Cells.Count);
         List<List<(Position Pos, int Row, int Col, string Text)>> com = anchors.Select(_ => new List<(Position Pos, int Row, int Col, string Text)>()).ToList();
-        foreach (var (pos, anchor, row, col, text) in ReadAllCells(hwp, totalCells, anchors, verifyText))
+        foreach (var (pos, anchor, row, col, text) in ReadAllCells((object)hwp, totalCells, anchors, verifyText))
         {
             // Cells whose anchor isn't one of the body tables are dropped.
             int k = anchors.IndexOf(anchor);

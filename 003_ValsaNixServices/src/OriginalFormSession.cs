@@ -152,7 +152,7 @@ public sealed class OriginalFormSession
 
         var change = error is null
             ? new OriginalFormChange(changeId, target.TableIndex, target.CellIndex, target.Row, target.Col,
-                mode, expectedText, text, selectedChoice, paragraph, start, length, spans)
+                mode, expectedText, text, selectedChoice, paragraph, start, length, spans?.ToList())
             : null;
         var draft = new OriginalFormDraft(changeId, targetId, mode, expectedText, text, selectedChoice,
             error is null ? "valid" : "rejected", error, change);
@@ -294,10 +294,13 @@ public sealed class OriginalFormSession
         }
         catch (Exception ex)
         {
-            var failed = entry with { State = "failed" };
             // If the thrown exception carries an "OriginalFormStage" string, it is prefixed to the
             // message, for example "open: file locked".
-            failed.Error = ex.Data["OriginalFormStage"] is string job ? $"{job}: {ex.Message}" : ex.Message;
+            var failed = entry with
+            {
+                State = "failed",
+                Error = ex.Data["OriginalFormStage"] is string job ? $"{job}: {ex.Message}" : ex.Message,
+            };
             return Complete(failed);
         }
     }

@@ -153,7 +153,7 @@ public static class PagePeekModel
             ? new LayoutNavigationTarget(drawn.List!.Value, drawn.Paragraph!.Value, source, page, item.Text)
             : new LayoutNavigationTarget(drawn.List!.Value, drawn.Paragraph!.Value,
                 line.Start, page, item.Text, line.End, line.Text,
-                ScannedHeading: line.Start == 0 ? heading : null);
+                HeadingText: line.Start == 0 ? heading : null);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public static class BalanceApply
         ValsaNix.Models.HwpDocumentInfo doc, int first, int last)
     {
         var capture = service.ReadUndoBlock(doc, 0, first, last);
-        string? fingerprint = capture?.HwpmlText;
+        string? fingerprint = capture?.Fingerprint;
         if (fingerprint == null)
             throw new InvalidOperationException(
                 $"문단 0:{first}~{last}의 되돌림 확인값을 읽지 못해 적용하지 않습니다.");
@@ -91,7 +91,7 @@ public static class BalanceApply
                         // the numbers of those still to delete.
                         foreach (int p in targets)
                         {
-                            service.DeleteParagraph(doc, 0, p);
+                            service.DeleteParagraph(doc, 0, p, "", false, false);
                             deleted++;
                         }
                     }
@@ -118,9 +118,9 @@ public static class BalanceApply
                 break;
             case "picture.size": // 되돌림: 바꾸기 전의 크기를 다시 놓는다
                 int pic = Para();
-                var before = service.ResizePicture(doc, 0, pic,
+                var before = service.ResizePicture(doc, 0, pic, null,
                     widthMm: (double?)value["widthMm"] ?? 0,
-                    heightMm: (double?)value["heightMm"] ?? 0);
+                    heightMm: (double?)value["heightMm"] ?? 0, fit: null!);
                 bool pictureDescription = false;
                 string? pdHwpml = null;
                 // The description entry is written only when both previous sizes are known; any
@@ -171,7 +171,7 @@ public static class BalanceApply
                 if (step.Undo > 0)
                 {
                     int did = service.HancomUndo(doc, step.Undo);
-                    string? after = service.ReadUndoBlock(doc, 0, step.First, step.Last)?.HwpmlText;
+                    string? after = service.ReadUndoBlock(doc, 0, step.First, step.Last)?.Fingerprint;
                     // Either fewer undos than asked or a differing range text means the document
                     // changed meanwhile; this only warns and never reapplies.
                     if (did != step.Undo || after != step.Fingerprint)
@@ -180,7 +180,7 @@ public static class BalanceApply
                 }
                 else if (step.Paragraph is { } p && step.HeightMm > 0)
                 {
-                    service.ResizePicture(doc, 0, p, widthMm: step.WidthMm, heightMm: step.HeightMm);
+                    service.ResizePicture(doc, 0, p, null, widthMm: step.WidthMm, heightMm: step.HeightMm, fit: null!);
                     if (step.Recorded)
                         service.ChangeDocumentDescription(doc, _ => step.DescriptionBefore ?? "");
                 }

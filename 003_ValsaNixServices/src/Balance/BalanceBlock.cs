@@ -25,6 +25,9 @@ public sealed record BalanceBlock(
     /// <summary>Whether the block is of kind <c>blank</c>.</summary>
     public bool Blank => Kind == "blank";
 
+    /// <summary>Whether the block is of kind <c>heading</c>.</summary>
+    public bool Heading => Kind == "heading";
+
     /// <summary>The page the block ENDS on: the latest page of its lines, never before the
     /// page it starts on.</summary>
     public int LastPage => Lines is { Count: > 0 } lines

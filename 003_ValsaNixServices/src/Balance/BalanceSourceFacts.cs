@@ -119,7 +119,7 @@ public sealed record BalanceSourceFacts(
             _ => "auto",
         };
         // Rows that no cell sets get height 0.
-        return new(heights.Select(h => Mm(h ?? 0)).ToList(), RepeatRows: repeat, PageBreakInside: pageBreak);
+        return new(heights.Select(h => Mm(h ?? 0)).ToList(), HeaderRows: repeat, Pagination: pageBreak);
     }
 
     public static string? Description(ZipArchive zip)

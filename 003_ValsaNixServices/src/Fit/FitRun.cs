@@ -1418,15 +1418,15 @@ public static class FitRun
     public static (FitSidecar? Sidecar, string? Reason) Prepare(string hwpxPath, string sidecarPath)
     {
         var checkedPath = ExternalOpenRequest.CheckFitLayoutPath(sidecarPath);
-        if (checkedPath.Path is not { } path)
+        if (checkedPath.Value is not { } path)
         {
-            return (null, $"invalid-sidecar: {checkedPath.Reason}");
+            return (null, $"invalid-sidecar: {checkedPath.Error}");
         }
 
         var loaded = FitSidecar.Load(path);
-        if (loaded.Sidecar is not { } sidecar)
+        if (loaded.Fit is not { } sidecar)
         {
-            return (null, loaded.Reason);
+            return (null, loaded.Error);
         }
 
         // The sidecar is accepted only if its stored hash equals the SHA-256 of the HWPX, so the
