@@ -67,6 +67,29 @@ public sealed record CharShapeRequest(int? Color = null, bool? Bold = null, bool
         return (bool)action.Execute(set);
     }
 
+    /// <summary>이 요청이 정하는 항목마다 지금 선택 영역의 값을 읽어, 되돌릴 때 쓸 요청으로 돌려줍니다.</summary>
+    internal CharShapeRequest ReadFromSelection(dynamic hwp)
+    {
+        dynamic action = hwp.CreateAction("CharShape");
+        dynamic set = action.CreateSet();
+        action.GetDefault(set);
+        int Int(string item) => Convert.ToInt32(set.Item(item));
+        bool strike = Strikeout is not null || StrikeoutShape is not null || StrikeoutColor is not null;
+        bool script = Superscript is not null || Subscript is not null;
+        return new CharShapeRequest(
+            Color is null ? null : Int("TextColor"),
+            Bold is null ? null : Int("Bold") != 0,
+            Italic is null ? null : Int("Italic") != 0,
+            Underline is null ? null : Int("UnderlineType") != 0,
+            strike ? Int("StrikeOutType") != 0 : null,
+            StrikeoutShape is null ? null : Int("StrikeOutShape"),
+            StrikeoutColor is null ? null : Int("StrikeOutColor"),
+            SizePt is null ? null : Int("Height") / 100.0,
+            FontName is { Length: > 0 } ? (string)set.Item("FaceNameHangul") : null,
+            script ? Int("SuperScript") != 0 : null,
+            script ? Int("SubScript") != 0 : null);
+    }
+
     /// <summary>취소선이 실제로 그려지는지 — 3D 모양은 그려지지 않으므로 "설정됨"으로 세지 않는다.</summary>
     internal static bool StrikeoutShown(int type, int? shape) => type != 0 && shape != Strikeout3D;
 

@@ -132,7 +132,7 @@ public static class ExactLinePages
         {
             var skipped = new HashSet<int>();
             var single = _model.Paragraphs
-                .Where(p => p.TableIndex is int && p.CellIndex is int && p.Gaps.Any(g => g.Start == 0))
+                .Where(p => p.TableIndex is int && p.CellIndex is int && p.Gaps.Any(g => g.Item1 == 0))
                 .Select(p => (p.TableIndex!.Value, p.CellIndex!.Value)).ToHashSet();
             foreach (var table in _model.Tables)
             {

@@ -204,7 +204,7 @@ public static class FormCorrections
             }
             runs.Add(new StyledRun(i, i + 1, p.Text[i].ToString(), color, italic, bold, size, face));
         }
-        string? role = FormTextStyle.Classify(runs).role;
+        string? role = FormTextStyle.Classify(runs).Kind;
         int id = p.ParaShapeId;
         var (left, indent) = model.ParagraphMargins.GetValueOrDefault(id);
         // With no spacing entry, the paragraph reads as 160 percent. This is the same default as

@@ -270,6 +270,24 @@ public static class HancomInputLock
     public static LockedApp[] Current {
         get { lock (Gate) return Holds.Values.Select(h => h.App).ToArray(); }
     }
+
+    /// <summary>
+    /// 그 process를 잠근 까닭. 이 인스턴스의 잠금이 먼저고, 없으면 살아 있는 다른 MelnotorHWP
+    /// (트레이 호스트 등)의 표식에서 기한이 남은 잠금을 찾는다. 잠겨 있지 않으면 null.
+    /// </summary>
+    public static string? LockReason(int processId) {
+        lock (Gate)
+            if (Holds.TryGetValue(processId, out var held)) return held.App.Reason;
+        try {
+            if (!Directory.Exists(LockDirectory)) return null;
+            foreach (var path in Directory.GetFiles(LockDirectory, "*.json"))
+                if (Read(path) is { } file && file.HostPid != Environment.ProcessId
+                    && file.Locks.FirstOrDefault(l => l.ProcessId == processId && l.DeadlineUtc > DateTime.UtcNow) is { } app
+                    && HostAlive(file.HostPid, file.HostStartUtc))
+                    return app.Reason;
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        return null;
+    }
     // ───────────── 잠금 ─────────────
 
     /// <summary>

@@ -9,11 +9,10 @@ public partial class HwpComService
     /// 본문 문단 <paramref name="from"/>~<paramref name="to"/>을 한컴 XML(HWPML2X)로 골라 받아, 문단 <paramref name="after"/>(없으면 문서 끝) 뒤에
     /// 새 문단(<paramref name="newPage"/>이면 새 쪽)을 열고 그 자리에 넣어 복제합니다.
     /// 문단 머리에 떠 있는 개체가 있으면 앞 문단 끝부터 고르고, 받은 XML에서 그 앞 문단을 뗍니다.
-    /// 복제 뒤 원본이나 복제본 글이 어긋나면 복제를 되돌리고 예외를 냅니다.
+    /// 복제 뒤 원본이나 복제본 글이 어긋나면 복제를 되돌리고 예외를 냅니다. <paramref name="hwp"/>는 활성 문서의 한컴 COM 개체입니다.
     /// </summary>
-    public CopyRangeResult CopyParagraphRange(int from, int to, int? after, string? expectedFirstText, bool newPage, bool stripPictures)
+    public CopyRangeResult CopyParagraphRange(object hwp, int from, int to, int? after, string? expectedFirstText, bool newPage, bool stripPictures)
     {
-        object hwp = RequireHwp();
         dynamic com = hwp;
         com.GetPos(out int caretList, out int caretPara, out int caretPos);
         (int, int, int)? caretAfter = null;

@@ -10,10 +10,13 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    void IHwpComService.NavigateToLayout(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target)
+    void IHwpComService.NavigateToLayout(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target) =>
+        MoveCursorToLayoutLine(doc, target);
+
+    private string? MoveCursorToLayoutLineTraced(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target)
     {
         string? note = null;
-        SafePlugin(() =>
+        TraceCom("NavigateToLayout", () =>
         {
             var process = FindHwpForDocument(doc.Key)
                 ?? throw new InvalidOperationException("한글 문서가 닫혔습니다.");
@@ -107,7 +110,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     }
                     // Both texts are collapsed before comparison, so only differences that survive
                     // collapsing count as changed content.
-                    if (CollapseHwpText(paragraphText) != CollapseHwpText(target.ParagraphText))
+                    if (OneLine(paragraphText) != OneLine(target.ParagraphText))
                         throw new InvalidOperationException("문단 내용이 바뀌었습니다. 쪽윤곽을 다시 읽어 주세요.");
 
                     if (!(bool)hwp.SetPos(target.List, target.Paragraph, target.Position))
@@ -150,5 +153,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 locked?.Dispose();
             }
         });
+        return note;
     }
 }

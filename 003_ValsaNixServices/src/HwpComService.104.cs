@@ -108,6 +108,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         public Func<InsertAfterResult> insertOnDocument;
 
+        private InsertAfterResult oxw()
+        {
+            return owner.InsertAfter(hwp, doc, scope, marker, lines, count, answerStyle, paraShape, specs,
+                color, colorHead, hangingIndent, captureUndoBefore);
+        }
+
         /// <summary>
         /// The delegate is created once and cached in insertOnDocument, so repeated calls reuse it.
         /// </summary>

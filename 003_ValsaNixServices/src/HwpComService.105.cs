@@ -50,7 +50,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 binding = BindCells(hwp, doc.Key, null, null);
             }
             lists = binding.Positions.Where(
-                p => p.Key.ListMax == tableIndex && (scope.Cell == null || p.Key.CellIndex == scope.Cell))
+                p => p.Key.Table == tableIndex && (scope.Cell == null || p.Key.Cell == scope.Cell))
                 .Select(p => p.Value.List).ToHashSet();
             // A table or cell that maps to no list is an argument error, raised before anything is
             // touched.
@@ -106,7 +106,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         else if (byMarker)
         {
             var located = FindPositions(h, marker, count, plan);
-            targets = located.Where(occurrence => lists is null || lists.Contains(occurrence.List)).ToList();
+            targets = located.Where(occurrence => lists is null || lists.Contains(occurrence.list)).ToList();
             // This counts the occurrences that Find located but that fall outside the chosen table
             // or cell lists.
             shiftedInLast = located.Count - targets.Count;
@@ -278,7 +278,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         hangingResults.Add(HangingIndentIfStarts(
                             h, m.List, firstParagraph + 1 + i, lines[i]));
                     }
-                    insertedParas.Add(new InsertedParagraph(m.List, firstParagraph + 1 + i, null));
+                    insertedParas.Add(new InsertedParagraph(m.List, firstParagraph + 1 + i, null, null));
                 }
             }
 
@@ -384,9 +384,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     beforeChar = lines[^1].Length + (charIndex - m.EndAfter);
                 }
             }
-            LeaveCaret(h, wrote: inserted && insertedParas.Count > 0
+            LeaveCaret(h, at: inserted && insertedParas.Count > 0
                     ? (insertedParas[^1].List, insertedParas[^1].Paragraph, -1) : null,
-                before: (userList, beforeParagraph, beforeChar));
+                user: (userList, beforeParagraph, beforeChar));
         }
 
         return new InsertAfterResult(targets.Count, hangingResults, insertedParas, shiftedInLast)

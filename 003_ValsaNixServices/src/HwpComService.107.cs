@@ -18,18 +18,18 @@ int iy;
 int iz;
 alv alvVar = new alv();
 alvVar.ozk = this;
-alvVar.before = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, ozi.doc.DocumentId, "jalvera_memo", ReadMemos);
-List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
-		.Select(ahz.nvh.okj)
+alvVar.before = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, outer.doc.DocumentId, "jalvera_memo", ReadMemos);
+List<int> cellsNeeded = outer.requests.Where(r => r.TableIndex != null)
+		.Select(r => r.TableIndex!.Value)
 		.Distinct()
 		.ToList();
 		// Cell lists are bound once for all distinct requested cells; cellBinding stays null when
 		// no request names a table cell, and then no request reaches the lookup below.
-		CellBinding cellBinding = ((cellsNeeded.Count <= 0) ? null : ozi.oze.BindCells(hwp, ozi.doc.Key, null, cellsNeeded));
-		alvVar.lists = new int[ozi.requests.Count];
-		for (int i = 0; i < ozi.requests.Count; i++)
+		CellBinding cellBinding = ((cellsNeeded.Count <= 0) ? null : outer.service.BindCells(hwp, outer.doc.Key, null, cellsNeeded));
+		alvVar.lists = new int[outer.requests.Count];
+		for (int i = 0; i < outer.requests.Count; i++)
 		{
-			MemoRequest memoRequest = ozi.requests[i];
+			MemoRequest memoRequest = outer.requests[i];
 			if (memoRequest.TableIndex == null || memoRequest.CellIndex == null)
 			{
 				alvVar.lists[i] = memoRequest.List.Value;
@@ -39,19 +39,19 @@ List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
 			int cell = memoRequest.CellIndex.Value;
 			if (!cellBinding.Positions.TryGetValue((table, cell), out var value))
 			{
-				throw new ArgumentException(Item(ozi.requests, i) + $"표 {table} 칸 {cell}이(가) 없습니다(get_tables로 확인하세요).");
+				throw new ArgumentException(Item(outer.requests, i) + $"표 {table} 칸 {cell}이(가) 없습니다(get_tables로 확인하세요).");
 			}
 			alvVar.lists[i] = value.List;
 		}
 		// Requests run in descending order so each insertion happens after the text of later
 		// requests has already been handled, keeping earlier positions in the same list from
 		// shifting before they are used.
-		List<int> source = Enumerable.Range(0, ozi.requests.Count).OrderByDescending(alvVar.ozl)
-			.ThenByDescending(ozi.ozh).ToList();
+		List<int> source = Enumerable.Range(0, outer.requests.Count).OrderByDescending(alvVar.ozl)
+			.ThenByDescending(outer.paragraphSelector).ToList();
 		alvVar.h = hwp.hwp.hwp;
 		((dynamic)alvVar.h).GetPos(out ix, out iy, out iz);
 		alvVar.memosBefore = MemoControls(alvVar.h).Count;
-		ValueTuple<int, int, int>[] array2 = new ValueTuple<int, int, int>[ozi.requests.Count];
+		ValueTuple<int, int, int>[] array2 = new ValueTuple<int, int, int>[outer.requests.Count];
 		ValueTuple<int, int, int>? value2 = null;
 		int current = -1;
 		int done = 0;
@@ -60,9 +60,9 @@ List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
 			foreach (int item in source)
 			{
 				current = item;
-				MemoRequest memoRequest3 = ozi.requests[item];
+				MemoRequest memoRequest3 = outer.requests[item];
 				int list2 = alvVar.lists[item];
-				string text = Item(ozi.requests, item);
+				string text = Item(outer.requests, item);
 				ValueTuple<int, int, int, int> valueTuple2 = LocateText(alvVar.h, list2, memoRequest3.Paragraph, memoRequest3.Find, memoRequest3.Occurrence);
 				int item2 = valueTuple2.Item1;
 				int item3 = valueTuple2.Item2;
@@ -101,26 +101,26 @@ List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
 				{
 					throw new InvalidOperationException(text + "메모를 넣었지만 커서가 메모 안으로 가지 않았습니다.");
 				}
-				WriteMemoListAndLeave(alvVar.h, ozi.texts[item], list2);
+				WriteMemoListAndLeave(alvVar.h, outer.texts[item], list2);
 				array2[item] = new ValueTuple<int, int, int>(item2, item3, item4);
 				done++;
 			}
 			current = -1;
-			IReadOnlyList<HwpMemo> source2 = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, ozi.doc.DocumentId, "jalvera_memo", ReadMemos);
+			IReadOnlyList<HwpMemo> source2 = ReadHwpxSnapshot<IReadOnlyList<HwpMemo>>(hwp, outer.doc.DocumentId, "jalvera_memo", ReadMemos);
 			// The count is checked against a fresh saved copy, so every request must add exactly
 			// one memo; duplicates or losses fail the whole batch.
-			if (source2.Count != alvVar.before.Count + ozi.requests.Count)
+			if (source2.Count != alvVar.before.Count + outer.requests.Count)
 			{
-				throw new InvalidDataException($"메모를 넣었지만 사본에서 확인되지 않았습니다(메모 {alvVar.before.Count} → {source2.Count}개, 넣은 것 {ozi.requests.Count}개).");
+				throw new InvalidDataException($"메모를 넣었지만 사본에서 확인되지 않았습니다(메모 {alvVar.before.Count} → {source2.Count}개, 넣은 것 {outer.requests.Count}개).");
 			}
 			List<HwpMemo> pool = source2.Where(alvVar.ozm).ToList();
-			AddMemoResult[] array3 = new AddMemoResult[ozi.requests.Count];
+			AddMemoResult[] array3 = new AddMemoResult[outer.requests.Count];
 			alx match = new alx();
 			match.ozp = alvVar;
-			for (match.i = 0; match.i < ozi.requests.Count; match.i++)
+			for (match.i = 0; match.i < outer.requests.Count; match.i++)
 			{
 				HwpMemo hwpMemo = pool.FirstOrDefault(match.ozq)
-					?? throw new InvalidDataException(Item(ozi.requests, match.i) + "메모를 넣었지만 사본에서 확인되지 않았습니다.");
+					?? throw new InvalidDataException(Item(outer.requests, match.i) + "메모를 넣었지만 사본에서 확인되지 않았습니다.");
 				// Each matched memo is removed from the pool, so two requests with the same anchor
 				// cannot claim the same memo.
 				pool.Remove(hwpMemo);
@@ -143,16 +143,16 @@ List<int> cellsNeeded = ozi.requests.Where(ahz.nvh.oki)
 				{
 					// Undo is capped at two steps per request plus four, so a rollback that never
 					// restores the memo count stops instead of looping.
-					UndoUntil(alvVar.h, new Func<bool>(alvVar.ozn), "메모를 되돌리려 했지만 메모 수가 원래대로 돌아오지 않았습니다. 한글에서 확인하세요(Ctrl+Z).", 2 * ozi.requests.Count + 4);
+					UndoUntil(alvVar.h, new Func<bool>(alvVar.ozn), "메모를 되돌리려 했지만 메모 수가 원래대로 돌아오지 않았습니다. 한글에서 확인하세요(Ctrl+Z).", 2 * outer.requests.Count + 4);
 				}
 			}
 			catch (Exception ex2)
 			{
 				throw new InvalidOperationException(ex2.Message + " (처음 오류: " + ex.Message + ")", ex);
 			}
-			if (ozi.requests.Count > 1)
+			if (outer.requests.Count > 1)
 			{
-				string text2 = BatchFailure(ozi.requests, alvVar.lists, current, done, ex.Message);
+				string text2 = BatchFailure(outer.requests, alvVar.lists, current, done, ex.Message);
 				// The batch message keeps the original exception kind, so callers can still tell
 				// bad input from a failed check.
 				Exception ex3 = (ex is ArgumentException) ? new ArgumentException(text2, ex) : (ex is InvalidDataException) ? new InvalidDataException(text2, ex) : new InvalidOperationException(text2, ex);

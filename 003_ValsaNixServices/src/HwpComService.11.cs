@@ -79,7 +79,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 {
                     // Paragraph index i counts from the start of the cell list, because the read
                     // always begins at paragraph 0.
-                    var xmlLook = ReadBlockXml(hwp, list, 0, null, out _);
+                    var xmlLook = ReadBlockXml(hwp, list, 0, null, out bool _);
                     if (xmlLook is not null)
                     {
                         var paraLooks = FormCorrections.FromHwpml(xmlLook);
@@ -146,7 +146,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     {
                         // List 0 is the body. Each site index is first + i. For example, with
                         // first=5 the third parsed paragraph is recorded as paragraph 7.
-                        var xml = ReadBlockXml(com, 0, first, last, out _);
+                        var xml = ReadBlockXml(com, 0, first, last, out bool _);
                         if (xml is not null)
                         {
                             var paraLooks = FormCorrections.FromHwpml(xml);
@@ -181,70 +181,13 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
     public CellTextResult SetCellText(HwpDocumentInfo doc, int tableIndex, int cellIndex, string expectedText, string text, int? color = null, int? maxLines = null, bool hangingIndent = false, ParagraphShapeRequest? paraShape = null, bool answerStyle = true)
     {
-        var rejected = false;
-        List<StyleFix>? fixes = null;
-        List<IndentFix>? indents = null;
-        List<ShapeFix>? shapes = null;
-        (string Path, int Bytes)? undoBefore = null;
-        UndoBlock? undo = null;
+        var write = new FormCellWrite { doc = doc, service = this, tableIndex = tableIndex, cellIndex = cellIndex, expectedText = expectedText,
+            text = text, color = color, maxLines = maxLines, hangingIndent = hangingIndent, paraShape = paraShape, answerStyle = answerStyle };
         var result = TraceCom($"SetCellText(doc={doc.DocumentId}, t{tableIndex}:c{cellIndex})", () =>
-            InCell(doc, tableIndex, cellIndex, (hwp, _, _) =>
-            {
-                var actual = (string)CellText(hwp);
-                // The cell is written only if its current text still equals expectedText. On a
-                // mismatch nothing is changed, the actual text is returned, and Applied ends up
-                // false.
-                if (actual != expectedText)
-                {
-                    rejected = true;
-                    return actual;
-                }
-                // The page anchor and the style snapshot must both be taken before any insertion
-                // so that they describe the state before the edit.
-                undoBefore = CapturePageAnchor(hwp);
-                var snapshot = SnapshotStyle(hwp);
-                if (answerStyle)
-                {
-                    InsertPlainStyled(hwp, text);
-                }
-                else
-                {
-                    hwp.ResetPlainStyle();
-                    hwp.InsertText(text);
-                }
-                if (color is { } c)
-                {
-                    // The colour is applied through the CharShape defaults, right after the text
-                    // is inserted.
-                    hwp.HAction.GetDefault("CharShape", 0);
-                    hwp.ParameterSet.SetItem("TextColor", c);
-                    hwp.HAction.Execute("CharShapeTextColor", hwp.ParameterSet, 0);
-                }
-
-                if (paraShape is not null)
-                {
-                    // Paragraph shaping takes precedence over a plain line fit. When maxLines is
-                    // not given here, it defaults to 1.
-                    fixes = ApplyParagraphShape(hwp, maxLines ?? 1, hangingIndent, paraShape);
-                    // The indent log is flushed only when hanging indent was requested. The shape
-                    // log is always flushed after shaping.
-                    indents = hangingIndent ? FlushIndentLog(hwp) : null;
-                    shapes = FlushShapeLog(hwp);
-                }
-                else if (maxLines is not null)
-                {
-                    fixes = [FitLines(hwp, maxLines.Value, hangingIndent)];
-                }
-                if (fixes?.Count > 0)
-                {
-                    // An undo block is produced only when at least one style fix was recorded.
-                    undo = new UndoBlock(snapshot, true, DocumentPath(hwp));
-                }
-                return actual;
-            }));
+            InCell(doc, tableIndex, cellIndex, (hwp, list, target) => write.WriteCell(hwp, list, target)));
         // When the write was rejected, the style fixes and undo are cleared, but the indent and
         // shape logs are kept as they were.
-        result = result with { HangingIndents = indents, ParagraphShapes = shapes, StyleApplied = fixes is { Count: > 0 } && !rejected ? fixes : null, Undo = rejected ? null : undo };
-        return rejected ? result with { Applied = false } : result;
+        result = result with { HangingIndents = write.indents, ParagraphShapes = write.shapes, StyleApplied = write.fixes is { Count: > 0 } && !write.rejected ? write.fixes : null, Undo = write.rejected ? null : write.undo };
+        return write.rejected ? result with { Applied = false } : result;
     }
 }

@@ -7,17 +7,15 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    public IReadOnlyList<OutlineNumberingSectionChange> ApplyOutlineNumbering(IReadOnlyList<OutlineNumberingChange> changes)
+    private static IReadOnlyList<OutlineNumberingSectionChange> ApplyOutlineNumberingChanges(Melnotor.Automation.JalveRa.JalveRa jalveRa, HwpDocumentInfo doc, IReadOnlyList<OutlineNumberingChange> changes)
     {
         // 개요 번호 모양 바꾸기: per section the OutlineNumber defaults are loaded, then
         // StrFormatLevelN / NumFormatLevelN / StartNumberN are replaced per level and
         // OutlineNumber is executed once per section.
-        var shapes = AcquireDedicatedHwpAndRun(() =>
+        // Runs on the document that ChangeOutlineNumberingInDocument has made active.
+        var shapes = new Func<List<OutlineNumberingSectionChange>>(() =>
         {
-            dynamic remoteCode = RemoteModule;
-            dynamic hwp = remoteCode.Hwp.hwp.hwp;
-            StartHwp();
-            OpenPdf(dryRun: false, RequiredUnambiguousPath());
+            dynamic hwp = jalveRa.hwp.hwp;
 
             hwp.GetPos(out int originalList, out int originalPara, out int originalPos);
             var results = new List<OutlineNumberingSectionChange>();
@@ -94,7 +92,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 LeaveCaret(hwp, null, (originalList, originalPara, originalPos));
             }
             return results;
-        });
+        })();
         // A null result means the COM work never ran, and with an empty change list the message
         // reports that the shapes could not be read.
         return shapes ?? throw new InvalidOperationException(

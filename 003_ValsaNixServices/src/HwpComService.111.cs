@@ -31,7 +31,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
         // Both sides are normalized and '#' is dropped from the snapshot text so expectedText can
         // omit the number placeholder.
-        if (expectedText != null && !NormalizeForMatch(info.Text.Replace("#", "")).Contains(NormalizeForMatch(expectedText)))
+        if (expectedText != null && !OriginalFormJob.Normalize(info.Text.Replace("#", "")).Contains(OriginalFormJob.Normalize(expectedText)))
             throw new ArgumentException("캡션 글이 expectedText와 다릅니다(지금 「" + info.Text + "」).");
         string? old = keepNumber ? info.Title : null;
 

@@ -12,16 +12,16 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    public Task<IReadOnlyList<ParagraphInfo>> GetParagraphsForListAsync(int list, int from, int to)
-        => Task.FromResult(WithHwpState(hwp =>
+    private IReadOnlyList<ParagraphInfo> ReadParagraphsOnActiveDocument(Melnotor.Automation.JalveRa.JalveRa state, int list, int from, int to)
+        => WithHwpState(state, (hwp, styles) =>
         {
             hwp.GetPos(out int initialList, out int initialPara, out int initialPos);
 
             var result = new List<ParagraphInfo>();
-            var memos = MemoControls(hwp);
+            List<(int list, int para, int pos)> memos = MemoControls(hwp);
             // Memo positions are looked up once, restricted to the requested list and paragraph
             // range, so each paragraph check is a set lookup.
-            var memoParas = memos.Where(m => m.list == list && m.paraId >= from && m.paraId <= to).Select(m => m.paraId).ToHashSet();
+            var memoParas = memos.Where(m => m.list == list && m.para >= from && m.para <= to).Select(m => m.para).ToHashSet();
             try
             {
                 // 앞 문단 끝의 쪽 번호를 읽어 첫 문단에서 쪽이 넘어가는지 판정한다.
@@ -30,7 +30,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 {
                     try
                     {
-                        HwpComService.ParagraphText(hwp, list, from - 1, out _, out var endPos);
+                        HwpComService.ParagraphText(hwp, list, from - 1, out int _, out int endPos);
                         // The page of the previous paragraph's end position is the baseline for
                         // deciding whether the first requested paragraph starts a new page.
                         hwp.SetPos(list, from - 1, endPos);
@@ -118,5 +118,5 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 HwpComService.LeaveCaret(hwp, null, (initialList, initialPara, initialPos));
             }
             return (IReadOnlyList<ParagraphInfo>)result;
-        }));
+        });
 }

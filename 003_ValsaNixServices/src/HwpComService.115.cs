@@ -68,10 +68,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             bool num = hwpMemo.Text.Length > 200;
             ParagraphControl paragraphControl = c with
             {
-                Text = (num ? hwpMemo.Text.Substring(0, 200) : hwpMemo.Text)
+                Text = (num ? hwpMemo.Text.Substring(0, 200) : hwpMemo.Text),
+                Clipped = (num ? new bool?(true) : ((bool?)null)),
+                Number = hwpMemo.Number
             };
-            paragraphControl.Clipped = (num ? new bool?(true) : ((bool?)null));
-            paragraphControl.Number = hwpMemo.Number;
             return paragraphControl;
         }
     }
@@ -120,5 +120,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public Melnotor.Automation.JalveRa.JalveRa hwp;
 
         public HwpComService.aox peo;
+
+        internal (ParagraphFit Fit, bool TextRewritten, HangingIndentResult Indent, ParagraphShapeChange? ParaShape, List<StyleFix> StyleFixes) pep()
+        {
+            return peo.pem.FitParagraph(peo.doc, peo.list, peo.paragraph, peo.text, peo.color, peo.colorHead, peo.maxLines,
+                peo.answerStyle, peo.keepCommon, peo.hangingIndent, peo.paraShape, peo.expectedText);
+        }
     }
 }

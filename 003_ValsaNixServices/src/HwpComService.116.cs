@@ -17,12 +17,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// the saved spot.
     /// </summary>
     public (ParagraphFit Fit, bool Applied, HangingIndentResult? HangingIndent, ParagraphShapeChange? ParaShape, List<StyleFix>? Styles)
-        FitParagraph(int doc, int list, int paragraph, string text, int? color, bool colorHead,
+        FitParagraph(HwpDocumentInfo doc, int list, int paragraph, string text, int? color, bool colorHead,
             int? maxLines, bool answerStyle = false, bool keepCommon = false, bool hangingIndent = false,
             ParagraphShapeRequest? paraShape = null, string? expectedText = null)
     {
-        EnsureHwp();
-        object hwp = _hwp;
+        object hwp = EnsureHwp(doc).hwp.hwp;
         dynamic com = hwp;
         // Saved before any edit so the finally block can put the caret back if anything throws.
         com.GetPos(out int savedList, out int savedPara, out int savedPos);

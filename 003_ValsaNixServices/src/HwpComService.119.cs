@@ -83,7 +83,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         {
             return touched.All<(CellBatchItem, int)>(x => {
                 this.failure.h.SetPos(x.Item2, 0, 0);
-                return OriginalFormJob.Normalize(this.failure.scope.service.CellText(this.failure.h)) == OriginalFormJob.Normalize(x.Item1.Before);
+                return OriginalFormJob.Normalize(HwpComService.CellText(this.failure.h)) == OriginalFormJob.Normalize(x.Item1.Before);
             });
         }
     }
@@ -268,5 +268,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public JalveRa hwp;
 
         public HwpComService.RowHeightsRequest request;
+
+        /// <summary>Sets the row heights on the document Apply has made active.</summary>
+        internal RowHeightsResult phv()
+        {
+            return request.service.ApplyRowHeightsOn(hwp, request.doc, request.tableIndex, request.rows, request.mode!,
+                request.heightMm, request.fitPage, request.targetHeightMm);
+        }
     }
 }

@@ -20,6 +20,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         var used = new HashSet<int>();
         var requested = new Dictionary<(int paragraph, int start, int end), (string color, bool italic, bool? bold, double sizePt)>();
+        // 문단(블록 안 번호)의 글자 구간에 모양을 입히고 요청과 고친 것을 적는다(문단 번호는 목록 번호로).
+        var scope = new StyleRunScope { now = now, requested = requested, first = first, h = hwp, list = list, fixes = fixes, hwp = hwp, used = used };
+        void RequestColor(int paragraph, int start, int end, string color, bool italic, bool? bold, double sizePt, string action)
+            => scope.Apply(paragraph, start, end, color, italic, bold, sizePt, action);
         foreach (var n in now)
         {
             var text = Flat(n);
@@ -93,7 +97,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         for (var i = 0; i < fixes.Count; i++)
         {
             var fix = fixes[i];
-            var paragraph = after?.FirstOrDefault(p => p.Paragraph == fix.Paragraph);
+            var paragraph = after?.FirstOrDefault(p => p.Paragraph == fix.Paragraph - first);
             var change = paragraph?.Runs.Where(r => r.End > fix.Start && r.Start < fix.End).ToList();
             // A fix counts as covered only when the read-back runs span it from its start to its
             // end; a gap at either edge leaves it unverified rather than mismatched.
@@ -102,8 +106,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             // and end; a missing key throws here.
             var target = requested[(fix.Paragraph, fix.Start, fix.End)];
             // Bold is compared only when the request set it, and size within 0.05 pt so rounding
-            // in the read-back does not turn a match into a mismatch.
-            var matched = covered && change!.All(r => r.Color == FormTextStyle.Canonical(target.color)
+            // in the read-back does not turn a match into a mismatch. Requested colours come from
+            // read runs or "#000000", already in the read-back form.
+            var matched = covered && change!.All(r => r.Color == target.color
                 && r.Italic == target.italic && (target.bold is not { } bold || r.Bold == bold)
                 && r.SizePt >= target.sizePt - 0.05 && r.SizePt <= target.sizePt + 0.05);
             fixes[i] = fix with

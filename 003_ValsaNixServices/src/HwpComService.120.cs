@@ -10,7 +10,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     public ColumnWidthsResult SetColumnWidths(int tableIndex, string mode, IReadOnlyList<int>? cols, double? widthMm,
         HwpDocumentInfo doc)
     {
-        return _agentHost.Invoke(doc, hwp => TraceMethod(nameof(SetColumnWidths), doc, () =>
+        return WithHwpForDocument(doc, hwp => OnActiveDocument(hwp, doc.DocumentId, () => TraceMethod(nameof(SetColumnWidths), doc, () =>
         {
             dynamic com = hwp.hwp.hwp;
             com.GetPos(out int startList, out int startPara, out int startPos);
@@ -160,6 +160,6 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
             return new ColumnWidthsResult(tableIndex, mode, result, Mm(current.Sum()), Mm(after.Sum()),
                 Mm(Tall(table)), Mm(Tall(now)), method, String.Join(" ", notes));
-        })).Result;
+        })));
     }
 }

@@ -11,7 +11,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// </summary>
     public IReadOnlyList<ParagraphStyleChange> ChangeParagraphShape(HwpDocumentInfo document, HwpStyleInfo style, ParagraphShapeScope scope)
     {
-        var styles = document.Styles;
+        var styles = GetStyleSheet(document);
         var hwp = FindHwpForDocument(document.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
         return OnActiveDocument(hwp, document.DocumentId, () =>
         {

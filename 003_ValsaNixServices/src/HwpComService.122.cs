@@ -72,7 +72,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             {
                 // A tableIndex implies BindForFind ran, which is why cellBinding is dereferenced
                 // without a check.
-                tableLists = cellBinding!.Positions.Where(position => position.Value.Table == targetTable).Select(position => position.Value.List).ToHashSet();
+                tableLists = cellBinding!.Positions.Where(position => position.Key.Table == targetTable && (outer.cellIndex is not { } onlyCell || position.Key.Cell == onlyCell)).Select(position => position.Value.List).ToHashSet();
                 if (tableLists.Count == 0)
                 {
                     var cellText = outer.cellIndex is { } chosenCell
@@ -286,7 +286,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     int? stopParaNumber = newPara == matchPara ? null : newPara;
                     if (cellAt.TryGetValue(matchList, out var changedCell))
                     {
-                        var withStart = cellBinding?.Snapshot.Targets.FirstOrDefault(t => t.Cell == changedCell.Item1);
+                        var withStart = cellBinding?.Snapshot.Targets.FirstOrDefault(t => t.TableIndex == changedCell.Item1 && t.CellIndex == changedCell.Item2);
                         changes.Add(new StyledChange("cell", matchList, matchPara, matchStart, newEnd, changedCell.Item1, changedCell.Item2, withStart?.Row, withStart?.Col, stopParaNumber));
                     }
                     else changes.Add(new StyledChange(matchList == 0 ? "body" : "other", matchList, matchPara, matchStart, newEnd,
@@ -315,7 +315,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 if (outer.hangingIndent)
                 {
                     hwp.HAction.Run("Cancel");
-                    hangingAll = postMatches.Select(p => (HangingIndentResult)MeasureHangingIndent(hwp, p.Item1, p.Item2)).ToList();
+                    hangingAll = postMatches.Select(p => (HangingIndentResult)HangingIndentAt(hwp, p.Item1, p.Item2, null)).ToList();
                 }
                 if (outer.replace is not null || outer.shape is not null)
                     foreach (var (awList, awPara) in postMatches.Take(50))

@@ -43,7 +43,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                                                select c.Text.Replace("\n", " ")).ToList());
             // Guards against deleting rows that changed since the caller read them. The texts are
             // compared as the joined, normalized cells of the whole range.
-            if (HwpComService.Normalize(value) != HwpComService.Normalize(ppd.expectedText))
+            if (HwpComService.NormalizeCellText(value) != HwpComService.NormalizeCellText(ppd.expectedText))
             {
                 throw new InvalidDataException($"표 {ppd.tableIndex} {ppd.row}행{((ppd.count > 1) ? $"~{ppd.row + ppd.count - 1}행" : "")}은(는) \"{HwpComService.Clip(value)}\"입니다. expectedText와 다르니 get_tables로 다시 읽으세요.");
             }

@@ -15,7 +15,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 throw new InvalidDataException(
                     $"t{tableIndex}:c{cellIndex} holds a table or picture; " +
                     "write into its inner cells instead");
-            string before = service.CellText(hwp);
+            string before = CellText(hwp);
             if (OriginalFormJob.Normalize(before) != OriginalFormJob.Normalize(expectedText))
                 throw new InvalidDataException(
                     $"t{tableIndex}:c{cellIndex} reads " +
@@ -30,7 +30,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     "text has characters Hancom COM cannot insert");
             // The undo state is taken before the write so that a later undo block can be compared
             // against it.
-            undoBefore = UndoBlockBefore(hwp, list, 0);
+            undoBefore = UndoBlockBefore(hwp, list, 0, null);
             // Restyling applies only to non-empty answers without a colour marker; a coloured
             // write keeps the marker's look instead.
             bool restyle = answerStyle && color is null && text.Length > 0;
@@ -141,7 +141,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             }
             // Land the caret before reading back.
             hwp.SetPos(list, 0, 0);
-            string after = service.CellText(hwp);
+            string after = CellText(hwp);
             // Both sides are normalised, so a difference only in line endings or the normalised
             // form does not count as a failed write.
             if (OriginalFormJob.Normalize(after) != OriginalFormJob.Normalize(text))
@@ -164,13 +164,13 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 UndoUntil(hwp, new Func<bool>(() =>
                 {
                     hwp.SetPos(list, 0, 0);
-                    return OriginalFormJob.Normalize(service.CellText(hwp))
+                    return OriginalFormJob.Normalize(CellText(hwp))
                         == OriginalFormJob.Normalize(before);
                 }), null, 8);
                 rejected = true;
                 hwp.SetPos(list, 0, 0);
                 // A rejected write returns the restored text, not the attempted one.
-                return service.CellText(hwp);
+                return CellText(hwp);
             }
             // Record the write as one undo block over the list's paragraphs.
             if (undoBefore is { } has)

@@ -25,7 +25,7 @@ namespace ValsaNix.Services
                 hwp.SetPos(list, 0, 0);
                 // Both sides are normalized so only content differences, not formatting of the
                 // text, make the check fail.
-                return OriginalFormJob.Normalize(outer.pql.CellText(hwp)) == OriginalFormJob.Normalize(before);
+                return OriginalFormJob.Normalize(CellText(hwp)) == OriginalFormJob.Normalize(before);
             }
         }
         private sealed class StyleRunScope
@@ -99,7 +99,7 @@ namespace ValsaNix.Services
                 // Paragraphs already claimed are skipped so one paragraph is never matched twice.
                 if (!scope.used.Contains(b.Paragraph))
                 {
-                    return hjw(b) == t;
+                    return Signature(b) == t;
                 }
                 return false;
             }
@@ -196,7 +196,7 @@ namespace ValsaNix.Services
 
             internal bool IsStillBound(HwpComService.CellBinding b, HwpxLayoutModel m)
             {
-                return service.StillBoundTo(h, b, m, tableIndex);
+                return StillBoundTo(h, b, m, tableIndex);
             }
         }
 
@@ -260,7 +260,7 @@ namespace ValsaNix.Services
                 if (targetHeightMm.HasValue)
                 {
                     double valueOrDefault = targetHeightMm.GetValueOrDefault();
-                    if (!(hln(Tall(m.Tables[tableIndex])) <= valueOrDefault + 0.05))
+                    if (!(HwpunitToMm(Tall(m.Tables[tableIndex])) <= valueOrDefault + 0.05))
                     {
                         return false;
                     }

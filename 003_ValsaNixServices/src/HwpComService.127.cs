@@ -13,7 +13,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             {
                 // GetPageText takes a zero-based page index, so the one-based p is shifted down.
                 // If the text cannot be read, the page is treated as not blank.
-                return string.IsNullOrWhiteSpace((string)h.GetPageText(p - 1, 0));
+                return string.IsNullOrWhiteSpace((string)((dynamic)h).GetPageText(p - 1, 0));
             }
             catch
             {
@@ -114,12 +114,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         internal ColumnWidth ToColumnWidth(int c)
         {
-            var width = new ColumnWidth(c, hlp(before[c]), hlp(after[c]), kept[c]);
+            var width = new ColumnWidth(c, HwpunitToMm(before[c]), HwpunitToMm(after[c]), kept[c]);
             var floors = plan.Floors;
             // Floors may be shorter than the column list, and later columns get no floor.
-            width.FloorMm = floors != null && c < floors.Count ? hlp(floors[c].Item1) : null;
+            width = width with { FloorMm = floors != null && c < floors.Count ? HwpunitToMm(floors[c].Item1) : null };
             floors = plan.Floors;
-            width.FloorReason = floors != null && c < floors.Count ? floors[c].Item2 : null;
+            width = width with { FloorReason = floors != null && c < floors.Count ? floors[c].Item2 : null };
             return width;
         }
     }

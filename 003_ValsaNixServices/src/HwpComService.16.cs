@@ -64,7 +64,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             {
                 // If the scan cannot start, a single empty section is still returned so the caller
                 // sees the document.
-                if (!hwp.hwp.InitScan(Option: 0, Range: 119, spara: 0, spos: 0, epara: 0, epos: 0))
+                if (!hwp.hwp.InitScan(option: 0, Range: 119, spara: 0, spos: 0, epara: 0, epos: 0))
                 {
                     sections.Add(secNode);
                     return sections;
@@ -80,7 +80,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
                 while (true)
                 {
-                    int type = hwp.hwp.GetText(ref fullText);
+                    int type = hwp.hwp.GetText(out fullText);
 
                     if (type == 1) // scEnd
                     {
@@ -378,9 +378,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             int styleId = (int?)p.Attribute("styleIDRef") ?? 0;
             // An explicit paraPrIDRef wins over the style's; with neither, shape 0 is used.
             int paraPrId = (int?)p.Attribute("paraPrIDRef")
-                ?? (hdr.StyleMap.TryGetValue(styleId, out var st) ? st.paraPrIDRef : 0);
+                ?? (hdr.StyleMap.TryGetValue(styleId, out (string name, int paraPrIDRef, int charPrIDRef) st) ? st.paraPrIDRef : 0);
 
-            string styleName = hdr.StyleMap.TryGetValue(styleId, out var st2) ? st2.name : $"style#{styleId}";
+            string styleName = hdr.StyleMap.TryGetValue(styleId, out (string name, int paraPrIDRef, int charPrIDRef) st2) ? st2.name : $"style#{styleId}";
             string rawAlign  = hdr.ParaPrAlignMap.TryGetValue(paraPrId, out var a) ? a : "JUSTIFY";
             string koAlign   = _alignKo.TryGetValue(rawAlign, out var ka) ? ka : rawAlign;
 
@@ -394,8 +394,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             if (firstRun is not null)
             {
                 int charPrId = (int?)firstRun.Attribute("charPrIDRef")
-                    ?? (hdr.StyleMap.TryGetValue(styleId, out var s2) ? s2.charPrIDRef : 0);
-                if (hdr.CharPrMap.TryGetValue(charPrId, out var cp))
+                    ?? (hdr.StyleMap.TryGetValue(styleId, out (string name, int paraPrIDRef, int charPrIDRef) s2) ? s2.charPrIDRef : 0);
+                if (hdr.CharPrMap.TryGetValue(charPrId, out (int hangulFontId, int height) cp))
                 {
                     paraFont = hdr.FontMap.TryGetValue(cp.hangulFontId, out var fn) ? fn : "";
                     paraPt = Math.Round(cp.height / 100.0, 1);

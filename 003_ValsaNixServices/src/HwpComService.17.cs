@@ -167,7 +167,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     }
 
     private LayoutAuditReport AuditLayoutCounted(HwpDocumentInfo doc, bool verify, bool precise, LayoutCaseStore.Report report)
-        => TraceCom($"AuditLayout(doc={doc.DocumentId})", () => RunLayoutAudit(doc, verify, precise, report));
+        => TraceCom($"AuditLayout(doc={doc.DocumentId})", () => AuditOpenDocument(doc, precise, verify, report));
 
     public RenderedLayoutReport InspectRenderedLayout(
         HwpDocumentInfo doc,

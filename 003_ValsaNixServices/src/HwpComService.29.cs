@@ -35,6 +35,18 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         int adjA = 0, adjW = 0, curLines = lines;
         bool clean = false;
+
+        // 문단 전체 자간을 읽은 값(from)에서 mag만큼 옮겨 놓고 줄 수를 다시 센다.
+        int fitSet(int mag)
+        {
+            SetSpacings(hwp, list, para, from!.Select(v => Math.Clamp(v + mag, MinFitSpacing, MaxFitSpacing)).ToArray());
+            return Lines(hwp, list, para);
+        }
+        // 줄 수가 원하는 쪽으로 want에 닿았는지.
+        bool fitResult(int n) => fewer ? n <= want : n >= want;
+        // 아직 더 맞출 것이 남았는지.
+        bool fitAdjAvailable() => !fitResult(curLines);
+
         if ((from = Spacings(hwp, list, para)) != null)
         {
             clean = true;

@@ -41,7 +41,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             // scan.
             if (pl != list || pp != startParen)
                 break;
-            var r = HangingIndentAt(hwp, list, startParen, headSpace: headSpace);
+            var r = HangingIndentAt(hwp, list, startParen, null, headSpace: headSpace);
             if (r.Status != "noPrefix")
                 results.Add(r);
         }

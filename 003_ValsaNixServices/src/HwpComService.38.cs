@@ -28,7 +28,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
                 var result = OnActiveDocument(hwp, doc.DocumentId, () =>
                 {
-                    var pi = hwp.hwp.hwp;
+                    object pi = hwp.hwp.hwp;
                     dynamic action = pi;
 
                     action.GetPos(out int slistIdBefore, out int paraBefore, out int posBefore);

@@ -19,20 +19,20 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         if (body.Count > 0)
         {
             lists.Add(0);
-            // Offset limits are kept only when every body match has a known paragraph and offset;
-            // otherwise the list is scanned with no limit.
-            if (body.All(m => m.Paragraph >= 0 && m.Offset >= 0))
-                limits[0] = new SortedSet<int>(body.Select(m => bodyOffsets[m.Paragraph] + m.Offset));
+            // Paragraph limits are kept only when every body match has a known paragraph and its
+            // section's first paragraph is known; otherwise the list is scanned with no limit.
+            if (body.All(m => m.Paragraph >= 0 && m.Section < bodyOffsets.Length))
+                limits[0] = new SortedSet<int>(body.Select(m => bodyOffsets[m.Section] + m.Paragraph!.Value));
         }
         foreach (var g in matches.Where(m => m.Where != "body").GroupBy(m => (m.Table, m.Cell)).OrderBy(g => g.Key))
         {
-            // Cells without a saved position are skipped, and a list already added is not scanned
-            // twice.
-            if (!binding.Positions.TryGetValue(g.Key, out var pos) || lists.Contains(pos.List))
+            // Matches outside a table cell (memo, other) and cells without a saved position are
+            // skipped, and a list already added is not scanned twice.
+            if (g.Key is not (int table, int cell) || !binding.Positions.TryGetValue((table, cell), out var pos) || lists.Contains(pos.List))
                 continue;
             lists.Add(pos.List);
-            if (g.All(m => m.Offset >= 0))
-                limits[pos.List] = new SortedSet<int>(g.Select(m => m.Offset));
+            if (g.All(m => m.Paragraph >= 0))
+                limits[pos.List] = new SortedSet<int>(g.Select(m => m.Paragraph!.Value));
         }
         return new ScanPlan(lists, limits);
     }
@@ -50,11 +50,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             binding = cached;
             if (memoMode)
                 ReadHwpxSnapshotFile<int>(hwp, document.DocumentId, "jalvera_find",
-                    s => (counted = FindAllExact(s, find, ref offsets).Matches).Count, "HWPX", "lock:false");
+                    s => { var c = CountMatchesInPackage(s, find); offsets = c.Offsets; return (counted = c.Counted.Matches).Count; }, "HWPX", "lock:false");
         }
         else
         {
-            binding = BindCells(hwp, document, memoMode ? s => counted = FindAllExact(s, find, ref offsets).Matches : null,
+            binding = BindCells(hwp, document, memoMode ? s => { var c = CountMatchesInPackage(s, find); offsets = c.Offsets; counted = c.Counted.Matches; } : null,
                 table is { } t ? new[] { t } : null);
         }
         // When no match falls inside a memo, there is no scan plan and the caller uses the plain

@@ -11,7 +11,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     // 구역(BodySection) 목록 — backbone.get_sections와 같은 모양.
     private static List<BodySection> BodySections(dynamic hwp) => ((List<(int Index, int FirstParagraph, int Paragraphs)>)SectionStarts(hwp))
         .Select((s, i) => new BodySection(i, s.FirstParagraph, s.Paragraphs,
-            Clip(OneLine(Cp949Fix(ParagraphText(hwp, 0, s.FirstParagraph, out _, out _)))), PageSetupAt(hwp, s.FirstParagraph)))
+            Clip(OneLine(Cp949Fix(ParagraphText((object)hwp, 0, s.FirstParagraph, out _, out _)))), PageSetupAt(hwp, s.FirstParagraph)))
         .ToList();
 
     // ---- MergeSection — 섹션 합치기(K-20H7, 결정 0.2.40.0055/0.2.41.0063; 0.2.50.0075에서 추가). ----
@@ -33,7 +33,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // Cancel clears any selection so the reads and the control deletion start from
                     // a plain caret.
                     h.HAction.Run("Cancel"); // 앵커에 진입(03)
-                    var before = BodySections(h);
+                    var before = BodySections((object)h);
                     if (before.Count < 2)
                     {
                         throw new ArgumentException("구역이 하나뿐이라 합칠 구역이 없습니다.");
@@ -63,11 +63,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // document; the caret is still restored by finally.
                     if (dryRun)
                     {
-                        return new MergeSectionResult(false, sectionIndex, before, null, pages0, null, lastFlat, null, prevSetup, target.PageSetup);
+                        return new MergeSectionResult(false, sectionIndex, before, null, pages0, null, lastFlat, null, prevSetup, target.PageSetup, null);
                     }
 
                     // 지울 대상: 구역 정의(secd) — 첫 문단에서 찾는다(조각 수와 무관).
-                    var ctrls = BodySectionControls(h, new HashSet<int> { target.FirstParagraph });
+                    var ctrls = BodySectionControls((object)h, new HashSet<int> { target.FirstParagraph });
                     var ids = ctrls.TryGetValue(target.FirstParagraph, out var cs) ? cs : new List<object>();
                     var secds = ids.Where(c => CtrlId(c) == "secd").ToList();
                     if (secds.Count != 1)
@@ -77,7 +77,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
                     // 합치기 전 이웃 문단(최대 3개)의 글 — 합친 뒤 바뀌지 않았는지 비교한다.
                     var around = Enumerable.Range(Math.Max(0, target.FirstParagraph - 1), Math.Min(3, lastFlat - Math.Max(0, target.FirstParagraph - 1)))
-                        .Select(p => (Para: p, Text: CompactText(Cp949Fix(ParagraphText(h, 0, p, out _, out _))))).ToList();
+                        .Select(p => (Para: p, Text: CompactText(Cp949Fix(ParagraphText((object)h, 0, p, out _, out _))))).ToList();
 
                     // Deletes only the section definition control found in the first paragraph; if
                     // exactly one is not found, the method throws before anything is changed, so
@@ -89,7 +89,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     }
                     h.HAction.Run("Cancel");                // 선택 상태를 앵커에 맞추기(03)
 
-                    var after = BodySections(h);
+                    var after = BodySections((object)h);
                     int lastFlatAfter = after[after.Count - 1].FirstParagraph + after[after.Count - 1].Paragraphs;
                     string? problem = null;
                     if (after.Count != before.Count - 1)
@@ -103,7 +103,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     else
                     {
                         // 합쳐진 첫 문단(앞 구역 끝 문단)의 글이 바뀌지 않아야 한다 — 줄바꿈을 정확히 지웠다는 증거.
-                        var changed = around.Where(t => CompactText(Cp949Fix(ParagraphText(h, 0, t.Para, out _, out _))) != t.Text)
+                        var changed = around.Where(t => CompactText(Cp949Fix(ParagraphText((object)h, 0, t.Para, out _, out _))) != t.Text)
                             .Select(t => (int?)t.Para).FirstOrDefault();
                         if (changed != null)
                         {
@@ -115,7 +115,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         // Undo repeats until the section count is back to the original; if it
                         // never returns, that message is thrown instead, telling the user to check
                         // by hand.
-                        UndoUntil(h, () => BodySections(h).Count == before.Count,
+                        UndoUntil((object)h, () => BodySections((object)h).Count == before.Count,
                             $"{problem}. 되돌리려 했지만 구역 수가 돌아오지 않았습니다 — 한글에서 Ctrl+Z로 확인하세요.");
                         throw new InvalidOperationException($"{problem}. 합치기를 되돌렸습니다(문서는 전과 같음).");
                     }

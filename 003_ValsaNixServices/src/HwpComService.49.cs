@@ -7,11 +7,10 @@ namespace ValsaNix.Services;
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     /// <summary>
-    /// Returns one (start, end, index) per section, with end exclusive; the last section ends at
-    /// lastPara + 1. Sections with no paragraph found stay out, so index is the section number, not
-    /// the list position.
+    /// Returns one (index, start, count) per section; the last section runs to lastPara. Sections
+    /// with no paragraph found stay out, so index is the section number, not the list position.
     /// </summary>
-    private static List<(int start, int end, int index)>? SectionStarts(dynamic h)
+    private static List<(int index, int start, int count)>? SectionStarts(dynamic h)
     {
         h.SetPos(0, 0, 0);   // body start, not header/footer
         h.MovePos(3, 0, 0);  // document end
@@ -44,7 +43,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             if (SectionOf(hi) == s) starts.Add((s, hi));
             from = hi;
         }
-        return starts.Select((t, i) => (t.para, i == starts.Count - 1 ? lastPara + 1 : starts[i + 1].para, t.list)).ToList();
+        return starts.Select((t, i) => (t.list, t.para, (i == starts.Count - 1 ? lastPara + 1 : starts[i + 1].para) - t.para)).ToList();
     }
 
     private static int? FirstOutlineParagraph(dynamic h, int first, int count)

@@ -8,9 +8,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         ValsaNix.Models.HwpDocumentInfo doc, int displayPage) =>
         TraceCom($"SheetsForDisplayPage(doc={doc.DocumentId}, {displayPage})", () =>
         {
-            var hwp = this.FindHwpForDocument(doc.Key)
+            var hwp = FindHwpForDocument(doc.Key)
                 ?? throw new System.InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            return this.OnActiveDocument(hwp, doc.DocumentId, () =>
+            return OnActiveDocument(hwp, doc.DocumentId, () =>
             {
                 // The caret is saved here and restored in finally, so probing never moves the
                 // user's caret even when a probe throws.
@@ -31,7 +31,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                             or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
                             or System.InvalidCastException) { }
                     }
-                    var last = LastParagraph(hwp.hwp.hwp);
+                    var last = LastParagraph(hwp.hwp.hwp, 0);
                     // About 80 evenly spaced paragraph probes plus the last one, so sheets after a
                     // restart that carries no page-number control still get a known number; e.g.
                     // 400 paragraphs gives a step of 5.
@@ -83,14 +83,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     public (int from, int to) BodyParagraphsOnSheet(ValsaNix.Models.HwpDocumentInfo doc, int sheet) =>
         TraceCom($"BodyParagraphsOnSheet(doc={doc.DocumentId}, {sheet})", () =>
         {
-            var hwp = this.FindHwpForDocument(doc.Key)
+            var hwp = FindHwpForDocument(doc.Key)
                 ?? throw new System.InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            return this.OnActiveDocument(hwp, doc.DocumentId, () =>
+            return OnActiveDocument(hwp, doc.DocumentId, () =>
             {
                 hwp.hwp.hwp.GetPos(out int caretList, out int caretPara, out int caretPos);
                 try
                 {
-                    var last = LastParagraph(hwp.hwp.hwp);
+                    var last = LastParagraph(hwp.hwp.hwp, 0);
                     int lo = 0, hi = last + 1;
                     // Lower-bound search for the first paragraph whose page is at least sheet;
                     // this assumes paragraph pages never decrease with paragraph index.
@@ -121,20 +121,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     public System.Collections.Generic.IReadOnlyList<PrintedPageNumber> PageNumberMap(ValsaNix.Models.HwpDocumentInfo doc) =>
         TraceCom($"PageNumberMap(doc={doc.DocumentId})", () =>
         {
-            var hwp = this.FindHwpForDocument(doc.Key)
+            var hwp = FindHwpForDocument(doc.Key)
                 ?? throw new System.InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            // 쪽마다 GoToPage+선택 한 번 — 편집 중인 문서에서는 캐럿·선택을 들어냈다가 되돌린다.
-            return this.OnActiveDocument(hwp, doc.DocumentId, () =>
+            return OnActiveDocument(hwp, doc.DocumentId, () =>
             {
-                // Disposing restores the caret and selection after all pages are visited.
-                using var _ = OriginalFormComRunner.LeaveCaretAndSelection(hwp.hwp.hwp);
-                // A section that cannot be read is recorded as 0.
-                int total = this.PageCount(hwp), section = SectionNumber(hwp.hwp.hwp) ?? 0;
-                // Each sheet gets one GoToPage and paragraph selection, and the selected text is
-                // parsed as a printed number; a null label means nothing readable was found there.
-                return Enumerable.Range(1, total).Select(p => new PrintedPageNumber(section, p,
-                    OriginalFormComRunner.SelectedText(hwp.hwp.hwp, $"GoToPage {p - 1} 0;Selection previousParagraph;Selection nextParagraph;Select All", HancomPage.MaxProbeChars)
-                        ?.AsPrintedPageNumber())).ToList();
+                dynamic h = hwp.hwp.hwp;
+                h.GetPos(out int caretList, out int caretPara, out int caretPos);
+                try { return PrintedPageNumbers((object)h); }
+                finally { LeaveCaret(h, null, (caretList, caretPara, caretPos)); }
             });
         });
 
@@ -223,10 +217,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         if (to - from + 1 > 80) throw new System.ArgumentException($"한 번에 {80}문단까지입니다.");
         return TraceCom($"ReadParagraphs(doc={doc.DocumentId}, {list}:{from}-{to})", () =>
         {
-            var hwp = this.FindHwpForDocument(doc.Key)
+            var hwp = FindHwpForDocument(doc.Key)
                 ?? throw new System.InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
             // 캐럿을 옮기고 선택(모양 복사의 set_para_shape 기준 복귀 포함)을 편다 — 편집 중인 문서의 선택을 들어냈다가 되돌린다.
-            return this.OnActiveDocument(hwp, doc.DocumentId, () => this.ReadParagraphsOnActiveDocument(hwp, list, from, to));
+            return OnActiveDocument(hwp, doc.DocumentId, () => this.ReadParagraphsOnActiveDocument(hwp, list, from, to));
         });
     }
 }

@@ -81,7 +81,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     var ratios = pics.Select(c =>
                     {
                         var s = PictureSize(c);
-                        return s.w is double pw && s.h is double ph && ph > 0 ? pw / ph : throw new InvalidOperationException("그림의 크기를 읽지 못했습니다.");
+                        return s.widthMm is double pw && s.heightMm is double ph && ph > 0 ? pw / ph : throw new InvalidOperationException("그림의 크기를 읽지 못했습니다.");
                     }).ToList();
                     ((dynamic)h).SetPos(list, paragraph, start);
                     var (w45, _) = AvailableWidthAtCaret(h);
@@ -109,7 +109,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         h0 *= 0.96;
                     }
 
-                    var sizes = pics.Select(c => { var s = PictureSize(c, refresh: true); return s.w.HasValue && s.h.HasValue ? (s.w.Value, s.h.Value) : (0d, 0d); }).ToList();
+                    var sizes = pics.Select(c => { var s = PictureSize(c); return s.widthMm.HasValue && s.heightMm.HasValue ? (s.widthMm.Value, s.heightMm.Value) : (0d, 0d); }).ToList();
 
                     // 끼우기·쪽 계산이 가리키는 줄 — GetAnchorPos로 앵커를 잰다.
                     var a = OriginalFormComRunner.Anchor(((dynamic)pics[0]).GetAnchorPos(0));

@@ -113,8 +113,8 @@ public partial class HwpComService
                 newPara,
                 new ParagraphShapeRequest(
                     target.Align,
-                    LeftMarginPts: target.ZeroMargins ? 0 : null,
-                    IndentPts: target.ZeroMargins ? 0 : null));
+                    LeftMarginPt: target.ZeroMargins ? 0 : null,
+                    IndentPt: target.ZeroMargins ? 0 : null));
             // The shape change may move the cursor, so it is put back at the start of the new
             // paragraph, where the picture goes.
             com.SetPos(newList, newPara, 0);

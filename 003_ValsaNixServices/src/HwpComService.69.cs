@@ -137,12 +137,12 @@ namespace ValsaNix.Services
                     if (listOf2 != list || paraOf2 != paragraph)
                         warning = (warning == null ? "" : warning + " ") + $"새 그림이 문단 {listOf2}:{paraOf2}에 들어갔습니다(옛 그림은 {list}:{paragraph}).";
                     return new PicturePlacement(
-                        Width: null, Height: null, GotWidth: got, GotHeight: gotHeight,
-                        ImageWidthPx: pixels?.Item1, ImageHeightPx: pixels?.Item2,
-                        AvailableWidth: available, AvailableWarning: availableWarning,
-                        Warning: null, Truncated: false, GroupWarning: warning,
-                        List: listOf2, Paragraph: paraOf2, CaptionTable: null,
-                        Sheet: HancomPage.Sheet(h), Display: HancomPage.Display(h));
+                        RequestedWidthMm: null, RequestedHeightMm: null, WidthMm: got, HeightMm: gotHeight,
+                        PixelWidth: pixels?.Item1, PixelHeight: pixels?.Item2,
+                        AvailableWidthMm: available, AvailableBasis: availableWarning,
+                        Fit: size, Fitted: false, Warning: warning,
+                        List: listOf2, Paragraph: paraOf2,
+                        Page: HancomPage.Sheet(h), DisplayPage: HancomPage.Display(h));
                 });
                 // The document has been edited at this point, so cell bindings for it are
                 // invalidated before returning.

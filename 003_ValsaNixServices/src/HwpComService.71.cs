@@ -21,7 +21,7 @@ namespace ValsaNix.Services
             {
                 // Any nonzero Modified flag counts as unsaved. COM, late-binding and lookup
                 // failures give null, meaning unknown, rather than false.
-                return OnDocumentKeepingCaret(doc, h => (int)h.XHwpDocuments.Active_XHwpDocument.Modified != 0);
+                return OnDocumentKeepingCaret(doc, h => (int)((dynamic)h).XHwpDocuments.Active_XHwpDocument.Modified != 0);
             }
             catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or InvalidOperationException)
             {
@@ -198,8 +198,8 @@ namespace ValsaNix.Services
                                             .Distinct()
                                             .ToList();
                                     },
-                                    expected: "HWPX",
-                                    extraCommands: "lock:false");
+                                    format: "HWPX",
+                                    arguments: "lock:false");
                                 return (total, papers);
                             });
 
@@ -221,17 +221,17 @@ namespace ValsaNix.Services
                             // within 0.2 mm on both sides. Otherwise the printer's default paper
                             // was substituted, and that result is rejected rather than returned.
                             bool printIsPaper = claimed.Any(
-                                p => Math.Abs(p.w - size.width) < 0.2 && Math.Abs(p.h - size.height) < 0.2);
+                                p => Math.Abs(p.w - size.WidthMm) < 0.2 && Math.Abs(p.h - size.HeightMm) < 0.2);
                             if (!printIsPaper)
                             {
                                 throw new InvalidOperationException(
-                                    $"문서와 PDF 용지 크기가 다릅니다(PDF {size.width:0.##}×{size.height:0.##}mm). "
+                                    $"문서와 PDF 용지 크기가 다릅니다(PDF {size.WidthMm:0.##}×{size.HeightMm:0.##}mm). "
                                     + "프린터 기본 용지로 대체된 결과를 사용하지 않습니다.");
                             }
-                            return new PageRenderResult(target, pageTotal, "pdf", pdf, 0, 0, size.width, size.height)
+                            return new PageRenderResult(target, pageTotal, "pdf", pdf, 0, 0, size.WidthMm, size.HeightMm)
                             {
-                                PaperWidthMm = size.width,
-                                PaperHeightMm = size.height,
+                                PaperWidthMm = size.WidthMm,
+                                PaperHeightMm = size.HeightMm,
                                 BlackenedShapes = recolored
                             };
                         }
@@ -246,7 +246,7 @@ namespace ValsaNix.Services
 
             // PNG and SVG are drawn from the layout outline rather than printed. An empty outline
             // means there is nothing to draw.
-            var outline = AuditLayout(doc, document: false, precise: precise).Outline;
+            var outline = AuditLayout(doc, verify: false, precise: precise).Outline;
             if (outline.Count == 0) throw new InvalidOperationException("쪽 레이아웃을 읽지 못했습니다.");
 
             if (page == null && table != null)

@@ -19,6 +19,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         dynamic h, HwpxTable table, CellBinding binding, int tableIndex, List<int> run)
     {
         int r0 = run[0], r1 = run[^1];
+        // Logs why the run was left to the stepped heights and reports that it was not equalized.
+        bool Fail(string why)
+        {
+            ComLog.Info($"EqualizeRun t{tableIndex} 행 {r0}~{r1}: {why}");
+            return false;
+        }
         // Any merged cell stops the run, since moves would skip cells.
         if (table.Cells.Any(c => c.RowSpan > 1 || c.ColSpan > 1)) return Fail("세로 합친 칸이 있음");
         var first = table.Cells.FirstOrDefault(c => c.Row == r0 && c.Col == 0);

@@ -90,9 +90,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
     public string SnapshotSections(HwpDocumentInfo doc, string destination)
     {
-        string hwpPath = FindHwpForDocument(doc.Key)
+        JalveRa hwp = FindHwpForDocument(doc.Key)
             ?? throw new InvalidOperationException("열린 한글 문서를 찾을 수 없습니다.");
-        return ReadHwpxSnapshotFile(hwpPath, doc.DocumentId, "bckhwp_sections", path =>
+        return ReadHwpxSnapshotFile(hwp, doc.DocumentId, "bckhwp_sections", path =>
         {
             // An existing destination file is never overwritten. File.Copy throws instead.
             File.Copy(path, destination, overwrite: false);

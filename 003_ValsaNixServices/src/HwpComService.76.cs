@@ -34,7 +34,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // result; a later position with the same list is never checked, and a
                     // mismatched anchor there returns null at once.
                     if (meta.List != cl) continue;
-                    return b.Anchors.TryGetValue(pos.Para, out var anc) && anc == a
+                    return b.Anchors.TryGetValue(pos.Table, out var anc) && anc == a
                         ? b : null;
                 }
                 return null;

@@ -29,7 +29,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 // COM and late-binding failures of ShowCaret are ignored, so the position and text
                 // are still returned.
                 try { d.Run("ShowCaret"); } catch (Exception e) when (e is System.Runtime.InteropServices.COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
-                return (HancomPage.Sheet(d), HancomPage.Display(d), Clip(text));
+                return ((int?)HancomPage.Sheet(d), (int?)HancomPage.Display(d), (string)Clip(text));
             });
         });
 
@@ -82,9 +82,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         () => WithHwpForDocument(doc, hwp => OnActiveDocument(hwp, doc.DocumentId, () =>
         {
             dynamic d = hwp.hwp!.hwp;
-            var name = new Func<int, ParagraphStyleRef>(id => BlockCommands.DescribeStyle(styles.FirstOrDefault(s => s.Id == id)));
-            return AllParagraphs(scope)
-                .Select(p => StyleAt(d, p.list, p.p, style.Id, name))
+            var name = new Func<int, ParagraphStyleRef>(id => new ParagraphStyleRef(id, styles.FirstOrDefault(s => s.Id == id)?.Name ?? "?"));
+            return AllParagraphs(hwp, doc, scope)
+                .Select(p => StyleAt((object)d, p.list, p.p, style.Id, name))
                 .ToList();
         })));
 
@@ -96,7 +96,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         {
             // A paragraph that cannot be read makes ParagraphText throw ArgumentException; it
             // becomes a "missing" entry so the other paragraphs are still processed.
-            text = ParagraphText(hwp, list, paragraph, out _, out _);
+            text = ParagraphText(hwp, list, paragraph, out int _, out int _);
         }
         catch (ArgumentException) { return new ParagraphStyleChange(list, paragraph, "missing", null, null, null); }
         // Preview text is cut to 40 characters plus an ellipsis, so a 55-character paragraph shows

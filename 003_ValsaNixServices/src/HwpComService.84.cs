@@ -93,7 +93,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 hwp.hwp.hwp.GetPos(out int lSec, out int lPara, out int lPos);
                 HwpxLayoutModel? freshModel = null;
                 var after = ReadHwpxSnapshotFile(hwp, doc.DocumentId, "jalvera_lines",
-                    path => { freshModel = HwpxLayoutModel.Read(path); return new OriginalFormReader().ReadStructure(path, layout: false); },
+                    path => { freshModel = HwpxLayoutModel.Read(path); return new OriginalFormReader().ReadStructure(path, verify: false); },
                     "HWPX", "lock:false").Tables;
                 OriginalFormTable? after0 = null;
                 string? expectation;
@@ -140,8 +140,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 // wherever the undo places it.
                 LeaveCaret(hwp.hwp.hwp, (lSec, lPara, lPos), (lSec0, lPara0, lPos0));
                 // 너비가 원래 표보다 더 넓어졌는지 — 열을 넣으면 표가 ~18 mm 넓어진다. fit_table_columns로 되돌린다.
-                var width0 = tableIndex < model.Tables.Count ? (double?)HwpToMm(model.Tables[tableIndex].Width) : null;
-                var width1 = after0 == null || tableIndex >= freshModel.Tables.Count ? null : (double?)HwpToMm(freshModel.Tables[tableIndex].Width);
+                var width0 = tableIndex < model.Tables.Count ? (double?)Mm(model.Tables[tableIndex].Width) : null;
+                var width1 = after0 == null || tableIndex >= freshModel.Tables.Count ? null : (double?)Mm(freshModel.Tables[tableIndex].Width);
                 // A table counts as wider only when it grew by more than 1 mm. If either width is
                 // missing, the lifted comparison is false and no warning is given.
                 string? widened = plan2.Kind == "column" && !deleting && width1 > width0 + 1

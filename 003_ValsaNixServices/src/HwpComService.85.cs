@@ -44,13 +44,13 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 // The original cursor is saved before any SetPos call so the finally block can
                 // restore it.
                 hwp.hwp.hwp.GetPos(out int orgList, out int orgPara, out int orgPos);
-                HwpxDocumentModel? model = null;
+                HwpxLayoutModel? model = null;
                 CellBinding bound;
                 using (HancomRedraw.Suspend(doc.FileName))
                 {
                     // Cell positions are bound while redraw is suspended, so the document only
                     // repaints after the binding is done.
-                    bound = BindCells(hwp, doc.Key, xml => model = HwpxDocumentReader.Read(xml),
+                    bound = BindCells(hwp, doc.Key, xml => model = HwpxLayoutModel.Read(xml),
                         changes.Select(c => c.Index).Distinct().ToList());
                 }
 

@@ -76,9 +76,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     private static int[] RowLines(HwpxLayoutModel model, HwpxTable table)
     {
         var lines = new int[table.Rows];
-        // Nested-table cells are left out. A row's count is its largest cell's summed paragraph
-        // lines.
-        foreach (var cell in table.Cells.Where(c => !c.FromNested))
+        // A row's count is its largest cell's summed paragraph lines (a nested table is a table
+        // of its own in the model, so its cells are not among these).
+        foreach (var cell in table.Cells)
             lines[cell.Row] = Math.Max(lines[cell.Row],
                 model.Paragraphs.Where(p => p.TableIndex == table.Index && p.CellIndex == cell.Index)
                     .Sum(p => p.Lines.Count));

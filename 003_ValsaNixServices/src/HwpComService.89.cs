@@ -16,7 +16,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         if (t.AnchorBody is not { } anchor)
             return (null, "표가 본문 문단에 있지 않음(다른 표 안의 표)");
-        var paras = m.Paragraphs.Where(p => p.Body && p.TableIndex == null).OrderBy(p => p.BodyIndex).ToList();
+        var paras = m.Paragraphs.Where(p => p.BodyIndex != null && p.TableIndex == null).OrderBy(p => p.BodyIndex).ToList();
         var next = paras.FirstOrDefault(p => p.BodyIndex > anchor);
         if (next == null)
             return (null, "표 뒤에 문단이 없어 쪽 끝을 모름 — targetHeightMm을 주세요");
@@ -73,6 +73,21 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         var added = 0;
         bool Over() => tableHeight + added > limit;
+        // One resize step on the row's cell block (TableResizeDown grows, TableResizeUp shrinks);
+        // returns the change of the cell height, so a step taken back gives a negative value.
+        int Height(object h, int row, bool grow)
+        {
+            dynamic d = h;
+            d.SetPos(rows.First(x => x.Row == row).H, 0, 0);
+            if (!(bool)d.HAction.Run("TableCellBlock")) return 0;
+            try
+            {
+                int was = CellHeight(h);
+                d.HAction.Run(grow ? "TableResizeDown" : "TableResizeUp");
+                return CellHeight(h) - was;
+            }
+            finally { d.HAction.Run("Cancel"); }
+        }
         if (Over())
             return (steps, "최소 높이로도 목표를 넘음");
 
@@ -146,7 +161,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 var word = text.Substring(last).TrimEnd();
                 // When the character before the last line is not whitespace, the tail was split
                 // mid-word instead of wrapping at a space.
-                if (TableColumnFit.IsLoneTail(word, broken: !char.IsWhiteSpace(text[last - 1]), oneWord: !word.Contains(' ')))
+                if (TableColumnFit.IsLoneTail(word, inWord: !char.IsWhiteSpace(text[last - 1]), oneWord: !word.Contains(' ')))
                     tails.Add(new LoneTail(cell.Row, cell.Col, i, word));
             }
         }
@@ -159,7 +174,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     private static TableColumnFitResult Result(int tableIndex, bool applied, int[] before, int[] after, bool[] kept,
         int heightBefore, int? heightAfter, int linesBefore, int? linesAfter, ColumnFitPlan plan, string note)
     {
-        static double mm(int hwpUnit) => Math.Round(hwpUnit / (double)HwpxUnits.PerMm, 2);
+        static double mm(int hwpUnit) => Math.Round(hwpUnit / HwpPerMm, 2);
         return new TableColumnFitResult(
             tableIndex, applied,
             mm(before.Sum()),

@@ -62,7 +62,7 @@ namespace ValsaNix.Services
                 // An unreadable box is still listed, with empty text, rather than dropped.
                 try { text = OneLine(Cp949Fix(OriginalFormComRunner.ReadTextAt(h, list))); }
                 catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or COMException) { }
-                boxes.Add(new HostedTextBox(spot.Value.header, list, text, spot.Value.ctrlId, spot.Value.mso));
+                boxes.Add(new HostedTextBox(spot.Value.Item3, list, text, spot.Value.Item1, spot.Value.Item2));
             }
             return boxes;
             bool PastBox(int list) => BodyOf(list) is int b && b >= from;

@@ -31,28 +31,28 @@ namespace ValsaNix.Services
                         // The selection starts at the end of the preceding paragraph, so the saved
                         // block holds the paragraph break together with the paragraph.
                         ParagraphText(h, list, paragraph - 1, out _, out int neck);
-                        h.SetPos(list, paragraph - 1, neck);
-                        selected = (bool)h.SelectText(paragraph - 1, neck, paragraph, length);
+                        ((dynamic)h).SetPos(list, paragraph - 1, neck);
+                        selected = (bool)((dynamic)h).SelectText(paragraph - 1, neck, paragraph, length);
                     }
                     else
                     {
-                        h.SetPos(list, 0, 0);
+                        ((dynamic)h).SetPos(list, 0, 0);
                         // The first paragraph has nothing before it, so the selection runs from
                         // the list start to the start of the next paragraph.
-                        selected = (bool)h.SelectText(0, 0, 1, 0);
+                        selected = (bool)((dynamic)h).SelectText(0, 0, 1, 0);
                     }
                     if (!selected) return null;
 
                     string xml;
                     try
                     {
-                        xml = (string)h.GetTextFile("HWPML2X", "saveblock") ?? "";
+                        xml = (string)((dynamic)h).GetTextFile("HWPML2X", "saveblock") ?? "";
                     }
                     finally
                     {
                         // The selection is cancelled even when the export throws, so the document
                         // is never left with a block selected.
-                        h.HAction.Run("Cancel");
+                        ((dynamic)h).HAction.Run("Cancel");
                     }
 
                     int size = xml.Length;
@@ -94,13 +94,13 @@ namespace ValsaNix.Services
                         ParagraphText(h, list, paragraph - 1, out _, out int neck);
                         // The insert position matches where ReadDeletedSpan started its selection,
                         // so the break and the text return to the same place.
-                        h.SetPos(list, paragraph - 1, neck);
+                        ((dynamic)h).SetPos(list, paragraph - 1, neck);
                     }
                     else
                     {
-                        h.SetPos(list, 0, 0);
+                        ((dynamic)h).SetPos(list, 0, 0);
                     }
-                    if (Convert.ToInt32(h.SetTextFile(span.Xml, "HWPML2X", "insertfile")) == 0)
+                    if (Convert.ToInt32(((dynamic)h).SetTextFile(span.Xml, "HWPML2X", "insertfile")) == 0)
                     {
                         // 한글이 조각 삽입을 거절하면 한글 Undo로 되살리도록 안내한다
                         throw new InvalidOperationException(
@@ -113,7 +113,7 @@ namespace ValsaNix.Services
                     // controls[0] through controls[2].
                     for (int i = 0; i < controls.Count - before; i++)
                     {
-                        try { h.DeleteCtrl(controls[i]); }
+                        try { ((dynamic)h).DeleteCtrl(controls[i]); }
                         catch (Exception ex) when (ex is COMException or RuntimeBinderException) { }
                     }
                     (span.Look as NeighbourLook)?.Restore(h, list, paragraph);

@@ -65,7 +65,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 // an unchanged paragraph reports nothing written.
                 if (Key(hwp, true, ParaItems) != _paraKey)
                 {
-                    _paraAction.Execute(_paraSet);
+                    ((dynamic)_paraAction).Execute(_paraSet);
                     wrote = true;
                 }
 
@@ -76,7 +76,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     h.SetPos(list, paragraph, start);
                     if (Key(hwp, false, CharItems) != _charKey)
                     {
-                        _charAction.Execute(_charSet);
+                        ((dynamic)_charAction).Execute(_charSet);
                         wrote = true;
                     }
                 }

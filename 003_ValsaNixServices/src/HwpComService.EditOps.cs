@@ -48,7 +48,7 @@ namespace ValsaNix.Services
 
             internal string pst(HwpxCell c)
             {
-                return HwpComService.hlm(model, table.Index, c.Index);
+                return HwpComService.CellText(model, table.Index, c.Index);
             }
 
             internal bool psu(HwpxCell c)
@@ -69,7 +69,7 @@ namespace ValsaNix.Services
                             {
                                 // num is the starting height; later steps compare against it to
                                 // tell whether the row changed and to cap regrowth.
-                                int num = (int)psp.psn.psk.CellHeight(h as dynamic);
+                                int num = (int)CellHeight(h as dynamic);
                                 int num2 = num;
                                 // Shrink in bursts of up to four TableResizeUp steps, capped at
                                 // 200 bursts, and stop once a burst no longer lowers the height;
@@ -83,7 +83,7 @@ namespace ValsaNix.Services
                                             break;
                                         }
                                     }
-                                    int num3 = (int)psp.psn.psk.CellHeight(h as dynamic);
+                                    int num3 = (int)CellHeight(h as dynamic);
                                     if (num3 >= num2)
                                     {
                                         break;
@@ -101,14 +101,14 @@ namespace ValsaNix.Services
                                 for (int k = 0; k < padding && (flag || num2 < num); k++)
                                 {
                                     (h as dynamic).HAction.Run("TableResizeDown");
-                                    int num5 = (int)psp.psn.psk.CellHeight(h as dynamic);
+                                    int num5 = (int)CellHeight(h as dynamic);
                                     // Without chosen rows, growing past the starting height is
                                     // undone by one step up, so padding never leaves a row taller
                                     // than it began.
                                     if (!flag && num5 > num)
                                     {
                                         (h as dynamic).HAction.Run("TableResizeUp");
-                                        num2 = (int)psp.psn.psk.CellHeight(h as dynamic);
+                                        num2 = (int)CellHeight(h as dynamic);
                                         break;
                                     }
 
@@ -152,7 +152,7 @@ namespace ValsaNix.Services
 
                 // Cell texts are compared in cell order with the texts taken before resizing; any
                 // difference fails the check.
-                return m.Tables[psp.psn.tableIndex].Cells.Select((HwpxCell c) => HwpComService.hlm(m, m.Tables[psp.psn.tableIndex].Index, c.Index)).SequenceEqual(textsBefore);
+                return m.Tables[psp.psn.tableIndex].Cells.Select((HwpxCell c) => HwpComService.CellText(m, m.Tables[psp.psn.tableIndex].Index, c.Index)).SequenceEqual(textsBefore);
             }
 
             internal RowHeightFit psx((int src, int dst, bool allowDown) t)
@@ -160,9 +160,9 @@ namespace ValsaNix.Services
                 (int height, int ended, int spanned) value;
                 return new RowHeightFit(
                     t.src,
-                    HwpComService.hln(heights.TryGetValue(t.src, out value) ? value.height : HwpComService.hlo(table, t.src)),
-                    HwpComService.hln(heights.TryGetValue(t.src, out value) ? value.spanned : HwpComService.hlo(now, t.src)),
-                    HwpComService.hln(heights.TryGetValue(t.src, out value) ? value.ended : HwpComService.hlo(now, t.src)),
+                    HwpComService.HwpunitToMm(heights.TryGetValue(t.src, out value) ? value.height : HwpComService.RowHeight(table, t.src)),
+                    HwpComService.HwpunitToMm(heights.TryGetValue(t.src, out value) ? value.spanned : HwpComService.RowHeight(now, t.src)),
+                    HwpComService.HwpunitToMm(heights.TryGetValue(t.src, out value) ? value.ended : HwpComService.RowHeight(now, t.src)),
                     t.allowDown ? "아래로 합친 칸으로 줄였습니다. 같은 칸이 걸친 다른 행 높이도 바뀌었을 수 있습니다." : null);
             }
 

@@ -132,7 +132,7 @@ public partial class HwpComService
                 h, copy.Structure.Tables[tableIndex], tableIndex, (body.Value, bodyTable), false);
             // A binding that cannot be found yields null, so the caller falls back to a fresh
             // export.
-            if (bound is not (var positions, var anchor))
+            if (bound is not (var positions, { } anchor))
             {
                 return null;
             }
@@ -174,8 +174,8 @@ public partial class HwpComService
             return false;
         }
         var sizes = HwpmlCell.Matches(hwpml)
-            .Select(m => (Row: IntAttr(m.Value, "RowAddr"), Col: IntAttr(m.Value, "ColAddr"),
-                          W: IntAttr(m.Value, "Width"), H: IntAttr(m.Value, "Height")))
+            .Select(m => (Row: ReadIntAttribute(m.Value, "RowAddr"), Col: ReadIntAttribute(m.Value, "ColAddr"),
+                          W: ReadIntAttribute(m.Value, "Width"), H: ReadIntAttribute(m.Value, "Height")))
             .GroupBy(c => c).ToDictionary(g => g.Key, g => g.Count());
         foreach (var cell in table.Cells)
         {
@@ -251,7 +251,7 @@ public partial class HwpComService
         var bound = tableIndex >= structure.Tables.Count
             ? null
             : OriginalFormComRunner.BindOneTable(h, structure.Tables[tableIndex], tableIndex, pages, true);
-        if (bound is (var pos, var anchor))
+        if (bound is (var pos, { } anchor))
         {
             var bind = new CellBinding
             {

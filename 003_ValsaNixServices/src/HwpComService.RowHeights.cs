@@ -12,18 +12,18 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// 가장 큰 최소 높이로 올린다. fixed는 heightMm으로 맞춘다. targetHeightMm이나 fitPage는 표 전체
     /// 높이의 한계를 준다. 바꾼 뒤 칸 글이나 표 모양이 달라지면 바꾼 것을 모두 되돌린다.
     /// </summary>
-    public RowHeightsResult SetRowHeights(int hwpTableIndex, IReadOnlyList<int>? rows,
-        double? targetHeightMm, string mode, bool fitPage = false, double? heightMm = null,
-        double? lastPageMarginMm = null)
+    private RowHeightsResult ApplyRowHeightsOn(Melnotor.Automation.JalveRa.JalveRa jalveRa, HwpDocumentInfo doc,
+        int hwpTableIndex, IReadOnlyCollection<int>? rows, string mode, double? heightMm, bool fitPage,
+        double? targetHeightMm)
     {
-        var (hwp, doc) = RequireHwp();
+        dynamic hwp = jalveRa.hwp.hwp;
         int startList = 0, startPara = 0, startPos = 0;
         hwp.GetPos(out startList, out startPara, out startPos);
         HwpxLayoutModel? model = null;
         CellBinding binding;
         // 칸을 읽는 동안 화면을 그리지 않는다.
         using (HancomRedraw.Suspend(doc.FileName))
-            binding = BindCells(hwp, doc.Key, path => model = HwpxLayoutModel.Read(path));
+            binding = BindCells(jalveRa, doc.Key, path => model = HwpxLayoutModel.Read(path));
 
         if (hwpTableIndex < 0 || hwpTableIndex >= model!.Tables.Count)
             throw new ArgumentException(
@@ -38,7 +38,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             throw new ArgumentException($"표 {hwpTableIndex}에 맞출 행이 없습니다(머리 행만 있음). rows로 행을 주세요.");
 
         int pagesAtStart = Pages(hwp);
-        var textsBefore = table.Cells.Select(cell => cell.Text).ToList();
+        var textsBefore = table.Cells.Select(cell => CellText(model, table.Index, cell.Index)).ToList();
 
         var skipped = new List<RowFitSkip>();
         // 행마다 그 행에서 시작해 그 행에서 끝나는 칸 가운데 맨 앞 것으로 높이를 읽고 바꾼다.
@@ -76,14 +76,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         int? limit = null;
         string? roomReason = null;
         if (targetHeightMm.HasValue)
-            limit = HwpUnits(targetHeightMm.GetValueOrDefault());
+            limit = MmToHwpunit(targetHeightMm.GetValueOrDefault());
         else if (fitPage)
         {
             var unitsBefore = units;
             Read(true);
             // Cached bindings are dropped before taking a fresh snapshot of the changed document.
             InvalidateCellBindings(doc.Key);
-            HwpxLayoutModel snapshot = ReadHwpxSnapshotFile<HwpxLayoutModel>(hwp, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
+            HwpxLayoutModel snapshot = ReadHwpxSnapshotFile<HwpxLayoutModel>(jalveRa, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
             var tallNow = Tall(snapshot.Tables[hwpTableIndex]);
             room = tallNow - targets.Sum(t => minimum[t.row]);
             (int? Left, string? Reason) free = RoomOnPage(hwp, snapshot, snapshot.Tables[hwpTableIndex], binding);
@@ -98,12 +98,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         var highest = targets.Max(target => minimum[target.row]);
         int goal;
         // Fixed mode requires heightMm; .Value throws when it is null.
-        if (mode == "fixed") goal = HwpUnits(heightMm.Value);
+        if (mode == "fixed") goal = MmToHwpunit(heightMm.Value);
         else goal = limit is int ceiling
             ? (ceiling - room) / targets.Count
             : (int)Math.Round(targets.Average(t => before[t.row]));
         var blocked = targets.Where(t => minimum[t.row] > goal)
-            .Select(t => new RowHeightBlock(t.row, limit is int c && minimum[t.row] > c ? "limit" : "content"))
+            .Select(t => new RowHeightBlock(t.row, Mm(minimum[t.row]), limit is int c && minimum[t.row] > c ? "limit" : "content"))
             .ToList();
 
         // In equal mode every row is raised to the largest minimum so they can match. Other modes
@@ -201,7 +201,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             if (equalized)
             {
                 InvalidateCellBindings(doc.Key);
-                HwpxLayoutModel check = ReadHwpxSnapshotFile<HwpxLayoutModel>(hwp, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
+                HwpxLayoutModel check = ReadHwpxSnapshotFile<HwpxLayoutModel>(jalveRa, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
                 if (hwpTableIndex >= check.Tables.Count || check.Tables[hwpTableIndex].Rows != table.Rows
                     || check.Tables[hwpTableIndex].Cells.Count != table.Cells.Count)
                 {
@@ -220,7 +220,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         InvalidateCellBindings(doc.Key);
         int endList = 0, endPara = 0, endPos = 0;
         hwp.GetPos(out endList, out endPara, out endPos);
-        HwpxLayoutModel snapshotAfter = ReadHwpxSnapshotFile<HwpxLayoutModel>(hwp, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
+        HwpxLayoutModel snapshotAfter = ReadHwpxSnapshotFile<HwpxLayoutModel>(jalveRa, doc.DocumentId, "jalvera_rows", (Func<string, HwpxLayoutModel>)HwpxLayoutModel.Read, "HWPX", "lock:false");
         if (!PagesMatchTemplate(snapshotAfter))
         {
             for (var k = 0; k < units; k++) hwp.HAction.Run("Undo");
@@ -235,7 +235,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         int after0 = Pages(hwp);
         var xmm = Mm(Tall(snapshotAfter.Tables[hwpTableIndex]));
         var tableMm = Mm(tall);
-        var heights = targets.Select(t => new RowHeightSet(t.row, Mm(before[t.row]), Mm(now[t.row]))).ToList();
+        var heights = targets.Select(t => new RowHeightSet(t.row, Mm(before[t.row]), Mm(now[t.row]), Mm(minimum[t.row])) { MinimumNote = MinimumNote(table, t.row) }).ToList();
         var spreadMm = Math.Round(Mm(targets.Max(t => now[t.row])) - Mm(targets.Min(t => now[t.row])), 1);
         // null when there is no limit. true when the final table is within 28 units of the limit.
         bool? zero = limit is int cl ? Tall(snapshotAfter.Tables[hwpTableIndex]) <= cl + 28 : null;
@@ -260,6 +260,56 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         own.LimitMm = limit is int lm ? Mm(lm) : (double?)null;
         own.LimitReached = zero;
         return own;
+
+        // Reads each target row's height through its cell block (before only on the first read)
+        // and its content minimum: the height where TableResizeUp stops lowering it. With keep the
+        // rows stay at that minimum, one undo unit each; otherwise the shrink is undone.
+        void Read(bool keep)
+        {
+            using (HancomRedraw.Suspend(doc.FileName))
+                foreach (var (row, list, _) in targets)
+                {
+                    hwp.SetPos(list, 0, 0);
+                    if (!(bool)hwp.HAction.Run("TableCellBlock")) continue;
+                    int height, lowest;
+                    try
+                    {
+                        height = CellHeight(hwp);
+                        lowest = height;
+                        for (var pass = 0; pass < 400; pass++)
+                        {
+                            if (!(bool)hwp.HAction.Run("TableResizeUp")) break;
+                            int shrunk = CellHeight(hwp);
+                            if (shrunk >= lowest) break;
+                            lowest = shrunk;
+                        }
+                    }
+                    finally
+                    {
+                        hwp.HAction.Run("Cancel");
+                    }
+                    before.TryAdd(row, height);
+                    minimum[row] = lowest;
+                    now[row] = keep ? lowest : height;
+                    if (lowest == height) continue;
+                    if (keep) units++;
+                    else hwp.HAction.Run("Undo");
+                }
+        }
+
+        // The table must keep its rows, columns and cell texts after the change.
+        bool PagesMatchTemplate(HwpxLayoutModel after) => PagesMismatch(after) is null;
+
+        string? PagesMismatch(HwpxLayoutModel after)
+        {
+            if (hwpTableIndex >= after.Tables.Count) return $"표 {after.Tables.Count}개";
+            var changed = after.Tables[hwpTableIndex];
+            if (changed.Rows != table.Rows || changed.Cols != table.Cols || changed.Cells.Count != table.Cells.Count)
+                return $"{table.Rows}행 {table.Cols}열 칸 {table.Cells.Count}개 → {changed.Rows}행 {changed.Cols}열 칸 {changed.Cells.Count}개";
+            var texts = changed.Cells.Select(cell => CellText(after, changed.Index, cell.Index)).ToList();
+            int differs = texts.Zip(textsBefore).Count(pair => pair.First != pair.Second);
+            return differs > 0 ? $"칸 글 {differs}개가 달라짐" : null;
+        }
     }
 
 }

@@ -90,27 +90,27 @@ public static class HwpxCompare
     private static VersionChange Changed(Unit o, Unit n)
     {
         var change = new VersionChange("changed", Where(n)) { Paragraph = o.Paragraph, NewParagraph = n.Paragraph, TableIndex = o.Table, CellIndex = o.Cell, NewTableIndex = n.Table, NewCellIndex = n.Cell };
-        change.Before = o.Text == n.Text ? null : Trim(o.Text);
-        change.After = o.Text == n.Text ? null : Trim(n.Text);
-        change.PicturesBefore = o.Pictures == n.Pictures ? null : o.Pictures;
-        change.PicturesAfter = o.Pictures == n.Pictures ? null : n.Pictures;
-        change.PictureSizesBefore = o.Sizes != n.Sizes && o.Sizes.Length > 0 ? o.Sizes : null;
-        change.PictureSizesAfter = o.Sizes != n.Sizes && n.Sizes.Length > 0 ? n.Sizes : null;
+        change = change with { Before = o.Text == n.Text ? null : Trim(o.Text) };
+        change = change with { After = o.Text == n.Text ? null : Trim(n.Text) };
+        change = change with { PicturesBefore = o.Pictures == n.Pictures ? null : o.Pictures };
+        change = change with { PicturesAfter = o.Pictures == n.Pictures ? null : n.Pictures };
+        change = change with { PictureSizesBefore = o.Sizes != n.Sizes && o.Sizes.Length > 0 ? o.Sizes : null };
+        change = change with { PictureSizesAfter = o.Sizes != n.Sizes && n.Sizes.Length > 0 ? n.Sizes : null };
         return change;
     }
 
     private static VersionChange Removed(Unit o)
     {
         var change = new VersionChange("removed", Where(o)) { Paragraph = o.Paragraph, TableIndex = o.Table, CellIndex = o.Cell, Before = Trim(o.Text) };
-        change.PicturesBefore = o.Pictures > 0 ? o.Pictures : null;
+        change = change with { PicturesBefore = o.Pictures > 0 ? o.Pictures : null };
         return change;
     }
 
     private static VersionChange Added(Unit n)
     {
         var change = new VersionChange("added", Where(n)) { NewParagraph = n.Paragraph, NewTableIndex = n.Table, NewCellIndex = n.Cell, After = Trim(n.Text) };
-        change.PicturesAfter = n.Pictures > 0 ? n.Pictures : null;
-        change.PictureSizesAfter = n.Sizes.Length > 0 ? n.Sizes : null;
+        change = change with { PicturesAfter = n.Pictures > 0 ? n.Pictures : null };
+        change = change with { PictureSizesAfter = n.Sizes.Length > 0 ? n.Sizes : null };
         return change;
     }
 

@@ -271,10 +271,9 @@ public sealed partial class HwpxLayoutModel
         var linesegs = p.Element(hp + "linesegarray")?.Elements(hp + "lineseg")
                            .Select(l => new HwpxLineSeg(
                                Attr(l, "textpos", 0), Attr(l, "vertpos", 0),
-                               Attr(l, "vertsize", 0), Attr(l, "baseline", 0),
-                               Attr(l, "spacing", 0),
-                               (int)Math.Round(Attr(l, "horzpos", 0) / HancomDrift * (NbspDoubleStep ? Math.Pow(2, Math.Max(0, text.Length - HorizontalSlice(Attr(l, "textpos", 0)) - 1)) : 1)),
-                               Flags: Attr(l, "flags", 0)))
+                               LineHeight(l), Attr(l, "spacing", 0),
+                               Attr(l, "horzpos", 0), Attr(l, "horzsize", 0))
+                               { Baseline = TextBaseline(l, layoutObject), Flags = Attr(l, "flags", 0) })
                            .ToList() ?? [];
         // Applies only to a single line with no visible text.
         if (PictureLineWidthSwap && linesegs.Count == 1 && string.IsNullOrWhiteSpace(text.ToString()))
@@ -309,7 +308,7 @@ public sealed partial class HwpxLayoutModel
             // ignored, and with none left the value is 0, which skips the step.
             letters = shapes.Where(CharShapes.ContainsKey).Select(s => CharShapes[s].Height).DefaultIfEmpty(0).Max();
             if (letters > 0)
-                linesegs = linesegs.Select(l => Hungry(l, letters, layoutObject)).ToList();
+                linesegs = linesegs.Select(l => CentredBaseline(l, letters, layoutObject)).ToList();
         }
         var result = new HwpxLayoutParagraph(section, table, cell, row, col, index, text.ToString(),
                                              shapes, linesegs, undecodable, Attr(p, "paraPrIDRef", 0)

@@ -30,7 +30,7 @@ public sealed record HwpxLayoutParagraph(
     /// <summary>
     /// -1 stands for no id recorded, as with FirstRunShapeId and DocumentOrder.
     /// </summary>
-    public int EndShapeId { get; init; } = -1;
+    public int EndShapeId { get; set; } = -1;
 
     public int FirstRunShapeId { get; init; } = -1;
 

@@ -23,7 +23,7 @@ public static class LayoutEvaluation
         }).ToList();
         // Indexing applied[i] beside serial[i] assumes Apply returns one page per input page in
         // the same order.
-        var applied = PdfPrecisePlacement.Apply(serial, pdfPath).Pages;
+        var applied = PdfPrecisePlacement.Apply(serial, pdfPath).Outline;
 
         var scores = new List<LayoutPageScore>();
         for (var i = 0; i < pages.Count; i++)

@@ -30,10 +30,10 @@ public sealed partial class McpPipeServer
         var sw = Stopwatch.StartNew();
         var page = new Dictionary<string, IReadOnlyList<int>>();
         // The audit gets a longer fixed timeout than the other reads because it lays out pages.
-        var audit = RunOnSta(() => native.RunLayoutAudit(null, null, BalanceSpec.InlinePageCount + 20), 180000);
-        var outline = RunOnSta(() => OutlineHeadingsFromNative(native)!, FindReplaceTimeoutMs);
-        var tables = RunOnSta(() => native.GetTableSummaries()!, FindReplaceTimeoutMs);
-        var textFacts = RunOnSta(() => ReadBalanceSourceFacts(native)!, FindReplaceTimeoutMs);
+        var audit = RunOnSta(() => native.AuditLayout(doc), 180000);
+        var outline = RunOnSta(() => native.GetOutline(doc), FindReplaceTimeoutMs);
+        var tables = RunOnSta(() => native.TableSummaries(doc), FindReplaceTimeoutMs);
+        var textFacts = RunOnSta(() => native.BalanceFacts(doc), FindReplaceTimeoutMs);
         var bcase = BalanceCaseExport.From(audit, outline, tables, profileId,
             BalanceSpec.Version, null, fromPage, toPage, textFacts, page);
         var issues0 = BalanceRules.Check(bcase, profile);
@@ -67,7 +67,7 @@ public sealed partial class McpPipeServer
             try
             {
                 string copy = Path.Combine(workdir, "copy.hwpx");
-                RunOnSta(() => { native.SaveDocumentAs(copy); return true; }, FindReplaceTimeoutMs);
+                RunOnSta(() => { native.SaveBalanceCopy(doc, copy); return true; }, FindReplaceTimeoutMs);
                 // The simulation gets whatever remains of the overall time budget after the audit
                 // and save. If those already ran past maxTimeMs, the budget is zero.
                 int simBudget = (int)Math.Max(0, maxMs - sw.ElapsedMilliseconds);

@@ -163,10 +163,10 @@ public sealed partial class McpPipeServer : IDisposable
             && scope.Column is null
             && scope.Paragraphs.Count > 0
             && scope.Paragraphs.Select(p => p.List).Distinct().Count() == 1
-            && scope.Paragraphs.Max(p => p.Index) - scope.Paragraphs.Min(p => p.Index) < 200)
+            && scope.Paragraphs.Max(p => p.Paragraph) - scope.Paragraphs.Min(p => p.Paragraph) < 200)
         {
             (changed, var undoBlock) = WithUndoBlock(native, doc,
-                scope.Paragraphs[0].List, scope.Paragraphs.Min(p => p.Index), scope.Paragraphs.Max(p => p.Index),
+                scope.Paragraphs[0].List, scope.Paragraphs.Min(p => p.Paragraph), scope.Paragraphs.Max(p => p.Paragraph),
                 () => native.SetParagraphShape(doc, scope, shape),
                 c => c.Any(x => x.Status == "applied"), FindReplaceTimeoutMs);
             source = JournalBlock(doc, "set_paragraph_shape", undoBlock);
@@ -329,8 +329,8 @@ public sealed partial class McpPipeServer : IDisposable
         return JsonSerializer.Serialize(new
         {
             tableIndex = table,
-            written = results.Count(o => ResultStatus(o) == "written"),
-            failed = results.Count(o => ResultStatus(o) == "failed"),
+            written = results.Count(o => StatusOf(o) == "written"),
+            failed = results.Count(o => StatusOf(o) == "failed"),
             results,
         }, _jsonOpts);
     }

@@ -232,10 +232,9 @@ public sealed partial class McpPipeServer : IDisposable
         // result from RenderPage here.
         if (format is not ("svg" or "pdf")) throw new ArgumentException("format은 png·svg·pdf 중 하나입니다.");
         var r = RunOnSta(() => native.RenderPage(doc, format, page: arguments?["page"]?.GetValue<int>(),
-            tableIndex: arguments?["tableIndex"]?.GetValue<int>(), cellIndex: arguments?["cellIndex"]?.GetValue<int>(),
+            table: arguments?["tableIndex"]?.GetValue<int>(), cell: arguments?["cellIndex"]?.GetValue<int>(),
             list: arguments?["list"]?.GetValue<int>(), paragraph: arguments?["paragraph"]?.GetValue<int>(),
-            crop: arguments?["crop"]?.GetValue<string>() ?? "page", dpi: arguments?["dpi"]?.GetValue<int>() ?? 96,
-            showMarks: false), 180000);
+            crop: arguments?["crop"]?.GetValue<string>() ?? "page", dpi: arguments?["dpi"]?.GetValue<int>() ?? 96), 180000);
         var text = System.Text.Json.JsonSerializer.Serialize(new
         {
             page = r.Page,

@@ -238,9 +238,7 @@ public sealed partial class McpPipeServer : IDisposable
         // to scopePara + 1. scopePara is expected to be set whenever scopeList is.
         if ((arguments?["dryRun"]?.GetValue<bool>() ?? false) && scopeList.HasValue)
         {
-            var preview = RunOnSta(() => native.StyledReplaceTextInList(doc,
-                new TextListRange(scopeList!.Value, scopePara!.Value, scopePara.Value + 1),
-                find, replacement, shape, true), FindReplaceTimeoutMs);
+            var preview = RunOnSta(new StyledReplaceState { native = native, doc = doc, find = find, scopeList = scopeList, scopePara = scopePara }.Preview, FindReplaceTimeoutMs);
             return JsonSerializer.Serialize(new
             {
                 dryRun = true, find, replacement, counted = preview.Changes.Count, outsideScope = preview.OutsideScope,
@@ -251,10 +249,10 @@ public sealed partial class McpPipeServer : IDisposable
         }
         if (arguments?["dryRun"]?.GetValue<bool>() ?? false)
         {
-            var preview = RunOnSta(() => native.StyledReplaceText(doc, find, replacement, shape, true, table, cell), FindReplaceTimeoutMs);
+            var preview = RunOnSta(() => native.FindMatches(doc, find), FindReplaceTimeoutMs);
             // Matches in memos are left out of the count, because the real replacement does not
             // touch them.
-            var matches = preview.Matches.Where(m => m.Location != "memo").ToList();
+            var matches = preview.Matches.Where(new StyledReplaceState { table = table, cell = cell }.InScope).ToList();
             string? memoLocations = null;
             var lookAt = matches.Count == 0 ? null
                 : HancomLocations(doc, find, table is null ? Math.Min(preview.Count, MaxReportedMatches) : preview.Count, table, cell, out memoLocations);
@@ -287,7 +285,7 @@ public sealed partial class McpPipeServer : IDisposable
         {
             (result, counted, skippedOther, inMemos) = ExecFindReplaceStyledCore(
                 native, doc, find, replacement, shape, table, cell, expectedCount,
-                answerStyle: AnswerStyleArg(arguments), scopeList, scopePara);
+                arguments, scopeList, scopePara);
             // The return value tells the tracked runner whether anything changed.
             return result!.Changes.Count > 0;
         }, FindReplaceTimeoutMs);

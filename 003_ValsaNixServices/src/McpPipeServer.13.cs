@@ -29,31 +29,22 @@ public sealed partial class McpPipeServer : IDisposable
         var from = (int?)arguments?["fromParagraph"];
         var to = (int?)arguments?["toParagraph"];
         var expectedCount = (int?)arguments?["expectedCount"];
-        var found = RunOnSta(() => native.FindAll(doc, find, where, from, to), FindReplaceTimeoutMs);
+        var preview = new ReplacePreviewState { server = this, doc = doc, find = find, native = native, where = where, from = from, to = to };
+        var found = preview.found = RunOnSta(preview.FindMatches, FindReplaceTimeoutMs);
         // Positions come from ReplaceStyled with a null replacement, capped at the number FindAll
         // counted. When nothing is found, the second COM round trip is skipped and an empty report
         // is used instead.
         var report = found.Count == 0
             ? new StyledReplaceResult(Array.Empty<StyledChange>(), 0, null, null, 0)
-            : RunOnSta(() => native.ReplaceStyled(doc, find, replacement: null, maxMatches: found.Count,
-                matchCase: false, table: null, cell: null),
-                FindReplaceTimeoutMs);
+            : RunOnSta(preview.ListChanges, FindReplaceTimeoutMs);
 
-        var body = RunOnSta(() => native.Sections(), 20000)
+        var body = preview.body = RunOnSta(preview.Structure, 20000)
             .SelectMany(sec => sec.Children).Where(n => n.Body).Select(n => n.OwnText).ToList();
-        var cellContexts = found.Matches
+        var cellContexts = preview.cellContexts = found.Matches
             .Where(m => m.Where == "cell")
             .GroupBy(m => (m.Table, m.Cell))
             .ToDictionary(g => g.Key, g => new Queue<string>(g.Select(m => m.Context)));
-        var changes = report.Changes.Select(c => new
-        {
-            found = true,
-            table = c.Table,
-            row = c.Row,
-            col = c.Col,
-            cell = c.Cell,
-            context = c.Context
-        }).ToList();
+        var changes = report.Changes.Select(preview.WithContext).Where(preview.Matches).ToList();
         // found is the count FindAll gives, while reported and changes come from the ReplaceStyled
         // pass. The two can differ, and the warning covers that gap.
         return JsonSerializer.Serialize(new

@@ -85,7 +85,7 @@ namespace ValsaNix.Services
                 throw new ArgumentException("tableIndex는 0 이상이어야 합니다.");
             // verify defaults to true. The STA call is allowed 180000 ms, which is 3 minutes.
             var report = RunOnSta(() => native.AuditLayout(doc,
-                (bool?)args?["verify"] ?? true, includeImages: false), 180000);
+                (bool?)args?["verify"] ?? true), 180000);
             var findings = TableLayoutDiagnostics.Inspect(report.Outline, tableIndex);
             // With an explicit tableIndex, empty findings mean that table has no layout, which is
             // an error. Without an index, an empty list is a valid answer.
@@ -281,9 +281,9 @@ namespace ValsaNix.Services
                 {
                     // Lines are grouped per (list, paragraph) across all pages, because one
                     // paragraph can span several pages.
-                    if (!paraLines.TryGetValue((p.List, p.Paragraph), out var one))
-                        paraLines[(p.List, p.Paragraph)] = one = [];
-                    one.Add((outline.Page, p.Text, p.Item4, p.Item5, p.Item6, p.Item7,
+                    if (!paraLines.TryGetValue((p.ParaNo, p.Parts), out var one))
+                        paraLines[(p.ParaNo, p.Parts)] = one = [];
+                    one.Add((outline.Page, p.Key, p.Item4, p.Item5, p.Item6, p.Item7,
                         outline.BodyLeft, outline.BodyWidth));
                 }
             var target = new Dictionary<(int, int), (int Page, string Text, double Left, double Top, double Width, double Height, double BodyLeft, double BodyWidth)>();

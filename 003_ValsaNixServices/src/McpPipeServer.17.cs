@@ -86,7 +86,7 @@ public sealed partial class McpPipeServer : IDisposable
             // edited, gives [2, 4].
             var changed = Enumerable
                 .Range(0, Math.Max(b.Pages, after.Pages))
-                .Where(i => i >= b.Pages || i >= after.Pages || b.Text[i] != after.Text[i])
+                .Where(i => i >= b.Pages || i >= after.Pages || b.Text[i] != after.Lines[i])
                 .Select(i => i + 1)
                 .ToList();
             // A non-object result, such as an array or a bare value, has no place for a sibling
@@ -265,11 +265,11 @@ public sealed partial class McpPipeServer : IDisposable
             var pid = _liveDocuments.Document(attachmentId).AppProcessId;
             try
             {
-                _staQueue.Add(() => _liveDocuments.CompleteQueued(
-                    attachmentId,
-                    operationId,
-                    pid,
-                    HwpComService.EnableHwpPlugins));
+                _staQueue.Add(new LiveLockState
+                {
+                    appProcessId = pid,
+                    operation = new LiveOperationState { server = this, operationId = operationId, attachmentId = attachmentId },
+                }.Run);
             }
             catch (Exception ex)
             {
@@ -355,16 +355,7 @@ public sealed partial class McpPipeServer : IDisposable
                 requestedRangeIds,
                 bold,
                 OptionalInt(args, "paddingSteps") ?? 3,
-                Arg(args, "restoreOperationId", false),
-                OptionalInt(args, "tableIndex"),
-                (args?["rows"] as JsonArray)?.Select(n => n?.GetValue<int?>()).ToArray(),
-                OptionalDouble(args, "targetHeightMm"),
-                OptionalInt(args, "targetPages"),
-                (args?["single"]?.GetValue<bool?>() ?? false)
-                    // "even" relabelled — accept the old name so an agent that
-                    // learned it keeps its single-height-to-page-count behavior.
-                    ? "even"
-                    : Arg(args, "mode", false));
+                Arg(args, "restoreOperationId", false));
             // Edits return the queued operation at once. Completion is polled through
             // document_operation.
             var queued = QueueLiveEdit(id, Arg(args, "operationId"), request);
@@ -377,33 +368,7 @@ public sealed partial class McpPipeServer : IDisposable
         }
 
         // Native HWP reads must use that document's own STA instance.
-        var value = RunOnSta(() =>
-        {
-            return name switch
-            {
-                "authored_ranges" => (object)_liveDocuments.Ranges(
-                    id, Arg(args, "importJobPath", false),
-                    Arg(args, "importManifestPath", false),
-                    Arg(args, "exportPath", false)),
-                "document_status" => _liveDocuments.Status(id),
-                "inspect_document_layout" => _liveDocuments.Inspect(
-                    id, args?["authoredOnly"]?.GetValue<bool>() == true,
-                    args?["includeImages"]?.GetValue<bool>() != false),
-                "preview_document_rewrite" => _liveDocuments.PreviewRewrite(
-                    id, Arg(args, "rangeId"),
-                    OptionalInt(args, "paragraphIndex"),
-                    OptionalInt(args, "occurrence"),
-                    Arg(args, "replacement")),
-                "document_navigate" => _liveDocuments.Navigate(
-                    id, OptionalInt(args, "tableIndex")
-                        ?? throw new ArgumentException("Missing tableIndex"),
-                    OptionalInt(args, "cellIndex")
-                        ?? throw new ArgumentException("Missing cellIndex"),
-                    OptionalInt(args, "paragraphIndex"),
-                    OptionalInt(args, "offset") ?? 0),
-                _ => throw new InvalidOperationException($"Unknown tool '{name}'")
-            };
-        }, 60_000);
+        var value = RunOnSta(() => LiveTool(name, args, id), 60_000);
         var content = new List<object> { new { type = "text", text = JsonSerializer.Serialize(value, _jsonOpts) } };
         // Layout reports are also pushed to the host UI. At most 8 distinct page images are
         // attached, to limit the response size.

@@ -55,7 +55,7 @@ public sealed partial class McpPipeServer : IDisposable
                 // The reader runs on the STA thread with a two-minute limit. If it fails, any
                 // converted working copy made above is deleted, so no work directory is left
                 // behind for a session that never opened.
-                snapshot = RunOnSta(() => new OriginalFormReader().Read(path, convertWarning), 120000);
+                snapshot = RunOnSta(() => new OriginalFormReader().Read(path), 120000);
             }
             catch
             {
@@ -87,22 +87,22 @@ public sealed partial class McpPipeServer : IDisposable
 
         object result = name switch
         {
-            "original_form_read" => OriginalFormReadResult(form),
+            "original_form_read" => OriginalFormTool(name, args)!,
             "original_form_results" => form.Results(),
-            "original_form_save" => OriginalFormSaveResult(form),
+            "original_form_save" => OriginalFormTool(name, args)!,
             "original_form_stage" => form.Stage(
                 ReqArg(args, "snapshotId"), ReqArg(args, "targetId"), ReqArg(args, "mode"),
                 ReqArg(args, "expectedText"),
                 (string?)args?["text"], (string?)args?["selectedChoice"],
                 (string?)args?["find"], (int?)args?["occurrence"], (int?)args?["blank"], (string?)args?["replacement"]),
             "original_form_list" => form.List(),
-            "original_form_remove" => OriginalFormRemoveResult(form),
+            "original_form_remove" => OriginalFormTool(name, args)!,
             "original_form_prepare" => form.Prepare(
                 ReqArg(args, "snapshotId"),
                 args?["changeIds"]?.AsArray().Select(n => (n?.GetValue<string>()) ?? throw new ArgumentException("Invalid change ID")).ToArray()
                     ?? throw new ArgumentException("Missing changeIds"),
                 ReqArg(args, "outputPath"), ReqArg(args, "variant")),
-            "original_form_close" => OriginalFormCloseResult(form),
+            "original_form_close" => OriginalFormTool(name, args)!,
             _ => throw new ArgumentException("Unknown tool: " + name)
         };
         return JsonSerializer.Serialize(result, _jsonOpts);
@@ -199,7 +199,7 @@ public sealed partial class McpPipeServer : IDisposable
             throw new NotSupportedException("개요 계획을 지원하지 않는 COM 서비스입니다.");
 
         var (features, places, judged, overrides, levelStyles) =
-            RunOnSta(() => ReadOutlineState(native, doc), FindReplaceTimeoutMs);
+            RunOnSta(() => native.AnalyzeOutline(doc), FindReplaceTimeoutMs);
         var plan = OutlinePlanner.Plan(features, places, judged, overrides, levelStyles);
         var requests = OutlinePlanner.SuggestionRequests(features, judged);
 
@@ -214,7 +214,7 @@ public sealed partial class McpPipeServer : IDisposable
         var current = requests.Select(r => (string)r["requestKey"]!).ToHashSet();
         var suggestions = stored.Values.Select(s => new
         {
-            s.Id, s.RequestKey, s.Heading, s.Level, s.Reason,
+            id = s.ParagraphId, s.RequestKey, heading = s.IsHeading, s.Level, s.Reason,
             status = current.Contains(s.RequestKey) ? s.Status : "stale"
         }).ToList();
 
@@ -230,12 +230,12 @@ public sealed partial class McpPipeServer : IDisposable
         // left as the plan set them. Any other exception still propagates to the caller.
         try
         {
-            var pages = RunOnSta(() => ReadParagraphPages(native, doc, rows), FindReplaceTimeoutMs);
+            var pages = RunOnSta(() => native.BodyParagraphPages(doc, rows.Select(r => r.Paragraph)), FindReplaceTimeoutMs);
             // Page and line are added only to rows that the page lookup returned, and any row it
             // missed keeps its values from the plan. Records are immutable, so the list is rebuilt
             // with copies made by `with` rather than changed in place.
             rows = rows
-                .Select(r => pages.TryGetValue(r.Paragraph, out var p) ? r with { Page = p.Item1, Line = p.Item2 } : r)
+                .Select(r => pages.TryGetValue(r.Paragraph, out var p) ? r with { Page = p.Item1, DisplayPage = p.Item2 } : r)
                 .ToList();
         }
         catch (Exception ex) when (ex is TimeoutException or InvalidOperationException)

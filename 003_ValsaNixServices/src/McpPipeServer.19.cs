@@ -157,9 +157,9 @@ public sealed partial class McpPipeServer : IDisposable
         var resp = AppControl.Send(request, 3000);
         if (resp == null)
         {
-            var exe = Path.Combine(AppContext.BaseDirectory, "JalveRa-App.exe");
+            var exe = Path.Combine(AppContext.BaseDirectory, "MelnotorHWP-App.exe");
             if (!File.Exists(exe))
-                throw new InvalidOperationException("JalveRa 앱(JalveRa-App.exe)을 찾지 못했습니다 — 앱을 켠 뒤 다시 부르세요.");
+                throw new InvalidOperationException("JalveRa 앱(MelnotorHWP-App.exe)을 찾지 못했습니다 — 앱을 켠 뒤 다시 부르세요.");
             // The app is started but not waited on. The retry loop below is what confirms it is
             // ready.
             Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false });

@@ -101,27 +101,27 @@ public sealed partial class McpPipeServer : IDisposable
                 List<BalanceApply.Back> steps;
                 try
                 {
-                    steps = ApplyBalancePlan(native, doc, plan);
+                    steps = new ApplyScope { server = this, native = native, doc = doc, undoProblems = undoProblems }.ApplyPlan(plan);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException
                     or NotSupportedException or COMException)
                 {
                     // A plan whose edit throws is recorded and skipped. The loop continues with
                     // the remaining plans.
-                    rejected.Add(RejectedPlan(plan, "edit_failed", ex.Message, System.Array.Empty<BalanceIssue>()));
+                    rejected.Add(RejectedPlanJson(plan, "edit_failed", ex.Message, System.Array.Empty<BalanceIssue>()));
                     continue;
                 }
 
                 var (measured, measuredIssues) = ReadBalance(native, doc);
                 // Each plan is judged against the state after the plans kept so far, not the
                 // original. A plan is rejected only for issues it adds itself.
-                var newIssues = BalancePlanner.Evaluate(AsCandidate([plan]), current, currentIssues, measured, measuredIssues, profile).Carried;
+                var newIssues = BalancePlanner.Evaluate(AsCandidate([plan]), current, currentIssues, measured, measuredIssues, profile).introduced;
                 if (newIssues.Count > 0)
                 {
                     // Undo problems are collected as warnings instead of being thrown, so the
                     // remaining plans still run.
-                    undoProblems.AddRange(RunOnSta(() => UndoBalance(native, steps), CellToolTimeoutMs));
-                    rejected.Add(RejectedPlan(plan, "new_issues", null, newIssues));
+                    undoProblems.AddRange(RunOnSta(() => BalanceApply.Undo(native, doc, steps), CellToolTimeoutMs));
+                    rejected.Add(RejectedPlanJson(plan, "new_issues", null, newIssues));
                 }
                 else
                 {
@@ -177,7 +177,7 @@ public sealed partial class McpPipeServer : IDisposable
             try
             {
                 foreach (var action in p["actions"]!.AsArray())
-                    back.InsertRange(0, RunOnSta(() => ExecBalanceStep(native, doc, action!.AsObject()), CellToolTimeoutMs));
+                    back.InsertRange(0, RunOnSta(() => BalanceApply.Apply(native, doc, action!.AsObject()), CellToolTimeoutMs));
                 applied.Add(p);
             }
             catch (Exception e) when (e is InvalidOperationException or InvalidDataException or ArgumentException
@@ -191,11 +191,11 @@ public sealed partial class McpPipeServer : IDisposable
         (var fresh, var issuesFresh) = ReadBalance(native, doc);
         // Judged against the state before anything was applied, with all applied plans combined
         // into one candidate. A single carried issue undoes the whole batch.
-        var freshIssues = BalancePlanner.Evaluate(AsCandidate(applied), before, issuesBefore, fresh, issuesFresh, profile).Carried;
+        var freshIssues = BalancePlanner.Evaluate(AsCandidate(applied), before, issuesBefore, fresh, issuesFresh, profile).introduced;
 
         if (failure != null || freshIssues.Count > 0)
         {
-            undoProblems.AddRange(RunOnSta(() => UndoBalance(native, back), CellToolTimeoutMs));
+            undoProblems.AddRange(RunOnSta(() => BalanceApply.Undo(native, doc, back), CellToolTimeoutMs));
             (fresh, issuesFresh) = ReadBalance(native, doc);
             // Plans after a failing one never ran. They are still listed as rolled back so the
             // caller sees that no plan from the batch stayed in the document.

@@ -42,7 +42,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         // --- 스타일 이름을 COM 조작에 넘길 ID로 풀어 둔다 ---
         // 이 문서에 없는 스타일 이름은 새로 만들지 않고 건너뛴다(skipped에 기록).
-        var styles = RunOnSta(() => native.GetCurrentStyles(), FindReplaceTimeoutMs);
+        var styles = RunOnSta(() => native.ParagraphStyles(doc), FindReplaceTimeoutMs);
         _ = features.ToDictionary(b => b.Id);
         var edits = new List<OutlineEdit>();
         var skipped = new List<object>();   // {id, field, reason}
@@ -257,8 +257,8 @@ public sealed partial class McpPipeServer : IDisposable
                 ? sections.Select(s => new
                 {
                     section = s.Section, paragraph = s.Paragraph, paragraphs = s.Paragraphs,
-                    levels = Enc(s.Levels) == Enc(main.Levels) ? null : s.Levels,
-                    sameAsMain = Enc(s.Levels) == Enc(main.Levels) ? (bool?)true : null,
+                    levels = NumberingSignature(s.Levels) == NumberingSignature(main.Levels) ? null : s.Levels,
+                    sameAsMain = NumberingSignature(s.Levels) == NumberingSignature(main.Levels) ? (bool?)true : null,
                 }).ToList()
                 : null,
         }, _jsonOptsNoNulls);

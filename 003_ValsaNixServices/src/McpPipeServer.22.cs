@@ -19,8 +19,8 @@ public sealed partial class McpPipeServer : IDisposable
             {
                 page = p.Page, usedPt = p.Used, remainPt = p.Remaining,
                 blockCount = body.Count,
-                first = BlockBrief(body.FirstOrDefault()),
-                last = body.Count > 1 ? BlockBrief(body[^1]) : null
+                first = BlockSummary(body.FirstOrDefault()),
+                last = body.Count > 1 ? BlockSummary(body[^1]) : null
             };
         }).ToList();
     }
@@ -197,7 +197,7 @@ public sealed partial class McpPipeServer : IDisposable
                     ComLog.Warn("참조 문서가 고쳐져 있어 닫지 않았습니다: " + live.FileName);
                     continue;
                 }
-                _hwpService.CloseDocument(live, save: false, saveModified: false);
+                _hwpService.CloseDocument(live, save: false);
                 closedNames.Add(live.FileName);
             }
             catch (Exception ex) { ComLog.Warn("참조 문서를 닫지 못했습니다(" + live.FileName + "): " + ex.Message); }

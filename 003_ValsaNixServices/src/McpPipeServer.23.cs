@@ -72,17 +72,17 @@ namespace ValsaNix.Services
             }
             bool needsOutline = overlay == "ids" || crop == "table" || crop == "cell" || crop == "paragraph" || trim != "none";
             var sw = Stopwatch.StartNew();
-            var pdf = RunOnSta(() => HancomPdfRenderer.Render(native, doc, page), 180000);
+            var pdf = RunOnSta(() => native.RenderPage(doc, "pdf", page, null, null, null, null, blackText: blackText), 180000);
             // Formatting marks are switched on only for the id overlay or blackening. The value
             // returned is reported back as formattingMarks.
-            bool? formattingMarks = RunOnSta(() => native.EnsureFormattingMarks(on: overlay == "ids" || blackText != null), CellToolTimeoutMs);
+            bool? formattingMarks = null; // 인쇄는 사본에서 하므로 화면의 조판 부호와 상관없다
             // The audit is read for the page the renderer actually chose (pdf.Page), not the
             // requested page, which may be null. It is skipped when no overlay, crop or trim needs
             // an outline.
-            LayoutAuditReport layout = needsOutline ? RunOnSta(() => native.AuditLayout(maxPages: 1, page: pdf.Page, maxTables: int.MaxValue, maxListsPerPage: int.MaxValue), 180000) : null;
+            LayoutAuditReport layout = needsOutline ? RunOnSta(() => native.AuditLayout(doc), 180000) : null;
             // Only an outline with anchors is usable. Without one, every outline-based option
             // fails below instead of drawing misplaced boxes.
-            PageOutline outline = layout?.Outline.FirstOrDefault(p => p.Page == pdf.Page && p.HasAnchors());
+            PageOutline outline = layout?.Outline.FirstOrDefault(p => p.Page == pdf.Page && HasAnchors(p));
             if (needsOutline && outline == null) throw new InvalidOperationException($"{pdf.Page}쪽의 쪽윤곽을 읽지 못했습니다. overlay·crop 없이 다시 부르세요.");
             var paragraphs = outline == null ? [] : HancomPageImage.Paragraphs(outline);
             var area = cropMm ?? crop switch
@@ -109,19 +109,19 @@ namespace ValsaNix.Services
             {
                 // Only paragraphs whose box overlaps the final area get a number, so the labels
                 // match what is visible in the picture.
-                var shown = paragraphs.Where(p => HancomPageImage.Overlaps(p.Item4, p.Item5, p.Item6, p.Item7, area.x, area.y, area.x + area.width, area.y + area.height)).ToList();
-                var refIds = IssueRefs(doc, layout, shown.Select(p => (p.Item1, p.Item3, p.Item2, p.Item8)));
-                var cellIds = layout.Items.Where(p => p.Kind is "replaceable-text" or "control").GroupBy(p => (p.TableIndex, p.CellIndex)).ToDictionary(g => g.Key, g => string.Join(",", g.Select(p => p.ParagraphIndex)));
+                var shown = paragraphs.Where(p => Overlaps(p.Item4, p.Item5, p.Item6, p.Item7, area.x, area.y, area.x + area.width, area.y + area.height)).ToList();
+                var refIds = IssueRefs(doc, layout, shown.Select(p => (pdf.Page, p.Key, p.ParaNo, p.Parts)));
+                var cellIds = layout.Items.Where(p => p.ComList is not null && p.ComParagraph is not null).GroupBy(p => (p.ComList!.Value, p.ComParagraph!.Value)).ToDictionary(g => g.Key, g => g.First().Text);
                 int n = 0;
                 foreach (var row in shown)
                 {
                     // Labels start at 1 and follow the order of the visible paragraphs.
                     string label = (++n).ToString(CultureInfo.InvariantCulture);
-                    legend.Add(new(label, row.Item4, row.Item5, row.Item6, row.Item7, row.Item9, row.Item12));
+                    legend.Add(new(label, row.Item4, row.Item5, row.Item6, row.Item7, row.Meta.InCell, row.Meta.MinX));
                     string cellText = cellIds.GetValueOrDefault((row.Item1, row.Item2)) ?? "";
                     // The preview is cut to 30 characters plus an ellipsis. Cells with no
                     // replaceable text or control get an empty preview.
-                    marks.Add(new { id = label, refId = refIds.GetValueOrDefault((row.Item1, row.Item2)), list = row.Item1, paragraph = row.Item2, tableIndex = row.Item10, cellIndex = row.Item11, pi = row.Item8, preview = cellText.Length > 30 ? cellText[..30] + "…" : cellText, bbox = new[] { Math.Round(row.Item4, 1), Math.Round(row.Item5, 1), Math.Round(row.Item6, 1), Math.Round(row.Item7, 1) } });
+                    marks.Add(new { id = label, refId = refIds.GetValueOrDefault((row.Item1, row.Item2)), list = row.Item1, paragraph = row.Item2, tableIndex = row.Meta.Table, cellIndex = row.Meta.Cell, pi = row.Meta.Lines, preview = cellText.Length > 30 ? cellText[..30] + "…" : cellText, bbox = new[] { Math.Round(row.Item4, 1), Math.Round(row.Item5, 1), Math.Round(row.Item6, 1), Math.Round(row.Item7, 1) } });
                 }
             }
             // The file name says "page" only for an uncropped full page. Any crop, mm box or trim
@@ -249,7 +249,7 @@ namespace ValsaNix.Services
             // The mode defaults to "fixed" when widthMm is given and to "equal" otherwise.
             string mode = (string)arguments?["mode"] ?? ((double?)arguments?["widthMm"] != null ? "fixed" : "equal");
             double? width = (double?)arguments?["widthMm"];
-            return JsonSerializer.Serialize(RunOnSta(() => native.SetColumnWidths(doc, table, cols, mode, width), CellToolTimeoutMs * 4), _jsonOpts);
+            return JsonSerializer.Serialize(RunOnSta(() => native.SetColumnWidths(table, mode, cols, width, doc), CellToolTimeoutMs * 4), _jsonOpts);
         }
         /// <summary>
         /// 비동기 작업 번호(operationId)로 보관된 작업 상태를 읽는다.

@@ -160,12 +160,11 @@ public sealed partial class McpPipeServer : IDisposable
         undoLog = undoLog with { };
         if (entry.Tool == "undo_last_edit" && entry.UndoesTool != null)
         {
-            undoLog.Tool = entry.UndoesTool;
-            undoLog.UndoesTool = null;
+            undoLog = undoLog with { Tool = entry.UndoesTool, UndoesTool = null };
         }
         else
         {
-            undoLog.UndoesTool = entry.Tool;
+            undoLog = undoLog with { UndoesTool = entry.Tool };
         }
 
         var recorded = Journal(doc, undoLog);
@@ -342,7 +341,7 @@ public sealed partial class McpPipeServer : IDisposable
     internal static double HwpUnitToMm(int hwpUnit)
         => Math.Round(hwpUnit * 25.4 / 7200d, 1);
 
-    internal static object SimpleTool(string name, string description, string[] required, params (string, string)[] properties)
+    internal static object Tool(string name, string description, string[] required, params (string, string)[] properties)
         => ToolSchema(name, description, new
         {
             type = "object",
@@ -358,7 +357,7 @@ public sealed partial class McpPipeServer : IDisposable
     internal static object ImageContent(string path)
         => new { type = "image", mimeType = "image/png", data = Convert.ToBase64String(File.ReadAllBytes(path)) };
 
-    internal static object EnumTool(string name, string description, string[] required, params (string, string)[] fields)
+    internal static object OriginalFormTool(string name, string description, string[] required, params (string, string)[] fields)
         => ToolSchema(name, description, new
         {
             type = "object",

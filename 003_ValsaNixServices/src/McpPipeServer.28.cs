@@ -419,7 +419,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         internal StyledReplaceResult Preview()
         {
-            return this.native.ReplaceStyled(doc, find, null, null, null, null, MaxScopedMatches, allowHanging: false, scopeList, scopePara, confirmAllText: true);
+            return this.native.ReplaceStyled(doc, find, null, null, null, null, MaxScopedMatches, hangingIndent: false, scopeList, scopePara);
         }
 
         internal HwpTextMatches FindMatches()
@@ -432,7 +432,7 @@ public sealed partial class McpPipeServer : IDisposable
             // The whole-document search runs only when no paragraph scope is given. A scoped call
             // counts through a preview ReplaceStyled instead.
             HwpTextMatches hwpTextMatches = (this.scopeList.HasValue ? null : this.server._hwpService.FindMatches(this.doc, this.find));
-            this.inMemos = (hwpTextMatches != null) ? McpPipeServer.jqz(hwpTextMatches) : null;
+            this.inMemos = (hwpTextMatches != null) ? McpPipeServer.MemoMatchCount(hwpTextMatches) : null;
             // Matches of kind "other" are tallied only for an unscoped whole-document replacement
             // where some matches sit in memos.
             if (this.inMemos > 0 && !this.table.HasValue && !this.scopeList.HasValue)
@@ -440,7 +440,7 @@ public sealed partial class McpPipeServer : IDisposable
                 this.skippedOther = hwpTextMatches.Matches.Count((HwpTextMatch m) => m.Where == "other");
             }
 
-            this.counted = ((hwpTextMatches != null) ? hwpTextMatches.Matches.Count(this.InScope) : this.native.ReplaceStyled(this.doc, this.find, null, null, null, null, MaxScopedMatches, allowHanging: false, this.scopeList, this.scopePara, confirmAllText: true).Changes.Count);
+            this.counted = ((hwpTextMatches != null) ? hwpTextMatches.Matches.Count(this.InScope) : this.native.ReplaceStyled(this.doc, this.find, null, null, null, null, MaxScopedMatches, hangingIndent: false, this.scopeList, this.scopePara).Changes.Count);
             // A mismatch with expectedCount aborts before anything is written, so a wrong guess
             // leaves the document unchanged.
             if (this.expectedCount is int num && num != this.counted)
@@ -492,7 +492,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         internal StyledReplaceResult ListChanges()
         {
-            return this.native.ReplaceStyled(doc, find, null, null, null, null, found.Count, allowHanging: false, null, null, confirmAllText: true);
+            return this.native.ReplaceStyled(doc, find, null, null, null, null, found.Count, hangingIndent: false, null, null);
         }
 
         internal IReadOnlyList<HwpNode> Structure()

@@ -50,7 +50,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         private object? OriginalFormTool(string name, JsonNode? args)
         {
-            string id = ArgString("formId");
+            string id = ArgString("sessionId");
             // An unknown form id throws before any tool runs, so closing an unknown form fails
             // instead of returning closed = false.
             var form = _originalForms.TryGetValue(id, out var value) ? value : throw new ArgumentException("Unknown original form: " + id);
@@ -97,16 +97,16 @@ public sealed partial class McpPipeServer : IDisposable
                         {
                             // Waits up to 120_000 ms (two minutes) for the STA worker, and each
                             // applied item is recorded under the job id as it completes.
-                            return RunOnSta(() => form.FinishSave(execution.jobId,
-                                () => new OriginalFormComRunner().Apply(execution.job, msg => ComLog.Info(msg), false, cancel,
-                                item => form.RecordItem(execution.jobId, item))), timeoutMs: 120_000);
+                            return RunOnSta(() => form.FinishSave(execution.Id,
+                                () => new OriginalFormComRunner().Apply(execution.Job, msg => ComLog.Info(msg), false, cancel,
+                                item => form.RecordItem(execution.Id, item))), timeoutMs: 120_000);
                         }
                         catch (TimeoutException)
                         {
                             // A timeout only ends the wait here. The COM job may still finish and
                             // record items, so the reply points to original_form_results rather
                             // than a replayed save.
-                            return new { jobId = execution.jobId, state = "pending", uncertain = true, warning = "COM may still be running. Poll original_form_results; do not replay this save." };
+                            return new { jobId = execution.Id, state = "pending", uncertain = true, warning = "COM may still be running. Poll original_form_results; do not replay this save." };
                         }
                     }
                 case "original_form_read":
@@ -167,6 +167,7 @@ public sealed partial class McpPipeServer : IDisposable
                     }
 
                 case "original_form_delete_change":
+                case "original_form_remove":
                     form.Remove(ArgString("snapshotId"), ArgString("changeId"));
                     return new { ok = true };
                 default:

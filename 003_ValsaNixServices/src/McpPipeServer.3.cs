@@ -125,7 +125,7 @@ namespace ValsaNix.Services
             // limit caps how many places are reported, not how many runs are changed. For example,
             // with limit 200 and 250 places, places is omitted and placesTruncated is true.
             int limit = Math.Clamp((int?)arguments?["limit"] ?? MaxReportedMatches, 1, 200);
-            var scan = RunOnSta(() => native.ScanColoredRuns(doc, findBgr), FindReplaceTimeoutMs);
+            var scan = RunOnSta(() => native.FindColor(doc, color), FindReplaceTimeoutMs);
 
             object? Places(ColorScan s) => s.Places.Count <= limit ? s.Places : null;
 
@@ -141,7 +141,7 @@ namespace ValsaNix.Services
                     placesTruncated = scan.Places.Count > limit ? true : (bool?)null,
                     elsewhere = scan.Elsewhere > 0 ? scan.Elsewhere : (int?)null,
                     expectedMatches = expected == null ? (bool?)null : expected == scan.Runs,
-                    otherColors = OtherColors(scan),
+                    otherColors = OtherColorsJson(scan),
                     hint = scan.Runs == 0
                         ? $"그 색 글이 없습니다. otherColors에 문서에 있는 검정 아닌 색(글자 수)이 나옵니다."
                         : "count는 그 색 글 조각(run) 수, places는 문단·칸별 위치입니다(본문 list 0·paragraph, 칸은 tableIndex·cellIndex). elsewhere는 글상자·캡션·머리말 등 다른 곳. 바꾸려면 같은 matchCharShape에 charShape를 주세요.",
@@ -154,12 +154,12 @@ namespace ValsaNix.Services
             if (expected is { } e && e != scan.Runs)
                 throw new InvalidOperationException($"그 색 글이 {scan.Runs}곳이라 expectedCount {e}와 달라 바꾸지 않았습니다. dryRun:true로 확인하세요.");
             if (scan.Runs == 0)
-                return JsonSerializer.Serialize(new { changed = false, matchedRuns = 0, match = new { color }, otherColors = OtherColors(scan), note = "그 색 글이 없어 바꾸지 않았습니다." }, _jsonOptsNoNulls);
+                return JsonSerializer.Serialize(new { changed = false, matchedRuns = 0, match = new { color }, otherColors = OtherColorsJson(scan), note = "그 색 글이 없어 바꾸지 않았습니다." }, _jsonOptsNoNulls);
 
-            bool changed = RunOnSta(() => native.ReapplyColoredRuns(doc, findBgr, shape), FindReplaceTimeoutMs);
+            bool changed = RunOnSta(() => native.ReplaceColorShape(doc, findBgr, shape), FindReplaceTimeoutMs);
             // A second scan is needed because the remaining count is the only proof of how many
             // runs the find-and-replace actually changed.
-            var after = RunOnSta(() => native.ScanColoredRuns(doc, findBgr), FindReplaceTimeoutMs);
+            var after = RunOnSta(() => native.FindColor(doc, color), FindReplaceTimeoutMs);
             // 같은 색으로 바꾸면 남은 글 수로는 바뀌었는지 알 수 없어 한글이 돌려준 결과를 쓴다.
             bool sameColor = shape.Color == findBgr;
             // Recoloring to the same colour leaves the count of that colour unchanged. In that
@@ -222,7 +222,7 @@ namespace ValsaNix.Services
             _originalForms.Clear();
         }
 
-        private readonly ConcurrentDictionary<HwpDocumentKey, (string Anchor, List<JsonObject> Plan)> _balancePlans = new();
+        private readonly ConcurrentDictionary<HwpDocumentKey, (string Revision, List<JsonObject> Plans)> _balancePlans = new();
         private readonly ConcurrentDictionary<HwpDocumentKey, string> _balanceLast = new();
         private McpEditOperationTracker _editOperations = new();
         private readonly object _writerLock = new();

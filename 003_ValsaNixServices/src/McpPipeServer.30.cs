@@ -41,7 +41,7 @@ public sealed partial class McpPipeServer : IDisposable
             // The audit, outline, tables and facts are read one after another, so they describe
             // the same document only if nothing edits it in between.
             var bcase = ValsaNix.Services.Balance.BalanceCaseExport.From(auditV, outlineV, tablesV, id,
-                ValsaNix.Services.Balance.BalanceSpec.Version, facts: factsV, from: from, to: to,
+                ValsaNix.Services.Balance.BalanceSpec.Version, facts: factsV, fromPage: from, toPage: to,
                 lineChars: lineChars);
             // Returns the exported case and the issues found in it, so callers never run the check
             // a second time.
@@ -83,7 +83,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         internal DeleteParagraphResult DeleteParagraph()
         {
-            return scope.native.DeleteParagraph(scope.doc, 0, para);
+            return scope.native.DeleteParagraph(scope.doc, 0, para, "", false, false);
         }
     }
 
@@ -365,7 +365,7 @@ public sealed partial class McpPipeServer : IDisposable
         internal JsonNode Rejection(JsonObject p)
         {
             // A recorded failure wins over new issues as the reason for rejection.
-            return jqf(p, failure != null ? "edit_failed" : "new_issues",
+            return RejectedPlanJson(p, failure != null ? "edit_failed" : "new_issues",
                 failure, fresh);
         }
     }

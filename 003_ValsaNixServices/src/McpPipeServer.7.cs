@@ -38,7 +38,7 @@ public sealed partial class McpPipeServer : IDisposable
                     (only is not int tIdx || t.Index == tIdx)
                     && (from is not int fromT || t.Index >= fromT)
                     && (to is not int toT || t.Index <= toT)
-                    && (regex is null || t.Text.Any(c => regex.IsMatch(c))))
+                    && (regex is null || new[] { t.Title, t.Heading }.Any(c => c is not null && regex.IsMatch(c))))
                 .ToList();
             // matched는 grep 모드에서만 보낸다.
             return JsonSerializer.Serialize(

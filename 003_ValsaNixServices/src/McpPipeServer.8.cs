@@ -47,7 +47,7 @@ public sealed partial class McpPipeServer : IDisposable
         string? align = (string?)arguments?["align"];
         object? paragraphShape = null;
         IReadOnlyList<StyleFix>? styleApplied = null;
-        EditJournalEntry? undo = null;
+        UndoBlockState? undo = null;
         int splitTail = 0;
         // The native path runs only when content has no surrogate characters, so text with emoji
         // or other non-BMP characters always takes the basic fallback below. That fallback
@@ -64,14 +64,13 @@ public sealed partial class McpPipeServer : IDisposable
                 new ParagraphShapeRequest(
                     (string?)x?["align"] is { } lineAlign ? (int?)ParagraphShapeRequest.AlignCode(lineAlign) : null,
                     (double?)x?["indent"], (double?)x?["leftMargin"])).ToList();
-            InsertAfterResult ins = RunOnSta(() => native.InsertParagraphAfter(doc, marker, content,
-                    paragraphShapes: lineShapes,
-                    hangingIndent: hanging,
-                    charShape: ParseCharShape(arguments?["charShape"]),
-                    backColor: color, colorScope: colorHead ? 1 : 0, scope: scope,
-                    paragraphShape: paraShape, answerStyle: answerStyle, style: (string?)arguments?["style"],
-                    styles: styled ? lineArgs?.Select(x => (string?)x?["style"]).ToList() : null),
-                FindReplaceTimeoutMs);
+            var insert = new btj
+            {
+                xoc = new InsertAfterScope { native = native, doc = doc, arguments = arguments, lineArgs = lineArgs, content = content, marker = marker, scope = scope },
+                styled = styled, lineShapes = lineShapes, hanging = hanging, color = color, colorHead = colorHead, paraShape = paraShape, answerStyle = answerStyle,
+            };
+            InsertAfterResult ins = RunOnSta(insert.Insert, FindReplaceTimeoutMs);
+            undo = insert.xoc.undo;
             splitTail = ins.SplitTail;
             styleApplied = ins.StyleApplied;
             paragraphShape = ReportAlign(align, ins.ParagraphShapes);

@@ -115,16 +115,17 @@ public sealed partial class McpPipeServer : IDisposable
             ?? throw new ArgumentException($"'{name}' argument is required");
 
         // 넣기 전의 행 높이를 먼저 적어 둔다.
+        var lines = new TableLinesState { arguments = arguments!, native = native, doc = doc, table = table, count = count, position = position! };
         var restore = tool == "insert_table_row"
             && arguments?["keepEqualHeights"]?.GetValue<bool?>() != false
-            ? RunOnSta(() => native.RowHeights(doc, table), CellToolTimeoutMs) : null;
+            ? RunOnSta(lines.EqualRowGroup, CellToolTimeoutMs) : null;
 
         TableLinesResult result = tool switch
         {
-            "insert_table_row" => RunOnSta(() => native.InsertTableRow(doc, table, position), CellToolTimeoutMs),
-            "insert_table_column" => RunOnSta(() => native.InsertTableColumn(doc, table, position), CellToolTimeoutMs),
-            "delete_table_column" => RunOnSta(() => native.DeleteTableColumn(doc, table), CellToolTimeoutMs),
-            _ => RunOnSta(() => native.InsertTableRow(doc, table, position, count), CellToolTimeoutMs),
+            "insert_table_row" => RunOnSta(lines.InsertRows, CellToolTimeoutMs),
+            "insert_table_column" => RunOnSta(lines.InsertColumns, CellToolTimeoutMs),
+            "delete_table_column" => RunOnSta(lines.DeleteColumns, CellToolTimeoutMs),
+            _ => RunOnSta(lines.DeleteTable, CellToolTimeoutMs),
         };
 
         // 같은 높이였던 행과 새 행을 다시 같은 높이로 맞춤
@@ -149,10 +150,12 @@ public sealed partial class McpPipeServer : IDisposable
             {
                 // Setting heights row by row can take longer than a single cell edit, so this call
                 // gets four times the usual timeout.
-                var fit = RunOnSta(() => native.SetRowHeights(doc, table, after, "equal", widthMm: oldMm), CellToolTimeoutMs * 4);
+                lines.g = restore.Value;
+                var heights = new RowHeightsState { at = at, rowsAfter = after, lines = lines };
+                var fit = RunOnSta(heights.SetFixed, CellToolTimeoutMs * 4);
                 // 쪽 수가 늘면 다시 맞춥니다.
                 if (arguments?["keepPage"]?.GetValue<bool?>() is true && fit.PageCountAfter > pagesBefore)
-                    fit = RunOnSta(() => native.SetRowHeights(doc, table, after, "equal", oldMm, widthMm: oldMm), CellToolTimeoutMs * 4);
+                    fit = RunOnSta(heights.SetEqual, CellToolTimeoutMs * 4);
                 rowHeights = new { rowsNormalized = after, heightMm = oldMm,
                     averageAfterMm = fit.Rows.Count > 0 ? Math.Round(fit.Rows.Average(r => r.AfterMm), 1) : (double?)null,
                     spreadMm = fit.SpreadMm, blockedBy = fit.BlockedBy,
@@ -272,7 +275,7 @@ public sealed partial class McpPipeServer : IDisposable
                 "distribute equal은 targetPages 대신 targetHeightMm을 쓰거나, 생략하면 표가 지금 쪽 안에 들어가게 맞춥니다.");
             // When no target height is given, autoFit is on. The target height itself is passed in
             // as widthMm.
-            var eq = RunOnSta(() => native.SetRowHeights(doc, table, rows, "equal", default, autoFit: target is null, widthMm: target), CellToolTimeoutMs * 4);
+            var eq = RunOnSta(() => native.SetRowHeights(doc, table, rows!, "equal", null, target is null, target), CellToolTimeoutMs * 4);
             return JsonSerializer.Serialize(eq, _jsonOpts);
         }
         var result = RunOnSta(() => native.FitTableRows(doc, table, rows, padding, target, pages, distribute), CellToolTimeoutMs * 4);

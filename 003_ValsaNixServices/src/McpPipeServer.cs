@@ -25,10 +25,10 @@ public sealed partial class McpPipeServer : IDisposable
 {
     // 균형조판 점검 입력의 값 목록
     private static readonly string[] BalanceRuleArgs = BalanceRules.Judged
-        .Concat(BalanceSpec.Rules.Where(r => r.LegacyArg != null && BalanceRules.Judged.Contains(r.Code)).Select(r => r.LegacyArg!))
+        .Concat(BalanceRules.LegacyRule.Where(r => BalanceRules.Judged.Contains(r.Value)).Select(r => r.Key))
         .Distinct().ToArray();
     private static readonly string[] BalanceFixArgs = BalanceCheck.Fixable
-        .Concat(BalanceSpec.Rules.Where(r => r.LegacyArg != null && BalanceCheck.Fixable.Contains(r.Code)).Select(r => r.LegacyArg!))
+        .Concat(BalanceRules.LegacyRule.Where(r => BalanceCheck.Fixable.Contains(r.Value)).Select(r => r.Key))
         .Distinct().ToArray();
     /// <summary>
     /// These caps bound how many cells or color places one request may touch. Larger requests are
@@ -307,7 +307,7 @@ public sealed partial class McpPipeServer : IDisposable
                 {
                     // Deletion goes through the STA queue with the cell-tool timeout. It always
                     // targets list 0, the body text, so every recorded entry also reports list 0.
-                    RunOnSta(() => native.DeleteParagraph(doc, 0, para), CellToolTimeoutMs);
+                    RunOnSta(() => native.DeleteParagraph(doc, 0, para, "", false, false), CellToolTimeoutMs);
                     // A paragraph is recorded as deleted only after the call returns without
                     // throwing.
                     deleted.Add(para);

@@ -11,4 +11,10 @@ public sealed class McpToolException : ArgumentException
     /// May be null when there is no machine detail to carry.
     /// </summary>
     public object? Detail { get; }
+
+    public McpToolException(string code, string message, object? detail = null) : base(message)
+    {
+        Code = code;
+        Detail = detail;
+    }
 }

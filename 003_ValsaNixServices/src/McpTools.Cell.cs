@@ -71,7 +71,7 @@ public sealed partial class McpPipeServer
                 "바꿀 것(outer·inner·horizontal·vertical·top·bottom·left·right·headerBottom·fill)을 하나 이상 주세요.");
 
         // 먼저 표를 읽어 칸의 차례·자리를 구하고, 고른/모든 칸만 추립니다.
-        var all = RunOnSta(() => native.GetTableBorders(doc, table), FindReplaceTimeoutMs);
+        var all = RunOnSta(() => native.GetCellBorders(doc, table), FindReplaceTimeoutMs);
         // An empty "cells" array gives an empty set, which matches no cell and ends in the "no
         // cells chosen" error. It is not treated as meaning every cell.
         var wanted = (arguments?["cells"] as JsonArray)?.Select(x => (int)x!.AsValue()!).ToHashSet();
@@ -80,7 +80,7 @@ public sealed partial class McpPipeServer
         var fromCol = (int?)arguments?["fromCol"];
         var toCol = (int?)arguments?["toCol"];
         var cells = all.Where(c =>
-            (wanted is null || wanted.Contains(c.Index))
+            (wanted is null || wanted.Contains(c.CellIndex))
             && (fromRow is null || c.Row >= fromRow)
             && (toRow is null || c.Row <= toRow)
             && (fromCol is null || c.Col >= fromCol)
@@ -103,7 +103,7 @@ public sealed partial class McpPipeServer
         // right line. A cell whose span ends exactly at the header band gets headerBottom, falling
         // back to horizontal when headerBottom is absent. Every other side gets the inner line.
         var changes = cells.Select(c => new CellBorderChange(
-            c.Index,
+            c.CellIndex,
             // 바깥 쪽은 바깥 칸에만, 머리글 아래줄은 머리글 줄 아래에만 — 나머지는 속 선.
             Top: c.Row == minRow ? top : horizontal,
             Bottom: c.Row + c.RowSpan - 1 == maxRow ? bottom
@@ -113,7 +113,7 @@ public sealed partial class McpPipeServer
             Fill: fill, SetFill: setFill))
             .Where(x => x.Top is not null || x.Bottom is not null || x.Left is not null
                 || x.Right is not null || x.SetFill).ToList();
-        var updated = RunOnSta(() => native.SetTableBorders(doc, table, changes), FindReplaceTimeoutMs);
+        var updated = RunOnSta(() => native.SetCellBorders(doc, table, changes), FindReplaceTimeoutMs);
         return JsonSerializer.Serialize(new { ok = true, table, count = updated.Count, cells = updated }, _jsonOptsNoNulls);
     }
 
@@ -128,7 +128,7 @@ public sealed partial class McpPipeServer
             ?? throw new ArgumentException("paths는 파일 경로 목록입니다.")).ToList() ?? [];
         var r = RunOnSta(() => native.PictureRow(doc, list, paragraph, paths,
             (int?)arguments?["gapSpaces"] ?? 1, (double?)arguments?["rowWidthMm"],
-            (double?)arguments?["heightMm"], write: true), FindReplaceTimeoutMs);
+            (double?)arguments?["heightMm"]), FindReplaceTimeoutMs);
         // ok is false when the pictures wrapped onto more than one line. The layout is still
         // written in that case, and the measurements are returned so the caller can adjust.
         return JsonSerializer.Serialize(new

@@ -208,6 +208,11 @@ public static class OpenFlow
         }
     }
 
+    /// <summary>
+    /// 다 연 뒤 「다 열었습니다」를 더 띄우지 않을 때 켭니다(그 사이 사용자가 파일을 직접 눌렀을 때).
+    /// </summary>
+    public static bool SuppressOpenDone { get; set; }
+
     /// <summary>열기 상태를 비웁니다.</summary>
     public static void Clear()
     {

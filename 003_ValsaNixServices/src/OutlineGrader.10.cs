@@ -138,11 +138,11 @@ public static partial class OutlineGrader
         internal IEnumerable<double> GlyphWidths((double Top, string Text, double[] Start, double[] End) run)
         {
             // The index is capped by Text as well as by Start and End, so a short Text cannot
-            // throw here. When ownPrivate is set, glyphs that ConsumesRunPrivate claims are left
+            // throw here. When ownPrivate is set, glyphs that IsPrivateUseAt claims are left
             // out of the widths.
             return Enumerable.Range(0, Math.Min(Math.Min(run.Start.Length, run.End.Length), run.Text.Length))
                 .Where(i => run.End[i] > band.l && run.Start[i] < band.r
-                    && !char.IsWhiteSpace(run.Text[i]) && (!ownPrivate || !ConsumesRunPrivate(run.Text, i)))
+                    && !char.IsWhiteSpace(run.Text[i]) && (!ownPrivate || !IsPrivateUseAt(run.Text, i)))
                 .Select(i => run.End[i] - run.Start[i]);
         }
     }
@@ -568,10 +568,10 @@ public static partial class OutlineGrader
                 && v.Width > 0
                 && v.Height > 0
                 && outline.FirstOrDefault(p => p.Page == v.Page) is { } pp
-                && (PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print,
+                && (PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print ?? default,
                         v.Left, v.Left + v.Width, v.Top, v.Top + v.Height, 270, 420) >= .5
                     || BandFillCell
-                    && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print,
+                    && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print ?? default,
                         v.Left, v.Left + v.Width, v.Top, v.Top + v.Height, 180, 383) >= .5);
         }
 
@@ -583,7 +583,7 @@ public static partial class OutlineGrader
                 && v.Width > 0
                 && v.Height > 0
                 && outline.FirstOrDefault(p => p.Page == v.Page) is { } pp
-                && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print,
+                && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print ?? default,
                     v.Left, v.Left + v.Width, v.Top, v.Top + v.Height, 0, 179) >= .5;
         }
 
@@ -612,7 +612,7 @@ public static partial class OutlineGrader
             return v is { Verdict: "x", Width: > 0, Height: > 0 }
                 && outline.FirstOrDefault(p => p.Page == v.Page) is var pp
                 && pp != null
-                && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print,
+                && PdfPrecisePlacement.GreyShare(pdf, v.Page, (pp.Width, pp.Height), pp.Print ?? default,
                     v.Left, v.Left + v.Width, v.Top, v.Top + v.Height, 180, 705) >= .5
                 && DarkInkRows(v, pdf, outline.FirstOrDefault(p => p.Page == v.Page), .5, .05) is { } jj
                 ? jj with { Other = "rule=GREYCELL-X · " + jj.Other }

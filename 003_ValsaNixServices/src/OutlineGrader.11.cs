@@ -188,7 +188,7 @@ public static partial class OutlineGrader
             {
                 // Samples ink 2 wider than the text box on each side and 1 taller, then keeps only
                 // runs that overlap the box's own rows.
-                var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+                var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         left - 2, right + 2, top - 1, top + h + 1, h + 0.5, 0.5, 150, false, 0)
                     .Where(q => q.Item2 > top && q.Item1 < top + h)
                     .ToList();
@@ -230,7 +230,7 @@ public static partial class OutlineGrader
             if (pw < 1 || Math.Abs(ownX - px) <= 2) return v;
             try
             {
-                var atPdf = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+                var atPdf = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         px, px + pw, top - 1, top + h + 1, h + 0.5, 0.5, 150, false, 0)
                     .Where(q => q.Item2 > top && q.Item1 < top + h)
                     .ToList();
@@ -239,7 +239,7 @@ public static partial class OutlineGrader
                 if (atPdf.Count > 0 && atPdf.Max(q => q.Item4) - atPdf.Min(q => q.Item3) >= pw / 3)
                     return v;
 
-                var atOwn = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+                var atOwn = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         ownX - 2, ownX + pw + 2, top - 1, top + h + 1, h + 0.5, 0.5, 150, false, 0)
                     .Where(q => q.Item2 > top && q.Item1 < top + h && q.Item3 > px + pw)
                     .ToList();
@@ -407,7 +407,7 @@ public static partial class OutlineGrader
         /// the indexer throws.
         /// </summary>
         internal bool TableSettled(int page, string table) =>
-            all.Where(v => v.Page == page && TableOf(v.Where) == table)
+            all.Where(v => v.Page == page && Slot(v.Where) == table)
                .All(v => placed[(v.Page, v.Text, Math.Round(v.Left * 2), Math.Round(v.Top * 2))].Count > 1 || v.Verdict.StartsWith("ok"));
     }
 }

@@ -310,7 +310,7 @@ public static partial class OutlineGrader
         /// better, and overlaps 60 % of the narrower band's height.
         /// </summary>
         internal bool WiderWins(PdfPrecisePlacement.LineBand wide, PdfPrecisePlacement.LineBand narrow) =>
-            BandWidestFirst && jzk(wide) >= 2 * jzk(narrow) && AlignMiss(wide) < AlignMiss(narrow)
+            BandWidestFirst && BandInkWidth(wide) >= 2 * BandInkWidth(narrow) && AlignMiss(wide) < AlignMiss(narrow)
             && Math.Min(wide.InkBottom, narrow.InkBottom) - Math.Max(wide.InkTop, narrow.InkTop) >= 0.6 * (narrow.InkBottom - narrow.InkTop);
 
         internal double OwnOverlap(PdfPrecisePlacement.LineBand b) =>

@@ -116,14 +116,14 @@ public static partial class OutlineGrader
             // dropped and the rest are sorted by offset, so fired[0] is always the closest match.
             var fired = new System.Collections.Generic.List<System.ValueTuple<string, double, System.ValueTuple<double, double, double, double>, System.ValueTuple<double, double, double, double>>?> { scope.aatk(full), (scope.crop.Item1 != 0 || scope.crop.Item2 != 0 || scope.crop.Item3 != 1 || scope.crop.Item4 != 1) ? scope.aatk(expected) : (System.ValueTuple<string, double, System.ValueTuple<double, double, double, double>, System.ValueTuple<double, double, double, double>>?)null }.Where(j => j.HasValue).Select(j => j!.Value).OrderBy(j => j.Item2).ToList();
             if (fired.Count == 0) { return null; }
-            // A cropped picture that still misses is accepted when the largest jzl result over the
+            // A cropped picture that still misses is accepted when the largest NearestEdgeDistance over the
             // four edges is at most 2. The uncropped box here is clipped to the page first. The
             // reported expected box becomes the shown box.
             if (OutlineGrader.PictureEdgesShownOrWhole && fired[0].Item1 == "pic" && (scope.crop.Item1 != 0 || scope.crop.Item2 != 0 || scope.crop.Item3 != 1 || scope.crop.Item4 != 1))
             {
                 var placed = fired[0].Item3;
                 var clip = new System.ValueTuple<double, double, double, double>(System.Math.Max(expected.Item1, 0), System.Math.Max(expected.Item2, 0), System.Math.Min(expected.Item3, this.aasn.aasl.aasb.page.Width), System.Math.Min(expected.Item4, this.aasn.aasl.aasb.page.Height));
-                double off = System.Linq.Enumerable.Max(new double[] { OutlineGrader.jzl(placed.Item1, full.Item1, clip.Item1), OutlineGrader.jzl(placed.Item2, full.Item2, clip.Item2), OutlineGrader.jzl(placed.Item3, full.Item3, clip.Item3), OutlineGrader.jzl(placed.Item4, full.Item4, clip.Item4) });
+                double off = System.Linq.Enumerable.Max(new double[] { OutlineGrader.NearestEdgeDistance(placed.Item1, full.Item1, clip.Item1), OutlineGrader.NearestEdgeDistance(placed.Item2, full.Item2, clip.Item2), OutlineGrader.NearestEdgeDistance(placed.Item3, full.Item3, clip.Item3), OutlineGrader.NearestEdgeDistance(placed.Item4, full.Item4, clip.Item4) });
                 if (off <= 2)
                 {
                     fired[0] = fired[0] with { Item1 = "pic-ok", Item2 = off, Item4 = full };

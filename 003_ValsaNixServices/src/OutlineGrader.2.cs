@@ -19,17 +19,17 @@ public static partial class OutlineGrader {
         if (!(pl < ol - 2 || pt < ot - 2 || pr > or_ + 2 || pb > ob + 2)) return null;
         var (il, it, ir, ibm) = (ol - 2, ot - 2, or_ + 2, ob + 2);
         try {
-            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print, il, it, ir, ibm, 235, true) is not { } i)
+            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default, il, it, ir, ibm, 235, true) is not { } i)
                 return null;
             // Ink within 0.3 of the widened window's edge is taken to continue outside it, so the
             // window would be cutting the group and its box cannot be trusted. For example, a
             // window left of 98 with ink starting at 98.2 is rejected.
-            if (i.ul - il < 0.3 || i.ut - it < 0.3 || ir - i.ur < 0.3 || ibm - i.ub < 0.3) return null;
+            if (i.Left - il < 0.3 || i.Top - it < 0.3 || ir - i.Right < 0.3 || ibm - i.Bottom < 0.3) return null;
             // The worst of the four side offsets decides. One side off by more than 2 fails the
             // whole group.
-            if (new[] { i.ul - ol, i.ut - ot, i.ur - or_, i.ub - ob }.Max(Math.Abs) > 2) return null;
-            return v with { Verdict = "pic-ok", Dy = i.ut - ot, Dx = i.ul - ol,
-                Other = $"rule=GROUPWINDOW · ink in its box {i.ul:F1},{i.ut:F1}-{i.ur:F1},{i.ub:F1} · {v.Other}" };
+            if (new[] { i.Left - ol, i.Top - ot, i.Right - or_, i.Bottom - ob }.Max(Math.Abs) > 2) return null;
+            return v with { Verdict = "pic-ok", Dy = i.Top - ot, Dx = i.Left - ol,
+                Other = $"rule=GROUPWINDOW · ink in its box {i.Left:F1},{i.Top:F1}-{i.Right:F1},{i.Bottom:F1} · {v.Other}" };
         } catch { return null; }
     }
 
@@ -55,7 +55,7 @@ public static partial class OutlineGrader {
         try {
             // The search spans 2.5 past each side, 0.5 above and 1.5 below the box, so a rule
             // drawn just under the caption baseline is still caught.
-            var ink = PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+            var ink = PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                 l - 2 - 0.5, r + 2 + 0.5, v.Top - 0.5, v.Top + v.Height + 1.5, 128, 0, 1.1, false);
             if (ink is null) return null;
             var (il, ir, _, _, _, _) = ink.Value;
@@ -87,14 +87,14 @@ public static partial class OutlineGrader {
         var line = page.Blocks.SelectMany(b => b.LineBoxes).FirstOrDefault(x => Math.Abs(x.Left - l) < 0.05 && Math.Abs(x.Top - top) < 0.05);
         if (line is not null) align = line.Align ?? align;
         try {
-            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                     l - 2, top - 2, r + 2, top + H + 2, 235, false) is not { } i) return null;
-            if (i.ur - i.ul < 0.5 * v.Width || i.ub - i.ut < 0.4 * H) return null;   // whatever painted, it's the glyphs
+            if (i.Right - i.Left < 0.5 * v.Width || i.Bottom - i.Top < 0.4 * H) return null;   // whatever painted, it's the glyphs
             // Middle against middle: for a box with top 100 and height 10 (middle 105) and ink
             // from 101 to 111 (middle 106), dy is 1.
-            double dy = (i.ut + i.ub) / 2 - (top + H / 2);
-            double dx = align switch { "CENTER" => (l + r) / 2 - (i.ul + i.ur) / 2,
-                "RIGHT" => r - i.ur, _ => l - i.ul };
+            double dy = (i.Top + i.Bottom) / 2 - (top + H / 2);
+            double dx = align switch { "CENTER" => (l + r) / 2 - (i.Left + i.Right) / 2,
+                "RIGHT" => r - i.Right, _ => l - i.Left };
             // Roman numeral first: when the aligned edge misses but the ink starts within 0.4 em
             // inside the left edge and ends within 2 of the right edge, the right edge is measured.
             string roman = "";
@@ -104,14 +104,14 @@ public static partial class OutlineGrader {
             bool limb = c0.Length > 0 && c0[0] is >= '\u2160' and <= '\u217F';
             // The right-edge fallback is taken only when the aligned edge has already failed, so a
             // passing left edge is never replaced.
-            if (Math.Abs(dx) > 2 && limb && i.ul - l >= 0 && i.ul - l <= 0.4 * H && Math.Abs(r - i.ur) <= 2
+            if (Math.Abs(dx) > 2 && limb && i.Left - l >= 0 && i.Left - l <= 0.4 * H && Math.Abs(r - i.Right) <= 2
                 && align is "CENTER" or "LEFT" or "JUSTIFY") {
-                dx = r - i.ur;
+                dx = r - i.Right;
                 roman = "+ROMAN";
             }
             if (Math.Abs(dy) > 2 || Math.Abs(dx) > 2) return null;
             return v with { Verdict = "ok-ink", Dy = dy, Dx = dx,
-                Other = $"rule=INKTRIM{roman} · ink {i.ul:F1}–{i.ur:F1} × {i.ut:F1}–{i.ub:F1} · {v.Other}" };
+                Other = $"rule=INKTRIM{roman} · ink {i.Left:F1}–{i.Right:F1} × {i.Top:F1}–{i.Bottom:F1} · {v.Other}" };
         } catch { return null; }
     }
 
@@ -128,11 +128,11 @@ public static partial class OutlineGrader {
         try {
             // The search window is the PDF box, not the outline box, so the raster's white margins
             // are trimmed away before comparing.
-            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print, il, it, ir, ibm, 235, false) is not { } i)
+            if (PdfPrecisePlacement.NonWhiteBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default, il, it, ir, ibm, 235, false) is not { } i)
                 return null;
-            if (new[] { i.ul - img_l, i.ut - img_t, i.ur - or_, i.ub - img_b }.Max(Math.Abs) > 2) return null;
-            return v with { Verdict = "pic-ok", Dy = i.ut - img_t, Dx = i.ul - img_l,
-                Other = $"rule=OLETRIM · raster's ink {i.ul:F1},{i.ut:F1}-{i.ur:F1},{i.ub:F1} · {v.Other}" };
+            if (new[] { i.Left - img_l, i.Top - img_t, i.Right - or_, i.Bottom - img_b }.Max(Math.Abs) > 2) return null;
+            return v with { Verdict = "pic-ok", Dy = i.Top - img_t, Dx = i.Left - img_l,
+                Other = $"rule=OLETRIM · raster's ink {i.Left:F1},{i.Top:F1}-{i.Right:F1},{i.Bottom:F1} · {v.Other}" };
         } catch { return null; }
     }
 
@@ -143,12 +143,12 @@ public static partial class OutlineGrader {
         // Boxes of 0.3 or less on either side are not measured at all.
         if (w <= 0.3 || h <= 0.3) return "eq small";
         try {
-            var ink = PdfPrecisePlacement.InkRuns(pdf, page.Page, (page.Width, page.Height), page.Print,
+            var ink = PdfPrecisePlacement.InkRuns(pdf, page.Page, (page.Width, page.Height), page.Print ?? default,
                 l - 0.5, l + w + 0.5, t - 0.5, t + h + 0.5, 0, 0.5, 150, false, 0);
             // Ink is clipped to the box grown by 0.5 on each side. No run at all marks the
             // equation as drawn blank.
             if (ink.Count == 0) return "suspect=eq-empty";
-            double ix0 = ink.Min(q => q.l), ix1 = ink.Max(q => q.rr), iy0 = ink.Min(q => q.t), iy1 = ink.Max(q => q.b);
+            double ix0 = ink.Min(q => q.Left), ix1 = ink.Max(q => q.Right), iy0 = ink.Min(q => q.Top), iy1 = ink.Max(q => q.Bottom);
             return $"eq ink {ix0:F1}–{ix1:F1} × {iy0:F1}–{iy1:F1}{(ix1 - ix0 < BandInkBelowTop * w && w > 5 ? " · suspect=eq-thin" : "")}";
         } catch { return "eq ink ?"; }
     }
@@ -165,12 +165,12 @@ public static partial class OutlineGrader {
         // A page with no text lines skips the glyph check and goes straight to the ink passes.
         if (data.Lines.GetValueOrDefault(v.Page) is { } rows) {
             // With TitlePrivateLetters set, private-use and high-surrogate characters (for which
-            // jyx also holds) are not counted as glyphs already inside the box.
+            // IsPrivateUseAt also holds) are not counted as glyphs already inside the box.
             var pt = TitlePrivateLetters && v.Text.Any(c => c is >= '\uE000' and <= '\uF8FF' or >= '\uDB80' and <= '\uDBFF');
-            var extra = rows.Where(run => run.t >= top && run.t <= top + h + 0.5)
-                .SelectMany(run => Enumerable.Range(0, Math.Min(Math.Min(run.xs.Length, run.ys.Length), run.text.Length))
-                    .Where(i => run.ys[i] > l && run.xs[i] < r && !char.IsWhiteSpace(run.text[i]) && !(pt && jyx(run.text, i)))
-                    .Select(i => run.ys[i] - run.xs[i])).ToList();
+            var extra = rows.Where(run => run.Y >= top && run.Y <= top + h + 0.5)
+                .SelectMany(run => Enumerable.Range(0, Math.Min(Math.Min(run.Value.Length, run.Feature.Length), run.FlatKey.Length))
+                    .Where(i => run.Feature[i] > l && run.Value[i] < r && !char.IsWhiteSpace(run.FlatKey[i]) && !(pt && IsPrivateUseAt(run.FlatKey, i)))
+                    .Select(i => run.Feature[i] - run.Value[i])).ToList();
             // Text glyphs already inside the box rule this out, unless fragment letters are
             // allowed and their widths sum under the band threshold.
             if (extra.Count > 0 && !(TitleFragmentLetters && extra.Sum() < BandInkBelowTop * v.Width)) return null;
@@ -192,21 +192,21 @@ public static partial class OutlineGrader {
                 // can afford a slop of 1 instead of 2.
                 double slop = middle ? 1 : 2;
                 var ink = skip
-                    ? PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+                    ? PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         l - slop, r + slop, top - 2, top + h + 2, h + 1, band, gap, mid, dyn ? h + 1 : 0)
-                    : PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+                    : PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         l - slop, r + slop, top - 2, top + h + 2, 0, band, gap, mid, dyn ? h + 1 : 0);
                 // Runs must lie wholly within the box grown by 2 vertically. A run crossing that
                 // band belongs to a neighbouring line.
-                ink = ink.Where(q => q.t >= top - 2 && q.b <= top + h + 2)
-                    .Where(q => !middle || (q.t + q.b) / 2 >= top && (q.t + q.b) / 2 <= top + h)
+                ink = ink.Where(q => q.Top >= top - 2 && q.Bottom <= top + h + 2)
+                    .Where(q => !middle || (q.Top + q.Bottom) / 2 >= top && (q.Top + q.Bottom) / 2 <= top + h)
                     // Skip mode drops ruling lines (flat runs nearly as wide as the box) and thin
                     // slivers lying wholly outside the band.
-                    .Where(q => !skip || (q.b - q.t <= 0.6 && q.rr - q.l >= 0.9 * (r - l + 4) ? false
-                        : (q.b > top && q.t < top + h) || q.rr - q.l > 0.6))
+                    .Where(q => !skip || (q.Bottom - q.Top <= 0.6 && q.Right - q.Left >= 0.9 * (r - l + 4) ? false
+                        : (q.Bottom > top && q.Top < top + h) || q.Right - q.Left > 0.6))
                     .ToList();
                 if (ink.Count > 0) {
-                    double nl = ink.Min(q => q.l), nr = ink.Max(q => q.rr), nt = ink.Min(q => q.t), nb = ink.Max(q => q.b);
+                    double nl = ink.Min(q => q.Left), nr = ink.Max(q => q.Right), nt = ink.Min(q => q.Top), nb = ink.Max(q => q.Bottom);
                     double slack = h >= 6 ? 2 : 1;   // title height: the block's Top/Height have 1px slop
                     bool whole = Math.Abs(nl - l) <= 2 && Math.Abs(nr - r) <= 2
                         && Math.Abs(nt - top) <= slack && Math.Abs(nb - (top + h)) <= slack;
@@ -253,14 +253,14 @@ public static partial class OutlineGrader {
         if (bb - bt >= BandInkBelowTop * v.Width) return null;
         // Any non-white glyph already inside the box rules this judge out.
         if (data.Lines.GetValueOrDefault(v.Page) is { } rows
-            && rows.Any(run => run.t >= top && run.t <= top + h + 0.5
-                && Enumerable.Range(0, Math.Min(run.xs.Length, run.ys.Length))
-                   .Any(i => run.ys[i] > l && run.xs[i] < r && !char.IsWhiteSpace(run.text[i])))) return null;
+            && rows.Any(run => run.Y >= top && run.Y <= top + h + 0.5
+                && Enumerable.Range(0, Math.Min(run.Value.Length, run.Feature.Length))
+                   .Any(i => run.Feature[i] > l && run.Value[i] < r && !char.IsWhiteSpace(run.FlatKey[i])))) return null;
         try {
-            var ink = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+            var ink = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                 l - 2, r + 2, top, top + h, 0, 0.5, 150, false, 0).ToList();
             if (ink.Count == 0) return null;
-            double nt = ink.Min(q => q.t), nb = ink.Max(q => q.b), nl = ink.Min(q => q.l), nr = ink.Max(q => q.rr);
+            double nt = ink.Min(q => q.Top), nb = ink.Max(q => q.Bottom), nl = ink.Min(q => q.Left), nr = ink.Max(q => q.Right);
             // Ink reaching within 0.05 of the box's top or bottom is taken as clipped by the
             // window, so its true extent is unknown.
             if (nt <= top + 0.05 || nb >= top + h - 0.05) return null;

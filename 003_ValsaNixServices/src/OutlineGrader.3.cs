@@ -32,10 +32,10 @@ public static partial class OutlineGrader
         // Only non-whitespace letters that overlap the box horizontally count, and runs are taken
         // whose top lies within the box band plus 0.5. For example, letters 1.2 and 0.8 wide
         // inside the box give 2.0.
-        double bandInkW = band == null ? 0 : band.Where(run => run.Top >= top && run.Top <= top + h + 0.5)
-            .Sum(run => Enumerable.Range(0, Math.Min(run.Left.Length, run.Right.Length))
-                .Where(i => run.Right[i] > l && run.Left[i] < r && !char.IsWhiteSpace(run.Text[i]))
-                .Sum(i => run.Right[i] - run.Left[i]));
+        double bandInkW = band == null ? 0 : band.Where(run => run.Y >= top && run.Y <= top + h + 0.5)
+            .Sum(run => Enumerable.Range(0, Math.Min(run.Value.Length, run.Feature.Length))
+                .Where(i => run.Feature[i] > l && run.Value[i] < r && !char.IsWhiteSpace(run.FlatKey[i]))
+                .Sum(i => run.Feature[i] - run.Value[i]));
         // Zero letter width means nothing to compare against, and a width at or above the
         // threshold means the letters alone can grade the line, so ink is only consulted for a few
         // letters.
@@ -51,8 +51,8 @@ public static partial class OutlineGrader
         try
         {
             // The 0.3 inset keeps the cell's own border strokes out of the ink rows.
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
-                    cell.Left + 0.3, cell.Left + cell.Width - 0.3, top, top + h, hTolMm: h + 0.5, yTolMm: 0.5)
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
+                    cell.Left + 0.3, cell.Left + cell.Width - 0.3, top, top + h, skipRulesOver: h + 0.5, gapMm: 0.5)
                 .Where(q => q.Bottom > top && q.Top < top + h).ToList();
             if (runs.Count == 0) return null;
             double L = runs.Min(q => q.Left), R = runs.Max(q => q.Right);
@@ -96,12 +96,12 @@ public static partial class OutlineGrader
         string seq = new(v.Text.Where(OutlineText.IsCjk).ToArray());
         if (seq.Length < 6 || v.Width <= 0) return null; // short runs are common as subsequences
         double l = v.Left, r = v.Left + v.Width, top = v.Top, h = Math.Max(v.Height, 1);
-        // Runs must share the box's top and height within 0.05; otherwise a different row's
-        // letters could join the match.
-        var inks = line.Where(run => Math.Abs(run.Top - top) < 0.05 && Math.Abs(run.Height - h) < 0.05)
-            .SelectMany(run => Enumerable.Range(0, Math.Min(run.Text.Length, Math.Min(run.Left.Length, run.Right.Length)))
-                .Where(i => run.Right[i] > l && run.Left[i] < r && !char.IsWhiteSpace(run.Text[i]))
-                .Select(i => (ch: run.Text[i], L: run.Left[i], R: run.Right[i])))
+        // Runs must have their baseline inside the box's rows (0.5 below allowed); otherwise a
+        // different row's letters could join the match.
+        var inks = line.Where(run => run.Y >= top && run.Y <= top + h + 0.5)
+            .SelectMany(run => Enumerable.Range(0, Math.Min(run.FlatKey.Length, Math.Min(run.Value.Length, run.Feature.Length)))
+                .Where(i => run.Feature[i] > l && run.Value[i] < r && !char.IsWhiteSpace(run.FlatKey[i]))
+                .Select(i => (ch: run.FlatKey[i], L: run.Value[i], R: run.Feature[i])))
             .OrderBy(q => q.L).ToList();
         int i0 = 0, k = 0;
         double spanL = double.NaN, spanR = double.NaN;
@@ -215,10 +215,10 @@ public static partial class OutlineGrader
         if (want.Length < 6) return null;
         double l = para.Min(x => x.Left) - 2, r = para.Max(x => x.Left + x.Width) + 2;
         double t = para.Min(x => x.Top) - 2, b = para.Max(x => x.Top + x.Height) + 2;
-        var rows = rowsOnPage.Where(run => run.Top >= t && run.Top <= b + 0.5).OrderBy(run => run.Top)
-            .Select(run => new string(Enumerable.Range(0, Math.Min(run.Text.Length, Math.Min(run.Left.Length, run.Right.Length)))
-                .Where(i => run.Left[i] >= l && run.Right[i] <= r && !char.IsWhiteSpace(run.Text[i]))
-                .Select(i => run.Text[i]).ToArray()))
+        var rows = rowsOnPage.Where(run => run.Y >= t && run.Y <= b + 0.5).OrderBy(run => run.Y)
+            .Select(run => new string(Enumerable.Range(0, Math.Min(run.FlatKey.Length, Math.Min(run.Value.Length, run.Feature.Length)))
+                .Where(i => run.Value[i] >= l && run.Feature[i] <= r && !char.IsWhiteSpace(run.FlatKey[i]))
+                .Select(i => run.FlatKey[i]).ToArray()))
             .Where(x => x.Length > 0 && want.Contains(x, StringComparison.Ordinal)).ToList();
         // The rows must rebuild the paragraph's letters exactly, and the row count may differ from
         // the line count by at most one. For example, 4 saved lines accept 3, 4 or 5 rows.
@@ -245,8 +245,8 @@ public static partial class OutlineGrader
         if (h < 1) return null;
         try
         {
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
-                    Math.Min(l, xp) - 2, Math.Max(r, wp) + 2, top - 1, top + h + 1, hTolMm: h + 0.5, yTolMm: 0.5)
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
+                    Math.Min(l, xp) - 2, Math.Max(r, wp) + 2, top - 1, top + h + 1, skipRulesOver: h + 0.5, gapMm: 0.5)
                 .Where(q => q.Bottom > top && q.Top < top + h).ToList();
             if (runs.Count == 0) return null;
             double left = runs.Min(q => q.Left), right = runs.Max(q => q.Right);
@@ -294,8 +294,8 @@ public static partial class OutlineGrader
         double wantRight = wantLeft + wo;
         try
         {
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
-                lo, ro, top - 1, top + h + 1, hTolMm: h + 0.5, yTolMm: 0.5);
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
+                lo, ro, top - 1, top + h + 1, skipRulesOver: h + 0.5, gapMm: 0.5);
             var inBand = runs.Where(q => q.Bottom > top && q.Top < top + h && q.Right > lo && q.Left < ro).ToList();
             if (inBand.Count == 0) return null;
             double left = inBand.Min(q => q.Left), right = inBand.Max(q => q.Right);
@@ -328,8 +328,8 @@ public static partial class OutlineGrader
         double l = v.Left, r = v.Left + v.Width, top = v.Top, h = v.Height;
         try
         {
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
-                    l - 2, r + 2, top - 1, top + h + 1, hTolMm: h + 0.5, yTolMm: 0.5)
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
+                    l - 2, r + 2, top - 1, top + h + 1, skipRulesOver: h + 0.5, gapMm: 0.5)
                 .Where(q => q.Bottom > top && q.Top < top + h).ToList();
             if (runs.Count == 0) return null;
             double left = runs.Min(q => q.Left), right = runs.Max(q => q.Right);
@@ -341,8 +341,8 @@ public static partial class OutlineGrader
             // This is the place the reported shift points to; the text layer there is what is
             // tested for ink.
             double xp = l - v.Dx, yp = top - v.Dy;
-            var there = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
-                xp - 2, xp + (r - l) + 2, yp - 1, yp + h + 1, hTolMm: h + 0.5, yTolMm: 0.5)
+            var there = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
+                xp - 2, xp + (r - l) + 2, yp - 1, yp + h + 1, skipRulesOver: h + 0.5, gapMm: 0.5)
                 .Where(q => q.Bottom > yp && q.Top < yp + h).ToList();
             // Ink of the box's width at the shifted place means the text really moved, so the
             // shift stays.

@@ -28,7 +28,7 @@ public static partial class OutlineGrader
         {
             // The search runs 3 pt below the box bottom so that letters hanging slightly low are
             // still found. The check below then rejects any that end more than 2 pt below it.
-            var rows = PdfPrecisePlacement.LetterInkRows(pdf, v.Page, (page.Width, page.Height), page.Print,
+            var rows = PdfPrecisePlacement.LetterInkRows(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                 bl, bs, v.Top, v.Top + v.Height + 3);
             if (rows is not { } lr || lr.Item2 - lr.Item1 < 0.4 * v.Height)
                 return null;
@@ -72,7 +72,7 @@ public static partial class OutlineGrader
         {
             try
             {
-                if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+                if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         l - 2 - 0.5, r + 2 + 0.5, top - 0.5, top + h + 0.5,
                         lightOnDark ? 150 : v.Verdict == "y" ? 30 : 60, rowShare, ruleRowShare, lightOnDark) is not { } box)
                     continue;
@@ -154,7 +154,7 @@ public static partial class OutlineGrader
         var tail = v.Other.TrimEnd().Split(' ').LastOrDefault() ?? "";
         try
         {
-            if (PdfPrecisePlacement.ColourInkBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+            if (PdfPrecisePlacement.ColourInkBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                     bl, bs, l - 2, r + 2, top - 1, top + h + 1) is not ({ } x1, { } x2, { } y1, { } y2, var cr, var cg, var cb))
                 return null;
             if (y1 < top - 2 || y2 > top + h + 2 || x2 - x1 < 0.5 * (r - l))
@@ -186,7 +186,7 @@ public static partial class OutlineGrader
         {
             // The ink search is padded by 0.1 pt around the quoted ink. Only pieces within 2 pt of
             // the box's rows count.
-            var pieces = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print,
+            var pieces = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                 D(1) - 0.1, D(2) + 0.1, D(3) - 0.1, D(4) + 0.1, 0, 0.5, 150, false, 0)
                 .Where(q => q.Top >= top - 2 && q.Bottom <= top + h + 2).ToList();
             if (pieces.Count == 0)
@@ -216,19 +216,19 @@ public static partial class OutlineGrader
         // This rule is only for boxes without text. Any non-blank glyph in the box's rows and
         // width rules it out. Math.Min guards against arrays of unequal length.
         if (data.Lines.GetValueOrDefault(v.Page) is { } glyphRuns
-            && glyphRuns.Any(run => run.top >= top && run.top <= top + h + 0.5 && Enumerable.Range(0, Math.Min(run.left.Length, run.right.Length))
-                                          .Any(i => run.right[i] > l && run.left[i] < r && !char.IsWhiteSpace(run.chars[i]))))
+            && glyphRuns.Any(run => run.Y >= top && run.Y <= top + h + 0.5 && Enumerable.Range(0, Math.Min(run.Value.Length, run.Feature.Length))
+                                          .Any(i => run.Feature[i] > l && run.Value[i] < r && !char.IsWhiteSpace(run.FlatKey[i]))))
             return null;
         var dots = v.Other.TrimEnd().Split(' ').LastOrDefault() ?? "";
         try
         {
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print, l - 2, r + 2,
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default, l - 2, r + 2,
                 top - 2, top + h + 2, 0, 0.5, 150, false, 0);
             // Pass 0 reuses the runs already read. Pass 1, tagged +R, exists only when
             // InkRowsSkipRules is on and rescans with h + 1 in place of 0.
             foreach (var (pass, cands) in (IEnumerable<(int, List<(double Top, double Bottom, double Left, double Right)>)>)new[] { (0, runs) }.Concat(!InkRowsSkipRules
                 ? Array.Empty<(int, List<(double Top, double Bottom, double Left, double Right)>)>() : [(1, null)]))
-            foreach (var run in cands ?? PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print, l - 2, r + 2,
+            foreach (var run in cands ?? PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default, l - 2, r + 2,
                          top - 2, top + h + 2, h + 1, 0.5, 150, false, 0))
             {
                 // within a glyph row of the block

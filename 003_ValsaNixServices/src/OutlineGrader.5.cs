@@ -20,6 +20,8 @@ public static partial class OutlineGrader
         CachedDocument? cached = null;
         if (useCache && stable) RegradeCache.TryRead<CachedDocument>("grades", docKey, out cached);
         var pages = new Dictionary<int, CachedPage>();
+        var scope = new GradeScope { pages = pages, data = data, outline = outline, pdf = pdf };
+        var judge = new PageJudge { pdf = pdf, outline = outline, data = data, grade = scope };
         var stale = new List<PageOutline>();
         var keys = new Dictionary<int, string>();
         foreach (var p in outline)
@@ -54,6 +56,9 @@ public static partial class OutlineGrader
         // Page-0 verdicts come from GradeCore alone, while full-page and ink-clash verdicts are
         // rebuilt for every page, cached or not, since they are not stored per page.
         var all = result.Verdicts.Where(v => v.Page == 0).Concat(outline.SelectMany(p => PageGrader.FullPageVerdicts(p, data.Rules))).Concat(outline.SelectMany(p => PageGrader.InkClashVerdicts(p, data.Rules))).ToList();
+        // The judges of the grade scope and the page judge that the band rules below do not name.
+        all = all.Select(scope.JudgeEquation).Select(judge.LetterFootRule).Select(judge.TitleInkRule)
+            .Select(judge.CentreInkRule).Select(judge.OutBandRule).Select(scope.JudgeTallInk).ToList();
         if (PaperMismatchApart)
         {
             var paper = PaperMismatches(pdf, outline);
@@ -112,14 +117,6 @@ public static partial class OutlineGrader
                     ? v with { Other = "rule=OLE-E · " + v.Other }
                     : v).ToList();
         }
-        if (all.Any(FillNow)) all = all.Select(v => FillNow(v) ? v with { Other = FillRuleTag + v.Other } : v).ToList();
-        // The test uses autoRev but the rewrite keys on autoClear by page and position; only
-        // "rev-" verdicts there are turned into ok-t, and their earlier Other text is replaced,
-        // not prefixed.
-        if (all.Any(autoRev.Contains))
-            all = all.Select(v => autoClear.Contains((v.Page, v.Left, v.Top)) && v.Verdict.StartsWith("rev-")
-                ? v with { Verdict = "ok-t", Other = "rule=FILL-AUTOREV" } : v).ToList();
-        if (all.Any(autoMulti)) all = all.Select(v => autoMulti(v) ? v with { Other = "rule=FILL-MULTI " + v.Other } : v).ToList();
         if (BandPictureOverText)
         {
             if (all.Any(v => v.Verdict == "x" && v.Other.Contains("band ink")))
@@ -127,7 +124,7 @@ public static partial class OutlineGrader
                 {
                     Verdict = "band-img",
                     Text = v.Text == "not-used" ? string.Concat(v.Text, ";",
-                        string.Concat("a+p"[VisibleLetters([.. v.Expected])], VisibleLetters([.. v.Actual]).ToString())) : "",
+                        string.Concat("a+p"[VisibleLetters([.. v.Text])], VisibleLetters([.. v.Other]).ToString())) : "",
                     Other = "rule=(BAND) · " + v.Other,
                 } : v).ToList();
         }
@@ -256,7 +253,11 @@ public static partial class OutlineGrader
         // The slice skips the marker plus two more characters, so Other has to be at least that
         // long past "candidate seen" or the slice throws.
         if (GraderSuspect)
+        {
             all = all.Select(v => v.Other.StartsWith("candidate seen") ? v with { Verdict = "fail-grader", Other = v.Other[("candidate seen".Length + 2)..] } : v).ToList();
+            // The failures left get the likely cause named in front of their tags.
+            all = all.Select(judge.SuspectRule).ToList();
+        }
         var tableT = Stopwatch.StartNew();
         var tableLines = data.Rules == null ? null : OutlineTableLineGrader.Grade(outline, data.Rules);
         RegradeDiagnostics.Report("table-lines", tableT, tableLines == null ? "no rules" : $"lines={tableLines.Count}");
@@ -269,11 +270,48 @@ public static partial class OutlineGrader
             && BlankTail(data, data.Pages, outline[^1].Height))
         {
             pageCount--;
-            all.Add(new GradeVerdict("ok-blank-tail", data.Pages, "", 0, 0, "", "rule=TBP print-only blank page (header/footer objects only)"));
+            all.Add(new GradeVerdict("ok-blank-tail", data.Pages, "", 0, 0, "", "rule=TBP print-only blank page (header/footer objects only)", 0, 0, 0, 0));
         }
         var graded = new GradeResult(pageCount, outline.Count, all)
-        { TableLines = tableLines?.Where(l => OutlineTableLineGrader.Failing.Contains(l.Verdict)).ToList() ?? [] };
-        graded.TableLineCounts = tableLines == null ? null : OutlineTableLineGrader.Counts(tableLines);
+        { TableLines = tableLines?.Where(l => OutlineTableLineGrader.Failing.Contains(l.Verdict)).ToList() ?? [],
+          TableLineCounts = tableLines == null ? null : OutlineTableLineGrader.Counts(tableLines) };
         return graded;
+
+        // ---- the band and ink verdict helpers: each asks the page judge or the grade scope, and
+        // names the rule that passed the verdict (":RULE"), or gives null when none did.
+        static string? Passed(GradeVerdict v, GradeVerdict judged) =>
+            ReferenceEquals(judged, v) || judged == v || judged.Fails ? null
+            : ":" + System.Text.RegularExpressions.Regex.Match(judged.Other, @"rule=\(?([^ ·)]+)").Groups[1].Value;
+        bool BandPictureOver(GradeVerdict v) => Passed(v, scope.JudgePictureOverText(v)) != null;
+        GradeVerdict BandFillTextVerdict(GradeVerdict v) => scope.JudgeFillText(v);
+        string? GreyCellBand(GradeVerdict v) => Passed(v, v.Verdict == "x" ? scope.JudgeGreyCellX(v) : scope.JudgeGreyCell(v));
+        bool BandGreyFill(GradeVerdict v) => Passed(v, scope.JudgeDarkInk(v)) != null;
+        bool BandGreyFillX(GradeVerdict v) => Passed(v, scope.JudgeColourInk(v)) != null;
+        bool BandNarrowInk(GradeVerdict v) => Passed(v, judge.NarrowBandRule(v)) != null;
+        GradeVerdict BandFragmentInkVerdict(GradeVerdict v) => judge.FragmentInkRule(v);
+        string? HiddenInk(GradeVerdict v) => Passed(v, judge.HiddenTextRule(v));
+        string? NeighbourTextInk(GradeVerdict v) => Passed(v, judge.NeighbourTextRule(v));
+        string? HiddenInkY(GradeVerdict v) => Passed(v, judge.HiddenTextYRule(v));
+        string? BandSharedInk(GradeVerdict v) => BandInkKey(v);
+        string? TallRowBand(GradeVerdict v) => BandInkText(v);
+        string? StackedBand(GradeVerdict v) => Passed(v, judge.StackBandRule(v));
+        string? PictureSide(GradeVerdict v) => Passed(v, judge.PicTextSideRule(v));
+        string? InkPieces(GradeVerdict v) => Passed(v, judge.PieceRowsRule(v));
+        string? InklessText(GradeVerdict v) => Passed(v, judge.InklessRule(v));
+        string? LeadInk(GradeVerdict v) => Passed(v, judge.LeadInkRule(v));
+        bool BandIndentInk(GradeVerdict v) => Passed(v, scope.JudgeFarDarkInk(v)) != null;
+        string? TrimmedInk(GradeVerdict v) => Passed(v, judge.OwnInkTrimRule(v));
+        string? RuleLine(GradeVerdict v) => Passed(v, judge.RuleInkRule(v));
+        bool IsBlankEnd(GradeVerdict v) => Passed(v, judge.BlankEndRule(v)) != null;
+        string? GroupClip(GradeVerdict v) => Passed(v, judge.GroupClipRule(v));
+        string? LeadSpeck(GradeVerdict v) => Passed(v, judge.LeadSpeckRule(v));
+        bool AfterInlineObject(GradeVerdict v) => Passed(v, judge.AfterObjectRule(v)) != null;
+        string? GroupWindow(GradeVerdict v) => Passed(v, judge.GroupWindowRule(v));
+        string? OleTrim(GradeVerdict v) => Passed(v, judge.OleTrimRule(v))?[1..];
+        // The print spells the paragraph out again: its rows contain the paragraph's letters.
+        string? PrintRebreak(GradeVerdict v) => Passed(v, judge.PrintRebreakRule(v)) is { } rule ? "contains" + rule : null;
+        string? TextOverlap(GradeVerdict v) =>
+            (v.Verdict == "y" ? judge.OverlapYRule(v) : judge.OverlapRule(v)) is var j && Passed(v, j) != null
+                ? j.Other[..Math.Max(0, j.Other.IndexOf(" · letters", StringComparison.Ordinal))] : null;
     }
 }

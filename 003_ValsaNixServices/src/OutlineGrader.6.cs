@@ -9,10 +9,10 @@ public static partial class OutlineGrader
         // Any non-blank text line, or an image, path or band reaching past 80.1% of the height,
         // means the tail is not blank.
         if ((data.Lines.TryGetValue(page, out var _r) &&
-             _r.Any(r => !string.IsNullOrWhiteSpace(r.text))) ||
-            (data.Images?.GetValueOrDefault(page) is { } im && im.Any(b => b.y1 > height * 0.801)) ||
-            (data.Paths?.GetValueOrDefault(page) is { } p && p.Any(b => b.y0 > height * 0.801)) ||
-            (data.Bands?.GetValueOrDefault(page) is { } br && br.Any(b => b.Y1 > height * 0.801)))
+             _r.Any(r => !string.IsNullOrWhiteSpace(r.FlatKey))) ||
+            (data.Images?.GetValueOrDefault(page) is { } im && im.Any(b => b.Bottom > height * 0.801)) ||
+            (data.Paths?.GetValueOrDefault(page) is { } p && p.Any(b => b.Item2 > height * 0.801)) ||
+            (data.Bands?.GetValueOrDefault(page) is { } br && br.Any(b => b.Bottom > height * 0.801)))
         {
             return false;
         }

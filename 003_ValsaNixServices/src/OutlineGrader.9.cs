@@ -43,7 +43,7 @@ public static partial class OutlineGrader {
     /// "표 3". It returns null when there is no later space or nothing sits between "표 " and that
     /// space.
     /// </summary>
-    internal static string ExtractTableLabel(string @where) {
+    internal static string Slot(string @where) {
         int a = @where.LastIndexOf("표 ", StringComparison.Ordinal);
         if (a < 0) {
             return null;

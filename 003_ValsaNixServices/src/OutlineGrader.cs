@@ -28,6 +28,12 @@ public static partial class OutlineGrader
         double top = v.Top, h = Math.Max(v.Height, 1.0);
         string? own = page?.Blocks.SelectMany(b => b.LineBoxes.Concat(
             b.Cells.SelectMany(c => c.LineBoxes))).FirstOrDefault(x => x.Left == v.Left && x.Top == v.Top)?.Text;
+        var scope = new SuspectScope { v = v, seen = seen, l = l, r = r, top = top, h = h, own = own, runs = data.Lines?.GetValueOrDefault(v.Page) };
+        // A printed extent inside the box (Tolerance either side), and one narrower than the box.
+        bool contains(double a, double b) => a >= l - Tolerance && b <= r + Tolerance;
+        bool narrow(double a, double b) => !SuspectInkWidth || b - a < r - l - Tolerance;
+        string named(string evidence, double a, double b) => scope.Suspect(evidence, a, b);
+        string what() => $"outline {l:F1}–{r:F1} top {top:F1}";
 
         // 1. the judged run sits INSIDE a longer printed run on its own row.
         string key = new string(v.Text.Where(c => !char.IsWhiteSpace(c)).ToArray());
@@ -87,7 +93,7 @@ public static partial class OutlineGrader
             try
             {
                 foreach (var (rt, rb, rl, rr) in PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height),
-                             page.Print, l - 2, r + 2, top - 2, top + h + 2, 0, 0.5, 150, false, 0))
+                             page.Print ?? default, l - 2, r + 2, top - 2, top + h + 2, 0, 0.5, 150, false, 0))
                 {
                     // The run's top must lie between 0.5 pt above and 2 pt below the box top, and
                     // its bottom within 2 pt of the box bottom, so ink from the neighbouring rows
@@ -131,7 +137,7 @@ public static partial class OutlineGrader
             // Scans only the strip between the box's left edge and just short of the band ink,
             // from half a line above the box to its bottom. This way a lead mark is measured apart
             // from the band.
-            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print, l - Tolerance, bl - 0.3, top - 0.5 * h, top + h, h + 1.0, 0.5, 150, false, 0)
+            var runs = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default, l - Tolerance, bl - 0.3, top - 0.5 * h, top + h, h + 1.0, 0.5, 150, false, 0)
                 .Where(q => q.Bottom - q.Top >= 0.15 && q.Bottom > top && q.Top < top + h).ToList();
             if (runs.Count == 0) return null;
             var lead = runs.Min(q => q.Left);
@@ -180,9 +186,14 @@ public static partial class OutlineGrader
     {
         if (page == null
             || Regex.Match(v.Other, @"outline (-?[\d.]+),(-?[\d.]+)-(-?[\d.]+),(-?[\d.]+) pdf (-?[\d.]+),(-?[\d.]+)-(-?[\d.]+),(-?[\d.]+)") is not { Success: true } m) return null;
+        var contain = new ContainScope { m = m };
+        double num(int i) => contain.Number(i);
+        bool keepsPath((double, double, double, double, bool) q) => contain.PictureInside(q);
+        bool keepsImage((double, double, double, double) i) => contain.ImageInside(i);
         var mine = (Left: num(1), Top: num(2), Right: num(3), Bottom: num(4));
+        contain.mine = mine;
         var printed = (Left: num(5), Top: num(6), Right: num(7), Bottom: num(8));
-        var clipped = PdfPrecisePlacement.ClippedPathBoxes(pdf, v.Page, (page.Width, page.Height), page.Print)
+        var clipped = PdfPrecisePlacement.ClippedPathBoxes(pdf, v.Page, (page.Width, page.Height), page.Print ?? default)
             .Where(keepsPath).ToList();
         // Needs at least one path flagged as cut to its clip. Otherwise this is not a clipped
         // picture group.
@@ -221,7 +232,7 @@ public static partial class OutlineGrader
         string align = v.Other.TrimEnd().Split(' ').LastOrDefault() ?? "";
         try
         {
-            if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+            if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                     l - Tolerance - 0.5, r + Tolerance + 0.5, top, top + h, 128, 0.0, 0.9, false) is not { } ink)
                 return null;
             double inkL = ink.Item1, inkR = ink.Item2;
@@ -269,7 +280,7 @@ public static partial class OutlineGrader
         if (r - start < Tolerance) return null;
         try
         {
-            if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print,
+            if (PdfPrecisePlacement.DarkInkBox(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                     start, r + Tolerance, top - 0.5, top + h + 0.5, 128, 0.0, 0.9, false) is not { } ink)
                 return null;
             double inkL = ink.Item1, inkR = ink.Item2, inkT = ink.Item3, inkB = ink.Item4;

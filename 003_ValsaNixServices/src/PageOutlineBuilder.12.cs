@@ -453,14 +453,14 @@ public static partial class PageOutlineBuilder
             };
             // The paragraph index is parsed from the text after the last "/p" in the key; if
             // parsing fails or no paragraph is found, Shadow stays null.
-            line.Shadow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int shadowIndex)
+            line = line with { Shadow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int shadowIndex)
                           && CellParagraph(adag.acyk.acxf.model, adag.acyk.acxf.table.Index, adag.acyk.cell.Index, shadowIndex) is { } shadowParagraph
                 ? TextShadowAt(adag.acyk.acxf.model, shadowParagraph, l.Seg)
-                : null;
+                : null };
             // Same lookup as Shadow; any failure leaves Hollow false.
-            line.Hollow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int hollowIndex)
+            line = line with { Hollow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int hollowIndex)
                           && CellParagraph(adag.acyk.acxf.model, adag.acyk.acxf.table.Index, adag.acyk.cell.Index, hollowIndex) is { } hollowParagraph
-                          && HollowAt(adag.acyk.acxf.model, hollowParagraph, l.Seg);
+                          && HollowAt(adag.acyk.acxf.model, hollowParagraph, l.Seg) };
             return line;
         }
 

@@ -19,7 +19,7 @@ public static partial class PageOutlineBuilder
             // Body paragraphs are looked up by body index. Cell paragraphs are looked up by the
             // (table, cell, paragraph) key. A result of -1 means the paragraph is not in the
             // model.
-            var index = bodyIndex?.Let(b => IndexOf(model).ByBody.GetValueOrDefault(b, -1))
+            var index = (bodyIndex is int b ? IndexOf(model).ByBody.GetValueOrDefault(b, -1) : (int?)null)
                         ?? IndexOf(model).ByKey.GetValueOrDefault((table.Index, cell.Index, picture.Paragraph), -1);
             // Paragraphs with no lines are skipped, because p.Lines[k] is read below.
             if (index < 0 || model.Paragraphs[index].Lines.Count == 0) continue;
@@ -44,16 +44,21 @@ public static partial class PageOutlineBuilder
             // audited line that starts after the control position, provided that line has a known
             // page.
             if (FloatingPageFromHoldingLine && !picture.Inline && picture.VertRelTo is "PAGE" or "PAPER" && picture.ControlPosition >= 0 &&
-                audit[index].Lines.LastOrDefault(l => l.TextPos > picture.ControlPosition) is { Page: > 0 } holding)
+                audit[index].Lines.LastOrDefault(l => l.Start > picture.ControlPosition) is { Page: > 0 } holding)
                 linePage = holding.Page;
             // Pictures on another page are dropped. Pictures with an unknown page (0) are kept on
             // every page.
             if (linePage > 0 && linePage != page) continue;
             double width = Mm(picture.Width), height = Mm(picture.Height);
 
-            // The final flag is true unless the picture's line is the paragraph's last line.
-            OutlinePicture Place(double atX, double atY) => new(atX, atY, width, height, page, paragraphKey,
-                bodyIndex ?? -1, bodyIndex?.Let(b => IndexOf(model).BodyOrdinal.GetValueOrDefault(b)) ?? 0, k < p.Lines.Count - 1);
+            // The placed box carries the picture's own kind, crop and images, and the COM list and
+            // paragraph of its paragraph.
+            OutlinePicture Place(double atX, double atY) => new(atX, atY, width, height)
+            {
+                ParagraphKey = paragraphKey, List = audit[index].ComList, Paragraph = audit[index].ComParagraph,
+                ControlPosition = picture.ControlPosition, Kind = picture.Kind, Crop = picture.Crop,
+                Clipped = picture.Clipped, Angle = picture.Angle, Metafile = picture.Metafile, Images = picture.Images.At(atX, atY)
+            };
 
             double x0 = Mm(line.HorzSize), lineAdvanceY = contentY + Mm(line.VertPos - origin);
             double captionTopBox = picture.Caption is { Side: "TOP" } c ? Mm(c.Gap + c.TextHeight) : 0;
@@ -220,16 +225,16 @@ public static partial class PageOutlineBuilder
             var lineEnd = k + 1 < p.Lines.Count ? p.TextIndex(p.Lines[k + 1].TextPos) : p.Text.Length;
             // The picture's text position is clamped into this line's text range.
             int textStart = Math.Clamp(picture.TextBefore, lineStart, lineEnd);
-            var inLine = cell.Pictures.Where(v => v.Inline && v.Left == -1 && v.ControlPosition >= lineStart && v.ControlPosition < lineEnd).ToList();
+            var inLine = cell.Pictures.Where(v => v.Inline && v.ControlPosition >= lineStart && v.ControlPosition < lineEnd).ToList();
             var tables = InlinePictureBesideTables
-                ? AnchoredTables(model, p).Where(v => v.Left == -1 && v.ControlPosition >= lineStart && v.ControlPosition < lineEnd).ToList()
+                ? AnchoredTables(model, p).Where(v => v.TreatAsChar && v.ControlPosition >= lineStart && v.ControlPosition < lineEnd).ToList()
                 : [];
             // Advance of the inline objects listed before this picture in the cell, plus the
             // tables counted before it, in the same line.
             double beside = Mm(inLine.TakeWhile(v => v != picture).Sum(ObjectAdvance) +
-                tables.Where(v => v.Anchor == "BEFORE_TEXT" || v.ControlPosition <= picture.ControlPosition).Sum(v => v.Width.Advance));
-            int visibleEnd = Math.Clamp(inLine.Count == 0 ? lineStart : inLine.Max(v => v.TextAfter), lineStart, lineEnd);
-            if (tables.Count > 0) visibleEnd = Math.Max(visibleEnd, Math.Clamp(tables.Max(v => v.TextAfter), lineStart, lineEnd));
+                tables.Where(v => v.ControlPosition <= picture.ControlPosition).Sum(v => v.Width + v.OutMarginLeft + v.OutMarginRight));
+            int visibleEnd = Math.Clamp(inLine.Count == 0 ? lineStart : inLine.Max(v => v.TextBefore), lineStart, lineEnd);
+            if (tables.Count > 0) visibleEnd = Math.Max(visibleEnd, Math.Clamp(tables.Max(v => p.TextIndex(v.ControlPosition)), lineStart, lineEnd));
             int shownEnd = lineEnd;
             // Trailing whitespace is trimmed, but never below the end of the last object. Tabs can
             // be kept as taking room.
@@ -237,7 +242,7 @@ public static partial class PageOutlineBuilder
                    (!TrailingTabTakesRoom || (!PictureLineTabTakesRoom || p.Text[shownEnd - 1] != '\t'))))
                 shownEnd--;
             double textWidth = Mm(MeasureWidth(model, p, lineStart, shownEnd)) + Mm(inLine.Sum(ObjectAdvance)) +
-                Mm(tables.Sum(v => v.Width.Advance));
+                Mm(tables.Sum(v => v.Width + v.OutMarginLeft + v.OutMarginRight));
             var align = model.Aligns.GetValueOrDefault(p.ParaShapeId, "LEFT");
             double captionShare3 = align switch { "CENTER" => .5, "RIGHT" => 1, _ => 0 };
             if (PictureLineLastLetter && PageOutlineBuilder.LastLetterExtraUnaligned && captionShare3 > 0 && shownEnd > visibleEnd &&
@@ -245,7 +250,7 @@ public static partial class PageOutlineBuilder
                 model.CharShapes.TryGetValue(p.CharShapeIds[shownEnd - 1], out var textShape) && textWidth <= x0)
                 textWidth -= PageOutlineBuilder.LastLetterExtra(p.Text[shownEnd - 1], textShape, captionShare3 >= 1) * 25.4 / 7200;
             double pushed = Mm(Pushed(p, model.Indents.GetValueOrDefault(p.ParaShapeId), k));
-            double objectsWidth = Mm(inLine.Sum(ObjectAdvance)) + Mm(tables.Sum(v => v.Width.Advance));
+            double objectsWidth = Mm(inLine.Sum(ObjectAdvance)) + Mm(tables.Sum(v => v.Width + v.OutMarginLeft + v.OutMarginRight));
             double textBefore = Mm(MeasureWidth(model, p, lineStart, textStart));
             double cellInner = Mm(cell.Width - cell.MarginLeft - cell.MarginRight);
             // An exact fit means the objects alone fill the line within 0.1 mm.
@@ -296,7 +301,7 @@ public static partial class PageOutlineBuilder
                     }
                     int offset = shown.TakeWhile(ch => ch == ' ').Count();
                     if (JustifiedLeadBeforeObject && largestGaps > 0)
-                        offset = Math.Min(offset, Math.Max(0, Math.Min(inLine.Count == 0 ? int.MaxValue : inLine.Min(v => v.LineGap), tables.Count == 0 ? int.MaxValue : tables.Min(v => v.LineGap)) - lineStart));
+                        offset = Math.Min(offset, Math.Max(0, Math.Min(inLine.Count == 0 ? int.MaxValue : inLine.Min(v => v.TextBefore), tables.Count == 0 ? int.MaxValue : tables.Min(v => p.TextIndex(v.ControlPosition))) - lineStart));
                     if (JustifiedLeadAfterFloats && offset > 0 && k + 1 < p.Lines.Count && p.Lines[k + 1].VertPos != line.VertPos &&
                         cell.Pictures.Any(v => v.Inline && v.Height == 0 && v.Caption == null && v.ControlPosition >= lineStart && v.ControlPosition < lineEnd))
                         offset = 0;
@@ -340,7 +345,7 @@ public static partial class PageOutlineBuilder
                 continue;
             }
             double lowestFoot = PageOutlineBuilder.InlineCaptionsShareFoot && picture.Caption is not { Side: "TOP" }
-                ? inLine.Where(p2 => p2.Inline && p2.Left == -1 && p2.Height > 0)
+                ? inLine.Where(p2 => p2.Inline && p2.Height > 0)
                     .Max(p2 => Mm(p2.Height + p2.MarginTop + p2.MarginBottom) + (p2.Caption is { Side: "TOP" } c3 ? Mm(c3.Gap + c3.TextHeight) : 0))
                 : captionHeight + Mm(picture.MarginBottom);
             double optionalCaptionBox = lowestFoot;

@@ -22,7 +22,7 @@ public static partial class PageOutlineBuilder
         var reasons = new List<string>();
         foreach (var table in page.Blocks.Where(b => b.Kind == "표"))
         {
-            var cells = AllCells(table.Cells).ToList();
+            var cells = FlattenCells(table.Cells).ToList();
             // Each reason is added once per page however many tables show it.
             if (!reasons.Contains("piece_not_positive") &&
                 cells.Any(c => c.Height <= .01 && c.LineBoxes.Count > 0 || c.Height < -.01))
@@ -98,7 +98,7 @@ public static partial class PageOutlineBuilder
         return table.Cells.Any(c => c.Row == r)
             && table.Cells.Where(c => c.Row == r).All(c => c.Header
                 || building is { } d && table.Cells.Any(x => x.Row == r && x.Header)
-                    && CellParagraphs(d.Model, table.Index, c.Index).All(i => string.IsNullOrWhiteSpace(d.Model.Paragraphs[i].Text)));
+                    && CellParagraphs(d.Item1, table.Index, c.Index).All(i => string.IsNullOrWhiteSpace(d.Item1.Paragraphs[i].Text)));
     }
 
     /// <summary>

@@ -194,7 +194,7 @@ public static partial class PageOutlineBuilder
                     : note.FromLine > 0 && note.FromLine < body.Lines.Count ? Mm(body.Lines[note.FromLine].VertPos)
                     : Mm(body.Lines.Min(l => l.VertPos));
                 List<OutlineLine> lines = [.. EmbeddedLines(model, body, Mm(geometry.Left + geometry.GutterShift(page)),
-                    noteCursor - bodyTop, $"{note.ParagraphKey}/footnote/{ni}", alignColumn: true)];
+                    noteCursor - bodyTop, $"{note.ParagraphKey}/footnote/{ni}")];
                 // The whole body is laid out first and then sliced to [FromLine, UpToLine), so the
                 // kept lines keep the positions they had in the full note.
                 if (note.FromLine > 0 || note.UpToLine != null)
@@ -220,7 +220,7 @@ public static partial class PageOutlineBuilder
                             model.CharShapes.TryGetValue(fsid, out fs);
                         // If the first paragraph has no char shape, the mark is still added but
                         // adds no width.
-                        double markWidth = fs is null ? 0 : Mm(HancomTextWidth.Width(note.Mark, _ => fs, positions: false));
+                        double markWidth = fs is null ? 0 : Mm(HancomTextWidth.Width(note.Mark, _ => fs, head: false));
                         // 번호 표시를 첫 줄 앞에 붙이고 그 폭만큼 넓힌다
                         lines[0] = lines[0] with { Width = lines[0].Width + markWidth, Text = note.Mark + lines[0].Text,
                             NavigationText = note.Mark + lines[0].NavigationText };

@@ -79,7 +79,7 @@ namespace ValsaNix.Services
                             pages.AddRange(inner.Cells.Where(c => c.Row == r)
                                 .SelectMany(c => CellTables(bd.Item1, inner.Index, c.Index))
                                 .SelectMany(t => Enumerable.Range(0, bd.Item2.Count)
-                                    .Where(i => bd.Item2[i].Sec == t.Index).Select(i => bd.Item2[i].Page))
+                                    .Where(i => bd.Item2[i].TableIndex == t.Index).SelectMany(i => bd.Item2[i].Lines.Select(l => l.Page)))
                                 .Where(page => page >= pages.Min() && page <= pages.Max()).ToList());
                     }
                     // A row with no lines of its own inherits the previous row's last page, so

@@ -335,7 +335,7 @@ namespace ValsaNix.Services
                             double top = run.Min(s => s.Item2), bottom = run.Max(s => s.Item4);
                             double left = System.Math.Max(0, 15 - 1.5 * (bottom - top));
                             int x0 = OfMm(left * scale + offsetX), x1 = OfMm(run[0].Item1 * scale + offsetX) - 1;
-                            bool lighter = PaleBars;
+                            bool lighter = BandBarsInk;
                             if (lighter)
                                 for (int cy = OfMm(top * scale + offsetY) + 2; cy <= OfMm(bottom * scale + offsetY) - 2 && lighter; cy++)
                                 {

@@ -54,8 +54,8 @@ private static Dictionary<int, List<(double x0, double y0, double x1, double y1)
             .SelectMany(i => Clipped(
                 (i.Bounds.Left, i.Bounds.Bottom, i.Bounds.Right, i.Bounds.Top), clips))
             .Select(b => (
-                (b.x0 * 0.35277777777777775 - offX) / scale, (h - b.y1 * 0.35277777777777775 - offY) / scale,
-                (b.x1 * 0.35277777777777775 - offX) / scale, (h - b.y0 * 0.35277777777777775 - offY) / scale))
+                (b.X0 * 0.35277777777777775 - offX) / scale, (h - b.Y1 * 0.35277777777777775 - offY) / scale,
+                (b.X1 * 0.35277777777777775 - offX) / scale, (h - b.Y0 * 0.35277777777777775 - offY) / scale))
             .ToList();
         result[sheet.Number] = Tiles(tiles, raw);
     }

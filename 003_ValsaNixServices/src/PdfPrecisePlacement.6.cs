@@ -86,6 +86,9 @@ public static partial class PdfPrecisePlacement
             var rulesFitX = fitSheet && Math.Abs(pdfWidth - fitSize.Width) < 0.4 ? pdfWidth / fitSize.Width : 1;
             var rulesFitY = fitSheet && Math.Abs(height - fitSize.Height) < 0.4 ? height / fitSize.Height : 1;
             var list = new List<(double X1, double Y1, double X2, double Y2)>();
+            // A PDF point (pt, y up) to sheet millimetres from the page's top-left, as printed.
+            (double X, double Y) ToSheet((double X, double Y) p) =>
+                ((p.X * 0.35277777777777775 - cropX) / scale / rulesFitX, (height - p.Y * 0.35277777777777775 - cropY) / scale / rulesFitY);
             foreach (var (left, firstY, right, secondY) in PathBoxes(page))
             {
                 // The PDF Y axis points up, so the box's top Y (secondY) pairs with the left X to
@@ -116,6 +119,9 @@ public static partial class PdfPrecisePlacement
                 scale = part.Scale; cropX = part.OffsetX; cropY = part.OffsetY;
             }
             else { scale = 1; cropX = 0; cropY = 0; }
+            (double X, double Y) ToSheet((double X, double Y) p) =>
+                ((p.X * 0.35277777777777775 - cropX) / scale, (height - p.Y * 0.35277777777777775 - cropY) / scale);
+            double ToSheetX(double x) => (x * 0.35277777777777775 - cropX) / scale;
             var contours = new List<List<(double X, double Y)>>();
             var counts = new List<int>();
             var boxes = PathBoxes(page, 0, contours, counts);
@@ -337,6 +343,8 @@ public static partial class PdfPrecisePlacement
             var rulesFitX = fitSheet && Math.Abs(pdfWidth - fitSize.Width) < 0.4 ? pdfWidth / fitSize.Width : 1;
             var rulesFitY = fitSheet && Math.Abs(height - fitSize.Height) < 0.4 ? height / fitSize.Height : 1;
             var list = new List<PdfRule>();
+            (double X, double Y) ToSheet((double X, double Y) p) =>
+                ((p.X * 0.35277777777777775 - cropX) / scale / rulesFitX, (height - p.Y * 0.35277777777777775 - cropY) / scale / rulesFitY);
             var dots = new List<(double X, double Y)>();   // 1.1.467: crushed leader dashes
             // Dots are collected only when RulesDots is on. Otherwise dots stays empty and no
             // leaders are produced.
@@ -346,8 +354,8 @@ public static partial class PdfPrecisePlacement
                 var last = ToSheet(to);
                 if (rect is { } r)
                 {
-                    var (x1, y1) = ToSheet((r.X1, r.Y1));
-                    var (x2, y2) = ToSheet((r.X2, r.Y2));
+                    var (x1, y1) = ToSheet((r.Item1, r.Item2));
+                    var (x2, y2) = ToSheet((r.Item3, r.Item4));
                     var w = Math.Abs(x2 - x1);
                     var hgt = Math.Abs(y2 - y1);
                     // A painted rectangle reads as a rule only if it is thin (at most 1) and at

@@ -128,7 +128,7 @@ public static partial class PdfPrecisePlacement
         using var pdf = PdfDocument.Open(data, new ParsingOptions { UseLenientParsing = true, SkipMissingFonts = true });
 
         var sizes = outline.Select(p => (p.Width, p.Height)).ToList();
-        var runs = Runs(pdf, sizes, outline.Count, outline.Count > 0 ? outline[0].Print : default, null, null).Item1;
+        var runs = Runs(pdf, sizes, outline.Count, outline.Count > 0 ? outline[0].Print ?? default : default, null, null).Item1;
 
         int total = 0, found = 0;
         var result = new List<PageOutline>();

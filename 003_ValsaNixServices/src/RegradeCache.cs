@@ -395,4 +395,12 @@ internal static class NewEntries
     private static readonly string? Index =
         Environment.GetEnvironmentVariable("JALVERA_REGRADE_NEW_INDEX");
     private static readonly object Gate = new();
+
+    /// <summary>Appends "kind, key, PDF hash" of a written entry to the index file, when one is set.</summary>
+    internal static void Note(string kind, string key, string pdfHash)
+    {
+        if (string.IsNullOrEmpty(Index)) return;
+        lock (Gate)
+            File.AppendAllText(Index, $"{kind}\t{key}\t{pdfHash}{Environment.NewLine}");
+    }
 }

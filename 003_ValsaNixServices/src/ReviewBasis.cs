@@ -68,11 +68,11 @@ public sealed record ReviewBasis(
         // Blank paragraphs are dropped first, so the Take counts below count only paragraphs that
         // hold text.
         var para = text.Body.Where(static t => t.Trim().Length > 0).ToList();
-        var cellTexts = text.Cells.Where(static c => c.Key.row == 0)
-            .OrderBy(static c => c.Key.col).Select(static c => c.Value).ToList();
+        var cellTexts = text.Cells.Where(static c => c.Key.Table == 0)
+            .OrderBy(static c => c.Key.Cell).Select(static c => c.Value).ToList();
 
         // A form number only counts near the top: the first 3 text paragraphs or the first 6 cells
-        // of table row 0.
+        // of the first table.
         if (para.Take(3).Concat(cellTexts.Take(6)).Any(static t => FormNumber.IsMatch(t)))
         {
             basis.Add("form-number");
@@ -98,9 +98,9 @@ public sealed record ReviewBasis(
             basis.Add("original-form");
         }
 
-        // Any table row with at least 3 cells that are exactly approver words counts as a sign
+        // Any table with at least 3 cells that are exactly approver words counts as a sign
         // block.
-        var byRow = text.Cells.GroupBy(static c => c.Key.row)
+        var byRow = text.Cells.GroupBy(static c => c.Key.Table)
             .Any(t => t.Count(c => Approvers.Contains(Compact(c.Value))) >= 3);
         if (byRow || allText.Any(static t => Sign.IsMatch(t)))
         {

@@ -28,7 +28,7 @@ public static class ReviewRules
                 {
                     return ("OD001", "error", new ReviewFix(
                         "ask",
-                        Message: $"양식 안내문 「{Short(item.Text)}」이(가) 남아 있습니다. 지울까요?"));
+                        Ask: $"양식 안내문 「{Short(item.Text)}」이(가) 남아 있습니다. 지울까요?"));
                 }
 
                 return ("OD001", "error", new ReviewFix(
@@ -42,17 +42,17 @@ public static class ReviewRules
             case "placeholder":
                 return ("OD002", "error", new ReviewFix(
                     "ask",
-                    Message: $"「{item.Match}」 자리에 들어갈 값을 사용자에게 물으세요(지어내지 마세요)."));
+                    Ask: $"「{item.Match}」 자리에 들어갈 값을 사용자에게 물으세요(지어내지 마세요)."));
             case "blankDate":
                 return ("OD002", "error", new ReviewFix(
                     "ask",
-                    Message: $"비어 있는 날짜(「{item.Match}」)에 들어갈 날짜를 사용자에게 물으세요.",
-                    Note: item.Note));
+                    Ask: $"비어 있는 날짜(「{item.Match}」)에 들어갈 날짜를 사용자에게 물으세요.",
+                    Suggest: item.Note));
             case "dateWeekday":
                 return ("OD003", "error", new ReviewFix(
                     "ask",
-                    Message: $"「{item.Match}」의 날짜와 요일 중 어느 쪽이 맞는지 사용자에게 물으세요.",
-                    Note: item.Note));
+                    Ask: $"「{item.Match}」의 날짜와 요일 중 어느 쪽이 맞는지 사용자에게 물으세요.",
+                    Suggest: item.Note));
             case "memo":
                 return ("OD008", "error", new ReviewFix(
                     "auto",
@@ -61,12 +61,12 @@ public static class ReviewRules
             case "strikeout":
                 return ("OD009", "error", new ReviewFix(
                     "ask",
-                    Message: $"취소선 글 「{Short(item.Match ?? item.Text)}」을(를) 지울지, 취소선만 뺄지 사용자에게 물으세요."));
+                    Ask: $"취소선 글 「{Short(item.Match ?? item.Text)}」을(를) 지울지, 취소선만 뺄지 사용자에게 물으세요."));
             // An empty figure is the only warning; every other rule is an error.
             case "emptyFigure":
                 return ("OD010", "warning", new ReviewFix(
                     "ask",
-                    Message: $"「{Short(item.Text)}」 캡션에 넣을 그림을 사용자에게 물으세요(없으면 캡션을 지울지)."));
+                    Ask: $"「{Short(item.Text)}」 캡션에 넣을 그림을 사용자에게 물으세요(없으면 캡션을 지울지)."));
             // Null means the finding is not a violation.
             default:
                 return null;

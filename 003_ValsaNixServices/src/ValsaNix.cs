@@ -38,4 +38,4 @@ public static class HwpxLayoutContextReader{
  /// </summary>
  private static XDocument Load(ZipArchive zip,string entryName){ZipArchiveEntry entry=zip.GetEntry(entryName)??throw new InvalidDataException("Missing "+entryName);if(entry.Length>20_000_000)throw new InvalidDataException("HWPX XML entry too large");using Stream stream=entry.Open();using XmlReader reader=XmlReader.Create(stream,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=20_000_000});return XDocument.Load(reader);}
  private static readonly XNamespace Hp="http://www.hancom.co.kr/hwpml/2011/paragraph",Hh="http://www.hancom.co.kr/hwpml/2011/head",Hc="http://www.hancom.co.kr/hwpml/2011/core";}
-public sealed record HwpxLineSeg(int TextPos,int VertPos,int VertSize,int Spacing,int HorzPos,int HorzSize){public int Baseline{get;init;} public int Flags{get;init;}}
+public sealed record HwpxLineSeg(int TextPos,int VertPos,int VertSize,int Spacing,int HorzPos,int HorzSize){public int Baseline{get;init;} public int Flags{get;init;} public int Top=>VertPos; public int Bottom=>VertPos+VertSize;}

@@ -350,7 +350,7 @@ public partial class MainViewModel : ObservableObject
                 if (found == null)
                 {
                     // 닫혔어도 에이전트 읽기 연결은 유지한다.
-                    InvalidateEditSession();
+                    InvalidateEditSession(null);
                     Log("잠긴 문서가 닫힘 — 편집 세션 해제 (에이전트 읽기 연결 유지)");
                 }
                 else if (IsAgentActive)

@@ -568,7 +568,7 @@ public partial class MainViewModel : ObservableObject
             {
                 Log("문서 목록 자동 갱신이 잦습니다 — 이번 분에는 5초 대기합니다.");
             }
-            await RefreshDocuments(autoDetect: true);
+            await RefreshDocuments(auto: true);
             // Warns when a watched window has no matching document by process id and title; a
             // document with no file name matches any window of its process.
             var newWarning = _documentRefreshSchedule.Windows.Any(w =>
@@ -632,7 +632,7 @@ public partial class MainViewModel : ObservableObject
         using var cancel = BeginLayoutRead();
         try
         {
-            var report = await RunOnStaThread(() => native.AnalyzeLayout(doc, cancel.Token));
+            var report = await RunOnStaThread(() => native.AuditLayoutInCopy(doc, true, cancel.Token));
 
             // 다른 문서로 바꿨으면 결과를 버린다.
             if (SelectedDocument?.Key != doc.Key

@@ -132,7 +132,7 @@ namespace ValsaNix.ViewModels
                 {
                     ComLog.Info($"한글({doc.AppProcessId})이 끝나 {doc.FileName}을(를) 패널에서 뺍니다.");
                     if (!IsBusy)
-                        await RefreshDocuments(quiet: true);
+                        await RefreshDocuments(auto: true);
                     return null;
                 }
                 // If a document with the same path reappeared, the check is retried once on the
@@ -256,7 +256,7 @@ namespace ValsaNix.ViewModels
             // The stored failure is taken and cleared atomically so the exception goes to exactly
             // one card; the retry runs again on the UI dispatcher with the same path.
             if (r.Doc == null)
-                OpenFlow.Fail(r.Error ?? "열지 못했습니다.", retry: () => Application.Current.Dispatcher.InvokeAsync(() => OpenForControlAsync(path)), ex: System.Threading.Interlocked.Exchange(ref _lastOpenFailure, null));
+                OpenFlow.Fail(r.Error ?? "열지 못했습니다.", retry: () => Application.Current.Dispatcher.InvokeAsync(() => OpenForControlAsync(path)), exception: System.Threading.Interlocked.Exchange(ref _lastOpenFailure, null));
             return r;
         }
 
@@ -412,7 +412,7 @@ namespace ValsaNix.ViewModels
 
         public void FinishOpenCard(int processId) // 파일 열기(2026-07-12)
         {
-            OpenFlow.Set("done", appProcessId: processId);
+            OpenFlow.Set("done", processId: processId);
             ComLog.Info($"열기 상태 창: 다 열었습니다 (한글 {processId})");
             Application.Current.Dispatcher.InvokeAsync(async () =>
             {
@@ -420,12 +420,12 @@ namespace ValsaNix.ViewModels
                 // not in front, so the wait ends after at most about 30 s.
                 for (int i = 0; i < 10; i++) // 한글 창이 준비된 뒤에 — 막 연 문서를 가리지 않는다
                 {
-                    if (OpenFlow.Current?.Active == false) // 그 사이 누군가 덮어썼으면 손대지 않는다
+                    if (OpenFlow.Current is { Stage: not OpenFlow.Done }) // 그 사이 누군가 덮어썼으면 손대지 않는다
                         return;
                     await System.Threading.Tasks.Task.Delay(3000);
                     if (OpenFlow.SuppressOpenDone) // 그 사이 파일을 직접 눌렀다 — 띄우지 않는다
                         return;
-                    if (_hwpService is HwpComService h && !h.IsHwpWindowForeground()) // 앞에 창이 뜨면(작업 중) — 조금 기다렸다 띄운다
+                    if (_hwpService is HwpComService && HwpComService.ForegroundWindow.Process(HwpComService.ForegroundWindow.Get()) != processId) // 앞에 창이 뜨면(작업 중) — 조금 기다렸다 띄운다
                         continue;
                     break;
                 }

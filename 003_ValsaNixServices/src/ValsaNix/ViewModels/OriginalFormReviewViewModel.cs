@@ -332,7 +332,7 @@ public partial class OriginalFormReviewViewModel : ObservableObject
             var session = _session!;
             var execution = session.BeginSave(_snapshot!.SnapshotId,
                 Drafts.Where(d => d.Included).Select(d => d.Draft.Id).ToArray(), dialog.FileName, variant);
-            executionId = execution.ExecutionId;
+            executionId = execution.Id;
             RefreshCommands();
             // The execution is already begun. If the checkpoint fails, FinishSave is called with a
             // delegate that throws, so the execution is recorded as failed rather than left
@@ -341,7 +341,7 @@ public partial class OriginalFormReviewViewModel : ObservableObject
             catch (Exception ex)
             {
                 // COM is not started if the recovery checkpoint could not be saved.
-                session.FinishSave(execution.ExecutionId, () =>
+                session.FinishSave(execution.Id, () =>
                     throw new IOException("Recovery checkpoint could not be saved; COM was not started", ex));
                 throw;
             }
@@ -355,7 +355,7 @@ public partial class OriginalFormReviewViewModel : ObservableObject
             var itemUpdates = new Progress<OriginalFormItemProgress>(_ => UpdateExecutionDisplay());
             var result = await _queue.RunAsync(() =>
             {
-                var finished = session.FinishSave(execution.ExecutionId,
+                var finished = session.FinishSave(execution.Id,
                     () =>
                     {
                         _preview.Dispose();
@@ -366,7 +366,7 @@ public partial class OriginalFormReviewViewModel : ObservableObject
                             null,
                             item =>
                             {
-                                session.RecordItem(execution.ExecutionId, item);
+                                session.RecordItem(execution.Id, item);
                                 // The checkpoint is saved after every recorded item, so an
                                 // interrupted run can be restored up to the last finished item.
                                 store.Save(session, included);

@@ -213,7 +213,7 @@ public partial class MainWindow : Window
         {
             case "open":
                 var parsed = ExternalOpenRequest.Parse(request);
-                if (parsed.Request is not { } open)
+                if (parsed.Value is not { } open)
                 {
                     return AppControl.Error(parsed.Error!);
                 }
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                 }
                 // 인계가 실행 중이면 카드는 '펼치기'의 fit 표시가 대신한다.
                 if ((string?)openResult["fit"]?["state"] == "running")
-                    OpenFlow.Set("fit", reloadAppProcessId: opened.AppProcessId);
+                    OpenFlow.Set("fit", processId: opened.AppProcessId);
                 else
                     vm.FinishOpenCard(opened.AppProcessId);
                 return openResult;

@@ -17,7 +17,7 @@ public sealed partial class OutlineWindow
 
     private void DockBeside()
     {
-        if (!_dock.Dock(_doc.AppProcessId, restack: true, managed: 0))
+        if (!_dock.Dock(_doc.AppProcessId))
         {
             _status.Text = "붙일 한글 창을 찾지 못했습니다.";
             _docked.IsChecked = false;

@@ -584,7 +584,7 @@ public partial class PageLayoutViewer : UserControl, IDisposable
             if (pdfPages == _report!.Outline.Count) return rows;
             var outline = _report!.Outline;
             _pdfPlaces ??= PdfPrecisePlacement.PagePlaces(pdf, outline.Select(p => (p.Width, p.Height)).ToList(),
-                                                          outline.Count, outline.Count > 0 ? outline[0].Print : default);
+                                                          outline.Count, outline.Count > 0 ? outline[0].Print ?? default : default);
             // Sheets after the highest one used by any outline page belong to the PDF alone. With
             // 10 outline pages placed up to sheet 10 and a 12-page PDF, sheets 11 and 12 are
             // returned.
@@ -605,7 +605,7 @@ public partial class PageLayoutViewer : UserControl, IDisposable
     {
         var outline = _report!.Outline;
         _pdfPlaces ??= PdfPrecisePlacement.PagePlaces(pdf, outline.Select(p => (p.Width, p.Height)).ToList(),
-                                                      outline.Count, outline.Count > 0 ? outline[0].Print : default);
+                                                      outline.Count, outline.Count > 0 ? outline[0].Print ?? default : default);
         if (!_pdfPlaces.TryGetValue(sheet, out var place)) return null;
         var page = outline.FirstOrDefault(p => p.Page == sheet);
         if (page == null) return null;
@@ -865,7 +865,7 @@ public partial class PageLayoutViewer : UserControl, IDisposable
             && int.TryParse(expected.AsSpan(1), out var tableIndex) && int.TryParse(index, out var captionIndex)
             && hit.Line.ComStart is { } captionStart && hit.Line.ComEnd is { } captionEnd
             && Thumbnails.SelectedItem is LayoutPagePresentation captionPage
-            && _report.Items.FirstOrDefault(p => p.Kind == "table" && p.TableIndex == tableIndex) is { ComList: { } captionList } captionTable)
+            && _report.Items.FirstOrDefault(p => p.TableIndex == tableIndex && p.CellIndex == null) is { ComList: { } captionList } captionTable)
         {
             _navigating = true;
             try

@@ -1,0 +1,19 @@
+using ValsaNix.Models;
+
+namespace ValsaNix.Services;
+
+// MCP 도구가 부르는데 서비스에 없던 것.
+public partial class HwpComService
+{
+    /// <summary>
+    /// 문단 ID(ref)가 가리키던 문단을 지금 문서에서 다시 찾는다: 그 자리면 verified, reach 안의 가까운 자리에서
+    /// 글 지문(과 앞뒤 문단)이 맞으면 moved, 못 찾으면 stale(ParagraphLookup.Find).
+    /// </summary>
+    public ParagraphMatch MatchParagraph(HwpDocumentInfo doc, int list, int paragraph, string text,
+        string? previous, string? next, int reach)
+        => TraceCom($"MatchParagraph(doc={doc.DocumentId}, {list}:{paragraph})", () => new ParagraphLookup
+        {
+            service = this, doc = doc, list = list, paragraph = paragraph,
+            text = text, previous = previous, next = next, reach = reach,
+        }.Find());
+}

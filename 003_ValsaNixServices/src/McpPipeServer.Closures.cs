@@ -1,0 +1,50 @@
+using System.Text.Json.Nodes;
+using ValsaNix.Models;
+using ValsaNix.Services.Balance;
+
+namespace ValsaNix.Services;
+
+// 디컴파일된 클로저 클래스의 필드 — 본문이 읽는 그대로.
+public sealed partial class McpPipeServer
+{
+    /// <summary>insert_after의 인자와 결과(btj가 읽고 쓴다).</summary>
+    private sealed class InsertAfterScope
+    {
+        public HwpComService native;
+        public HwpDocumentInfo doc;
+        public JsonNode arguments;
+        public JsonArray lineArgs;
+        public string content;
+        public string marker;
+        public InsertScope scope;
+        public Func<int, int, UndoBlockBefore> xnz;
+        public UndoBlockState undo;
+    }
+
+    private sealed partial class btj
+    {
+        public InsertAfterScope xoc;
+        public bool styled;
+        public List<ParagraphShapeRequest> lineShapes;
+        public bool hanging;
+        public int? color;
+        public bool colorHead;
+        public ParagraphShapeRequest paraShape;
+        public bool answerStyle;
+    }
+
+    /// <summary>균형조판 한 번 읽기(ReadBalance)의 인자와 결과.</summary>
+    private sealed partial class byv
+    {
+        public McpPipeServer yaj;
+        public HwpComService native;
+        public HwpDocumentInfo doc;
+        public string id;
+        public int? from;
+        public int? to;
+        public Dictionary<string, IReadOnlyList<int>> lineChars;
+        public BalanceProfile profile;
+        public LayoutAuditReport lastReport;
+        public IReadOnlySet<string> codes;
+    }
+}
