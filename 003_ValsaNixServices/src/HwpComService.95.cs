@@ -30,7 +30,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             // Only pictures are counted, so the index is the picture's position among picture
             // controls on this paragraph, matched by anchor. No match gives -1, stored as null.
             int index = onPara.Where(IsPicture).ToList()
-                              .FindIndex(c => ((int, int, int))OriginalFormComRunner.Anchor(c.GetAnchorPos(0)) == anchor);
+                              .FindIndex(c => OriginalFormComRunner.Anchor((object)c.GetAnchorPos(0)) == anchor);
             return placement with { PictureIndex = index >= 0 ? index : null, NewParagraph = newParagraph,
                                     Fingerprint = BlockFingerprint(hwp, list, para, para) };
         }

@@ -63,14 +63,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             targetHeightMm = targetHeightMm, targetPages = targetPages, distribute = distribute,
         }.Fit();
 
-    /// <summary>행 높이 바꾸기: 열린 문서에서 <see cref="ApplyRowHeightsOn"/>를 돌린다.</summary>
+    /// <summary>행 높이 바꾸기: 옵션을 검사한 뒤 열린 문서에서 <see cref="ApplyRowHeightsOn"/>를 돌린다(<see cref="RowHeightsRequest"/>).</summary>
     private RowHeightsResult ApplyRowHeights(HwpDocumentInfo doc, int tableIndex, IReadOnlyCollection<int> rows,
-        string mode, double? heightMm, bool fitPage, double? targetHeightMm)
-    {
-        var hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-        return OnActiveDocument(hwp, doc.DocumentId,
-            () => ApplyRowHeightsOn(hwp, doc, tableIndex, rows, mode, heightMm, fitPage, targetHeightMm));
-    }
+        string mode, double? heightMm, bool fitPage, double? targetHeightMm) =>
+        new RowHeightsRequest
+        {
+            doc = doc, service = this, tableIndex = tableIndex, rows = rows, mode = mode,
+            heightMm = heightMm, fitPage = fitPage, targetHeightMm = targetHeightMm,
+        }.Apply();
 
     /// <summary>구간 시계: 지난 구간의 밀리초를 돌려주고 새 구간을 시작한다.</summary>
     private static long hkc(ref aik lap)

@@ -31,7 +31,7 @@ public sealed partial class McpPipeServer : IDisposable
         var expectedCount = (int?)arguments?["expectedCount"];
         var preview = new ReplacePreviewState { server = this, doc = doc, find = find, native = native, where = where, from = from, to = to };
         var found = preview.found = RunOnSta(preview.FindMatches, FindReplaceTimeoutMs);
-        // Positions come from ReplaceStyled with a null replacement, capped at the number FindAll
+        // Positions come from ReplaceStyled with a null replacement, capped at the number FindMatches
         // counted. When nothing is found, the second COM round trip is skipped and an empty report
         // is used instead.
         var report = found.Count == 0
@@ -45,7 +45,7 @@ public sealed partial class McpPipeServer : IDisposable
             .GroupBy(m => (m.Table, m.Cell))
             .ToDictionary(g => g.Key, g => new Queue<string>(g.Select(m => m.Context)));
         var changes = report.Changes.Select(preview.WithContext).Where(preview.Matches).ToList();
-        // found is the count FindAll gives, while reported and changes come from the ReplaceStyled
+        // found is the count FindMatches gives, while reported and changes come from the ReplaceStyled
         // pass. The two can differ, and the warning covers that gap.
         return JsonSerializer.Serialize(new
         {

@@ -273,8 +273,7 @@ public sealed partial class McpPipeServer : IDisposable
             // Equal distribution cannot take a page target, only a height target or none.
             if (pages is not null) throw new ArgumentException(
                 "distribute equal은 targetPages 대신 targetHeightMm을 쓰거나, 생략하면 표가 지금 쪽 안에 들어가게 맞춥니다.");
-            // When no target height is given, autoFit is on. The target height itself is passed in
-            // as widthMm.
+            // When no target height is given, fitPage is on (the table fits its current page).
             var eq = RunOnSta(() => native.SetRowHeights(doc, table, rows!, "equal", null, target is null, target), CellToolTimeoutMs * 4);
             return JsonSerializer.Serialize(eq, _jsonOpts);
         }

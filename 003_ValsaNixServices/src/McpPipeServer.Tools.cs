@@ -70,7 +70,7 @@ public sealed partial class McpPipeServer
             "delete_section", "merge_section", "insert_page_break", "delete_table", "outline_apply", "outline_restore", "balance_apply"];
         // 설명이 가리키는 새 도구.
         DeprecatedTools["inspect_layout"] = "get_paragraph_lines";
-        DeprecatedTools["preview_rewrite"] = "set_paragraph_text maxLines";
+        DeprecatedTools["preview_rewrite"] = "set_paragraph_text";
         DeprecatedTools["get_layout_context"] = "get_document_layout";
         DeprecatedTools["preview_document_rewrite"] = "set_cell_text";
     }

@@ -35,6 +35,10 @@ public static partial class PageOutlineBuilder
             var pages = new SortedDictionary<int, (HwpxPage, List<OutlineBlock>)>();
             var byKey = new Dictionary<string, HwpxLayoutParagraph>(StringComparer.Ordinal);
             int lastPage = 1;
+            // 단 설정은 구역마다 따로 있고 그 설정을 가진 문단부터 적용된다; 쪽마다 가장 많은 단 수를 적는다.
+            var columnsOn = new SortedDictionary<int, HwpxColumns>();
+            var columns = HwpxColumns.One;
+            int columnsSection = -1;
             for (int i = 0; i < model.Paragraphs.Count && i < audit.Count; i++)
             {
                 var p = model.Paragraphs[i];
@@ -43,6 +47,8 @@ public static partial class PageOutlineBuilder
                 if (p.BodyIndex is null || model.Pages.FirstOrDefault(g => g.Section == p.Section) is not { } geometry)
                     continue;
                 var a = audit[i];
+                if (p.Section != columnsSection) (columns, columnsSection) = (HwpxColumns.One, p.Section);
+                columns = p.Columns ?? columns;
                 string key = $"s{p.Section}/body/{p.Index}";
                 byKey.TryAdd(key, p);
                 var linePages = new int[p.Lines.Count];
@@ -52,6 +58,7 @@ public static partial class PageOutlineBuilder
                     pageNumberRestarts[linePages[0]] = number;
                 foreach (int page in linePages.Distinct())
                 {
+                    if (!columnsOn.TryGetValue(page, out var had) || had.Count < columns.Count) columnsOn[page] = columns;
                     double left = Mm(geometry.Left + geometry.GutterShift(PageNumber(page))), top = Mm(geometry.BodyTop);
                     var lines = Enumerable.Range(0, p.Lines.Count).Where(k => linePages[k] == page)
                         .Select(k => BodyLine(model, p, a, k, key, left, top)).ToList();
@@ -87,9 +94,26 @@ public static partial class PageOutlineBuilder
                 var outline = new PageOutline(page, geometry.Section, Mm(geometry.PaperWidth), Mm(geometry.PaperHeight),
                     Mm(geometry.Left + geometry.GutterShift(PageNumber(page))), bodyTop, Mm(geometry.TextWidth), bodyHeight,
                     Math.Round(used, 2), Math.Round(bodyHeight - used, 2), blocks);
-                var (notes, area) = PageFootnotes(model, audit, geometry, page, AnchorBottoms(blocks), carry, drawnOn, TextEnd(blocks));
+                // A page without body lines of its own (a table piece) keeps the columns of the page before.
+                var cols = columnsOn.LastOrDefault(e => e.Key <= page).Value ?? HwpxColumns.One;
+                var spans = Enumerable.Range(0, cols.Count).Select(k => cols.Span(k, geometry.TextWidth))
+                    .Select(s => (Left: outline.BodyLeft + Mm(s.Start), Right: outline.BodyLeft + Mm(s.Start + s.Width))).ToList();
+                var lefts = AnchorLefts(blocks);
+                var (notes, area) = PageFootnotes(model, audit, geometry, page, AnchorBottoms(blocks), carry, drawnOn, TextEnd(blocks),
+                    (spans, lefts, r => TextEnd(blocks, (r.X, r.X + r.Width))));
                 if (area is not null)
                     outline = outline.WithFootnotes((notes, area));
+                // The columns the notes are anchored in, as PageFootnotes finds them.
+                var noteColumns = notes.Select(n => lefts.TryGetValue($"{n.ParagraphKey}#{n.AnchorLine}", out double left)
+                        || lefts.TryGetValue(n.ParagraphKey, out left) ? spans.FindIndex(s => left >= s.Left - 0.5 && left < s.Right + 0.5) : -1)
+                    .Where(c => c >= 0).ToList();
+                outline = outline with
+                {
+                    Columns = cols.Count,
+                    RightColumnHasNotes = cols.Count > 1 && noteColumns.Contains(cols.Count - 1),
+                    NoteWidthMm = area is null ? null : noteColumns.Count == 0 ? outline.BodyWidth
+                        : Math.Round(spans[noteColumns.Max()].Right - spans[noteColumns.Min()].Left, 2),
+                };
                 var missing = PageMissingFonts(model, byKey,
                     outline.Blocks.SelectMany(b => b.LineBoxes.Concat(FlattenCells(b.Cells).SelectMany(c => c.LineBoxes))));
                 outline = outline with { MissingLocalFonts = missing, MissingFontSubstitutes = SubstitutesOf(model, missing) };

@@ -91,11 +91,8 @@ internal static class TrayWorker
 
     private static void Write(Stream stream, string line)
     {
-        using (stream)
-        {
-            stream.Write(Encoding.UTF8.GetBytes(line + "\n"));
-            stream.Flush();
-        }
+        stream.Write(Encoding.UTF8.GetBytes(line + "\n"));
+        stream.Flush();
     }
 
     /// <summary>

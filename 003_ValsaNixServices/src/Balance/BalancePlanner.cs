@@ -7,6 +7,8 @@ namespace ValsaNix.Services.Balance;
 public static class BalancePlanner
 {
     public static readonly string[] Levers = ["blank.delete", "picture.size", "keepWithNext"];
+    /// <summary>The codes whose fix is a text edit (BalanceTextTargets), reported even when no candidate covers them.</summary>
+    public static readonly string[] TextTargetIssueCodes = ["BL002", "BL003", "BL004"];
     private static readonly Regex BodyParagraph = new(@"^p(\d+)$");
 
     static int? Para(BalanceAnchor a)

@@ -8,7 +8,8 @@ namespace ValsaNix.Services.Balance;
 /// </summary>
 public static partial class BalanceSimulation
 {
-    /// <summary>시뮬레이션 요청: 사본 경로, 시간 예산(ms), 후보들.</summary>
+    /// <summary>시뮬레이션 요청: 사본 경로, 시간 예산(ms), 후보들, 판에 적을 프로필(null이면 기본), 예산을 무시하고
+    /// 모든 후보를 돌릴지.</summary>
     public sealed record Request(string CopyPath, int BudgetMs, IReadOnlyList<CandidateRequest> Candidates,
         string? Profile, bool IgnoreBudget);
 

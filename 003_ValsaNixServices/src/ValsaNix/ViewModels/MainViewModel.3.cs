@@ -222,6 +222,10 @@ public partial class MainViewModel : ObservableObject
             TrackLiveDocumentServer(_pipeServer);
 
             _pipeServer.Start();
+            // The agent bridge answers on its own pipe with the same session: this token and the
+            // selected document.
+            _agentServer = new AgentPipeServer(_hwpService, () => (AgentToken, SelectedDocument)) { OnLog = _pipeServer.OnLog };
+            _agentServer.Start();
 
             var uri = BuildAgentUri(doc);
             Clipboard.SetText(uri);
@@ -245,6 +249,8 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    private AgentPipeServer? _agentServer;
+
     private void StopAgent()
     {
         // The live-document UI is reset only when it belongs to this server, before disposal.
@@ -254,6 +260,8 @@ public partial class MainViewModel : ObservableObject
         }
         _pipeServer?.Dispose();
         _pipeServer = null;
+        _agentServer?.Dispose();
+        _agentServer = null;
         AgentToken = null;
         _editSession = null;
     }
