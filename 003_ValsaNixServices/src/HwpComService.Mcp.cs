@@ -16,4 +16,15 @@ public partial class HwpComService
             service = this, doc = doc, list = list, paragraph = paragraph,
             text = text, previous = previous, next = next, reach = reach,
         }.Find());
+
+    /// <summary>문단 글 바꾸기(set_paragraph_text): 열린 문서에서, 입력 잠금과 쓰기 보호 안에서 <see cref="FitParagraph"/>를 돌린다.</summary>
+    public (ParagraphFit Fit, bool Applied, HangingIndentResult? HangingIndent, ParagraphShapeChange? ParaShape, List<StyleFix>? Styles)
+        SetParagraphText(HwpDocumentInfo doc, int list, int paragraph, string text, int? color, bool colorHead,
+            int? maxLines, bool answerStyle, bool keepCommon, bool hangingIndent, ParagraphShapeRequest? paraShape, string expectedText)
+        => new aox
+        {
+            pem = this, doc = doc, list = list, paragraph = paragraph, text = text, color = color, colorHead = colorHead,
+            maxLines = maxLines, answerStyle = answerStyle, keepCommon = keepCommon, hangingIndent = hangingIndent,
+            paraShape = paraShape!, expectedText = expectedText,
+        }.pen();
 }

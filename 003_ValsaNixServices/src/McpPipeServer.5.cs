@@ -79,15 +79,15 @@ public sealed partial class McpPipeServer : IDisposable
         var fromPage = (int?)args?["fromPage"];
         var toPage = (int?)args?["toPage"];
         var brief = (bool?)args?["brief"] ?? false;
-        var summary = (bool?)args?["summary"] ?? false;
-        var precise = (bool?)args?["precise"] ?? false;
+        var summary = (bool?)args?["overview"] ?? false;
+        var precise = (bool?)args?["lineExtents"] ?? false;
         // 요청한 쪽(page 또는 fromPage~toPage)만 보인다
         bool shown(int page) => (only is null || page == only) && (fromPage is null || page >= fromPage) && (toPage is null || page <= toPage);
         // 상한은 파일이 비정상으로 큰 드문 경우만 자른다
         var r = RunOnSta(() => native.AuditLayout(doc, only == null && fromPage == null && toPage == null, precise), 180000);
         // When this call stores a new baseline (the first call for the document, or
-        // resetBaseline), changesFromBaseline is left out and the baseline note is sent instead.
-        var (basedOnSaved, changes) = _layoutBaseline.Compare(doc.Key, r, (bool?)args?["resetBaseline"] ?? false);
+        // new), changesFromBaseline is left out and the baseline note is sent instead.
+        var (basedOnSaved, changes) = _layoutBaseline.Compare(doc.Key, r, (bool?)args?["new"] ?? false);
         // 한 쪽만 보는 호출이 아니면 칸 예측을 기억한다 — 뒤이은 표 고침이 검사 결과만으로 쪽·칸·줄을 찾게
         if (only is null) _cellPredictions.FromOutline(doc.Key, r.Outline);
         // brief는 블록마다 이 키만 남긴다
@@ -126,7 +126,7 @@ public sealed partial class McpPipeServer : IDisposable
             changesFromBaseline = basedOnSaved ? null : changes,
             tablesNeedingHelp,
             tableRepairOptions = TableLayoutDiagnostics.RepairOptions,
-            pages = r.Outline.Where(p => shown(p.Page)).Select(p => new { p.Page, p.AvailableWidthMm, p.AvailableHeightMm, p.Columns, p.NoteWidthMm, p.NoteTopMm, p.NoteBottomMm, p.RightColumnHasNotes, tables = p.Tables is null || p.Tables.Count == 0 ? null : p.Tables })
+            pages = r.Outline.Where(p => shown(p.Page)).Select(p => new { p.Page, p.AvailableWidthMm, p.AvailableHeightMm, p.Columns, p.NoteWidthMm, p.NoteTopMm, p.NoteBottomMm, p.RightColumnHasNotes, tables = p.Tables is null || p.Tables.Count == 0 ? null : p.Tables, p.FootnoteArea, footnotes = p.Footnotes.Count == 0 ? null : p.Footnotes, blocks = p.Blocks })
         }, _jsonOpts);
         // summary is checked before brief, so when both are set the summary view wins and brief is
         // ignored.

@@ -445,7 +445,7 @@ public sealed partial class McpPipeServer
         var text = (string?)args["text"] ?? throw new ArgumentException("'text' argument is required");
         var color = (string?)args["color"] is { } c ? HwpComService.ParseColor(c) : (int?)null;
         // 쓴 문단은 되돌리기 블록으로 기록한다(undo_last_edit).
-        var (r, undoBlock) = WithUndoBlock(native, doc, list, paragraph, paragraph, () => native.FitParagraph(doc, list, paragraph, text, color,
+        var (r, undoBlock) = WithUndoBlock(native, doc, list, paragraph, paragraph, () => native.SetParagraphText(doc, list, paragraph, text, color,
             colorHead: (string?)args["colorScope"] == "all", maxLines: (int?)args["maxLines"],
             answerStyle: color is null && AnswerStyleArg(args), keepCommon: (bool?)args["keepCommon"] ?? false,
             hangingIndent: (string?)args["indent"] != "none", paraShape: ParagraphShapeRequest.FromAlign((string?)args["align"]),

@@ -1,0 +1,110 @@
+using System.IO.Compression;
+using System.Security;
+using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
+
+namespace MelnotorHWP.Tests.Layout;
+
+/// <summary>Small HWPX packages with stored line segments, and PDFs with text at given places, for the layout tests.</summary>
+internal static class LayoutFiles
+{
+    private const string Ns = "xmlns:hp=\"http://www.hancom.co.kr/hwpml/2011/paragraph\" xmlns:hh=\"http://www.hancom.co.kr/hwpml/2011/head\" xmlns:hc=\"http://www.hancom.co.kr/hwpml/2011/core\"";
+
+    // One TTF face for every language slot; charPr 0: 10 pt, charPr 1: 16 pt bold. paraPr 1 is an outline heading of level 1.
+    private static readonly string Header =
+        "<hh:head " + Ns + " version=\"1.4\"><hh:refList><hh:fontfaces>" +
+        string.Concat(new[] { "HANGUL", "LATIN", "HANJA", "JAPANESE", "OTHER", "SYMBOL", "USER" }.Select(l =>
+            $"<hh:fontface lang=\"{l}\"><hh:font id=\"0\" face=\"Test Sans\" type=\"TTF\"/></hh:fontface>")) +
+        "</hh:fontfaces><hh:charProperties>" +
+        "<hh:charPr id=\"0\" height=\"1000\"><hh:fontRef hangul=\"0\" latin=\"0\"/></hh:charPr>" +
+        "<hh:charPr id=\"1\" height=\"1600\"><hh:fontRef hangul=\"0\" latin=\"0\"/><hh:bold/></hh:charPr>" +
+        "</hh:charProperties><hh:paraProperties>" +
+        "<hh:paraPr id=\"0\"><hh:align horizontal=\"JUSTIFY\"/><hh:lineSpacing type=\"PERCENT\" value=\"160\"/></hh:paraPr>" +
+        "<hh:paraPr id=\"1\"><hh:align horizontal=\"LEFT\"/><hh:heading type=\"OUTLINE\" idRef=\"0\" level=\"0\"/><hh:lineSpacing type=\"PERCENT\" value=\"160\"/></hh:paraPr>" +
+        "</hh:paraProperties><hh:styles><hh:style id=\"0\" name=\"바탕글\" paraPrIDRef=\"0\" charPrIDRef=\"0\"/>" +
+        "<hh:style id=\"1\" name=\"개요 1\" paraPrIDRef=\"1\" charPrIDRef=\"1\"/></hh:styles></hh:refList></hh:head>";
+
+    /// <summary>Writes an HWPX with one section per body; <paramref name="description"/> goes to the package's description meta.</summary>
+    public static string WriteHwpx(string path, string? description, params string[] sections)
+    {
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        Entry(zip, "mimetype", "application/hwp+zip");
+        Entry(zip, "Contents/content.hpf",
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><opf:package xmlns:opf=\"http://www.idpf.org/2007/opf/\"><opf:metadata>" +
+            $"<opf:meta name=\"description\" content=\"text\">{SecurityElement.Escape(description ?? "")}</opf:meta></opf:metadata></opf:package>");
+        Entry(zip, "Contents/header.xml", Header);
+        for (var i = 0; i < sections.Length; i++)
+            Entry(zip, $"Contents/section{i}.xml", "<hs:sec xmlns:hs=\"http://www.hancom.co.kr/hwpml/2011/section\" " + Ns + ">" + sections[i] + "</hs:sec>");
+        return path;
+    }
+
+    private static void Entry(ZipArchive zip, string name, string text)
+    {
+        using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+        writer.Write(text);
+    }
+
+    /// <summary>A stored line: (start in the text, top, height, width) in HWPUNIT; the baseline is 85 % down.</summary>
+    public static string Line(int textPos, int top, int height = 1000, int width = 42520, int left = 0) =>
+        $"<hp:lineseg textpos=\"{textPos}\" vertpos=\"{top}\" vertsize=\"{height}\" textheight=\"{height}\" baseline=\"{height * 85 / 100}\" spacing=\"600\" horzpos=\"{left}\" horzsize=\"{width}\" flags=\"393216\"/>";
+
+    /// <summary>A paragraph of one run; <paramref name="objects"/> is raw run content after the text.</summary>
+    public static string P(string text, string lines, int charPr = 0, int paraPr = 0, int style = 0, string objects = "", string attributes = "") =>
+        $"<hp:p paraPrIDRef=\"{paraPr}\" styleIDRef=\"{style}\"{attributes}><hp:run charPrIDRef=\"{charPr}\">" + objects +
+        (text.Length > 0 ? $"<hp:t>{SecurityElement.Escape(text)}</hp:t>" : "") + "</hp:run>" +
+        (lines.Length > 0 ? $"<hp:linesegarray>{lines}</hp:linesegarray>" : "") + "</hp:p>";
+
+    /// <summary>Section properties: an A4 page (59528 × 84186) with 8504 side and 5668/4252 top/bottom margins, and its column count.</summary>
+    public static string Section(int columns = 1, int gap = 1134) =>
+        "<hp:secPr spaceColumns=\"1134\"><hp:pagePr landscape=\"WIDELY\" width=\"59528\" height=\"84186\" gutterType=\"LEFT_ONLY\">" +
+        "<hp:margin header=\"4252\" footer=\"4252\" gutter=\"0\" left=\"8504\" right=\"8504\" top=\"5668\" bottom=\"4252\"/></hp:pagePr></hp:secPr>" +
+        $"<hp:ctrl><hp:colPr id=\"\" type=\"NEWSPAPER\" layout=\"LEFT\" colCount=\"{columns}\" sameSz=\"1\" sameGap=\"{gap}\"/></hp:ctrl>";
+
+    /// <summary>A table of cells (row, column, row span, column span, text), each cell 21260 × 2000, with one stored line per cell paragraph.</summary>
+    public static string Table(int rows, int cols, params (int Row, int Col, int RowSpan, int ColSpan, string Text)[] cells) =>
+        $"<hp:tbl id=\"1\" textWrap=\"TOP_AND_BOTTOM\" pageBreak=\"CELL\" repeatHeader=\"1\" rowCnt=\"{rows}\" colCnt=\"{cols}\" cellSpacing=\"0\" borderFillIDRef=\"1\" noAdjust=\"0\">" +
+        $"<hp:sz width=\"{21260 * cols}\" widthRelTo=\"ABSOLUTE\" height=\"{2000 * rows}\" heightRelTo=\"ABSOLUTE\" protect=\"0\"/>" +
+        "<hp:pos treatAsChar=\"0\" affectLSpacing=\"0\" flowWithText=\"1\" allowOverlap=\"0\" vertRelTo=\"PARA\" horzRelTo=\"COLUMN\" vertAlign=\"TOP\" horzAlign=\"LEFT\" vertOffset=\"0\" horzOffset=\"0\"/>" +
+        "<hp:outMargin left=\"0\" right=\"0\" top=\"0\" bottom=\"0\"/><hp:inMargin left=\"510\" right=\"510\" top=\"141\" bottom=\"141\"/>" +
+        string.Concat(Enumerable.Range(0, rows).Select(r => "<hp:tr>" + string.Concat(cells.Where(c => c.Row == r).Select(c =>
+            "<hp:tc header=\"0\" hasMargin=\"0\" borderFillIDRef=\"1\"><hp:subList textDirection=\"HORIZONTAL\" lineWrap=\"BREAK\" vertAlign=\"TOP\">" +
+            P(c.Text, Line(0, 0, 1000, 21260 * c.ColSpan - 1020)) +
+            $"</hp:subList><hp:cellAddr colAddr=\"{c.Col}\" rowAddr=\"{c.Row}\"/><hp:cellSpan colSpan=\"{c.ColSpan}\" rowSpan=\"{c.RowSpan}\"/>" +
+            $"<hp:cellSz width=\"{21260 * c.ColSpan}\" height=\"{2000 * c.RowSpan}\"/><hp:cellMargin left=\"510\" right=\"510\" top=\"141\" bottom=\"141\"/></hp:tc>")) + "</hp:tr>")) +
+        "</hp:tbl>";
+
+    /// <summary>A floating picture of the given size, placed at (x, y) from the paragraph's column.</summary>
+    public static string Picture(int width, int height, int x, int y) =>
+        "<hp:pic id=\"2\" zOrder=\"1\" textWrap=\"SQUARE\" textFlow=\"BOTH_SIDES\"><hp:offset x=\"0\" y=\"0\"/>" +
+        $"<hp:orgSz width=\"{width}\" height=\"{height}\"/><hp:curSz width=\"0\" height=\"0\"/>" +
+        $"<hp:sz width=\"{width}\" widthRelTo=\"ABSOLUTE\" height=\"{height}\" heightRelTo=\"ABSOLUTE\" protect=\"0\"/>" +
+        $"<hp:pos treatAsChar=\"0\" affectLSpacing=\"0\" flowWithText=\"1\" allowOverlap=\"0\" vertRelTo=\"PARA\" horzRelTo=\"COLUMN\" vertAlign=\"TOP\" horzAlign=\"LEFT\" vertOffset=\"{y}\" horzOffset=\"{x}\"/>" +
+        "<hp:outMargin left=\"0\" right=\"0\" top=\"0\" bottom=\"0\"/><hc:img binaryItemIDRef=\"image1\" bright=\"0\" contrast=\"0\" effect=\"REAL_PIC\" alpha=\"0\"/></hp:pic>";
+
+    /// <summary>Writes a PDF with one A4 page per entry, each text drawn with its baseline at (x, y) mm from the top left.</summary>
+    public static string WritePdf(string path, params (double X, double Y, string Text)[][] pages)
+    {
+        GlobalFontSettings.FontResolver ??= new WpFonts();
+        using var document = new PdfDocument();
+        var font = new XFont("Segoe WP", 10);
+        foreach (var texts in pages)
+        {
+            var page = document.AddPage();
+            page.Width = XUnit.FromMillimeter(210);
+            page.Height = XUnit.FromMillimeter(297);
+            using var graphics = XGraphics.FromPdfPage(page);
+            foreach (var (x, y, text) in texts)
+                graphics.DrawString(text, font, XBrushes.Black, XUnit.FromMillimeter(x).Point, XUnit.FromMillimeter(y).Point);
+        }
+        document.Save(path);
+        return path;
+    }
+
+    /// <summary>PDFsharp's own Segoe WP face, so the PDF needs no font of this machine.</summary>
+    private sealed class WpFonts : IFontResolver
+    {
+        public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new("SegoeWP");
+        public byte[] GetFont(string faceName) => PdfSharp.WPFonts.FontDataHelper.SegoeWP;
+    }
+}
