@@ -150,6 +150,8 @@ public sealed partial class AssistantAgent : IAsyncDisposable
         if (name.Length == 0) return (id, "?", null, "도구 이름이 없습니다.");
         var raw = function!["arguments"];
         if (raw is JsonObject given) return (id, name, (JsonObject)given.DeepClone(), null);
+        if (raw is not null && !(raw is JsonValue value && value.TryGetValue<string>(out _)))
+            return (id, name, null, "도구 인자는 JSON 객체여야 합니다.");
         var text = (string?)raw;
         if (string.IsNullOrWhiteSpace(text)) return (id, name, new JsonObject(), null);
         try

@@ -228,7 +228,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         // Each char becomes one byte, and those bytes are decoded as CP949. Any decode error
         // returns the input.
-        try { return Encoding.GetEncoding(949).GetString(Encoding.Latin1.GetBytes(s)); } catch { return s; }
+        try { return Encoding.GetEncoding(949, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback).GetString(Encoding.Latin1.GetBytes(s)); } catch { return s; }
     }
 
     private static string OneLine(string s) => Regex.Replace(s, @"\s+", " ").Trim();

@@ -53,9 +53,10 @@ public static partial class OutlineGrader
             RegradeCache.Write("grades", docKey, new CachedDocument(pages));
             if (RegradeCache.PdfOf.TryGetValue(rawPath, out var own)) NewEntries.Note("grades", docKey, own);
         }
-        // Page-0 verdicts come from GradeCore alone, while full-page and ink-clash verdicts are
-        // rebuilt for every page, cached or not, since they are not stored per page.
-        var all = result.Verdicts.Where(v => v.Page == 0).Concat(outline.SelectMany(p => PageGrader.FullPageVerdicts(p, data.Rules))).Concat(outline.SelectMany(p => PageGrader.InkClashVerdicts(p, data.Rules))).ToList();
+        // Page-0 verdicts come from GradeCore alone and each page's text and picture verdicts from
+        // its cached or regraded entry, while full-page and ink-clash verdicts are rebuilt for every
+        // page, cached or not, since they are not stored per page.
+        var all = result.Verdicts.Where(v => v.Page == 0).Concat(outline.SelectMany(scope.TextVerdicts)).Concat(outline.SelectMany(p => PageGrader.FullPageVerdicts(p, data.Rules))).Concat(outline.SelectMany(scope.PictureVerdicts)).Concat(outline.SelectMany(p => PageGrader.InkClashVerdicts(p, data.Rules))).ToList();
         // The judges of the grade scope and the page judge that the band rules below do not name.
         all = all.Select(scope.JudgeEquation).Select(judge.LetterFootRule).Select(judge.TitleInkRule)
             .Select(judge.CentreInkRule).Select(judge.OutBandRule).Select(scope.JudgeTallInk).ToList();

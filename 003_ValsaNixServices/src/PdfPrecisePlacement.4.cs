@@ -296,7 +296,7 @@ public static partial class PdfPrecisePlacement
         PrintSetup print, IReadOnlyList<Page>? sheets = null, Dictionary<int, SheetPlace>? placesOut = null)
     {
         const double PointsMm = 0.35277777777777775;
-        (double W, double H) Size(int page) => sizes[page - 1];
+        (double W, double H) Size(int page) => sizes[Math.Min(page, sizes.Count) - 1];
         Dictionary<int, List<Run>> runsByPage = new Dictionary<int, List<Run>>();
 
         // two pages to a sheet: more pages than sheets with the first sheet too small for a page,

@@ -137,10 +137,14 @@ internal static class TrayWorker
                 }
             }
         }) { IsBackground = true, Name = "TrayWorker " + label };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        var done = thread.Join(limit);
-        OriginalFormComRunner.OwnedStarted = previous;
+        bool done;
+        try
+        {
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            done = thread.Join(limit);
+        }
+        finally { OriginalFormComRunner.OwnedStarted = previous; }
         if (!done)
         {
             int[] pids;

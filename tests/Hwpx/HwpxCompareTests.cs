@@ -10,8 +10,8 @@ public sealed class HwpxCompareTests : TempFolder
 {
     private (List<VersionChange> Changes, int Total, VersionSummary Old, VersionSummary New) Compare(string[] old, string[] @new)
     {
-        using var a = ZipFile.OpenRead(Write(PathOf("old.hwpx"), old));
-        using var b = ZipFile.OpenRead(Write(PathOf("new.hwpx"), @new));
+        using var a = ZipFile.OpenRead(Write(PathOf(Guid.NewGuid() + ".hwpx"), old));
+        using var b = ZipFile.OpenRead(Write(PathOf(Guid.NewGuid() + ".hwpx"), @new));
         return HwpxCompare.Compare(a, b);
     }
 

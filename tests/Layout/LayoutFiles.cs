@@ -1,8 +1,12 @@
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using System.Security;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using ValsaNix.Services;
+using Xunit;
+using static MelnotorHWP.Tests.Layout.LayoutFiles;
 
 namespace MelnotorHWP.Tests.Layout;
 
@@ -32,7 +36,7 @@ internal static class LayoutFiles
         Entry(zip, "mimetype", "application/hwp+zip");
         Entry(zip, "Contents/content.hpf",
             "<?xml version=\"1.0\" encoding=\"UTF-8\"?><opf:package xmlns:opf=\"http://www.idpf.org/2007/opf/\"><opf:metadata>" +
-            $"<opf:meta name=\"description\" content=\"text\">{SecurityElement.Escape(description ?? "")}</opf:meta></opf:metadata></opf:package>");
+            $"<opf:meta name=\"description\">{SecurityElement.Escape(description ?? "")}</opf:meta></opf:metadata></opf:package>");
         Entry(zip, "Contents/header.xml", Header);
         for (var i = 0; i < sections.Length; i++)
             Entry(zip, $"Contents/section{i}.xml", "<hs:sec xmlns:hs=\"http://www.hancom.co.kr/hwpml/2011/section\" " + Ns + ">" + sections[i] + "</hs:sec>");
@@ -56,22 +60,22 @@ internal static class LayoutFiles
         (lines.Length > 0 ? $"<hp:linesegarray>{lines}</hp:linesegarray>" : "") + "</hp:p>";
 
     /// <summary>Section properties: an A4 page (59528 × 84186) with 8504 side and 5668/4252 top/bottom margins, and its column count.</summary>
-    public static string Section(int columns = 1, int gap = 1134) =>
-        "<hp:secPr spaceColumns=\"1134\"><hp:pagePr landscape=\"WIDELY\" width=\"59528\" height=\"84186\" gutterType=\"LEFT_ONLY\">" +
+    public static string Section(int columns = 1, bool landscape = false) =>
+        $"<hp:secPr spaceColumns=\"1134\"><hp:pagePr landscape=\"{(landscape ? "NARROWLY" : "WIDELY")}\" width=\"59528\" height=\"84186\" gutterType=\"LEFT_ONLY\">" +
         "<hp:margin header=\"4252\" footer=\"4252\" gutter=\"0\" left=\"8504\" right=\"8504\" top=\"5668\" bottom=\"4252\"/></hp:pagePr></hp:secPr>" +
-        $"<hp:ctrl><hp:colPr id=\"\" type=\"NEWSPAPER\" layout=\"LEFT\" colCount=\"{columns}\" sameSz=\"1\" sameGap=\"{gap}\"/></hp:ctrl>";
+        $"<hp:ctrl><hp:colPr id=\"\" type=\"NEWSPAPER\" layout=\"LEFT\" colCount=\"{columns}\" sameSz=\"1\" sameGap=\"1134\"/></hp:ctrl>";
 
     /// <summary>A table of cells (row, column, row span, column span, text), each cell 21260 × 2000, with one stored line per cell paragraph.</summary>
     public static string Table(int rows, int cols, params (int Row, int Col, int RowSpan, int ColSpan, string Text)[] cells) =>
         $"<hp:tbl id=\"1\" textWrap=\"TOP_AND_BOTTOM\" pageBreak=\"CELL\" repeatHeader=\"1\" rowCnt=\"{rows}\" colCnt=\"{cols}\" cellSpacing=\"0\" borderFillIDRef=\"1\" noAdjust=\"0\">" +
         $"<hp:sz width=\"{21260 * cols}\" widthRelTo=\"ABSOLUTE\" height=\"{2000 * rows}\" heightRelTo=\"ABSOLUTE\" protect=\"0\"/>" +
         "<hp:pos treatAsChar=\"0\" affectLSpacing=\"0\" flowWithText=\"1\" allowOverlap=\"0\" vertRelTo=\"PARA\" horzRelTo=\"COLUMN\" vertAlign=\"TOP\" horzAlign=\"LEFT\" vertOffset=\"0\" horzOffset=\"0\"/>" +
-        "<hp:outMargin left=\"0\" right=\"0\" top=\"0\" bottom=\"0\"/><hp:inMargin left=\"510\" right=\"510\" top=\"141\" bottom=\"141\"/>" +
+        "<hp:outMargin left=\"0\" right=\"0\" top=\"0\" bottom=\"0\"/><hp:inMargin left=\"300\" right=\"300\" top=\"141\" bottom=\"141\"/>" +
         string.Concat(Enumerable.Range(0, rows).Select(r => "<hp:tr>" + string.Concat(cells.Where(c => c.Row == r).Select(c =>
             "<hp:tc header=\"0\" hasMargin=\"0\" borderFillIDRef=\"1\"><hp:subList textDirection=\"HORIZONTAL\" lineWrap=\"BREAK\" vertAlign=\"TOP\">" +
             P(c.Text, Line(0, 0, 1000, 21260 * c.ColSpan - 1020)) +
             $"</hp:subList><hp:cellAddr colAddr=\"{c.Col}\" rowAddr=\"{c.Row}\"/><hp:cellSpan colSpan=\"{c.ColSpan}\" rowSpan=\"{c.RowSpan}\"/>" +
-            $"<hp:cellSz width=\"{21260 * c.ColSpan}\" height=\"{2000 * c.RowSpan}\"/><hp:cellMargin left=\"510\" right=\"510\" top=\"141\" bottom=\"141\"/></hp:tc>")) + "</hp:tr>")) +
+            $"<hp:cellSz width=\"{21260 * c.ColSpan}\" height=\"{2000 * c.RowSpan}\"/></hp:tc>")) + "</hp:tr>")) +
         "</hp:tbl>";
 
     /// <summary>A floating picture of the given size, placed at (x, y) from the paragraph's column.</summary>
@@ -82,17 +86,17 @@ internal static class LayoutFiles
         $"<hp:pos treatAsChar=\"0\" affectLSpacing=\"0\" flowWithText=\"1\" allowOverlap=\"0\" vertRelTo=\"PARA\" horzRelTo=\"COLUMN\" vertAlign=\"TOP\" horzAlign=\"LEFT\" vertOffset=\"{y}\" horzOffset=\"{x}\"/>" +
         "<hp:outMargin left=\"0\" right=\"0\" top=\"0\" bottom=\"0\"/><hc:img binaryItemIDRef=\"image1\" bright=\"0\" contrast=\"0\" effect=\"REAL_PIC\" alpha=\"0\"/></hp:pic>";
 
-    /// <summary>Writes a PDF with one A4 page per entry, each text drawn with its baseline at (x, y) mm from the top left.</summary>
-    public static string WritePdf(string path, params (double X, double Y, string Text)[][] pages)
+    /// <summary>Writes a PDF with one page of (width, height) mm per entry, each text drawn with its baseline at (x, y) mm from the top left.</summary>
+    public static string WritePdf(string path, params (double Width, double Height, (double X, double Y, string Text)[] Texts)[] pages)
     {
         GlobalFontSettings.FontResolver ??= new WpFonts();
         using var document = new PdfDocument();
         var font = new XFont("Segoe WP", 10);
-        foreach (var texts in pages)
+        foreach (var (width, height, texts) in pages)
         {
             var page = document.AddPage();
-            page.Width = XUnit.FromMillimeter(210);
-            page.Height = XUnit.FromMillimeter(297);
+            page.Width = XUnit.FromMillimeter(width);
+            page.Height = XUnit.FromMillimeter(height);
             using var graphics = XGraphics.FromPdfPage(page);
             foreach (var (x, y, text) in texts)
                 graphics.DrawString(text, font, XBrushes.Black, XUnit.FromMillimeter(x).Point, XUnit.FromMillimeter(y).Point);
@@ -107,4 +111,52 @@ internal static class LayoutFiles
         public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new("SegoeWP");
         public byte[] GetFont(string faceName) => PdfSharp.WPFonts.FontDataHelper.SegoeWP;
     }
+}
+
+/// <summary>
+/// One document laid out from its stored lines, as the page-layout read does without the caret
+/// (<see cref="DocumentLayoutAudit.Estimate"/> then <see cref="PageOutlineBuilder.Build"/>): a title, a two-line
+/// paragraph, a table whose head cell spans two columns, a floating picture, a page break, and a
+/// landscape section of two columns. The folder is deleted afterwards.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class LayoutCase : IDisposable, ICollectionFixture<LayoutCase>
+{
+    /// <summary>The tests that build outlines share this case and run one at a time: PageOutlineBuilder keeps a pass's state in statics.</summary>
+    public const string Name = "layout";
+
+    public readonly string Dir = Directory.CreateTempSubdirectory("layout-").FullName;
+    public readonly HwpxLayoutModel Model;
+    public readonly List<PageOutline> Outline;
+
+    public LayoutCase()
+    {
+        Model = HwpxLayoutModel.Read(WriteHwpx(PathOf("case.hwpx"), null,
+            P("Title line", Line(0, 0, 1600), charPr: 1, objects: Section()) +
+            P("First body paragraph that runs over two lines", Line(0, 2560) + Line(25, 4160)) +
+            P("", Line(0, 5760, 4000), objects: Table(2, 2,
+                (0, 0, 1, 2, "Wide head"), (0, 1, 1, 1, "covered"), (1, 0, 1, 1, "Left"), (1, 1, 1, 1, "Right"))) +
+            P("Picture anchor", Line(0, 10360), objects: Picture(14173, 7087, 2000, 1000)) +
+            P("Second page text", Line(0, 0), attributes: " pageBreak=\"1\"") +
+            P("More on two", Line(0, 1600)) +
+            P("Ab", Line(0, 3200)),
+            P("Columns", Line(0, 0, 1000, 33022), objects: Section(2, landscape: true)) +
+            P("Right column", Line(0, 0, 1000, 33022, 34156))));
+        Outline = PageOutlineBuilder.Build(Model, DocumentLayoutAudit.Estimate(Model, null, null));
+    }
+
+    public string PathOf(string name) => Path.Combine(Dir, name);
+
+    public void Dispose() => Directory.Delete(Dir, true);
+}
+
+/// <summary>
+/// HancomTextWidth measures installed fonts through WPF, which does not run here; the program's own
+/// switch JALVERA_FONT_TABLE=1 makes it use its built-in width tables only. It is read once, when that
+/// class first loads, so it is set as this assembly loads, before any test runs.
+/// </summary>
+internal static class FontTable
+{
+    [ModuleInitializer]
+    internal static void TablesOnly() => Environment.SetEnvironmentVariable("JALVERA_FONT_TABLE", "1");
 }

@@ -143,7 +143,7 @@ public sealed class McpPipeServerRpcTests : IDisposable
         var text = Payload(alias);
         Assert.Contains("첫 문단\n둘째 문단", (string?)text["text"]);
         Assert.Equal("HWPX", (string?)text["format"]);
-        Assert.Contains("칸 글", text["tableCells"]!.ToJsonString());
+        Assert.Equal("칸 글", (string?)text["tableCells"]![0]!["text"]);
         Assert.Contains("get_text", (string?)text["deprecated"]);
 
         // call_tool runs the named tool once, but not itself.

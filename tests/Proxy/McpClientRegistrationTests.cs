@@ -4,7 +4,12 @@ using ZalreRel.Mcp;
 
 namespace MelnotorHWP.Tests.Proxy;
 
+/// <summary>Runs alone: it points HOME, which every per-user folder derives from, at a folder of its own.</summary>
+[CollectionDefinition(nameof(HomeFolder), DisableParallelization = true)]
+public sealed class HomeFolder;
+
 /// <summary>The proxy's --mcp-* commands, as Program.cs builds the registration, against a home folder made here.</summary>
+[Collection(nameof(HomeFolder))]
 public sealed class McpClientRegistrationTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("mcp-reg-").FullName;
