@@ -277,7 +277,7 @@ public static class LayoutParagraphReference
             if (all.Count > 1 && match.Groups["line"].Success)
             {
                 var line = int.Parse(match.Groups["line"].Value);
-                var same = all.Where(f => (int?)(JsonNode.Parse(File.ReadAllText(f)) as JsonObject)?["para"] == line).ToList();
+                var same = all.Where(f => (int?)(JsonNode.Parse(File.ReadAllText(f)) as JsonObject)?["cardCell"] == line).ToList();
                 // Narrowing by the paragraph number only takes effect when exactly one file
                 // matches. Otherwise the wider set is kept and the error below is raised.
                 if (same.Count == 1) all = same;

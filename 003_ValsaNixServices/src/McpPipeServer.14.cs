@@ -52,7 +52,7 @@ public sealed partial class McpPipeServer : IDisposable
 		// that into an error.
 		var fail = LayoutParagraphReference.Load(token, directory);
 		if (fail is null) return null;
-		var paragraph = (string?)fail["paragraph"] ?? "";
+		var paragraph = (string?)fail["paragraphKey"] ?? "";
 		// Returns null unless the part is the prefix letter followed by an integer, so "t3" gives
 		// 3 while "3" or "t" give null.
 		int? Number(string part, char prefix) => part.Length > 1 && part[0] == prefix && int.TryParse(part[1..], out var n) ? n : null;
@@ -70,18 +70,18 @@ public sealed partial class McpPipeServer : IDisposable
 		return new
 		{
 			refId = LayoutParagraphReference.Find(token) ?? "hp:" + (token ?? "").Trim().Replace("hp:", "", StringComparison.OrdinalIgnoreCase).ToLowerInvariant(),
-			list = (int?)fail["list"],
-			para = (int?)fail["para"],
+			list = (int?)fail["cardMirror"],
+			para = (int?)fail["cardCell"],
 			document = (string?)fail["document"],
 			page = (int?)fail["page"],
 			paragraph,
 			section, tableIndex = table, cellIndex = cell, paragraphIndex,
 			body = bodyCell,
-			@object = fail["object"]?.DeepClone(),
+			@object = fail["picture"]?.DeepClone(),
 			repeatedFrom = repeated.HasValue ? new { page = repeated.Value } : null,
 			repeatedNote = repeated.HasValue ? LayoutParagraphReference.RepeatNote(repeated.Value) : null,
-			verified = (bool?)fail["verified"],
-			hancomPageCount = (int?)fail["hancomPageCount"],
+			verified = (bool?)fail["analysis"],
+			hancomPageCount = (int?)fail["hancomRenderedPages"],
 			note = "복사한 순간의 분석 결과(그 뒤 문서 변경은 확인 안 됨). 표 칸이면 tableIndex·cellIndex를 set_cell_text·get_cell_lines에 그대로 쓰세요; 본문 문단의 list·para는 get_document_layout에서 이 쪽을 보고 찾으세요."
 		};
 	}
