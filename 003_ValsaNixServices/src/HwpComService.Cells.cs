@@ -206,7 +206,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     }
 
     /// <summary>
-    /// 문서에서 칸 작업 work를 돌린다. write면 InCell처럼 문서를 쓰기로 열고 작업이 준 칸(목록 번호) 끝에 커서를 두며,
+    /// 문서에서 칸 작업 work를 돌린다(InCell도 이것으로 돈다). write면 문서를 쓰기로 열고 작업이 준 칸(목록 번호) 끝에 커서를 두며,
     /// 아니면 쓰기 모드를 올리지 않고 읽기만 한 뒤 사용자 커서를 되돌린다.
     /// </summary>
     private T OnCells<T>(HwpDocumentInfo doc, bool write, Func<JalveRa, (T, int?)> work)

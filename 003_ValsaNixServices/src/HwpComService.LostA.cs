@@ -90,70 +90,52 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         Func<dynamic, int, OriginalFormTarget, string> body, bool writable = true)
     {
         var clock = Stopwatch.StartNew();
-        var hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-        CellTextResult Run()
+        return OnCells(doc, writable, hwp =>
         {
             object h = hwp.hwp.hwp;
-            ((dynamic)h).GetPos(out int userList, out int userPara, out int userPos);
-            (int, int, int)? leaveAt = null;
-            try
-            {
-                var bindClock = Stopwatch.StartNew();
-                var rebound = !_cellBindings.TryGetValue(doc.Key, out var binding) || !StillBound(hwp, binding, tableIndex);
-                if (rebound)
-                    binding = BindCells(hwp, doc.Key, null, new[] { tableIndex });
-                long bindMs = bindClock.ElapsedMilliseconds;
-                var target = binding!.Snapshot.Targets.FirstOrDefault(t => t.TableIndex == tableIndex && t.CellIndex == cellIndex);
-                if (target is null || !binding.Positions.TryGetValue((tableIndex, cellIndex), out var position))
-                    throw new ArgumentException($"표 {tableIndex} 칸 {cellIndex}이(가) 없습니다(get_tables로 확인하세요).");
-                int list = position.List;
+            var bindClock = Stopwatch.StartNew();
+            var rebound = !_cellBindings.TryGetValue(doc.Key, out var binding) || !StillBound(hwp, binding, tableIndex);
+            if (rebound)
+                binding = BindCells(hwp, doc.Key, null, new[] { tableIndex });
+            long bindMs = bindClock.ElapsedMilliseconds;
+            var target = binding!.Snapshot.Targets.FirstOrDefault(t => t.TableIndex == tableIndex && t.CellIndex == cellIndex);
+            if (target is null || !binding.Positions.TryGetValue((tableIndex, cellIndex), out var position))
+                throw new ArgumentException($"표 {tableIndex} 칸 {cellIndex}이(가) 없습니다(get_tables로 확인하세요).");
+            int list = position.List;
 
-                ((dynamic)h).SetPos(list, 0, 0);
-                int? heightBefore = ParagraphFitReader.CellHeight(h);
-                string text = body(h, list, target);
+            ((dynamic)h).SetPos(list, 0, 0);
+            int? heightBefore = ParagraphFitReader.CellHeight(h);
+            string text = body(h, list, target);
 
-                // 칸의 문단마다 한글이 나눈 줄을 읽는다.
-                var lines = new List<CellLine>();
-                var shortLines = new List<ShortLine>();
-                ParagraphFit? last = null;
-                for (int p = 0; p < 500; p++)
-                {
-                    if (!(bool)((dynamic)h).SetPos(list, p, 0)) break;
-                    ((dynamic)h).GetPos(out int atList, out int atPara, out int _);
-                    if (atList != list || atPara != p) break;
-                    last = ParagraphFitReader.Measure(h, list, p);
-                    lines.AddRange(last.Lines.Select(l => new CellLine(p, l.Page, l.Text)));
-                    if (last.ShortLastLine is { } shortLine) shortLines.Add(new ShortLine(p, shortLine));
-                }
-                lines = WithParagraphHeads(h, list, lines);
-                ((dynamic)h).SetPos(list, 0, 0);
-                int? heightAfter = ParagraphFitReader.CellHeight(h);
-                int pages = (int)((dynamic)h).PageCount;
-                if (writable) leaveAt = (list, -1, -1);
-                return new CellTextResult(tableIndex, cellIndex, Address(target.Row, target.Col), text, pages,
-                    lines.Count, lines, rebound, bindMs, clock.ElapsedMilliseconds)
-                {
-                    LastLineFill = last?.LastLineFill,
-                    ShortLastLines = shortLines.Count > 0 ? shortLines : null,
-                    EstimatedLines = last is null ? null : lines.Count - last.LineCount + last.EstimatedLines,
-                    SpareLines = last?.SpareLines,
-                    HeightBefore = heightBefore,
-                    HeightAfter = heightAfter,
-                    List = list,
-                };
-            }
-            finally
+            // 칸의 문단마다 한글이 나눈 줄을 읽는다.
+            var lines = new List<CellLine>();
+            var shortLines = new List<ShortLine>();
+            ParagraphFit? last = null;
+            for (int p = 0; p < 500; p++)
             {
-                LeaveCaret(h, leaveAt, (userList, userPara, userPos));
+                if (!(bool)((dynamic)h).SetPos(list, p, 0)) break;
+                ((dynamic)h).GetPos(out int atList, out int atPara, out int _);
+                if (atList != list || atPara != p) break;
+                last = ParagraphFitReader.Measure(h, list, p);
+                lines.AddRange(last.Lines.Select(l => new CellLine(p, l.Page, l.Text)));
+                if (last.ShortLastLine is { } shortLine) shortLines.Add(new ShortLine(p, shortLine));
             }
-        }
-        if (writable) return OnActiveDocument(hwp, doc.DocumentId, Run);
-        // 읽기만 할 때는 쓰기 모드를 올리지 않는다.
-        using var input = HancomInputLock.Hold(AppProcessId(hwp), "cell");
-        Activate(hwp, doc.DocumentId);
-        var result = Run();
-        EnsureStillActive(hwp, doc.DocumentId);
-        return result;
+            lines = WithParagraphHeads(h, list, lines);
+            ((dynamic)h).SetPos(list, 0, 0);
+            int? heightAfter = ParagraphFitReader.CellHeight(h);
+            int pages = (int)((dynamic)h).PageCount;
+            return (new CellTextResult(tableIndex, cellIndex, Address(target.Row, target.Col), text, pages,
+                lines.Count, lines, rebound, bindMs, clock.ElapsedMilliseconds)
+            {
+                LastLineFill = last?.LastLineFill,
+                ShortLastLines = shortLines.Count > 0 ? shortLines : null,
+                EstimatedLines = last is null ? null : lines.Count - last.LineCount + last.EstimatedLines,
+                SpareLines = last?.SpareLines,
+                HeightBefore = heightBefore,
+                HeightAfter = heightAfter,
+                List = list,
+            }, (int?)list);
+        });
     }
 
     /// <summary>
