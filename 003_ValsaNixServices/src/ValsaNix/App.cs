@@ -22,6 +22,9 @@ public sealed class App : Application
     [STAThread]
     public static void Main(string[] args)
     {
+        // 입력 막기 감시 모드(--input-lock-guard)는 떠 있는 앱에 넘기기 전에 본다.
+        if (HancomInputLock.RunGuard(args))
+            return;
         var show = new JsonObject
         {
             ["command"] = "show",

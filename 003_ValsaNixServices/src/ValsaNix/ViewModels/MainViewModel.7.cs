@@ -103,6 +103,8 @@ public partial class MainViewModel : ObservableObject
         _lastList = _lastPara = -1;
         OnPropertyChanged(nameof(EmptyTreeVisibility));
         OnPanelDocumentChanged(value);
+        // The structure tab follows the selection; while busy the next load picks it up.
+        if (value != null && !IsBusy) LoadStructureCommand.Execute(null);
     }
 
     partial void OnSelectedComboItemChanged(ComboDocItem? value)

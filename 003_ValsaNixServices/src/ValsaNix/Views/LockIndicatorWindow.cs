@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using ValsaNix.Services;
@@ -105,6 +106,65 @@ public sealed class LockIndicatorWindow : Window {
     static extern nint MonitorFromWindow(nint window, uint flags);
     [DllImport("user32.dll")]
     static extern bool GetMonitorInfo(nint monitor, ref MonitorInfo info);
+
+    /// <summary>
+    /// A borderless, transparent, topmost tool window that holds one card: the dot, title and time,
+    /// the document line, the work line, the progress bar, the hint and the buttons. It stays
+    /// hidden until the timer finds something to show.
+    /// </summary>
+    public LockIndicatorWindow() {
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        ResizeMode = ResizeMode.NoResize;
+        Topmost = true;
+        ShowInTaskbar = false;
+        ShowActivated = false;
+        Width = CardWidth + 2 * ShadowMargin;
+        State = "hidden";
+        _dot = new Ellipse { Width = 10, Height = 10, Fill = Red, Margin = new(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+        _title = new TextBlock { Foreground = Ink, FontSize = 13, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        _time = new TextBlock { Foreground = Sub, FontSize = 12, Margin = new(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        _doc = new TextBlock { Foreground = Sub, FontSize = 11.5, Height = DocLineHeight, Margin = new(0, 2, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis, Visibility = Visibility.Collapsed };
+        _work = new TextBlock { Foreground = Ink, FontSize = 12, Margin = new(0, 4, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+        _bar = new ProgressBar { Height = 4, Minimum = 0, Maximum = 1, Margin = new(0, 6, 0, 0), Visibility = Visibility.Collapsed };
+        _hint = new TextBlock { Foreground = Sub, FontSize = 11, Margin = new(0, 4, 0, 6), TextTrimming = TextTrimming.CharacterEllipsis };
+        _release = MakeButton(ResumeLabel, ButtonBack, Ink, "입력 막기를 풀고 이어 갑니다");
+        _stop = MakeButton(PauseLabel, StopBack, StopInk, "작업을 멈추고 한글을 직접 고칩니다");
+        _outline = MakeButton("쪽윤곽", ButtonBack, Ink, "쪽윤곽 창을 엽니다");
+        _details = MakeButton("자세히", ButtonBack, Ink, "오류 내용을 펼칩니다");
+        _release.Click += OnRelease;
+        _stop.Click += OnStop;
+        _outline.Click += OnOutline;
+        _details.Click += OnDetails;
+        _buttons = new StackPanel { Orientation = Orientation.Horizontal, Children = { _release, _stop, _outline, _details } };
+        var head = new DockPanel();
+        DockPanel.SetDock(_dot, Dock.Left);
+        DockPanel.SetDock(_time, Dock.Right);
+        head.Children.Add(_dot);
+        head.Children.Add(_time);
+        head.Children.Add(_title);
+        _card = new Border {
+            Margin = new(ShadowMargin),
+            Padding = new(12, 10, 12, 10),
+            Background = Back,
+            BorderBrush = Edge,
+            BorderThickness = new(1),
+            CornerRadius = new(8),
+            Effect = new DropShadowEffect { BlurRadius = ShadowMargin, ShadowDepth = 1, Opacity = 0.25 },
+            Child = new StackPanel { Children = { head, _doc, _work, _bar, _hint, _buttons } },
+        };
+        _card.MouseLeftButtonDown += OnCardMouseDown;
+        Content = _card;
+        Height = UsualCardHeight;
+        _offset = LoadOffset();
+        // The handle is made now, so Place can read the card's rect before the first Show.
+        SourceInitialized += OnHandleReady;
+        new WindowInteropHelper(this).EnsureHandle();
+        _timer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(250) };
+        _timer.Tick += OnTimer;
+        _timer.Start();
+    }
 
     static SolidColorBrush Rgb(byte r, byte g, byte b) {
         var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
