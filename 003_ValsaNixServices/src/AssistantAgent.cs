@@ -31,7 +31,6 @@ public sealed partial class AssistantAgent : IAsyncDisposable
         "outline_adjust", "outline_apply", "outline_level_style", "outline_restore",
     ];
 
-    private readonly string? _cwd;
     private readonly string _clientName;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private NamedPipeClientStream? _pipe;
@@ -43,25 +42,11 @@ public sealed partial class AssistantAgent : IAsyncDisposable
     /// <summary>한 요청의 결과: 마지막 답, 부른 도구들, 답한 모델.</summary>
     public sealed record Result(string Answer, IReadOnlyList<AgentStep> Steps, string? Model);
 
-    /// <param name="cwd">세션을 연 작업 폴더. 소스 폴더면 호스트에 시험 세션으로 알린다(없으면 null).</param>
+    /// <param name="cwd">세션을 연 작업 폴더(부르는 쪽은 null을 넘긴다).</param>
     /// <param name="clientName">호스트의 호출 기록에 남는 클라이언트 이름.</param>
     public AssistantAgent(string? cwd, string clientName)
     {
-        _cwd = cwd;
         _clientName = clientName;
-    }
-
-    /// <summary>폴더나 그 위에 MelnotorHWP 소스(src/MelnotorHwpMcp/MelnotorHwpMcp.csproj)가 있는가 — 프록시(TorneLin)와 같은 규칙.</summary>
-    private static bool IsSourceCheckout(string startDir)
-    {
-        try
-        {
-            for (var d = new DirectoryInfo(startDir); d != null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, "src", "MelnotorHwpMcp", "MelnotorHwpMcp.csproj")))
-                    return true;
-        }
-        catch (Exception) { }
-        return false;
     }
 
     public static bool IsEdit(string tool) => EditPrefixes.Any(p => tool.StartsWith(p, StringComparison.Ordinal));
@@ -249,8 +234,6 @@ public sealed partial class AssistantAgent : IAsyncDisposable
             ["capabilities"] = new JsonObject(),
             ["clientInfo"] = new JsonObject { ["name"] = _clientName, ["version"] = typeof(AssistantAgent).Assembly.GetName().Version?.ToString() },
         };
-        // 프록시와 같은 표시: 소스 폴더에서 연 세션은 호스트가 호출을 시험으로 적는다.
-        if (_cwd is not null && IsSourceCheckout(_cwd)) init["_meta"] = new JsonObject { ["bckhwpCheckout"] = true };
         var reply = await ExchangeAsync("initialize", init, cancel);
         if (reply["error"] is { } error)
         {

@@ -15,7 +15,7 @@ public static partial class HiddenPdfConversion
     /// <summary>
     /// 원본을 TalsaLor.exe 작업자의 숨은 한글에서 PDF로 만든다. <paramref name="method"/>는 "ms-print"(Microsoft
     /// Print to PDF로 인쇄) 또는 "saveas"(한글의 PDF 저장). <paramref name="targetPage"/>가 있으면 그 쪽만
-    /// 인쇄하고, <paramref name="pageTotal"/>이 있으면 사본의 쪽 수가 그와 같은지 먼저 본다.
+    /// 인쇄한다(<paramref name="pageTotal"/>은 그 쪽과 함께 작업자 인수로 간다).
     /// 인쇄한 쪽의 한글 편집 용지(mm)를 돌려준다. 읽지 못하면 null.
     /// </summary>
     public static PaperSize? Run(string source, string format, string outPdf, string method, int timeoutSeconds,
@@ -53,20 +53,19 @@ public static partial class HiddenPdfConversion
         if (args.Length is not (6 or 8) || args[0] != WorkerArgument
             || !int.TryParse(args[5], NumberStyles.None, CultureInfo.InvariantCulture, out var seconds))
             return false;
-        int? target = null, total = null;
+        int? target = null;
         if (args.Length == 8)
         {
             if (!int.TryParse(args[6], NumberStyles.None, CultureInfo.InvariantCulture, out var page)
-                || !int.TryParse(args[7], NumberStyles.None, CultureInfo.InvariantCulture, out var pages))
+                || !int.TryParse(args[7], NumberStyles.None, CultureInfo.InvariantCulture, out _))
                 return false;
             target = page;
-            total = pages;
         }
 
         PaperSize? paper = null;
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         var failure = TrayWorker.OnHiddenDesktop(
-            hwp => paper = Print(hwp, args[1], args[2], args[3], args[4], target, total, deadline),
+            hwp => paper = Print(hwp, args[1], args[2], args[3], args[4], target, deadline),
             TimeSpan.FromSeconds(seconds), "PDF 변환");
         TrayWorker.Reply(failure is null
             ? new JsonObject
@@ -79,20 +78,11 @@ public static partial class HiddenPdfConversion
 
     /// <summary>숨은 한글에서 원본을 열어 PDF로 인쇄하거나 저장하고, 인쇄한 쪽의 용지를 돌려준다.</summary>
     private static PaperSize? Print(object hwpObject, string source, string format, string pdf, string method,
-        int? target, int? total, DateTime deadline)
+        int? target, DateTime deadline)
     {
         dynamic hwp = hwpObject;
         if (!OriginalFormComRunner.OpenAnswering(hwpObject, source, format))
             throw new IOException("한글이 원본 사본을 열지 못했습니다: " + source);
-        if (total is > 0)
-        {
-            int pages = (int)hwp.PageCount;
-            // A different page count means the copy lays out differently from the document it
-            // was taken from, so its pages would not be the ones asked for.
-            if (pages != total)
-                throw new InvalidOperationException($"사본의 쪽 수({pages})가 문서의 쪽 수({total})와 다릅니다. 다시 읽어 주세요.");
-        }
-
         var paper = Paper(hwpObject, target ?? 1);
         using (OriginalFormComRunner.AnswerMessageBoxes(hwpObject))
         {

@@ -10,9 +10,6 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    void IHwpComService.NavigateToLayout(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target) =>
-        MoveCursorToLayoutLine(doc, target);
-
     private string? MoveCursorToLayoutLineTraced(ValsaNix.Models.HwpDocumentInfo doc, LayoutNavigationTarget target)
     {
         string? note = null;

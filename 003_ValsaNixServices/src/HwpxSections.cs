@@ -66,17 +66,11 @@ public static class HwpxSections
 
     /// <summary>
     /// index 구역을 뺀 사본을 destination에 쓴다: spine·manifest에서 그 구역을 빼고 그 파트만 싣지 않는다.
-    /// 남은 구역 XML과 공유 자원(그림·글꼴·header)은 바이트 그대로 옮긴다. expectedFingerprint가 다르면 쓰지 않는다.
+    /// 남은 구역 XML과 공유 자원(그림·글꼴·header)은 바이트 그대로 옮긴다. 차례·fingerprint는 부르는 쪽이 맞춰 본다.
     /// </summary>
     public static void RemoveToCopy(string source, string destination, int index, string expectedFingerprint)
     {
-        var sections = Read(source);
-        if (index < 0 || index >= sections.Count) throw new ArgumentOutOfRangeException(nameof(index));
-        if (sections.Count == 1) throw new InvalidOperationException("유일한 구역은 삭제하지 않습니다.");
-        var target = sections[index];
-        if (target.Fingerprint != expectedFingerprint)
-            throw new InvalidOperationException("구역 fingerprint가 다릅니다. get_sections로 다시 읽으세요.");
-        if (File.Exists(destination)) throw new IOException("사본 파일이 이미 있습니다: " + destination);
+        var target = Read(source)[index];
 
         using var zip = ZipFile.OpenRead(source);
         var package = zip.GetEntry(PackagePart) ?? throw new InvalidDataException("content.hpf가 없습니다.");
@@ -104,16 +98,10 @@ public static class HwpxSections
         }
     }
 
-    /// <summary>spine 차례의 (manifest id, 파트 경로). content.hpf가 없으면 sectionN.xml을 번호 차례로.</summary>
+    /// <summary>spine 차례의 (manifest id, 파트 경로).</summary>
     private static List<(string Id, string Part)> SectionParts(ZipArchive zip)
     {
-        var package = zip.GetEntry(PackagePart);
-        if (package is null)
-            return zip.Entries
-                .Select(e => (e.FullName, Match: Regex.Match(e.FullName, @"^Contents/section(\d+)\.xml$")))
-                .Where(x => x.Match.Success)
-                .OrderBy(x => int.Parse(x.Match.Groups[1].Value))
-                .Select(x => (Path.GetFileNameWithoutExtension(x.FullName), x.FullName)).ToList();
+        var package = zip.GetEntry(PackagePart) ?? throw new InvalidDataException("content.hpf가 없습니다.");
         XDocument opf;
         using (var stream = package.Open()) opf = XDocument.Load(stream);
         var items = opf.Descendants().Where(e => e.Name.LocalName == "item")

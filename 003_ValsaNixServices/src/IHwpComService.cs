@@ -25,5 +25,4 @@ public interface IHwpComService
     int InsertParagraphAfter(HwpDocumentInfo doc, string marker, string content);
     void MoveCursorToParagraph(HwpDocumentInfo doc, int list, int para);
     string MoveCursorToLayoutLine(HwpDocumentInfo doc, LayoutNavigationTarget target);
-    void NavigateToLayout(HwpDocumentInfo doc, LayoutNavigationTarget target);
 }

@@ -10,7 +10,5 @@ public interface IPagePeekSource
     Task<PeekState> StateAsync(HwpDocumentInfo doc);
     Task<LayoutAuditReport> ReadLayoutAsync(HwpDocumentInfo doc);
     Task<string?> NavigateAsync(HwpDocumentInfo doc, LayoutNavigationTarget target);
-    Task SelectParagraphAsync(HwpDocumentInfo doc, int list, int paragraph);
-    Task PlaceCaretAsync(HwpDocumentInfo doc, int list, int paragraph, int position);
     Task ShowAsync(HwpDocumentInfo doc);
 }

@@ -6,13 +6,13 @@ namespace ValsaNix.Services;
 internal static class OutlineNumberingSimulation
 {
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern nint CreateDesktop(string name, nint device, nint mode, uint flags, uint access, nint security);
+    internal static extern nint CreateDesktop(string name, nint device, nint mode, uint flags, uint access, nint security);
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool SetThreadDesktop(nint desktop);
+    internal static extern bool SetThreadDesktop(nint desktop);
 
     [DllImport("user32.dll")]
-    private static extern bool CloseDesktop(nint desktop);
+    internal static extern bool CloseDesktop(nint desktop);
 
     internal static Dictionary<string, string> Run(string xml, IReadOnlyList<OutlineEdit> edits, Action<string>? trace = null)
     {

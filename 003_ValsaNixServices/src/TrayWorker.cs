@@ -20,15 +20,6 @@ internal static class TrayWorker
     /// <summary>작업자가 제 시한을 넘기고도 답하지 않을 때 부르는 쪽이 더 기다리는 시간.</summary>
     internal static readonly TimeSpan Grace = TimeSpan.FromSeconds(30);
 
-    [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern nint CreateDesktop(string name, nint device, nint mode, uint flags, uint access, nint security);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool SetThreadDesktop(nint desktop);
-
-    [DllImport("user32.dll")]
-    private static extern bool CloseDesktop(nint desktop);
-
     /// <summary>이 프로세스가 트레이 호스트(TalsaLor.exe)인가.</summary>
     internal static bool InHost => Environment.ProcessPath is { } path
         && Path.GetFileNameWithoutExtension(path).Equals(Host, StringComparison.OrdinalIgnoreCase);
@@ -56,17 +47,12 @@ internal static class TrayWorker
     }
 
     /// <summary>
-    /// 작업자를 띄워 끝날 때까지 기다리고 표준 출력의 마지막 줄을 답으로 읽는다. 표준 오류의 줄은
-    /// <paramref name="progress"/>로 넘긴다. 시한 안에 끝나지 않으면 작업자를 끝내고 TimeoutException.
+    /// 작업자를 띄워 끝날 때까지 기다리고 표준 출력의 마지막 줄을 답으로 읽는다. 시한 안에 끝나지 않으면
+    /// 작업자를 끝내고 TimeoutException.
     /// </summary>
-    internal static JsonObject Answer(IReadOnlyList<string> arguments, TimeSpan limit, Action<string>? progress = null)
+    internal static JsonObject Answer(IReadOnlyList<string> arguments, TimeSpan limit)
     {
         using var process = Start(arguments);
-        process.ErrorDataReceived += (_, e) =>
-        {
-            if (!string.IsNullOrWhiteSpace(e.Data))
-                progress?.Invoke(e.Data);
-        };
         process.BeginErrorReadLine();
         var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit(limit))
@@ -85,9 +71,6 @@ internal static class TrayWorker
 
     /// <summary>작업자 쪽: 답을 표준 출력에 JSON 한 줄(UTF-8)로 쓴다.</summary>
     internal static void Reply(JsonNode answer) => Write(Console.OpenStandardOutput(), answer.ToJsonString());
-
-    /// <summary>작업자 쪽: 진행 한 줄을 표준 오류에 쓴다(부르는 쪽의 progress로 간다).</summary>
-    internal static void Note(string line) => Write(Console.OpenStandardError(), line);
 
     private static void Write(Stream stream, string line)
     {
@@ -116,10 +99,10 @@ internal static class TrayWorker
             object? hwp = null;
             try
             {
-                desktop = CreateDesktop(Desktop, 0, 0, 0, 0x10000000, 0);
+                desktop = OutlineNumberingSimulation.CreateDesktop(Desktop, 0, 0, 0, 0x10000000, 0);
                 // SetThreadDesktop only succeeds before the thread owns a window, so the word
                 // processor created after it lands on the hidden desktop.
-                if (desktop == 0 || !SetThreadDesktop(desktop))
+                if (desktop == 0 || !OutlineNumberingSimulation.SetThreadDesktop(desktop))
                     throw new InvalidOperationException("숨은 데스크톱을 열지 못했습니다.");
                 hwp = OriginalFormComRunner.CreateOwnedInstance();
                 ((dynamic)hwp).XHwpWindows.Item(0).Visible = false;
@@ -159,7 +142,7 @@ internal static class TrayWorker
         }
 
         // The desktop is closed only after the thread that used it has ended (or was given up on).
-        if (desktop != 0) CloseDesktop(desktop);
+        if (desktop != 0) OutlineNumberingSimulation.CloseDesktop(desktop);
         return done
             ? failure
             : new TimeoutException($"한글이 {limit.TotalSeconds:0}초 안에 끝내지 못했습니다({label}). 작업용으로 띄운 한글은 종료했습니다.");

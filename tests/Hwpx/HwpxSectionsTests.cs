@@ -41,32 +41,4 @@ public sealed class HwpxSectionsTests : TempFolder
         }
         Assert.Equal(bytes, File.ReadAllBytes(source));
     }
-
-    [Fact]
-    public void Removal_is_refused_unless_the_section_is_the_one_read_and_not_the_only_one()
-    {
-        var source = Write(PathOf("a.hwpx"), P("하나"), P("둘"));
-        var sections = HwpxSections.Read(source);
-        var copy = PathOf("copy.hwpx");
-
-        // The fingerprint holds the section's place: section 1's fingerprint does not remove section 0.
-        Assert.Throws<InvalidOperationException>(() => HwpxSections.RemoveToCopy(source, copy, 0, sections[1].Fingerprint));
-        Assert.Throws<ArgumentOutOfRangeException>(() => HwpxSections.RemoveToCopy(source, copy, 2, sections[1].Fingerprint));
-        var single = Write(PathOf("single.hwpx"), P("하나"));
-        Assert.Throws<InvalidOperationException>(() => HwpxSections.RemoveToCopy(single, copy, 0, HwpxSections.Read(single)[0].Fingerprint));
-        Assert.False(File.Exists(copy));
-        File.WriteAllText(copy, "user's file");
-        Assert.Throws<IOException>(() => HwpxSections.RemoveToCopy(source, copy, 1, sections[1].Fingerprint));
-        Assert.Equal("user's file", File.ReadAllText(copy));
-    }
-
-    [Fact]
-    public void Without_content_hpf_sections_follow_their_number()
-    {
-        var source = Write(PathOf("a.hwpx"), Enumerable.Range(0, 11).Select(i => P("s" + i)).ToArray());
-        using (var zip = ZipFile.Open(source, ZipArchiveMode.Update))
-            zip.GetEntry("Contents/content.hpf")!.Delete();
-
-        Assert.Equal(Enumerable.Range(0, 11).Select(i => "s" + i), HwpxSections.Read(source).Select(s => s.FirstText));
-    }
 }

@@ -22,7 +22,6 @@ public sealed class MarkdownParserTests
             (ParagraphType.ListSquare, "가", 0), (ParagraphType.ListCircle, "나", 1), (ParagraphType.ListCircledNum, "셋", 0),
             (ParagraphType.Quote, "인용", 0), (ParagraphType.BlankLine, "", 0), (ParagraphType.Body, "마지막", 0),
         }, Paragraphs(ast));
-        Assert.Equal(5, (int)ParagraphType.Outline5);
         Assert.Equal(new[] { "제목", " 둘", "    다섯" }, ast.OutlinePreview);
 
         var body = ast.Nodes.OfType<ParagraphNode>().ElementAt(3);

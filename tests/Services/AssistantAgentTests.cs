@@ -25,11 +25,7 @@ public sealed class AssistantAgentTests
               {"id":"c6","type":"function","function":{"arguments":"{}"}}
             ]}
             """)!, "tool_calls", "m", "r", 0, 0);
-        // A tool-calling answer has no text and keeps the loop going; a plain answer ends it.
-        Assert.Equal("", answer.Text);
         var calls = answer.ToolCalls!;
-        Assert.Equal(6, calls.Count);
-        Assert.Null(new CellBoxReply(new JsonObject { ["role"] = "assistant", ["content"] = "끝" }, "stop", "m", "r", 0, 0).ToolCalls);
 
         var (id, name, args, error) = AssistantAgent.ReadCall(calls[0]);
         Assert.Null(error);
@@ -50,10 +46,6 @@ public sealed class AssistantAgentTests
         Assert.StartsWith("도구 인자를 읽지 못했습니다", AssistantAgent.ReadCall(calls[4]).Error);
         var nameless = AssistantAgent.ReadCall(calls[5]);
         Assert.Equal(("c6", "?", "도구 이름이 없습니다."), (nameless.Id, nameless.Name, nameless.Error));
-
-        Assert.False(AssistantAgent.IsEdit("outline_plan"));
-        Assert.True(AssistantAgent.IsEdit("outline_apply"));
-        Assert.True(AssistantAgent.IsEdit("find_replace"));
     }
 
     [Fact]

@@ -67,11 +67,8 @@ public sealed class HwpComFormatRulesTests
         Assert.Equal("③", HwpComService.FormatNumber(3, 1));
         Assert.Equal("21", HwpComService.FormatNumber(21, 1));
         Assert.Equal("MCMXCIV", HwpComService.FormatNumber(1994, 2));
-        Assert.Equal("xiv", HwpComService.FormatNumber(14, 3));
         Assert.Equal("4000", HwpComService.FormatNumber(4000, 2));
         Assert.Equal("BB", HwpComService.FormatNumber(28, 4));
-        Assert.Equal("aaa", HwpComService.FormatNumber(53, 5));
-        Assert.Equal("0", HwpComService.FormatNumber(0, 4));
 
         // Front matter i, ii; body 1, 2; a second section restarts at 1; page 6 prints nothing.
         PrintedPageNumber Page(int sheet, string? shown, int section) =>

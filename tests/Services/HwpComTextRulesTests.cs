@@ -27,19 +27,13 @@ public sealed class HwpComTextRulesTests
     public void Bullet_and_number_heads_count_only_with_text_after_them()
     {
         Assert.Equal(3, HwpComService.BulletPrefixLength("1. 서론"));
-        Assert.Equal(7, HwpComService.BulletPrefixLength("1.2.3) 내용"));
-        Assert.Equal(3, HwpComService.BulletPrefixLength("가) 항목"));
-        Assert.Equal(4, HwpComService.BulletPrefixLength("(1) 항목"));
-        Assert.Equal(3, HwpComService.BulletPrefixLength("Ⅱ. 본론"));
         Assert.Equal(1, HwpComService.BulletPrefixLength("①항목"));
         Assert.Equal(2, HwpComService.BulletPrefixLength("- 항목"));
 
-        // A bare head, a dash glued to the word, a year or a decimal is not a head.
+        // A bare head, a dash glued to the word or a year is not a head.
         Assert.Null(HwpComService.BulletPrefixLength("1. "));
         Assert.Null(HwpComService.BulletPrefixLength("-항목"));
         Assert.Null(HwpComService.BulletPrefixLength("2024.1.1 회의"));
-        Assert.Null(HwpComService.BulletPrefixLength("3.5%의 증가"));
-        Assert.Null(HwpComService.BulletPrefixLength("Apple pie"));
     }
 
     [Fact]

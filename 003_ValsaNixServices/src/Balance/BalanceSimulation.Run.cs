@@ -15,7 +15,7 @@ public static partial class BalanceSimulation
 
     /// <summary>
     /// TalsaLor.exe 작업자에게 시뮬레이션을 맡기고 그 결과를 돌려준다. 작업자를 띄우지 못하거나 답이 없으면
-    /// <see cref="Outcome.Error"/>에 까닭을 적는다. 작업자의 진행 줄은 <paramref name="progress"/>로 받는다.
+    /// <see cref="Outcome.Error"/>에 까닭을 적는다.
     /// </summary>
     public static Outcome Run(Request request, string workDir, Action<string>? progress)
     {
@@ -24,7 +24,7 @@ public static partial class BalanceSimulation
             Directory.CreateDirectory(workDir);
             var file = Path.Combine(workDir, "request.json");
             File.WriteAllText(file, JsonSerializer.Serialize(request, BalanceCase.Json));
-            var answer = TrayWorker.Answer([WorkerArgument, file], Limit(request) + TrayWorker.Grace, progress);
+            var answer = TrayWorker.Answer([WorkerArgument, file], Limit(request) + TrayWorker.Grace);
             return answer.Deserialize<Outcome>(BalanceCase.Json)
                 ?? new Outcome("시뮬레이션 작업자가 빈 답을 냈습니다.", 0, null, [], []);
         }
@@ -71,9 +71,8 @@ public static partial class BalanceSimulation
         long baseMs = 0;
         var failure = TrayWorker.OnHiddenDesktop(hwp =>
         {
-            baseCase = Read(service, Open(hwp, request.CopyPath, Path.Combine(workDir, "base.hwpx")), request.Profile);
+            baseCase = Read(service, Open(hwp, request.CopyPath, Path.Combine(workDir, "base.hwpx")));
             baseMs = watch.ElapsedMilliseconds;
-            TrayWorker.Note($"base: {baseMs} ms");
             for (var i = 0; i < request.Candidates.Count; i++)
             {
                 var candidate = request.Candidates[i];
@@ -93,14 +92,13 @@ public static partial class BalanceSimulation
                     foreach (var action in candidate.Actions)
                         BalanceApply.Apply(service, doc, action);
                     result = new Result(candidate.Id, watch.ElapsedMilliseconds - started,
-                        Read(service, doc, request.Profile), null);
+                        Read(service, doc), null);
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
                     result = new Result(candidate.Id, watch.ElapsedMilliseconds - started, null, ex.Message);
                 }
                 lock (results) results.Add(result);
-                TrayWorker.Note($"{candidate.Id}: {result.Ms} ms{(result.Error is null ? "" : " — " + result.Error)}");
             }
         }, Limit(request), "균형 시뮬레이션");
         // After a timeout the results so far are kept; the candidate that was running is in neither
@@ -125,15 +123,13 @@ public static partial class BalanceSimulation
     }
 
     /// <summary>열린 문서의 판을 balance_check와 같은 읽기(쪽윤곽·개요·표·원본 사실)로 만든다.</summary>
-    private static BalanceCase Read(HwpComService service, HwpDocumentInfo doc, string? profile)
+    private static BalanceCase Read(HwpComService service, HwpDocumentInfo doc)
     {
         var audit = service.AuditLayout(doc);
         var outline = service.GetOutline(doc);
         var tables = service.TableSummaries(doc);
         var facts = service.BalanceFacts(doc);
-        return profile is null
-            ? BalanceCaseExport.From(audit, outline, tables, rulesVersion: BalanceSpec.Version, facts: facts)
-            : BalanceCaseExport.From(audit, outline, tables, profile, BalanceSpec.Version, facts: facts);
+        return BalanceCaseExport.From(audit, outline, tables, rulesVersion: BalanceSpec.Version, facts: facts);
     }
 
     /// <summary>
