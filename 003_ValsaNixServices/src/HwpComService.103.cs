@@ -87,7 +87,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             {
                 throw new InvalidOperationException(before.Count == 0
                     ? $"문단 0:{paragraph} 앞에 복제할 {kind}가 없습니다(본문의 {kind} {copies.Count}개)."
-                    : $"문단 0:{paragraph}에서 효력 있는 {kind}의 쪽 종류는 {string.Join("·", inEffect.Select(n => before[n].Type))}입니다(pageType {pageType} 없음).");
+                    : $"문단 0:{paragraph}에서 효력 있는 {kind}의 쪽 종류는 {string.Join("·", inEffect.Select(n => before[n].Type))}입니다(kind {pageType} 없음).");
             }
 
             var planned = new List<(string Type, string Block, string Text, HeaderCopy Applied)>();

@@ -22,9 +22,9 @@ public sealed partial class McpPipeServer
         string profileId = (string?)args?["profile"] ?? "report-altatia";
         var profile = BalanceSpec.Profile(profileId)
             ?? throw new ArgumentException($"프로필 「{profileId}」이(가) 없습니다: {string.Join(", ", BalanceSpec.Profiles)}");
-        int maxSims = (int?)args?["budget"]?["maxSimulations"] ?? 12;
-        int maxMs = (int?)args?["budget"]?["maxTimeMs"] ?? 60000;
-        int maxPlans = (int?)args?["maxPlans"] ?? 3;
+        int maxSims = (int?)args?["budget"]?["maxCandidates"] ?? 12;
+        int maxMs = (int?)args?["budget"]?["seconds"] * 1000 ?? 60000;
+        int maxPlans = (int?)args?["maxPlansPerIssue"] ?? 3;
         var issueIds = (args?["issueIds"] as JsonArray)?.Select(n => (string?)n).OfType<string>().ToHashSet();
         var levers = (args?["levers"] as JsonArray)?.Select(n => (string?)n).OfType<string>().ToHashSet();
         var sw = Stopwatch.StartNew();
@@ -50,7 +50,7 @@ public sealed partial class McpPipeServer
         foreach (var i in issues0.Where(i => !candidates.Any(c => c.IssueIds.Contains(i.Id))).ToList()
                      .Where(i => BalancePlanner.TextTargetIssueCodes.Contains(i.Code)))
             reviewItems.Add(new JsonObject { ["issueId"] = i.Id, ["code"] = i.Code, ["reason"] = "no_candidate" });
-        // Candidates past maxSimulations are never simulated and are listed as over budget. With
+        // Candidates past maxCandidates are never simulated and are listed as over budget. With
         // the default of 12 and 15 candidates, the last 3 are reported.
         var tried = candidates.Take(maxSims).ToList();
         foreach (var c in candidates.Skip(maxSims))
@@ -69,7 +69,7 @@ public sealed partial class McpPipeServer
                 string copy = Path.Combine(workdir, "copy.hwpx");
                 RunOnSta(() => { native.SaveBalanceCopy(doc, copy); return true; }, FindReplaceTimeoutMs);
                 // The simulation gets whatever remains of the overall time budget after the audit
-                // and save. If those already ran past maxTimeMs, the budget is zero.
+                // and save. If those already ran past the seconds budget, the budget is zero.
                 int simBudget = (int)Math.Max(0, maxMs - sw.ElapsedMilliseconds);
                 var result = BalanceSimulation.Run(new BalanceSimulation.Request(copy, simBudget,
                         tried.Select(c => new BalanceSimulation.CandidateRequest(c.Id,

@@ -12,13 +12,13 @@ namespace ValsaNix.Services;
 /// <summary>로컬 MCP 브릿지용 Named Pipe 서버.</summary>
 public sealed partial class McpPipeServer : IDisposable
 {
-    /// <summary>문단 하나의 줄 배치(MeasureParagraph). `runs:true`면 그 문단의 런 경계·글자 모양을 runs로 덧붙인다.</summary>
+    /// <summary>문단 하나의 줄 배치(MeasureParagraph). `includeRuns:true`면 그 문단의 런 경계·글자 모양을 runs로 덧붙인다.</summary>
     private string ExecGetParagraphLines(HwpDocumentInfo doc, System.Text.Json.Nodes.JsonNode? arguments)
     {
         HwpComService svc = (HwpComService)_hwpService;
         int? list = arguments?["list"]?.GetValue<int>(), paragraph = arguments?["paragraph"]?.GetValue<int>();
         var fit = RunOnSta(() => svc.MeasureParagraph(doc, list, paragraph), CellToolTimeoutMs);
-        if (arguments?["runs"]?.GetValue<bool>() != true) return JsonSerializer.Serialize(fit, _jsonOpts);
+        if (arguments?["includeRuns"]?.GetValue<bool>() != true) return JsonSerializer.Serialize(fit, _jsonOpts);
         // Runs are read for the list and paragraph that MeasureParagraph resolved, not for the raw
         // arguments, which may be null.
         var runs = RunOnSta(() => svc.ReadParagraphRuns(doc, fit.List, fit.Paragraph, fit.Paragraph), CellToolTimeoutMs);

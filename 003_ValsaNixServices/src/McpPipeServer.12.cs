@@ -118,14 +118,14 @@ public sealed partial class McpPipeServer : IDisposable
         if ((table == null) != (cell == null)) throw new ArgumentException("tableIndex와 cellIndex는 함께 주세요.");
         if (targets.Count == 0 && table is null) throw new ArgumentException("paragraphs 또는 tableIndex·cellIndex가 필요합니다.");
         if (targets.Count > 200) throw new ArgumentException("한 번에 200문단까지입니다.");
-        // The headSpace value picks the special space that replaces the head spacing; null, empty
+        // The headSpaces value picks the special space that replaces the head spacing; null, empty
         // or "keep" leaves the spacing as it is.
-        var headSpace = (string?)arguments?["headSpace"] switch
+        var headSpace = (string?)arguments?["headSpaces"] switch
         {
             null or "" or "keep" => null,
             "nonBreaking" => "NBSPACE",
             "fixed" => "FWSPACE",
-            var other => throw new ArgumentException($"headSpace '{other}'은(는) 모릅니다: nonBreaking(묶음 빈칸, 보통 빈칸 너비) · fixed(고정폭 빈칸, 더 좁음) · keep.")
+            var other => throw new ArgumentException($"headSpaces '{other}'은(는) 모릅니다: nonBreaking(묶음 빈칸, 보통 빈칸 너비) · fixed(고정폭 빈칸, 더 좁음) · keep.")
         };
         var results = RunOnSta(() =>
         {
@@ -233,7 +233,7 @@ public sealed partial class McpPipeServer : IDisposable
         CharShapeRequest shape, int? table, int? cell, int? expectedCount, int? scopeList = null, int? scopePara = null)
     {
         if (_hwpService is not HwpComService native)
-            throw new NotSupportedException("charShape·tableIndex·reflow를 지원하지 않는 COM 서비스입니다.");
+            throw new NotSupportedException("charShape·tableIndex·reapply를 지원하지 않는 COM 서비스입니다.");
         // A dry run scoped to one paragraph previews only that paragraph, the range from scopePara
         // to scopePara + 1. scopePara is expected to be set whenever scopeList is.
         if ((arguments?["dryRun"]?.GetValue<bool>() ?? false) && scopeList.HasValue)

@@ -115,7 +115,7 @@ public sealed partial class McpPipeServer : IDisposable
     }
 
     /// <summary>
-    /// Turns page arguments given as displayPage/printedPage (and their from/to forms) into sheet numbers
+    /// Turns page arguments given as displayPage/printedPage/printedLabel (and their from/to forms) into sheet numbers
     /// under page/fromPage/toPage. For get_paragraphs and reveal a page also becomes body paragraph coordinates.
     /// </summary>
     private JsonNode? WithSheetPages(HwpDocumentInfo doc, string toolName, JsonNode? arguments)
@@ -123,7 +123,7 @@ public sealed partial class McpPipeServer : IDisposable
         // A null or non-object argument value passes through unchanged.
         if (arguments is not JsonObject given) return arguments;
         var candidates = new[] { ("page", "displayPage"), ("fromPage", "fromDisplayPage"), ("toPage", "toDisplayPage") };
-        var printedCandidates = new[] { ("page", "printedPage"), ("fromPage", "fromPrintedPage"), ("toPage", "toPrintedPage") };
+        var printedCandidates = new[] { ("page", "printedPage"), ("fromPage", "fromPrintedPage"), ("toPage", "toPrintedPage"), ("page", "printedLabel"), ("fromPage", "fromPrintedLabel"), ("toPage", "toPrintedLabel") };
         // When no page-style key applies, the caller's own node is returned as is, not a copy.
         if (!candidates.Any(p => given.ContainsKey(p.Item2))
             && !printedCandidates.Any(p => given.ContainsKey(p.Item2))
@@ -215,8 +215,8 @@ public sealed partial class McpPipeServer : IDisposable
             throw new NotSupportedException("점검 목록을 지원하지 않는 COM 서비스입니다.");
         // 점검 기준(ReviewOptions) — 인자가 없으면 기본.
         var defaults = ReviewOptions.Default;
-        var placeholderPattern = (string?)arguments?["placeholderPattern"] ?? defaults.PlaceholderPattern;
-        var figureCaptionPattern = (string?)arguments?["figureCaptionPattern"] ?? defaults.FigureCaptionPattern;
+        var placeholderPattern = (string?)arguments?["emptyPattern"] ?? defaults.PlaceholderPattern;
+        var figureCaptionPattern = (string?)arguments?["captionPattern"] ?? defaults.FigureCaptionPattern;
         var guidesArr = arguments?["guideColors"] as JsonArray;
         // A missing guideColors uses the defaults. A given array, even an empty one, replaces
         // them, and null or empty entries are dropped.

@@ -297,7 +297,7 @@ public sealed partial class McpPipeServer : IDisposable
     /// <summary>사용자가 멈췄거나 이어서를 눌렀을 때 에이전트에게 줄 안내 — 그 밖에는 null.</summary>
     private string? UserInterruptText() => _userInterrupt is { } kind
         ? _pauseResumed
-            ? "사용자가 직접 고친 뒤 [▶ 이어서]를 눌렀습니다. userEdits(바뀐 문단·표 칸의 전후 글)를 보고, 남은 작업을 그대로 이어 갈지 lock_input {resume:\"continue\"}, 바뀐 문서를 다시 읽고 새로 계획할지 lock_input {resume:\"replan\"}로 고른 뒤 편집하세요. 사용자가 고친 곳을 되돌리거나 덮어쓰지 마세요."
+            ? "사용자가 직접 고친 뒤 [▶ 이어서]를 눌렀습니다. userEdits(바뀐 문단·표 칸의 전후 글)를 보고, 남은 작업을 그대로 이어 갈지 lock_input {userEdits:\"continue\"}, 바뀐 문서를 다시 읽고 새로 계획할지 lock_input {userEdits:\"replan\"}로 고른 뒤 편집하세요. 사용자가 고친 곳을 되돌리거나 덮어쓰지 마세요."
             : $"사용자가 「JalveRa 작업 중」 창에서 [|| 멈춤]을 눌렀습니다 — 남은 편집을 하지 않고 입력을 열었고, 사용자가 한글에서 직접 고치는 중입니다 (이미 한 편집은 문서에 남아 있음). 사용자가 다 고치고 창의 [▶ 이어서]를 누를 때까지 편집하지 마세요 — 누르면 다음 응답에 사용자가 바꾼 곳(userEdits)이 옵니다. 사용자에게 「다 고치면 [▶ 이어서]를 눌러 주세요」라고 알려 주세요."
         : null;
 

@@ -316,13 +316,10 @@ public sealed partial class McpPipeServer : IDisposable
         }
         if (name == "document_attach")
         {
-            // documentId is required here, even though the tool schema lists only path as
-            // required.
             var connection = RunOnSta(
                 () => _liveDocuments.Attach(
                     Arg(args, "path"),
-                    OptionalInt(args, "documentId")
-                        ?? throw new ArgumentException("Missing documentId")),
+                    OptionalInt(args, "documentId")),
                 20_000);
             return ToolSuccess(rpcId, JsonSerializer.Serialize(connection, _jsonOpts));
         }

@@ -295,7 +295,7 @@ public sealed partial class McpPipeServer : IDisposable
 
     // ── clear_cells: 표 칸 비우기 (dryRun 미리보기 → 적용) ──────────────────────
     // 칸 인덱스 또는 행·열 범위로 고른 칸의 글을 지웁니다. dryRun=true(기본)는 미리보기만 하고,
-    // dryRun=false가 실제로 지웁니다. expectedTexts{"칸인덱스":"기대 글"}로 기대하는 글을 줄 수 있습니다.
+    // dryRun=false가 실제로 지웁니다. expectedText{"칸인덱스":"기대 글"}로 기대하는 글을 줄 수 있습니다.
     string ExecClearCells(HwpDocumentInfo doc, JsonNode? arguments)
     {
         if (_hwpService is not HwpComService native)
@@ -311,7 +311,7 @@ public sealed partial class McpPipeServer : IDisposable
             throw new ArgumentException("cellIndexes와 range 중 하나만 주세요.");
 
         var dryRun = (bool?)arguments?["dryRun"] ?? true;
-        var expected = arguments?["expectedTexts"] as JsonObject;
+        var expected = arguments?["expectedText"] as JsonObject;
 
         var cells = RunOnSta(() =>
         {

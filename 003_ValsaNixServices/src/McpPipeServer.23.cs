@@ -263,7 +263,7 @@ namespace ValsaNix.Services
         /// 구역을 앞 구역에 합친다(merge_section). 기본은 dryRun.
         /// </summary>
         /// <param name="doc">대상 문서.</param>
-        /// <param name="args">sectionIndex·expectedFirstText·dryRun.</param>
+        /// <param name="args">sectionIndex·expectedText·dryRun.</param>
         private string ExecMergeSection(HwpDocumentInfo doc, JsonNode args)
         {
             if (_hwpService is not HwpComService native) throw new NotSupportedException("merge_section은 한컴한글 COM 서비스에서만 됩니다.");
@@ -271,7 +271,7 @@ namespace ValsaNix.Services
             int index = (int?)args?["sectionIndex"] ?? throw new ArgumentException("sectionIndex(앞 구역에 합칠 구역, 1부터)를 주세요.");
             // Without an explicit dryRun the merge is only previewed and nothing changes.
             bool dryRun = (bool?)args?["dryRun"] ?? true;
-            var r = RunOnSta(() => native.MergeSection(doc, index, (string)args?["expectedFirstText"], dryRun), FindReplaceTimeoutMs);
+            var r = RunOnSta(() => native.MergeSection(doc, index, (string)args?["expectedText"], dryRun), FindReplaceTimeoutMs);
             return JsonSerializer.Serialize(new {
                 dryRun,
                 applied = r.Applied,

@@ -114,7 +114,7 @@ namespace ValsaNix.Services
                 throw new ArgumentException("matchCharShape는 find 없이 씁니다(그 색 글 전체). 특정 글만이면 find로 찾고 charShape를 주세요.");
             if (arguments?["replace"] != null)
                 throw new ArgumentException("matchCharShape로는 글을 바꾸지 않고 모양만 바꿉니다(charShape). replace를 빼세요.");
-            foreach (var k in new[] { "tableIndex", "cellIndex", "list", "paragraph", "reflow" })
+            foreach (var k in new[] { "tableIndex", "cellIndex", "list", "paragraph", "reapply" })
                 if (arguments?[k] != null)
                     throw new ArgumentException($"matchCharShape는 문서 전체에만 됩니다({k}는 아직 안 됨). 한 곳만이면 dryRun 위치로 set_char_shape를 쓰세요.");
             var shape = ParseCharShape(arguments?["charShape"]);

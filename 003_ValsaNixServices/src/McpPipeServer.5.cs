@@ -63,7 +63,7 @@ public sealed partial class McpPipeServer : IDisposable
         return new LayoutCaseStore.Report(kind, (int?)args?["page"] ?? (int?)located?["page"],
             box ? (int?)args?["tableIndex"] : (int?)located?["tableIndex"],
             box ? (int?)args?["cellIndex"] : (int?)located?["cellIndex"],
-            (int?)args?["list"], (int?)args?["para"], (int?)args?["line"], (string?)args?["expected"],
+            (int?)args?["list"], (int?)args?["para"], (int?)args?["line"], (string?)args?["actualObserved"],
             note)
         {
             RefId = (string?)located?["refId"],
@@ -84,7 +84,7 @@ public sealed partial class McpPipeServer : IDisposable
         // 요청한 쪽(page 또는 fromPage~toPage)만 보인다
         bool shown(int page) => (only is null || page == only) && (fromPage is null || page >= fromPage) && (toPage is null || page <= toPage);
         // 상한은 파일이 비정상으로 큰 드문 경우만 자른다
-        var r = RunOnSta(() => native.AuditLayout(doc, only == null && fromPage == null && toPage == null, precise), 180000);
+        var r = RunOnSta(() => native.AuditLayout(doc, (bool?)args?["verify"] ?? false, precise), 180000);
         // When this call stores a new baseline (the first call for the document, or
         // new), changesFromBaseline is left out and the baseline note is sent instead.
         var (basedOnSaved, changes) = _layoutBaseline.Compare(doc.Key, r, (bool?)args?["new"] ?? false);

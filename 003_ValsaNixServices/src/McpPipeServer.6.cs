@@ -231,12 +231,12 @@ public sealed partial class McpPipeServer : IDisposable
         var grep = (string?)arguments?["grep"];
         var saveTo = (string?)arguments?["saveTo"];
         var wantsNumbered = from is not null || to is not null || grep is not null || saveTo is not null
-                            || (bool?)arguments?["numbered"] == true;
+                            || (bool?)arguments?["paragraphs"] == true;
 
         if (!wantsNumbered)
         {
             var text = string.Join("\n", paragraphs);
-            if ((bool?)arguments?["includeTables"] == false)
+            if ((bool?)arguments?["tables"] == false)
                 return JsonSerializer.Serialize(new { text, paragraphCount = paragraphs.Count }, _jsonOpts);
             var tables = readTables();
             var cells = tables.SelectMany(t => t.Cells.Where(c => !string.IsNullOrWhiteSpace(c.Text))
@@ -244,7 +244,7 @@ public sealed partial class McpPipeServer : IDisposable
             return JsonSerializer.Serialize(new { text, paragraphCount = paragraphs.Count, tableCount = tables.Count, tableCells = cells }, _jsonOpts);
         }
         var bodyParagraphs = nodes.SelectMany(sec => sec.Children).Where(p => p.Body).Select(p => p.TextWithObjects).ToList();
-        return GetTextNumbered(readTables, bodyParagraphs, from, to, grep, saveTo, (bool?)arguments?["includeTables"] ?? (from is null && to is null));
+        return GetTextNumbered(readTables, bodyParagraphs, from, to, grep, saveTo, (bool?)arguments?["tables"] ?? (from is null && to is null));
     }
 
     private string GetTextNumbered(Func<IReadOnlyList<HwpTableData>> readTables, List<string> paragraphs,

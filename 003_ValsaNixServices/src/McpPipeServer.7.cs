@@ -82,7 +82,7 @@ public sealed partial class McpPipeServer : IDisposable
             ?? arguments?["markdown"]?.GetValue<string>();
         if (string.IsNullOrEmpty(content))
             throw new ArgumentException("'content' argument is required");
-        var atEnd = arguments?["position"]?.GetValue<string>() == "end";
+        var atEnd = arguments?["where"]?.GetValue<string>() == "end";
         // 둘이 함께 왔을 때만 문단 찾기로 가는 게 아니라, 짝이 맞지 않으면 오류로 막는다.
         // (조용히 본문 끝으로 보내면 "표 2 다음에 넣었다"와 실제 삽입 위치가 어긋난다.)
         var afterList = arguments?["afterList"]?.GetValue<int?>();
@@ -163,7 +163,7 @@ public sealed partial class McpPipeServer : IDisposable
         if (string.IsNullOrEmpty(text))
             throw new ArgumentException("'text' argument is required");
         // 끝의 줄바꿈 수. 기본 1
-        var numEnter = arguments?["num_enter"]?.GetValue<int>() ?? 1;
+        var numEnter = arguments?["enter"]?.GetValue<int>() ?? 1;
         IReadOnlyList<HangingIndentResult>? writeTextIndents = null;
         if (_hwpService is HwpComService indentNative
             && !text.Any(char.IsSurrogate))
@@ -223,8 +223,8 @@ public sealed partial class McpPipeServer : IDisposable
         };
         // By default a new page is forced only when copying from paragraph 0.
         bool newPage = arguments?["newPage"]?.GetValue<bool?>() ?? (from == 0);
-        var expected = arguments?["expectedFirstText"]?.GetValue<string>();
-        bool stripPictures = arguments?["stripPictures"]?.GetValue<bool?>() ?? false;
+        var expected = arguments?["expectedText"]?.GetValue<string>();
+        bool stripPictures = arguments?["picturesRemoved"]?.GetValue<bool?>() ?? false;
         // 복제 본문에 든 글상자 글은 find_replace로 고칠 수 있도록 함께 알려 준다.
         IReadOnlyList<HostedTextBox>? boxes = null;
         string? boxesError = null;

@@ -133,10 +133,10 @@ public sealed partial class McpPipeServer : IDisposable
             throw new ArgumentException("list·paragraph와 tableIndex·cellIndex 중 하나만 주세요.");
 
         CharShapeRequest? charShape = ParseCharShape(arguments?["charShape"]);
-        bool reflow = (bool?)arguments?["reflow"] ?? false;
+        bool reflow = (bool?)arguments?["reapply"] ?? false;
         // Reflow may be combined only with no replace, or a replace equal to find.
         if (reflow && replace != null && replace != find)
-            throw new ArgumentException("reflow는 찾은 글을 그대로 다시 씁니다. replace를 함께 주지 마세요.");
+            throw new ArgumentException("reapply는 찾은 글을 그대로 다시 씁니다. replace를 함께 주지 마세요.");
         bool multiLine = replacement.Contains('\n') || replacement.Contains('\r');
         // Shape, scope, reflow, multi-line replacements, hanging indent and special spaces all
         // need the styled path. The plain replace-all below handles none of them.
@@ -189,7 +189,7 @@ public sealed partial class McpPipeServer : IDisposable
         if (find == replacement)
             return JsonSerializer.Serialize(new {
                 find, replace = replacement, changed = false, replaced = 0,
-                note = "find와 replace가 같은 글이라 바꾸지 않았습니다. 줄 배치만 다시 계산하려면 reflow:true, 모양만 바꾸려면 charShape를 주세요."
+                note = "find와 replace가 같은 글이라 바꾸지 않았습니다. 줄 배치만 다시 계산하려면 reapply:true, 모양만 바꾸려면 charShape를 주세요."
             }, _jsonOpts);
 
         string? operationId = (string?)arguments?["operationId"];
@@ -299,13 +299,13 @@ public sealed partial class McpPipeServer : IDisposable
     /// An empty or missing value gives the default; only "auto" and "none" are accepted otherwise.
     /// </summary>
     private static bool HangingIndentArg(JsonNode? arguments, bool byDefault = false)
-        => (string?)arguments?["hangingIndent"] switch
+        => (string?)(arguments?["indent"] ?? arguments?["bodyIndent"]) switch
         {
             null or "" => byDefault,
             "none" => false,
             "auto" => true,
             var other => throw new ArgumentException(
-                $"hangingIndent는 \"auto\" 또는 \"none\"입니다(받은 값: {other}).")
+                $"indent·bodyIndent는 \"auto\" 또는 \"none\"입니다(받은 값: {other}).")
         };
 
     /// <summary>

@@ -193,8 +193,8 @@ public sealed partial class McpPipeServer : IDisposable
 
     /// <summary>
     /// 표의 열 너비를 맞춥니다. <c>widthMm</c>은 열 합의 목표, <c>keepColumns</c>는 그대로 둘 열(0-based),
-    /// <c>mode</c>는 <c>optimize</c> 또는 <c>estimate</c>, <c>rowHeights</c>는 <c>report</c> 또는 <c>keep</c>
-    /// (생략하면 <c>shrinkRows</c>가 <c>false</c>일 때 <c>keep</c>). 적용한 것은 작성 이력에 남깁니다.
+    /// <c>strategy</c>는 <c>optimize</c> 또는 <c>estimate</c>, <c>rowHeights</c>는 <c>report</c> 또는 <c>keep</c>
+    /// (생략하면 <c>shrinkHeader</c>가 <c>false</c>일 때 <c>keep</c>). 적용한 것은 작성 이력에 남깁니다.
     /// </summary>
     private string ExecFitTableColumns(HwpDocumentInfo doc, JsonNode? arguments)
     {
@@ -210,13 +210,13 @@ public sealed partial class McpPipeServer : IDisposable
         var keepArr = arguments["keepColumns"] as JsonArray;
         List<int>? keep = keepArr?.Select(n => (int)n!).ToList();
         bool dryRun = arguments["dryRun"]?.GetValue<bool?>() ?? false;
-        string mode = arguments["mode"]?.GetValue<string?>() ?? "optimize";
+        string mode = arguments["strategy"]?.GetValue<string?>() ?? "optimize";
         if (mode is not ("optimize" or "estimate"))
-            throw new ArgumentException("mode는 optimize·estimate 중 하나입니다.");
-        // An explicit rowHeights wins. Otherwise shrinkRows false means "keep", and anything else,
+            throw new ArgumentException("strategy는 optimize·estimate 중 하나입니다.");
+        // An explicit rowHeights wins. Otherwise shrinkHeader false means "keep", and anything else,
         // including absent, means "report".
         string rows = arguments["rowHeights"]?.GetValue<string?>()
-            ?? (arguments["shrinkRows"]?.GetValue<bool?>() is false ? "keep" : "report");
+            ?? (arguments["shrinkHeader"]?.GetValue<bool?>() is false ? "keep" : "report");
 
         // equalGroups — 같은 폭으로 맞출 열 묶음. [[3,4],[5,6]] 또는 "auto".
         List<IReadOnlyList<int>>? Parse()
@@ -230,17 +230,17 @@ public sealed partial class McpPipeServer : IDisposable
         }
         var options = new FitOptions
         {
-            AllowHeaderWrap = arguments["allowHeaderWrap"]?.GetValue<bool?>() ?? false,
+            AllowHeaderWrap = arguments["keepHeaderWidth"]?.GetValue<bool?>() ?? false,
             Groups = Parse() is { Count: > 0 } g ? g : null,
             AutoGroups = Parse() is null,
         };
 
         // 기본 20초·3회.
-        double budget = arguments["timeBudgetSec"]?.GetValue<double?>() ?? 20;
-        int rounds = arguments["maxRounds"]?.GetValue<int?>() ?? 3;
+        double budget = arguments["budgetSec"]?.GetValue<double?>() ?? 20;
+        int rounds = arguments["rounds"]?.GetValue<int?>() ?? 3;
         // The budget must be 0 to 120 seconds and the rounds 0 to 10. Zero is accepted for both.
         if (budget is < 0 or > 120 || rounds is < 0 or > 10)
-            throw new ArgumentException("timeBudgetSec는 0~120, maxRounds는 0~10입니다.");
+            throw new ArgumentException("budgetSec는 0~120, rounds는 0~10입니다.");
 
         // The timeout grows with the time budget. For example, a 20 s budget adds 20000 ms to
         // CellToolTimeoutMs.
@@ -253,7 +253,7 @@ public sealed partial class McpPipeServer : IDisposable
     }
 
     /// <summary>
-    /// <c>fit_table_rows</c>의 인수를 풀어 행 높이를 맞춥니다. <c>distribute</c>가 <c>equal</c>이면
+    /// <c>fit_table_rows</c>의 인수를 풀어 행 높이를 맞춥니다. <c>mode</c>가 <c>equal</c>이면
     /// 행을 같은 높이로 맞춥니다.
     /// </summary>
     private string ExecFitTableRows(HwpDocumentInfo doc, JsonNode? arguments)
@@ -263,16 +263,16 @@ public sealed partial class McpPipeServer : IDisposable
             throw new NotSupportedException("행 높이 맞추기를 지원하지 않는 COM 서비스입니다.");
 
         var (table, rows, padding, target, pages) = ParseFitRows(arguments);
-        var distribute = arguments?["distribute"]?.GetValue<string?>() switch
+        var distribute = arguments?["mode"]?.GetValue<string?>() switch
         {
             null or "" or "none" => null, "even" => "even", "equal" => "equal",
-            var v => throw new ArgumentException($"distribute는 \"even\" 또는 \"equal\"입니다(받은 값 \"{v}\")."),
+            var v => throw new ArgumentException($"mode는 \"even\" 또는 \"equal\"입니다(받은 값 \"{v}\")."),
         };
         if (distribute == "equal")
         {
             // Equal distribution cannot take a page target, only a height target or none.
             if (pages is not null) throw new ArgumentException(
-                "distribute equal은 targetPages 대신 targetHeightMm을 쓰거나, 생략하면 표가 지금 쪽 안에 들어가게 맞춥니다.");
+                "mode equal은 targetPages 대신 targetHeightMm을 쓰거나, 생략하면 표가 지금 쪽 안에 들어가게 맞춥니다.");
             // When no target height is given, fitPage is on (the table fits its current page).
             var eq = RunOnSta(() => native.SetRowHeights(doc, table, rows!, "equal", null, target is null, target), CellToolTimeoutMs * 4);
             return JsonSerializer.Serialize(eq, _jsonOpts);

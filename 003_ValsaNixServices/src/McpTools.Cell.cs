@@ -150,8 +150,8 @@ public sealed partial class McpPipeServer
         // given.
         var to = (int?)arguments?["toPage"] ?? map.Count;
         var hits = map.Where(m => m.Page >= from && m.Page <= to);
-        var printed = (string?)arguments?["printedPage"];
-        // When printedPage is given it replaces the fromPage to toPage filter entirely rather than
+        var printed = (string?)arguments?["printed"];
+        // When printed is given it replaces the fromPage to toPage filter entirely rather than
         // narrowing it.
         if (printed is not null) hits = HwpComService.MatchPrintedPage(map, printed);
         return JsonSerializer.Serialize(new
@@ -198,7 +198,7 @@ public sealed partial class McpPipeServer
         // An empty find string would match anywhere, so it is refused before the document is
         // opened.
         if (replace.Any(r => r.Find.Length == 0)) throw new ArgumentException("find가 비었습니다.");
-        var pageType = (string?)args?["pageType"];
+        var pageType = (string?)args?["kind"];
         var r1 = RunOnSta(() => native.SetHeader(doc, paragraph,
             footer: (bool?)args?["footer"] ?? false, pageType, replace), CellToolTimeoutMs);
         return JsonSerializer.Serialize(

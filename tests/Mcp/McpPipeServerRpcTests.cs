@@ -146,6 +146,12 @@ public sealed class McpPipeServerRpcTests : IDisposable
         Assert.Equal("칸 글", (string?)text["tableCells"]![0]!["text"]);
         Assert.Contains("get_text", (string?)text["deprecated"]);
 
+        // tables:false leaves the table cells out; paragraphs:true numbers the body paragraphs.
+        var bodyOnly = Payload(Call("get_text", new JsonObject { ["path"] = path, ["tables"] = false }));
+        Assert.Null(bodyOnly["tableCells"]);
+        var numbered = Payload(Call("get_text", new JsonObject { ["path"] = path, ["paragraphs"] = true }));
+        Assert.Equal("둘째 문단", (string?)numbered["paragraphs"]![1]!["text"]);
+
         // call_tool runs the named tool once, but not itself.
         var inner = Call("call_tool", new JsonObject { ["name"] = "get_text", ["arguments"] = new JsonObject { ["path"] = path } });
         Assert.Equal((string?)text["text"], (string?)Payload(inner)["text"]);
