@@ -142,7 +142,7 @@ public sealed partial class McpPipeServer : IDisposable
         {
             applied,
             alreadyNested = already,
-            headSpacesMoved = headSpace == null ? (int?)null : results.Sum(r => r.HeadSpaces ?? 0),
+            headSpaces = headSpace == null ? (int?)null : results.Sum(r => r.HeadSpaces ?? 0),
             paragraphs = results,
             note = results.Count == 0
                 ? "머리 글(「   - 」 등)로 시작하는 문단이 없습니다. offset을 주면 그 위치에 겁니다."

@@ -218,14 +218,14 @@ public sealed partial class McpPipeServer : IDisposable
         string rows = arguments["rowHeights"]?.GetValue<string?>()
             ?? (arguments["shrinkHeader"]?.GetValue<bool?>() is false ? "keep" : "report");
 
-        // equalGroups — 같은 폭으로 맞출 열 묶음. [[3,4],[5,6]] 또는 "auto".
+        // equalColumnGroups — 같은 폭으로 맞출 열 묶음. [[3,4],[5,6]] 또는 "auto".
         List<IReadOnlyList<int>>? Parse()
         {
-            var node = arguments?["equalGroups"];
+            var node = arguments?["equalColumnGroups"];
             if (node is JsonArray arr) return arr.Select(g => (IReadOnlyList<int>)(g as JsonArray
-                ?? throw new ArgumentException("equalGroups는 [[열, 열], …] 또는 \"auto\"입니다."))
+                ?? throw new ArgumentException("equalColumnGroups는 [[열, 열], …] 또는 \"auto\"입니다."))
                 .Select(n => (int)n!).ToList()).ToList();
-            if (node is JsonValue v) { var s = v.GetValue<string?>(); if (s is not null and not "auto") throw new ArgumentException("equalGroups는 [[열, 열], …] 또는 \"auto\"입니다."); }
+            if (node is JsonValue v) { var s = v.GetValue<string?>(); if (s is not null and not "auto") throw new ArgumentException("equalColumnGroups는 [[열, 열], …] 또는 \"auto\"입니다."); }
             return null;
         }
         var options = new FitOptions
