@@ -162,7 +162,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         ((dynamic)h).HAction.Run("Cancel");
         ((dynamic)h).HAction.Run("Cancel");
 
-        var targetHeads = targets.GroupBy(m => m.List).ToDictionary(g => g.Key, g => g.Count());
+        var listsBefore = targets.Select(m => m.List).Distinct().ToDictionary(l => l, l => LastParagraph(h, l));
         try
         {
             // BeginAction failures are tolerated, so the edit may end up outside one undo group.
@@ -257,7 +257,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             }
 
             // 넣은 줄이 목표 문단 뒤에 들어갔는지 검증한다.
-            CheckInserted(h, targets, lines, targetHeads);
+            CheckInserted(h, targets, lines, listsBefore);
 
             // 넣은 문단 번호는 같은 목록에서 앞서 처리한 대상 수만큼 밀린다.
             var placedPerList = new Dictionary<int, int>();

@@ -53,14 +53,15 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    public PicturePlacement InsertImage(
+    public (PicturePlacement Placement, (int List, string Text)? Caption) InsertImage(
         HwpDocumentInfo doc,
         string imagePath,
         double widthMm = 0,
         double heightMm = 0,
         bool embedded = true,
         string? fit = null,
-        PictureTarget? target = null)
+        PictureTarget? target = null,
+        string? caption = null)
     {
         // Resolved up front so the existence check and the COM call both use the same absolute
         // path.
@@ -73,11 +74,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             var hwp = FindHwpForDocument(doc.Key)
                       ?? throw new InvalidOperationException("HWP 인스턴스를 찾을 수 없습니다.");
 
+            (int List, string Text)? captioned = null;
             PicturePlacement placement = OnActiveDocument(hwp, doc.DocumentId, () =>
             {
                 object native = hwp.hwp.hwp;
                 (object ctrl, PicturePlacement p) = PlacePicture(
-                    native, absPath, embedded, widthMm, heightMm, fit, target);
+                    native, absPath, embedded, widthMm, heightMm, fit, target, caption != null);
+                // The caption goes on before WithJournal, so the fingerprint it records includes it.
+                if (caption != null) captioned = AttachCaption(native, ctrl, caption);
                 // The last argument tells WithJournal whether the picture was placed into a target
                 // cell.
                 return WithJournal(native, ctrl, p, target != null);
@@ -87,8 +91,36 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             if (target != null)
                 InvalidateCellBindings(doc.Key);
 
-            return placement;
+            return (placement, captioned);
         });
+    }
+
+    /// <summary>
+    /// Selects the placed picture, attaches a caption to it (numbered automatically) and types
+    /// <paramref name="caption"/> after the number. Returns the caption's list and its text.
+    /// </summary>
+    private static (int List, string Text) AttachCaption(object hwp, object picture, string caption)
+    {
+        dynamic h = hwp;
+        var (anchorList, anchorPara, anchorPos) = OriginalFormComRunner.Anchor((object)((dynamic)picture).GetAnchorPos(0));
+        h.SetPos(anchorList, anchorPara, anchorPos);
+        h.FindCtrl();
+        if (!(bool)h.HAction.Run("ShapeObjAttachCaption"))
+            throw new InvalidOperationException("그림은 넣었지만 한글이 캡션을 넣지 않았습니다(ShapeObjAttachCaption).");
+        int list, para, pos;
+        h.GetPos(out list, out para, out pos);
+        // The caption is a list of its own; staying in the anchor's list means the caret never
+        // entered it, and the text would land in the body.
+        if (list == anchorList)
+            throw new InvalidOperationException("그림은 넣었지만 캡션으로 들어가지 못했습니다.");
+        h.HAction.Run("MoveParaEnd");
+        OriginalFormComRunner.InsertText(hwp, caption);
+        string text = ParagraphText(hwp, list, 0, out _, out _);
+        try { h.HAction.Run("CloseEx"); } catch { }
+        // The caret goes back to the end of the picture's paragraph.
+        h.SetPos(anchorList, anchorPara, anchorPos);
+        h.HAction.Run("MoveParaEnd");
+        return (list, text);
     }
 
     public void WriteText(HwpDocumentInfo doc, string text, int numEnter = 0)

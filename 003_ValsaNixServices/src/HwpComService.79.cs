@@ -84,7 +84,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             dynamic d = hwp.hwp!.hwp;
             var name = new Func<int, ParagraphStyleRef>(id => new ParagraphStyleRef(id, styles.FirstOrDefault(s => s.Id == id)?.Name ?? "?"));
             return AllParagraphs(hwp, doc, scope)
-                .Select(p => StyleAt((object)d, p.list, p.p, style.Id, name))
+                .Select(p => (p.cell?.Kind == "container" ? new ParagraphStyleChange(p.list, 0, "container", null, null, null)
+                    : StyleAt((object)d, p.list, p.p, style.Id, name))
+                    with { TableIndex = p.cell?.TableIndex, CellIndex = p.cell?.CellIndex, Cell = p.cell is { } t ? Address(t.Row, t.Col) : null })
                 .ToList();
         })));
 

@@ -53,30 +53,30 @@ public partial class HwpComService
 
     /// <summary>
     /// Every paragraph of a scope, in the order ParagraphShapes walks it: the paragraphs of each
-    /// scoped cell (container cells have none of their own), then the listed paragraphs and the
-    /// body paragraphs in the scope's style.
+    /// scoped cell with that cell (a container cell has none of its own and comes once, at
+    /// paragraph 0), then the listed paragraphs and the body paragraphs in the scope's style.
     /// </summary>
-    private List<(int list, int p)> AllParagraphs(JalveRa hwp, HwpDocumentInfo doc, ParagraphShapeScope scope)
+    private List<(int list, int p, OriginalFormTarget? cell)> AllParagraphs(JalveRa hwp, HwpDocumentInfo doc, ParagraphShapeScope scope)
     {
         dynamic h = hwp.hwp.hwp;
-        var result = new List<(int list, int p)>();
+        var result = new List<(int list, int p, OriginalFormTarget? cell)>();
         foreach (var (target, list) in ScopeCells(hwp, doc, scope))
         {
-            if (target.Kind == "container") continue;
+            if (target.Kind == "container") { result.Add((list, 0, target)); continue; }
             for (var paragraph = 0; paragraph < 500 && result.Count < MaxShapeParagraphs; paragraph++)
             {
                 if (!(bool)h.SetPos(list, paragraph, 0)) break;
                 h.GetPos(out int atList, out int atParagraph, out int _);
                 // Landing elsewhere means the cell has no paragraph at this index.
                 if (atList != list || atParagraph != paragraph) break;
-                result.Add((list, paragraph));
+                result.Add((list, paragraph, target));
             }
         }
         var paragraphs = scope.Paragraphs.ToList();
         if (scope.StyleId is int wanted)
             foreach (var paragraph in BodyParagraphsInStyle((object)h, wanted))
                 if (!paragraphs.Contains((0, paragraph))) paragraphs.Add((0, paragraph));
-        result.AddRange(paragraphs.Select(x => (x.List, x.Paragraph)));
+        result.AddRange(paragraphs.Select(x => (x.List, x.Paragraph, (OriginalFormTarget?)null)));
         if (result.Count > MaxShapeParagraphs)
             throw new ArgumentException($"한 번에 {MaxShapeParagraphs}문단까지입니다. 범위를 나눠 부르세요.");
         return result;

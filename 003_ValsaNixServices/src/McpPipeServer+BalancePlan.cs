@@ -203,7 +203,7 @@ public sealed partial class McpPipeServer
         var plans = evaluated.GroupBy(p => (string)p["issueIds"]![0]!)
             .SelectMany(g => BalancePlanner.Order(g).Take(maxPlans)).ToList();
         var planned = plans.Select(p => (string)p["issueIds"]![0]!).ToHashSet();
-        _balancePlans[doc.Key] = (revision, plans);
+        _balancePlans[doc.Key] = (revision, plans, fromPage, toPage);
         return new JsonObject
         {
             ["rulesVersion"] = BalanceSpec.Version,

@@ -72,7 +72,7 @@ public sealed partial class McpPipeServer : IDisposable
             throw new ArgumentException("없는 방안: " + string.Join(", ", missing));
 
         var profile = BalanceSpec.Profile("report-altatia");
-        (var before, var issuesBefore) = ReadBalance(native, doc);
+        (var before, var issuesBefore) = ReadBalance(native, doc, stored.From, stored.To);
 
         // The stored revision was checked above, but the document may have changed since
         // balance_plan ran. This compares the live layout against the caller's expected revision.
@@ -112,7 +112,7 @@ public sealed partial class McpPipeServer : IDisposable
                     continue;
                 }
 
-                var (measured, measuredIssues) = ReadBalance(native, doc);
+                var (measured, measuredIssues) = ReadBalance(native, doc, stored.From, stored.To);
                 // Each plan is judged against the state after the plans kept so far, not the
                 // original. A plan is rejected only for issues it adds itself.
                 var newIssues = BalancePlanner.Evaluate(AsCandidate([plan]), current, currentIssues, measured, measuredIssues, profile).introduced;
@@ -134,7 +134,7 @@ public sealed partial class McpPipeServer : IDisposable
             // undos may not restore the exact starting layout. Otherwise the last accepted
             // measurement already describes the document.
             var (after, afterIssues) = rejected.Count > 0 && kept.Count == 0
-                ? ReadBalance(native, doc)
+                ? ReadBalance(native, doc, stored.From, stored.To)
                 : (current, currentIssues);
 
             // As in the atomic path, the plans are consumed here, so a repeat call fails with no
@@ -188,7 +188,7 @@ public sealed partial class McpPipeServer : IDisposable
             }
         }
 
-        (var fresh, var issuesFresh) = ReadBalance(native, doc);
+        (var fresh, var issuesFresh) = ReadBalance(native, doc, stored.From, stored.To);
         // Judged against the state before anything was applied, with all applied plans combined
         // into one candidate. A single carried issue undoes the whole batch.
         var freshIssues = BalancePlanner.Evaluate(AsCandidate(applied), before, issuesBefore, fresh, issuesFresh, profile).introduced;
@@ -196,7 +196,7 @@ public sealed partial class McpPipeServer : IDisposable
         if (failure != null || freshIssues.Count > 0)
         {
             undoProblems.AddRange(RunOnSta(() => BalanceApply.Undo(native, doc, back), CellToolTimeoutMs));
-            (fresh, issuesFresh) = ReadBalance(native, doc);
+            (fresh, issuesFresh) = ReadBalance(native, doc, stored.From, stored.To);
             // Plans after a failing one never ran. They are still listed as rolled back so the
             // caller sees that no plan from the batch stayed in the document.
             var untried = failure != null ? order.Except(applied) : Enumerable.Empty<JsonObject>();

@@ -222,7 +222,7 @@ namespace ValsaNix.Services
             _originalForms.Clear();
         }
 
-        private readonly ConcurrentDictionary<HwpDocumentKey, (string Revision, List<JsonObject> Plans)> _balancePlans = new();
+        private readonly ConcurrentDictionary<HwpDocumentKey, (string Revision, List<JsonObject> Plans, int? From, int? To)> _balancePlans = new();
         private readonly ConcurrentDictionary<HwpDocumentKey, string> _balanceLast = new();
         private McpEditOperationTracker _editOperations = new();
         private readonly object _writerLock = new();

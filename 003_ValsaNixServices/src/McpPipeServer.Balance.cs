@@ -17,9 +17,9 @@ public sealed partial class McpPipeServer
         return result;
     }
 
-    /// <summary>문서 전체를 기본 프로필로 읽는다(balance_apply의 전후 비교).</summary>
-    private (BalanceCase Case, List<BalanceIssue> Issues) ReadBalance(HwpComService native, HwpDocumentInfo doc)
-        => ReadBalance(native, doc, null, null, BalanceSpec.Profile("report-altatia") ?? new BalanceProfile(), new(), out _);
+    /// <summary>balance_plan이 읽은 쪽 범위(null이면 문서 전체)를 기본 프로필로 읽는다(balance_apply의 전후 비교).</summary>
+    private (BalanceCase Case, List<BalanceIssue> Issues) ReadBalance(HwpComService native, HwpDocumentInfo doc, int? from, int? to)
+        => ReadBalance(native, doc, from, to, BalanceSpec.Profile("report-altatia") ?? new BalanceProfile(), new(), out _);
 
     /// <summary>
     /// rules·fix 인자의 코드 목록. 옛 규칙 이름은 코드로 바꾸고, allowed 밖의 값은 거절한다. 인자가 없으면 null(모두).

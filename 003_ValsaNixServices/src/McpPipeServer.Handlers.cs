@@ -259,8 +259,10 @@ public sealed partial class McpPipeServer
         var list = (int?)args["list"] ?? throw new ArgumentException("'list' argument is required");
         var paragraph = (int?)args["paragraph"] ?? throw new ArgumentException("'paragraph' argument is required");
         var path = RequiredPath(args);
-        var placed = RunOnSta(() => native.ReplacePicture(doc, list, paragraph, (int?)args["picture"], path, (string?)args["size"] ?? "width"), CellToolTimeoutMs);
-        return JsonSerializer.Serialize(new { replaced = true, path = Path.GetFullPath(path), picture = PicturePlacementJson(placed) }, _jsonOptsNoNulls);
+        // 그림을 바꾼 문단은 되돌리기 블록으로 기록한다(undo_last_edit).
+        var (placed, undoBlock) = WithUndoBlock(native, doc, list, paragraph, paragraph,
+            () => native.ReplacePicture(doc, list, paragraph, (int?)args["picture"], path, (string?)args["size"] ?? "width"), _ => true, CellToolTimeoutMs);
+        return JsonSerializer.Serialize(new { replaced = true, path = Path.GetFullPath(path), picture = PicturePlacementJson(placed), editId = JournalBlock(doc, "replace_picture", undoBlock!) }, _jsonOptsNoNulls);
     }
 
     private string ExecSetPictureSize(HwpDocumentInfo doc, JsonNode args)
@@ -279,8 +281,7 @@ public sealed partial class McpPipeServer
         if (_hwpService is not HwpComService native)
             throw new NotSupportedException("그림 넣기를 지원하지 않는 COM 서비스입니다.");
         var path = RequiredPath(args);
-        if ((string?)args["caption"] is { Length: > 0 })
-            throw new ArgumentException("caption(캡션 넣기)은 이 판에서 아직 안 됩니다. 그림을 넣은 뒤 캡션은 한글에서 다세요.");
+        var caption = (string?)args["caption"] is { Length: > 0 } title ? title : null;
         PictureTarget? target = null;
         int? align = null;
         if (args["paragraph"] is not null || args["list"] is not null)
@@ -291,14 +292,15 @@ public sealed partial class McpPipeServer
             align = keepShape ? null : ParagraphShapeRequest.AlignCode((string?)args["align"] ?? "center");
             target = new PictureTarget(list, paragraph, (string?)args["expectedText"], align, ZeroMargins: !keepShape);
         }
-        var placed = RunOnSta(() => native.InsertImage(doc, path, (double?)args["width_mm"] ?? 0, (double?)args["height_mm"] ?? 0,
-            (bool?)args["embed"] ?? true, (string?)args["fit"], target), CellToolTimeoutMs);
+        var (placed, captioned) = RunOnSta(() => native.InsertImage(doc, path, (double?)args["width_mm"] ?? 0, (double?)args["height_mm"] ?? 0,
+            (bool?)args["embed"] ?? true, (string?)args["fit"], target, caption), CellToolTimeoutMs);
         return JsonSerializer.Serialize(new
         {
             inserted = true,
             path = Path.GetFullPath(path),
             picture = PicturePlacementJson(placed),
             warning = placed.Warning,
+            caption = captioned is { } c ? new { list = c.List, text = c.Text } : null,
             editId = JournalInsertedPicture(doc, placed, path, align),
         }, _jsonOptsNoNulls);
     }

@@ -111,7 +111,8 @@ public sealed partial class McpPipeServer
         "get_sections", "get_page_numbers", "lock_input", "set_review_color", "get_section_operation", "get_cell_lines", "get_selection",
         "get_pictures", "get_review_items", "get_outline", "get_outline_numbering", "outline_plan", "outline_suggest", "outline_window",
         "reveal", "compare_documents", "get_page_layout", "balance_check", "balance_plan", "inspect_table_layout", "get_memos",
-        "get_paragraph_shape", "get_captions", "get_paragraphs", "render_page",
+        "get_paragraph_shape", "get_captions", "get_paragraphs", "render_page", "get_paragraph_lines", "get_document_layout",
+        "inspect_rendered_layout",
     ];
 
     private string HandleToolsCall(int id, JsonNode? @params)
@@ -168,6 +169,7 @@ public sealed partial class McpPipeServer
                 ? ToolError(id, message, tool.Code, tool.Detail!)
                 : ToolError(id, message);
             OnLog?.Invoke($"MCP {name} 오류: {ex.GetType().Name}: {Truncate(ex.Message, 200)}");
+            HostReportError?.Invoke($"{name}: {message}");
         }
         finally
         {
@@ -258,7 +260,9 @@ public sealed partial class McpPipeServer
                 "NO_DOCUMENT", new { allowedTools = NoDocumentTools.Concat(FileToolNames).Order().ToArray() });
         if (HostValidateDocument is { } validate)
             RunOnSta(() => { validate(doc); return true; }, 20000);
-        var edits = !ReadOnlyTools.Contains(name);
+        // fix를 준 balance_check는 빈 문단을 지우므로 편집으로 다룬다.
+        var fixes = name is "balance_check" or "check_report_layout" && args["fix"] is not null;
+        var edits = !ReadOnlyTools.Contains(name) || fixes;
         if (edits)
         {
             if (name != "lock_input" && UserInterruptRefusal() is { } refusal)
@@ -286,7 +290,7 @@ public sealed partial class McpPipeServer
             default: json = ExecDocumentTool(doc, name, x); break;
         }
 
-        if (edits && ParagraphMovingTools.Contains(name)) ForgetJournal(doc, name);
+        if (edits && (ParagraphMovingTools.Contains(name) || fixes)) ForgetJournal(doc, name);
         if (edits && name is not ("lock_input" or "undo_last_edit")) RecordWriteLooks(doc, name, x, json);
         json = WithRefStatus(json, match);
         json = WithLayoutDelta(doc, json, before);

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using ValsaNix.Models;
 using ValsaNix.Services;
+using ValsaNix.Services.Balance;
 using Xunit;
 using ZalreRel.Mcp;
 
@@ -85,12 +86,21 @@ public sealed class McpPipeServerRpcTests : IDisposable
         var other = Send(4, "initialize", new JsonObject { ["protocolVersion"] = "1999-01-01" })!;
         Assert.Equal("2025-06-18", (string?)other["result"]!["protocolVersion"]);
 
-        var names = Send(5, "tools/list")!["result"]!["tools"]!.AsArray().Select(t => (string)t!["name"]!).ToList();
+        var tools = Send(5, "tools/list")!["result"]!["tools"]!.AsArray();
+        var names = tools.Select(t => (string)t!["name"]!).ToList();
         Assert.Equal(names.Count, names.Distinct().Count());
         Assert.Contains("get_text", names);
         Assert.Contains("get_tool_stats", names);
         Assert.Contains("original_form_stage", names);
         Assert.DoesNotContain("hwp_get_text", names);
+        // The balance spec is embedded under the names BalanceSpec reads, whatever the build's path
+        // separator, so the profile enum lists the shipped profile and the version is read.
+        Assert.All(typeof(BalanceSpec).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("balance", StringComparison.Ordinal)),
+            n => Assert.Matches(@"^balance/(VERSION|profiles/[^/\\]+\.json)$", n));
+        var profiles = tools.Single(t => (string?)t!["name"] == "balance_check")!["inputSchema"]!["properties"]!["profile"]!["enum"]!;
+        Assert.Contains("report-altatia", profiles.AsArray().Select(n => (string?)n));
+        Assert.NotNull(BalanceSpec.Profile("report-altatia"));
+        Assert.NotEqual("0.0.0", BalanceSpec.Version);
 
         Assert.NotNull(Send(6, "ping")!["result"]);
         Assert.Equal(-32601, Code(Send(7, "resources/list")));
@@ -167,6 +177,32 @@ public sealed class McpPipeServerRpcTests : IDisposable
         var allowed = noDocument["structuredContent"]!["error"]!["detail"]!["allowedTools"]!.AsArray().Select(n => (string?)n).ToList();
         Assert.Contains("get_tool_stats", allowed);
         Assert.Contains("original_form_read", allowed);
+    }
+
+    [Fact]
+    public void Read_tools_pass_the_edit_gate_and_a_balance_fix_takes_it()
+    {
+        // Another session holds the document: edits are refused, reads go on to their handlers.
+        var leases = new List<string>();
+        var reported = new List<string>();
+        _selected = new HwpDocumentInfo(3, "/docs/a.hwpx", "a.hwpx", "/docs", 9);
+        _server.HostCanEdit = _ => false;
+        _server.HostEditRefusal = _ => "다른 세션이 편집 중입니다.";
+        _server.HostAcquireEdit = _ => leases.Add("acquired");
+        _server.HostReportError = reported.Add;
+        Initialize();
+        string? ErrorCode(string tool, JsonObject arguments) =>
+            (string?)Call(tool, arguments)["structuredContent"]?["error"]?["code"];
+
+        foreach (var read in new[] { "get_paragraph_lines", "get_document_layout", "inspect_rendered_layout", "balance_check" })
+            Assert.NotEqual("READ_ONLY", ErrorCode(read, new JsonObject { ["list"] = 0, ["paragraph"] = 0 }));
+        Assert.Empty(leases);
+        // A read that fails in its handler reaches the host's last-error line.
+        Assert.Contains(reported, m => m.StartsWith("get_paragraph_lines: ", StringComparison.Ordinal));
+
+        // fix deletes paragraphs, so the call is gated as an edit.
+        Assert.Equal("READ_ONLY", ErrorCode("balance_check", new JsonObject { ["fix"] = new JsonArray("BL011") }));
+        Assert.Single(leases);
     }
 
     [Fact]
