@@ -110,7 +110,7 @@ public sealed partial class McpPipeServer
         "create_document", "get_status", "edit_operation", "get_text", "get_structure", "get_styles", "get_tables", "get_table_borders",
         "get_sections", "get_page_numbers", "lock_input", "set_review_color", "get_section_operation", "get_cell_lines", "get_selection",
         "get_pictures", "get_review_items", "get_outline", "get_outline_numbering", "outline_plan", "outline_suggest", "outline_window",
-        "reveal", "compare_documents", "get_page_layout", "balance_check", "balance_plan", "inspect_table_layout", "get_memos",
+        "reveal", "compare_documents", "get_page_layout", "check_report_layout", "balance_check", "balance_plan", "inspect_table_layout", "get_memos",
         "get_paragraph_shape", "get_captions", "get_paragraphs", "render_page", "get_paragraph_lines", "get_document_layout",
         "inspect_rendered_layout",
     ];
