@@ -8,7 +8,7 @@ namespace ValsaNix.Services;
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     /// <summary>header.xml의 글꼴·글자서식·문단서식·스타일 표를 읽어 스타일별 서식 프로필을 만든다.</summary>
-    private static IReadOnlyList<HwpStyleInfo> ParseStyleSheet(ZipArchive zip)
+    internal static IReadOnlyList<HwpStyleInfo> ParseStyleSheet(ZipArchive zip)
     {
         var entry = zip.GetEntry("Contents/header.xml");
         // Without header.xml the result is an empty list, not an error.
@@ -44,7 +44,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             bool italic = cp.Element(_hh + "italic") != null;
             bool underline = cp.Element(_hh + "underline") != null;
             bool strikeout = CharShapeRequest.StrikeoutShown((string?)cp.Element(_hh + "strikeout")?.Attribute("shape"));
-            string color = (string?)cp.Element(_hh + "charColor")?.Attribute("foreground") ?? "";
+            string color = (string?)cp.Attribute("textColor") ?? "";
             // If two charPr share an id, the later one replaces the earlier. A missing id falls to
             // 0.
             charShapes[id] = new HwpCharShape(id, hFont, lFont, size, bold, italic, underline, strikeout, color, ratio, spacing, offset);
@@ -52,27 +52,24 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         // id → HwpParaShape: 문단 서식(정렬, 들여쓰기, 줄간격)
         var paraShapes = new Dictionary<int, HwpParaShape>();
+        XNamespace hc = "http://www.hancom.co.kr/hwpml/2011/core";
         foreach (var pp in doc.Descendants(_hh + "paraPr"))
         {
             int id = (int?)pp.Attribute("id") ?? 0;
             string rawAlign = (string?)pp.Element(_hh + "align")?.Attribute("horizontal") ?? "JUSTIFY";
             string align = rawAlign switch { "JUSTIFY" => "양쪽", "LEFT" => "왼쪽", "RIGHT" => "오른쪽", "CENTER" => "가운데", "DISTRIBUTE" => "배분", _ => rawAlign };
-            var indent = pp.Element(_hh + "indent");
-            var spacing = pp.Element(_hh + "spacing");
-            // 여백: margin 요소의 속성을 읽고, 없으면 indent·spacing 요소의 속성을 쓴다.
-            // default(본문) 여백을 우선하고, 없으면 첫 번째 요소를 쓴다.
-            var margin = pp.Descendants(_hh + "margin").FirstOrDefault(m => m.Parent?.Name.LocalName == "default")
-                ?? pp.Descendants(_hh + "margin").FirstOrDefault();
-            // A margin attribute wins over the indent/spacing fallback; a missing value on both
-            // sides becomes 0 mm. The first-line key is spelled "intent" and must match the call
-            // below.
-            double MarginOf(string name) => ToMm((int?)margin?.Attribute(name)
-                ?? (name == "left" ? (int?)indent?.Attribute("left") : name == "right" ? (int?)indent?.Attribute("right") : name == "intent" ? (int?)indent?.Attribute("indent") : name == "prev" ? (int?)spacing?.Attribute("before") : (int?)spacing?.Attribute("after"))
-                ?? 0);
+            // 여백: 첫 margin 요소(hp:case가 있으면 그것)의 hc:left·right·intent·prev·next value를 읽는다.
+            // hp:default 아래 값은 두 배로 적혀 있어 반으로 읽는다(HwpxLayoutModel과 같음).
+            var margin = pp.Descendants(_hh + "margin").FirstOrDefault();
+            bool doubled = margin?.Parent?.Name.LocalName == "default";
+            // A missing value becomes 0 mm. The first-line key is spelled "intent" as in the file.
+            double MarginOf(string name) => ToMm(((int?)margin?.Element(hc + name)?.Attribute("value") ?? 0) / (doubled ? 2 : 1));
             double left = MarginOf("left"), right = MarginOf("right"), indentMm = MarginOf("intent"), prev = MarginOf("prev"), next = MarginOf("next");
-            string rawLine = (string?)spacing?.Attribute("lineSpacing") ?? "RATIO";
-            string lineType = rawLine switch { "RATIO" => "비율", "FIXED" => "고정", "BETWEEN_LINES" => "줄사이", "FIXED_RATIO" => "고정비율", _ => rawLine };
-            int line = (int?)spacing?.Attribute("betweenLines") ?? 160;
+            // 줄 간격: hh:lineSpacing의 type·value(HwpxParaShape.LineSpacing).
+            var spacing = HwpxParaShape.LineSpacing(pp);
+            string rawLine = spacing?.Type ?? "PERCENT";
+            string lineType = rawLine switch { "PERCENT" => "비율", "FIXED" => "고정", "BETWEEN_LINES" => "줄사이", "AT_LEAST" => "최소", _ => rawLine };
+            int line = spacing?.Value ?? 160;
             // Only fixed spacing is scaled by 100 and rounded. The ratio-based types keep the raw
             // value, whose default is 160.
             double lineValue = lineType == "고정" ? Math.Round(line / 100.0, 1) : line;

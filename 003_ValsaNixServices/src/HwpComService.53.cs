@@ -220,7 +220,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             var hwp = FindHwpForDocument(doc.Key)
                 ?? throw new System.InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
             // 캐럿을 옮기고 선택(모양 복사의 set_para_shape 기준 복귀 포함)을 편다 — 편집 중인 문서의 선택을 들어냈다가 되돌린다.
-            return OnActiveDocument(hwp, doc.DocumentId, () => this.ReadParagraphsOnActiveDocument(hwp, list, from, to));
+            var rows = OnActiveDocument(hwp, doc.DocumentId, () => this.ReadParagraphsOnActiveDocument(hwp, list, from, to));
+            // 메모가 든 문단이 있으면 저장본의 메모를 읽어 그 번호와 글을 붙인다.
+            if (!rows.Any(r => r.Controls?.Any(c => c.Type == "memo") == true)) return rows;
+            var attach = new aoq { memos = ReadHwpxSnapshot(hwp, doc.DocumentId, "jalvera_memo", ReadMemos), used = new() };
+            return rows.Select(attach.peb).ToList();
         });
     }
 }

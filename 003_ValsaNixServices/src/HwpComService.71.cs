@@ -267,7 +267,7 @@ namespace ValsaNix.Services
                 ?? throw new ArgumentException($"{number}쪽이 없습니다. 문서는 {outline.Count}쪽입니다.");
 
             if (format == "pdf")
-                return RenderPage(doc, "pdf", number, null, null, null, null);
+                return RenderPage(doc, "pdf", number, null, null, null, null, blackText: blackText);
 
             // The crop area comes from the page item itself or from the bounds of the chosen table
             // or cell.

@@ -117,7 +117,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 ((dynamic)h).GetPos(out int atList, out int atPara, out int _);
                 if (atList != list || atPara != p) break;
                 last = ParagraphFitReader.Measure(h, list, p);
-                lines.AddRange(last.Lines.Select(l => new CellLine(p, l.Page, l.Text)));
+                lines.AddRange(last.Lines.Select(l => new CellLine(p, l.Page, l.Text,
+                    (bool)((dynamic)h).SetPos(list, p, l.Start) ? HancomPage.Display(h) : null)));
                 if (last.ShortLastLine is { } shortLine) shortLines.Add(new ShortLine(p, shortLine));
             }
             lines = WithParagraphHeads(h, list, lines);
@@ -134,6 +135,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 HeightBefore = heightBefore,
                 HeightAfter = heightAfter,
                 List = list,
+                LineBreakParagraphs = last is null ? null : ParagraphsWithLineBreaks(h, list, last.Paragraph),
             }, (int?)list);
         });
     }
@@ -255,7 +257,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// <summary>
     /// 쪽(문서 첫 쪽부터 1)마다 한글이 세는 쪽 번호, 구역, 그 구역 쪽 번호 위치(pgnp)의 모양으로 찍히는 글을 읽는다.
     /// 번호는 SheetsForDisplayPage처럼 쪽 번호 컨트롤 자리와 고르게 고른 문단에서 읽고, 사이 쪽은 하나씩 이어 센다.
-    /// 쪽 번호 위치가 없거나 「없음」인 구역의 쪽은 Shown 없이 NotShown에 까닭을 적는다. 커서를 옮긴다.
+    /// 쪽 번호 위치가 없거나 「없음」인 구역의 쪽은 Shown 없이 NotShown에 no-page-number를, 감추기로 쪽 번호를 감춘 쪽은
+    /// hidden을 적는다. 커서를 옮긴다.
     /// </summary>
     private static IReadOnlyList<PrintedPageNumber> PrintedPageNumbers(object hwp)
     {
@@ -263,6 +266,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         int total = (int)h.PageCount;
         // 구역마다 쪽 번호 위치의 (번호 모양, 찍는 자리; 0이면 안 찍음).
         var positions = new Dictionary<int, (int Format, int Draw)>();
+        // 감추기(pghd)의 Fields에 쪽 번호(0x20)가 든 쪽.
+        var hidden = new HashSet<int>();
         var probes = new List<(int List, int Para, int Pos)> { (0, 0, 0) };
         for (dynamic ctrl = h.HeadCtrl; ctrl != null; ctrl = ctrl.Next)
         {
@@ -272,8 +277,13 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             {
                 var anchor = OriginalFormComRunner.Anchor((object)ctrl.GetAnchorPos(0));
                 probes.Add(anchor);
-                if (id != "pgnp") continue;
+                if (id != "pgnp" && id != "pghd") continue;
                 h.SetPos(anchor.Item1, anchor.Item2, anchor.Item3);
+                if (id == "pghd")
+                {
+                    if ((Convert.ToInt32((object)ctrl.Properties.Item("Fields")) & 0x20) != 0 && HancomPage.Sheet(hwp) is int hiddenSheet) hidden.Add(hiddenSheet);
+                    continue;
+                }
                 dynamic props = ctrl.Properties;
                 positions[SectionNumber(hwp) ?? 0] = (Convert.ToInt32(props.Item("NumberFormat")), Convert.ToInt32(props.Item("DrawPos")));
             }
@@ -297,14 +307,16 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             var from = seen.LastOrDefault(kv => kv.Key <= sheet);
             if (from.Key == 0)
             {
-                pages.Add(new PrintedPageNumber(sheet, null, null, "", null!, 0, "이 쪽의 번호를 읽지 못했습니다."));
+                pages.Add(new PrintedPageNumber(sheet, null, null, "", null!, 0, "no-page-number"));
                 continue;
             }
             int n = from.Value.Number + (sheet - from.Key), section = from.Value.Section;
             if (!positions.TryGetValue(section, out var place))
-                pages.Add(new PrintedPageNumber(sheet, n, null, "", null!, section, "이 구역에 쪽 번호 위치가 없어 번호가 찍히지 않습니다."));
+                pages.Add(new PrintedPageNumber(sheet, n, null, "", null!, section, "no-page-number"));
             else if (place.Draw == 0)
-                pages.Add(new PrintedPageNumber(sheet, n, null, FormatName(place.Format), null!, section, "쪽 번호 위치가 「없음」이라 번호가 찍히지 않습니다."));
+                pages.Add(new PrintedPageNumber(sheet, n, null, FormatName(place.Format), null!, section, "no-page-number"));
+            else if (hidden.Contains(sheet))
+                pages.Add(new PrintedPageNumber(sheet, n, FormatNumber(n, place.Format), FormatName(place.Format), null!, section, "hidden"));
             else
             {
                 string shown = FormatNumber(n, place.Format);

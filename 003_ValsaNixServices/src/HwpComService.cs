@@ -64,8 +64,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     public static readonly string[] OutlineNumberTypes =
         ["digit", "circledDigit", "romanCapital", "romanSmall", "latinCapital", "latinSmall", "circledLatinCapital", "circledLatinSmall",
          "hangulSyllable", "circledHangulSyllable", "hangulJamo", "circledHangulJamo", "hangulPhonetic", "ideograph", "circledIdeograph"];
-    // 쪽 번호를 정하거나 새로 시작하는 컨트롤: 쪽 번호 위치, 새 번호, 쪽 번호 제어.
-    private static readonly HashSet<string> PageNumberCtrlIds = ["pgnp", "nwno", "pgct"];
+    // 쪽 번호를 정하거나 새로 시작하거나 감추는 컨트롤: 쪽 번호 위치, 새 번호, 쪽 번호 제어, 감추기.
+    private static readonly HashSet<string> PageNumberCtrlIds = ["pgnp", "nwno", "pgct", "pghd"];
     private const int PageNumberSamples = 80;
     public const int MaxReadParagraphs = 80;
     private const int MemoTextClip = 200;

@@ -271,7 +271,7 @@ namespace ValsaNix.Services
         /// <summary>
         /// issues 항목마다 targetId와 잘라 볼 영역(cropMm)·쪽(cropPage)을 덧붙인다.
         /// </summary>
-        private void WithIssueTargets(ValsaNix.Models.HwpDocumentInfo doc, LayoutAuditReport report, JsonObject answer)
+        internal void WithIssueTargets(ValsaNix.Models.HwpDocumentInfo doc, LayoutAuditReport report, JsonObject answer)
         {
             if (answer["issues"] is not JsonArray issues) return;
             var paraLines = new Dictionary<(int List, int Paragraph),
@@ -289,7 +289,8 @@ namespace ValsaNix.Services
             var target = new Dictionary<(int, int), (int Page, string Text, double Left, double Top, double Width, double Height, double BodyLeft, double BodyWidth)>();
             foreach (var issue in issues.OfType<JsonObject>())
             {
-                if (((int?)issue["at"]?["list"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
+                // at.section is the list: 0 for a body paragraph p{n}, n for l{n}p{m}.
+                if (((int?)issue["at"]?["section"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
                     continue;
                 if (!paraLines.TryGetValue((l, p), out var lines)) continue;
                 // The line on the issue's own page is preferred. The default tuple has a null
@@ -302,14 +303,14 @@ namespace ValsaNix.Services
             var keys = new List<(int Page, string Text, int List, int Paragraph)>();
             foreach (var issue in issues.OfType<JsonObject>())
             {
-                if (((int?)issue["at"]?["list"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
+                if (((int?)issue["at"]?["section"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
                     continue;
                 if (target.TryGetValue((l, p), out var t)) keys.Add((t.Page, t.Text, l, p));
             }
             var wanted = IssueRefs(doc, report, keys);
             foreach (var issue in issues.OfType<JsonObject>())
             {
-                if (((int?)issue["at"]?["list"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
+                if (((int?)issue["at"]?["section"], (int?)issue["at"]?["paragraph"]) is not ((int l, int p)))
                     continue;
                 if (!target.TryGetValue((l, p), out var t)) continue;
                 if (wanted.TryGetValue((l, p), out var entry))
@@ -371,19 +372,20 @@ namespace ValsaNix.Services
                     $"{id}은(는) 다른 문서({Path.GetFileName(savedDoc)})의 문단입니다. 지금 문서는 {doc.FileName}입니다 — select_document로 그 문서를 고르세요.");
             var resolved = JsonSerializer.SerializeToNode(ResolveReference(id));
             var cell = (int?)resolved?["tableIndex"];
-            var rev = (int?)saved["revision"];
+            var rev = (int?)saved["reviewedRevision"];
             // 받을 때의 글 지문과 앞뒤 문단으로 지금 문단을 찾는다. 지문 없는
             // 옛 ID는 확인할 수 없으므로 받지 않는다.
             HwpComService? native = _hwpService as HwpComService;
-            // All three of list, para and text must be present. Older IDs without a text
-            // fingerprint are refused rather than guessed.
-            if (((int?)saved["list"], (int?)saved["para"], (string?)saved["text"]) is not (int l, int p, string snippet))
+            // All three of list, para and text print must be present. Older IDs without a text
+            // print are refused rather than guessed.
+            if (((int?)saved["cardMirror"], (int?)saved["cardCell"], (string?)saved["containedText"]) is not (int l, int p, string snippet))
                 throw new ArgumentException($"{id}은(는) 확인할 수 없는 옛 형식 ID입니다(문단 글 지문 없음). resolve_ref로 쪽·문단 키를 보고 get_paragraphs로 번호를 다시 찾으세요.");
             if (native is null) throw new NotSupportedException("문단 ID 확인을 지원하지 않는 COM 서비스입니다.");
-            // The stored previous and next paragraph texts help locate the paragraph after
-            // insertions or deletions. The 400 is passed through to MatchParagraph as stored.
+            // The stored prints of the previous and next paragraphs help locate the paragraph
+            // after insertions or deletions; MatchParagraph compares them with TextPrint of the
+            // live text. The 400 is passed through to MatchParagraph as stored.
             var m = RunOnSta(() => native.MatchParagraph(doc, l, p, snippet,
-                (string?)saved["previous"], (string?)saved["next"], 400), CellToolTimeoutMs);
+                (string?)saved["beforeText"], (string?)saved["afterText"], 400), CellToolTimeoutMs);
             // Only "stale" is an error. Other statuses, such as "moved", are returned, and the
             // caller uses the current position.
             if (m.Status == "stale")

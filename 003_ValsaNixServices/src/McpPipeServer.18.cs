@@ -25,7 +25,7 @@ public sealed partial class McpPipeServer : IDisposable
                 throw new InvalidOperationException("Close an existing original form session first (limit 8)");
 
             var path = ReqArg(args, "path");
-            string? sourcePath = null, convertWarning = null;
+            string? sourcePath = null, sourceSha256 = null;
             string? workDir = null;
             if (string.Equals(Path.GetExtension(path), ".hwp", StringComparison.OrdinalIgnoreCase))
             {
@@ -40,7 +40,7 @@ public sealed partial class McpPipeServer : IDisposable
                 // be reported back to the caller.
                 try
                 {
-                    (path, convertWarning) = RunOnSta(() =>
+                    (path, sourceSha256) = RunOnSta(() =>
                         OriginalFormComRunner.ConvertToHwpx(sourcePath, workDir), 120000);
                 }
                 catch
@@ -71,7 +71,7 @@ public sealed partial class McpPipeServer : IDisposable
             {
                 session.Id, snapshotId = snapshot.SnapshotId,
                 originalPath = snapshot.OriginalPath, originalSha256 = snapshot.OriginalSha256,
-                sourcePath, convertWarning,
+                sourcePath, sourceSha256,
                 tableCount = snapshot.Tables.Count, targetCount = snapshot.Targets.Count,
                 snapshot.ComVerified
             };
@@ -214,7 +214,7 @@ public sealed partial class McpPipeServer : IDisposable
         var current = requests.Select(r => (string)r["requestKey"]!).ToHashSet();
         var suggestions = stored.Values.Select(s => new
         {
-            id = s.ParagraphId, s.RequestKey, heading = s.IsHeading, s.Level, s.Reason,
+            s.ParagraphId, s.RequestKey, s.IsHeading, s.Level, s.Reason,
             status = current.Contains(s.RequestKey) ? s.Status : "stale"
         }).ToList();
 

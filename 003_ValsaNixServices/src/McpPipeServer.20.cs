@@ -104,7 +104,7 @@ public sealed partial class McpPipeServer : IDisposable
             OutlineApplyTimeoutMs(edits.Count));
         // 되돌릴 블록이 있을 때만 체크포인트를 남긴다.
         string? checkpoint = null;
-        // No checkpoint is stored when nothing recorded undo blocks, so restoreCheckpoint is then
+        // No checkpoint is stored when nothing recorded undo blocks, so checkpoint is then
         // omitted from the reply.
         if (checkpointBlocks.Count > 0)
         {
@@ -177,7 +177,7 @@ public sealed partial class McpPipeServer : IDisposable
 
         return JsonSerializer.Serialize(new
         {
-            restoreCheckpoint = checkpoint,   // 쓰려면 outline_restore { checkpoint }
+            checkpoint,   // 쓰려면 outline_restore { checkpoint }
             applied = results.Count(x => x.Applied.Count > 0),
             attempted = edits.Count,
             appliedByField = results.SelectMany(x => x.Applied)
@@ -231,8 +231,8 @@ public sealed partial class McpPipeServer : IDisposable
 
         return JsonSerializer.Serialize(new
         {
-            restoredBlocks = restored.Count,
-            verifiedSignature = mismatched.Count == 0,
+            restored = restored.Count,
+            sameAsBefore = mismatched.Count == 0,
             mismatched = mismatched.Count > 0 ? mismatched : null,
             message = "적용 전으로 되돌렸습니다(사용자 창은 저장하지 않음)."
         }, _jsonOptsNoNulls);

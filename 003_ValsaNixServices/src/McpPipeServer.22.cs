@@ -168,6 +168,13 @@ public sealed partial class McpPipeServer : IDisposable
         lock (_opened) return _opened.FirstOrDefault(o => o.Doc.Key == doc.Key);
     }
 
+    /// <summary>ReferenceReminderAfter보다 오래 열려 있고 아직 알리지 않은 참조 문서.</summary>
+    private List<OpenedDocument> StaleReferences()
+    {
+        lock (_opened)
+            return _opened.Where(o => o.Role == "reference" && !o.Reminded && DateTime.UtcNow - o.At >= ReferenceReminderAfter).ToList();
+    }
+
     // 세션 종료 때 참조 문서만 되닫는다(저장 없음, 수정본이면 남김).
     internal IReadOnlyList<string> CloseReferencesAtSessionEnd()
     {

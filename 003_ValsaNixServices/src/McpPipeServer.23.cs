@@ -72,7 +72,7 @@ namespace ValsaNix.Services
             }
             bool needsOutline = overlay == "ids" || crop == "table" || crop == "cell" || crop == "paragraph" || trim != "none";
             var sw = Stopwatch.StartNew();
-            var pdf = RunOnSta(() => native.RenderPage(doc, "pdf", page, null, null, null, null, blackText: blackText), 180000);
+            var pdf = RunOnSta(() => native.RenderPage(doc, "pdf", page, tableIndex, cellIndex, list, paragraph, blackText: blackText), 180000);
             bool? formattingMarks = null; // 인쇄는 사본에서 하므로 화면의 조판 부호와 상관없다
             // The audit is read for the page the renderer actually chose (pdf.Page), not the
             // requested page, which may be null. It is skipped when no overlay, crop or trim needs

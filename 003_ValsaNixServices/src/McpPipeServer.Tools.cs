@@ -56,6 +56,8 @@ public sealed partial class McpPipeServer
         HeadingStartOld = new(@"^\s*((?:[0-9]+\.)+[0-9]*|\(\s*[0-9]+\s*\)|[0-9]+\)|[가-하]\s*[.)]|\(\s*[가-하]\s*\)|[ⅠⅡⅢⅣⅤⅥⅦⅧⅨⅩIVX]+\s*\.|제\s*[0-9]+\s*[장절편부관]|[□■○●◎◆◇▶▷▣❍ㅇ])\s*\S", RegexOptions.Compiled);
         // 칸 주소의 행 부분: 한글 칸 이름 A1의 1, 또는 "행:열"의 행.
         CellRow = new(@"(?<=^[A-Z]+)[0-9]+$|^[0-9]+(?=:)", RegexOptions.Compiled);
+        // 참조 문서가 이만큼 열려 있으면 결과 안내로 한 번 알린다.
+        ReferenceReminderAfter = TimeSpan.FromMinutes(10);
         ReviewColors = new(StringComparer.OrdinalIgnoreCase);
         ColorArgTools = ["set_cell_text", "set_paragraph_text", "insert_after"];
         SelectionTargetTools = ["fit_table_columns", "set_picture_size", "set_char_shape", "insert_image"];
@@ -389,12 +391,13 @@ public sealed partial class McpPipeServer
         _testSession = testBy == "test";
     }
 
-    /// <summary>아직 알리지 않은 안내(사용자 멈춤·이어서, 옛 프록시)를 결과 개체에 붙인다.</summary>
+    /// <summary>아직 알리지 않은 안내(사용자 멈춤·이어서, 옛 프록시, 오래 열어 둔 참조 문서)를 결과 개체에 붙인다.</summary>
     private string WithNotices(string json)
     {
         var user = UserInterruptNotice();
         var proxy = _proxyNoticeTold ? null : ProxyNotice;
-        if (user is null && proxy is null) return json;
+        var stale = StaleReferences();
+        if (user is null && proxy is null && stale.Count == 0) return json;
         try
         {
             if (JsonNode.Parse(json) is not JsonObject o) return json;
@@ -408,6 +411,11 @@ public sealed partial class McpPipeServer
             {
                 o["proxyNotice"] = proxy;
                 _proxyNoticeTold = true;
+            }
+            if (stale.Count > 0)
+            {
+                o["referenceNotice"] = $"참조 문서 {string.Join(", ", stale.Select(r => r.Doc.FileName))}이(가) {ReferenceReminderAfter.TotalMinutes:0}분 넘게 열려 있습니다. 다 봤으면 close로 닫으세요.";
+                foreach (var r in stale) r.Reminded = true;
             }
             return o.ToJsonString(_jsonOpts);
         }

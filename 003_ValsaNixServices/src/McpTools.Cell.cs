@@ -170,11 +170,11 @@ public sealed partial class McpPipeServer
                    ?? throw new ArgumentException("'list' argument is required");
         var paragraph = (int?)arguments?["paragraph"]
                         ?? throw new ArgumentException("'paragraph' argument is required");
-        var (columnChars, marginChars, style) = RunOnSta(() => native.Reveal(doc, list, paragraph,
+        var (page, displayPage, text) = RunOnSta(() => native.Reveal(doc, list, paragraph,
             (int?)arguments?["start"], (int?)arguments?["end"]), 20000);
         return JsonSerializer.Serialize(new
         {
-            list, paragraph, columnChars, marginChars, style
+            list, paragraph, page, displayPage, text
         }, _jsonOptsNoNulls);
     }
 
@@ -233,10 +233,9 @@ public sealed partial class McpPipeServer
     {
         if (_hwpService is not HwpComService native)
             throw new NotSupportedException("그림 목록을 지원하지 않는 COM 서비스입니다.");
-        var (pics, complete) = RunOnSta(() => native.GetPictures(doc), CellToolTimeoutMs);
-        // complete is reported only when it is true. When it is false the key is left out entirely
-        // by the no-nulls options.
-        return JsonSerializer.Serialize(new { count = pics.Count, complete = complete ? true : (bool?)null, pictures = pics }, _jsonOptsNoNulls);
+        var (pics, capped) = RunOnSta(() => native.GetPictures(doc), CellToolTimeoutMs);
+        // complete is false when the list was cut at the cap.
+        return JsonSerializer.Serialize(new { count = pics.Count, complete = !capped, pictures = pics }, _jsonOptsNoNulls);
     }
 
     // ── 표 칸 도구 ──────────────────

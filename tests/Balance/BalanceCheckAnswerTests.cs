@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using ValsaNix.Models;
+using ValsaNix.Services;
 using ValsaNix.Services.Balance;
 using Xunit;
 using static MelnotorHWP.Tests.Balance.BalanceCases;
@@ -33,6 +35,14 @@ public class BalanceCheckAnswerTests
         Assert.Equal(("i01", "BL010", 1), ((string)first["id"]!, (string)first["code"]!, (int)first["page"]!));
         Assert.Null(first["representative"]);
         Assert.Equal((0, 0), ((int)first["at"]!["section"]!, (int)first["at"]!["paragraph"]!));
+        // ids:true: the server finds the issue's paragraph (at.section is its list) on the page outline and crops it.
+        var document = Path.Combine(Path.GetTempPath(), "balance-ids.hwpx");
+        var line = new OutlineLine(30, 50, 150, 8, 1) { List = 0, Paragraph = 0, ParagraphKey = "s0/body/0" };
+        var outline = new PageOutline(1, 0, 210, 297, 30, 20, 150, 250, 8, 242, [new OutlineBlock("그림", "", 30, 50, 150, 8, 1, null, "", "", [line], [])]);
+        using (var server = new McpPipeServer("", null!, () => null, _ => { }, false, null))
+            server.WithIssueTargets(new HwpDocumentInfo(1, document, "balance-ids.hwpx", Path.GetTempPath()),
+                new LayoutAuditReport(document, [], 0, 0, 0, 0, 0, 0, 0, 0, []) { Outline = [outline] }, compact);
+        Assert.Equal(1, (int?)first["cropPage"]);
 
         var detail = BalanceCheck.Answer(Layout, House, detail: true);
         var all = detail["issues"]!.AsArray();

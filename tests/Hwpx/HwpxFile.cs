@@ -8,11 +8,11 @@ internal static class HwpxFile
 {
     private const string Ns = "xmlns:hp=\"http://www.hancom.co.kr/hwpml/2011/paragraph\" xmlns:hh=\"http://www.hancom.co.kr/hwpml/2011/head\" xmlns:hc=\"http://www.hancom.co.kr/hwpml/2011/core\"";
 
-    // charPr 0: 함초롬바탕 10pt; charPr 1: 맑은 고딕 16pt bold. paraPr 0: justify, left margin 1500, 160%; paraPr 1: centre.
+    // charPr 0: 함초롬바탕 10pt black; charPr 1: 맑은 고딕 16pt bold. paraPr 0: justify, left margin 1500, 160%; paraPr 1: centre.
     private const string Header =
         "<hh:head " + Ns + " version=\"1.4\"><hh:refList>" +
         "<hh:fontfaces><hh:fontface lang=\"HANGUL\"><hh:font id=\"0\" face=\"함초롬바탕\"/><hh:font id=\"1\" face=\"맑은 고딕\"/></hh:fontface></hh:fontfaces>" +
-        "<hh:charProperties><hh:charPr id=\"0\" height=\"1000\"><hh:fontRef hangul=\"0\"/></hh:charPr>" +
+        "<hh:charProperties><hh:charPr id=\"0\" height=\"1000\" textColor=\"#000000\"><hh:fontRef hangul=\"0\"/></hh:charPr>" +
         "<hh:charPr id=\"1\" height=\"1600\"><hh:fontRef hangul=\"1\"/><hh:bold/></hh:charPr></hh:charProperties>" +
         "<hh:paraProperties><hh:paraPr id=\"0\"><hh:align horizontal=\"JUSTIFY\"/><hh:margin><hc:intent value=\"0\"/><hc:left value=\"1500\"/><hc:right value=\"0\"/></hh:margin><hh:lineSpacing type=\"PERCENT\" value=\"160\"/></hh:paraPr>" +
         "<hh:paraPr id=\"1\"><hh:align horizontal=\"CENTER\"/></hh:paraPr></hh:paraProperties>" +

@@ -6,7 +6,7 @@ using static MelnotorHWP.Tests.Hwpx.HwpxFile;
 
 namespace MelnotorHWP.Tests.Hwpx;
 
-/// <summary>Reading a saved HWPX without the word processor: get_text with path, get_layout_context, the pause diff and the dates rule.</summary>
+/// <summary>Reading a saved HWPX without the word processor: get_text with path, get_styles' style sheet, get_layout_context, the pause diff and the dates rule.</summary>
 public sealed class HwpxReadingTests : TempFolder
 {
     [Fact]
@@ -29,6 +29,15 @@ public sealed class HwpxReadingTests : TempFolder
         var table = Assert.Single(tables);
         Assert.Equal((0, 1, 2), (table.Index, table.Rows, table.Cols));
         Assert.Equal(new[] { (0, 0, "가"), (0, 1, "나\n다") }, table.Cells.Select(c => (c.Row, c.Col, c.Text)));
+    }
+
+    [Fact]
+    public void Get_styles_reads_margins_line_spacing_and_colour_as_the_header_holds_them()
+    {
+        // HwpComService.ParseStyleSheet on the HWPX snapshot get_styles saves: hc:left 1500 is 5.29 mm.
+        using var zip = ZipFile.OpenRead(Write(PathOf("s.hwpx"), First("첫")));
+        var body = HwpComService.ParseStyleSheet(zip)[0];
+        Assert.Equal((5.29, "비율", 160.0, "#000000"), (body.ParaShape!.MarginLeft, body.ParaShape.LineSpacingType, body.ParaShape.LineSpacingValue, body.CharShape!.TextColor));
     }
 
     [Fact]

@@ -184,5 +184,11 @@ public sealed class NeutralToolDispatchTests : IDisposable
         Assert.Equal((document, 3), ((string?)place["document"], (int?)place["page"]));
         Assert.Equal("s0/t2/c5/p1", (string?)place["paragraph"]);
         Assert.Equal((0, 2, 5, 1), ((int?)place["section"], (int?)place["tableIndex"], (int?)place["cellIndex"], (int?)place["paragraphIndex"]));
+
+        // A ref given to a tool (ResolveLive, default folder) is read by the fields Issue stores: with its list,
+        // paragraph and text print it goes on to the live lookup, which needs the word processor.
+        var body = new LayoutAuditParagraph("본문", null, null, "", 4, 0, 4, "넷째 문단", 1, null, null, null, [], false, false, [], "");
+        var live = LayoutParagraphReference.Issue(document, 3, "s0/body/4", report with { Items = [body] }, address: (0, 4));
+        Assert.Throws<NotSupportedException>(() => _server.ResolveLive(new HwpDocumentInfo(1, document, "report.hwpx", _dir.FullName), live));
     }
 }
