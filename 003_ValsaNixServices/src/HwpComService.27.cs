@@ -42,7 +42,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             int offset = (int?)cp.Element(_hh + "offset")?.Attribute("hangul") ?? 0;
             bool bold = cp.Element(_hh + "bold") != null;
             bool italic = cp.Element(_hh + "italic") != null;
-            bool underline = cp.Element(_hh + "underline") != null;
+            bool underline = cp.Element(_hh + "underline") is { } ul && (string?)ul.Attribute("type") != "NONE";
             bool strikeout = CharShapeRequest.StrikeoutShown((string?)cp.Element(_hh + "strikeout")?.Attribute("shape"));
             string color = (string?)cp.Attribute("textColor") ?? "";
             // If two charPr share an id, the later one replaces the earlier. A missing id falls to

@@ -209,8 +209,8 @@ public sealed partial class McpPipeServer : IDisposable
         var request = OutlinePlanner.SuggestionRequests(blocks, result)
             .FirstOrDefault(r => (string?)r["requestKey"] == key)
             ?? throw new ArgumentException("지금 문서에 그 requestKey의 요청이 없습니다(문서가 바뀌었으면 outline_plan으로 다시 받으세요).");
-        var isHeading = (bool?)arguments?["isHeading"]
-            ?? throw new ArgumentException("'isHeading' argument is required");
+        var isHeading = (bool?)arguments?["heading"]
+            ?? throw new ArgumentException("'heading' argument is required");
         var level = (int?)arguments?["level"];
         if (isHeading && level is not (>= 1 and <= 9))
             throw new ArgumentException("개요로 제안하면 level(1~9)이 필요합니다.");

@@ -157,7 +157,7 @@ public sealed partial class McpPipeServer
         return JsonSerializer.Serialize(new
         {
             pageCount = map.Count,
-            pages = hits.Select(m => new { m.Page, m.Shown, m.Label, m.Number, m.Format, m.Section, m.NotShown })
+            pages = hits.Select(m => new { m.Page, printed = m.Shown, m.Label, m.Number, m.Format, m.Section, m.NotShown })
         }, _jsonOptsNoNulls);
     }
 
