@@ -2,7 +2,7 @@ using ValsaNix.Models;
 
 namespace ValsaNix.Services;
 
-// MCP 도구가 부르는데 서비스에 없던 것.
+// MCP 도구의 진입점: 문단 ID 다시 찾기와 문단 글 바꾸기.
 public partial class HwpComService
 {
     /// <summary>

@@ -17,8 +17,6 @@ public sealed partial class McpPipeServer
 
     private static int? OptionalInt(JsonNode? args, string key) => args?[key] is { } n ? (int?)n : null;
 
-    private static double? OptionalDouble(JsonNode? args, string key) => args?[key] is { } n ? (double?)n : null;
-
     /// <summary>글 값이면 그 글, 아니면 null.</summary>
     private static string? AsString(JsonNode? node)
         => node is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : null;

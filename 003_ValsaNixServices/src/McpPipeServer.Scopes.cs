@@ -4,7 +4,7 @@ using ValsaNix.Services.Balance;
 
 namespace ValsaNix.Services;
 
-// 디컴파일된 클로저 클래스의 필드 — 본문이 읽는 그대로.
+// insert_after와 균형조판 읽기의 람다가 함께 쓰는 값.
 public sealed partial class McpPipeServer
 {
     /// <summary>insert_after의 인자와 결과(btj가 읽고 쓴다).</summary>

@@ -2,8 +2,7 @@ using PagedLine = (ValsaNix.Services.HwpxLineSeg, int, bool, double, string, dou
 
 namespace ValsaNix.Services;
 
-// Fields and small lambdas of the scopes that place a table split across pages
-// (PageOutlineBuilder.11, .12): what their methods read, with the types those methods imply.
+// Fields and small lambdas of the scopes that place a table split across pages.
 public static partial class PageOutlineBuilder
 {
     /// <summary>One table laid out over its pages: its cells' paged lines, the page each row

@@ -7,7 +7,7 @@ using ValsaNix.Models;
 
 namespace ValsaNix.Services;
 
-// 빠져 있던 진입점: 공개 메서드(82·87·88)가 부르는 *Core/Run* 이 여기서 클로저(122·123·125)를 만들어 돌린다.
+// 공개 메서드가 부르는 *Core/Run*: 요청 값을 작업 범위(HwpComService.JobScopes.cs)에 담아 열린 문서에서 돌린다.
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     /// <summary>서식 있는 찾아 바꾸기: 요청을 <see cref="StyledReplaceJob"/>에 담아 열린 문서에서 돌린다.</summary>

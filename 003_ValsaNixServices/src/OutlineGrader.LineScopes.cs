@@ -1,6 +1,6 @@
 namespace ValsaNix.Services;
 
-// 디컴파일러가 남긴 클로저를 그것을 쓰는 코드가 읽는 필드만으로 적어 둔다.
+// 줄·쪽·그림 채점의 람다가 함께 쓰는 값과 그 판정.
 public static partial class OutlineGrader
 {
     /// <summary>한 줄의 글자 맞추기: 그 줄의 범위, 읽은 글과 바라는 글.</summary>
@@ -11,7 +11,7 @@ public static partial class OutlineGrader
         public string wanted;
     }
 
-    /// <summary>쪽 판정 클로저가 가리키는 바깥 범위: 채점하는 쪽과 문서 전체의 그림·경로.</summary>
+    /// <summary>쪽 판정이 가리키는 바깥 범위: 채점하는 쪽과 문서 전체의 그림·경로.</summary>
     private sealed class cgs
     {
         public PageOutline page;

@@ -8,10 +8,10 @@ using ValsaNix.Models;
 
 namespace ValsaNix.Services;
 
-// 디컴파일러가 남긴 클로저(101·107·122·123·124·125)에 그 본문이 읽는 필드와, 본문이 부르는데 잃어버린 람다 몸통.
+// 조판 점검·메모 넣기·서식 있는 찾아 바꾸기·표 행 지우기·칸 글 쓰기·행 높이 맞춤이 잡는 요청 값과 작업 범위, 그 람다 몸통.
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    // ---- 122: 서식 있는 찾아 바꾸기
+    // ---- 서식 있는 찾아 바꾸기
 
     /// <summary>ReplaceStyled 가 넘긴 요청 값.</summary>
     private sealed class StyledReplaceRequest
@@ -60,7 +60,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    // ---- 123: 표 행 지우기
+    // ---- 표 행 지우기
 
     /// <summary>DeleteTableRow 가 넘긴 요청 값.</summary>
     private sealed class RowDeleteRequest
@@ -79,7 +79,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public RowDeleteRequest ppd;
     }
 
-    // ---- 107: 메모 넣기
+    // ---- 메모 넣기
 
     private sealed class alv
     {
@@ -114,7 +114,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    // ---- 101: 조판 점검
+    // ---- 조판 점검
 
     /// <summary>점검할 문서.</summary>
     private sealed class AuditDocument
@@ -148,7 +148,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public Stopwatch step;
     }
 
-    // ---- 124: 표 칸 글 쓰기
+    // ---- 표 칸 글 쓰기
 
     private sealed partial class FormCellWrite
     {
@@ -171,7 +171,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public UndoBlockState? undo;
     }
 
-    // ---- 125·EditOps·127: 표 행 높이 맞춤 (FitTableRowsCore → RowFitScope.Fit → auy.pso)
+    // ---- 표 행 높이 맞춤 (FitTableRowsCore → RowFitScope.Fit → auy.pso)
 
     private sealed partial class auy
     {
@@ -323,7 +323,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    // ---- 123·ColumnFit·127: 표 열 너비 맞춤 (RunTableColumnFit → ColumnFitRequest.Run → ColumnFitSession.ppj)
+    // ---- 표 열 너비 맞춤 (RunTableColumnFit → ColumnFitRequest.Run → ColumnFitSession.ppj)
 
     private sealed partial class ColumnFitSession
     {

@@ -62,7 +62,7 @@ public static partial class OutlineGrader
         return null;
     }
 
-    // Each picture of the page against the printed images, through the picture closures.
+    // Each picture of the page against the printed images, through the picture scope.
     private static IEnumerable<GradeVerdict> PictureVerdicts(PageOutline page, che scope, PdfAnalysisData data)
     {
         var onPage = (data.Images?.GetValueOrDefault(page.Page) ?? new())
