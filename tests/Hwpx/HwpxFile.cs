@@ -20,17 +20,21 @@ internal static class HwpxFile
         "</hh:refList></hh:head>";
 
     /// <summary>Writes mimetype, content.hpf (manifest + spine in order), header.xml and one sectionN.xml per body.</summary>
-    public static string Write(string path, params string[] sections)
+    public static string Write(string path, params string[] sections) => Package(path, Header, null, sections);
+
+    /// <summary>The same with its own header; <paramref name="description"/> goes to the package's description meta.</summary>
+    public static string Package(string path, string header, string? description, params string[] sections)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         Entry(zip, "mimetype", "application/hwp+zip", CompressionLevel.NoCompression);
         var items = string.Concat(sections.Select((_, i) => $"<opf:item id=\"section{i}\" href=\"Contents/section{i}.xml\" media-type=\"application/xml\"/>"));
         var refs = string.Concat(sections.Select((_, i) => $"<opf:itemref idref=\"section{i}\" linear=\"yes\"/>"));
         Entry(zip, "Contents/content.hpf",
-            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><opf:package xmlns:opf=\"http://www.idpf.org/2007/opf/\"><opf:manifest>" +
-            "<opf:item id=\"header\" href=\"Contents/header.xml\" media-type=\"application/xml\"/>" + items +
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><opf:package xmlns:opf=\"http://www.idpf.org/2007/opf/\">" +
+            (description is null ? "" : $"<opf:metadata><opf:meta name=\"description\">{SecurityElement.Escape(description)}</opf:meta></opf:metadata>") +
+            "<opf:manifest><opf:item id=\"header\" href=\"Contents/header.xml\" media-type=\"application/xml\"/>" + items +
             "</opf:manifest><opf:spine><opf:itemref idref=\"header\" linear=\"no\"/>" + refs + "</opf:spine></opf:package>");
-        Entry(zip, "Contents/header.xml", Header);
+        Entry(zip, "Contents/header.xml", header);
         for (var i = 0; i < sections.Length; i++)
             Entry(zip, $"Contents/section{i}.xml",
                 "<hs:sec xmlns:hs=\"http://www.hancom.co.kr/hwpml/2011/section\" " + Ns + ">" + sections[i] + "</hs:sec>");

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security;
 using PdfSharp.Drawing;
@@ -30,24 +29,8 @@ internal static class LayoutFiles
         "<hh:style id=\"1\" name=\"개요 1\" paraPrIDRef=\"1\" charPrIDRef=\"1\"/></hh:styles></hh:refList></hh:head>";
 
     /// <summary>Writes an HWPX with one section per body; <paramref name="description"/> goes to the package's description meta.</summary>
-    public static string WriteHwpx(string path, string? description, params string[] sections)
-    {
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        Entry(zip, "mimetype", "application/hwp+zip");
-        Entry(zip, "Contents/content.hpf",
-            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><opf:package xmlns:opf=\"http://www.idpf.org/2007/opf/\"><opf:metadata>" +
-            $"<opf:meta name=\"description\">{SecurityElement.Escape(description ?? "")}</opf:meta></opf:metadata></opf:package>");
-        Entry(zip, "Contents/header.xml", Header);
-        for (var i = 0; i < sections.Length; i++)
-            Entry(zip, $"Contents/section{i}.xml", "<hs:sec xmlns:hs=\"http://www.hancom.co.kr/hwpml/2011/section\" " + Ns + ">" + sections[i] + "</hs:sec>");
-        return path;
-    }
-
-    private static void Entry(ZipArchive zip, string name, string text)
-    {
-        using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-        writer.Write(text);
-    }
+    public static string WriteHwpx(string path, string? description, params string[] sections) =>
+        MelnotorHWP.Tests.Hwpx.HwpxFile.Package(path, Header, description, sections);
 
     /// <summary>A stored line: (start in the text, top, height, width) in HWPUNIT; the baseline is 85 % down.</summary>
     public static string Line(int textPos, int top, int height = 1000, int width = 42520, int left = 0) =>

@@ -1,12 +1,12 @@
-using System.IO.Compression;
 using System.Security;
 using System.Text;
+using MelnotorHWP.Tests.Hwpx;
 
 namespace MelnotorHWP.Tests.Mcp;
 
 /// <summary>
-/// Writes a small HWPX (mimetype, header with two character shapes: 0 black, 1 red, one section)
-/// holding body paragraphs and one table. A cell is a list of paragraphs, each a list of runs
+/// Writes a small HWPX (header with two character shapes: 0 black, 1 red, one section) holding
+/// body paragraphs and one table. A cell is a list of paragraphs, each a list of runs
 /// (text, charPr id).
 /// </summary>
 internal static class FormHwpx
@@ -17,8 +17,7 @@ internal static class FormHwpx
 
     public static void Write(string path, string[] body, int cols, params (string Text, string CharPr)[][][] cells)
     {
-        var section = new StringBuilder(
-            "<hs:sec xmlns:hs=\"http://www.hancom.co.kr/hwpml/2011/section\" xmlns:hp=\"http://www.hancom.co.kr/hwpml/2011/paragraph\">");
+        var section = new StringBuilder();
         foreach (var line in body) section.Append(Paragraph([(line, Black)]));
         int rows = (cells.Length + cols - 1) / cols;
         section.Append($"<hp:p><hp:run charPrIDRef=\"0\"><hp:tbl rowCnt=\"{rows}\" colCnt=\"{cols}\">");
@@ -33,23 +32,14 @@ internal static class FormHwpx
             }
             section.Append("</hp:tr>");
         }
-        section.Append("</hp:tbl></hp:run></hp:p></hs:sec>");
+        section.Append("</hp:tbl></hp:run></hp:p>");
 
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        Entry(zip, "mimetype", "application/hwp+zip");
-        Entry(zip, "Contents/header.xml",
+        HwpxFile.Package(path,
             "<hh:head xmlns:hh=\"http://www.hancom.co.kr/hwpml/2011/head\"><hh:refList><hh:charProperties>" +
             "<hh:charPr id=\"0\" height=\"1000\" textColor=\"#000000\"/><hh:charPr id=\"1\" height=\"1000\" textColor=\"#FF0000\"/>" +
-            "</hh:charProperties></hh:refList></hh:head>");
-        Entry(zip, "Contents/section0.xml", section.ToString());
+            "</hh:charProperties></hh:refList></hh:head>", null, section.ToString());
     }
 
     private static string Paragraph((string Text, string CharPr)[] runs) =>
         "<hp:p>" + string.Concat(runs.Select(r => $"<hp:run charPrIDRef=\"{r.CharPr}\"><hp:t>{SecurityElement.Escape(r.Text)}</hp:t></hp:run>")) + "</hp:p>";
-
-    private static void Entry(ZipArchive zip, string name, string content)
-    {
-        using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open(), new UTF8Encoding(false));
-        writer.Write(content);
-    }
 }
