@@ -145,7 +145,7 @@ public sealed partial class McpPipeServer : IDisposable
                     subtree = new { type = "boolean", description = "promote·demote: 아래 제목도 같은 만큼 (기본 false)" },
                     source = new { type = "string", @enum = new[] { "manual", "llm-suggestion" }, description = "기본 manual" },
                     requestKey = new { type = "string", description = "source가 llm-suggestion이면 받아들인 제안의 requestKey" },
-                    decidedBy = new { type = "string", @enum = new[] { "user", "agent" }, description = "누가 정했나(기본 user)" }
+                    by = new { type = "string", @enum = new[] { "user", "agent" }, description = "누가 정했나(기본 user)" }
                 }
             }),
         ToolSchema("outline_level_style",
@@ -157,18 +157,18 @@ public sealed partial class McpPipeServer : IDisposable
                 properties = new
                 {
                     level = new { type = "integer", description = "수준(1~9)" },
-                    style = new { type = "string", description = "스타일 이름" },
-                    font = new { type = "string", description = "글꼴 이름(한글)" },
-                    size = new { type = "number", description = "글자 크기(pt)" },
+                    styleName = new { type = "string", description = "스타일 이름" },
+                    face = new { type = "string", description = "글꼴 이름(한글)" },
+                    sizePt = new { type = "number", description = "글자 크기(pt)" },
                     bold = new { type = "boolean" },
-                    marker = new
+                    markerKind = new
                     {
                         type = "string",
                         @enum = OutlineJudge.Ladder,
                         description = "이 수준 대표 번호 꼴(일반화가 번호 글자를 이 꼴로 맞춤): decimal-dot 1. · decimal-paren 1) · paren-decimal (1) · hangul-dot 가. · circled ① · hangul-paren 가) · paren-hangul (가) · circled-hangul ㉮ · latin-dot A. — 다른 수준과 겹치면 notices에 marker-collision"
                     },
                     clear = new { type = "boolean", description = "기록을 지우고 최빈 모양으로" },
-                    decidedBy = new { type = "string", @enum = new[] { "user", "agent" }, description = "기본 user" }
+                    by = new { type = "string", @enum = new[] { "user", "agent" }, description = "기본 user" }
                 }
             }),
         ToolSchema("outline_window",

@@ -239,8 +239,8 @@ public sealed partial class McpPipeServer : IDisposable
         properties = new
         {
             planId = new { type = "string", description = "outline_plan의 planId — 그새 조정·대표 모양이 바뀌었으면 거절(다시 계획)" },
-            include = new { type = "array", items = new { type = "string" }, description = "이 줄만(생략하면 review 아닌 바뀌는 줄 모두)" },
-            review = new { type = "array", items = new { type = "string" }, description = "넣을 review 줄 id" },
+            ids = new { type = "array", items = new { type = "string" }, description = "이 줄만(생략하면 review 아닌 바뀌는 줄 모두)" },
+            include = new { type = "array", items = new { type = "string" }, description = "넣을 review 줄 id" },
         },
     }),
     ToolSchema("outline_restore", "outline_apply 한 번을 통째로 되돌립니다(그 적용의 checkpoint). 적용 뒤 그 문단을 다시 고쳤으면 아무것도 바꾸지 않고 거절합니다. 되돌린 뒤 다시 읽어 적용 전 판정·모양과 같은지(sameAsBefore) 알립니다.", new

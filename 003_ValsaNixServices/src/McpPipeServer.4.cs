@@ -121,7 +121,7 @@ public sealed partial class McpPipeServer : IDisposable
                     required = new[] { "paragraph", "replace" },
                     properties = new
                     {
-                        sectionIndex = new { type = "integer", description = "0(본문)만" },
+                        list = new { type = "integer", description = "0(본문)만" },
                         paragraph = new { type = "integer", description = "본문 문단 번호(0부터) — 이 문단이 있는 쪽부터 새 머리말. 보통 새 장의 첫 문단" },
                         footer = new { type = "boolean", description = "꼬리말 (기본 false = 머리말)" },
                         kind = new { type = "string", @enum = new[] { "both", "odd", "even" }, description = "이 쪽 종류의 머리말만 (생략하면 효력 있는 것 모두 — 홀·짝이 따로면 둘 다)" },

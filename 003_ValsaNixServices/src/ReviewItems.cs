@@ -106,7 +106,7 @@ public static class ReviewItems
                 var note = string.Join(" ", fb.Elements(Hp + "subList").Elements(Hp + "p").Select(Text)).Trim();
                 // The memo number is null when the Number parameter is missing or not an integer.
                 int? memoNo = int.TryParse(fb.Descendants(Hp + "integerParam").FirstOrDefault(e => (string?)e.Attribute("name") == "Number")?.Value, out int memoN) ? memoN : null;
-                var memo = new ReviewItem("memo", Trim(note)) { MemoNumber = memoNo, Note = $"메모가 남아 있습니다(붙은 문단: 「{Trim(Text(host))}」). 제출 전에 지우세요(delete_memo)." };
+                var memo = new ReviewItem("memo", Trim(note)) { MemoNumber = memoNo, Match = note, Note = $"메모가 남아 있습니다(붙은 문단: 「{Trim(Text(host))}」). 제출 전에 지우세요(delete_memo)." };
                 if (paraAt.TryGetValue(host, out var memoAt))
                     items.Add(memo with { List = 0, Paragraph = memoAt });
                 else if (host.Ancestors(Hp + "tc").FirstOrDefault() is { } cell && tablePara.TryGetValue(cell, out var loc))

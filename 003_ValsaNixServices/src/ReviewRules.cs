@@ -37,7 +37,7 @@ public static class ReviewRules
                     Where(item, new Dictionary<string, object?>
                     {
                         ["find"] = item.Text.TrimEnd('…'),
-                        ["charShape"] = new { textColor = "#000000" },
+                        ["charShape"] = new { color = "#000000" },
                     })));
             case "placeholder":
                 return ("OD002", "error", new ReviewFix(
@@ -57,7 +57,7 @@ public static class ReviewRules
                 return ("OD008", "error", new ReviewFix(
                     "auto",
                     "delete_memo",
-                    new { memoNumber = item.MemoNumber }));
+                    new { number = item.MemoNumber, expectedText = item.Match }));
             case "strikeout":
                 return ("OD009", "error", new ReviewFix(
                     "ask",
