@@ -404,7 +404,7 @@ namespace Melnotor.Automation.JalveRa
 
         /// <summary>
         /// This is rebuilt on every call, unlike Text. It follows Elems order, which is by
-        /// descending pos.
+        /// ascending pos.
         /// </summary>
         internal string GetTextWithCtrl()
         {
@@ -676,9 +676,9 @@ namespace Melnotor.Automation.JalveRa
         {
             this.Sort(delegate (HwpElem x1, HwpElem x2)
             {
-                // The arguments are reversed, so the sort is descending by pos. Sorting is not
-                // stable, and elements with equal pos may come out in any order.
-                return x2.Lpp.pos.CompareTo(x1.Lpp.pos);
+                // The sort is ascending by pos. Sorting is not stable, and elements with equal pos
+                // may come out in any order.
+                return x1.Lpp.pos.CompareTo(x2.Lpp.pos);
             });
         }
     }//End HwpElemCollection : List<HwpElem>
