@@ -14,19 +14,19 @@ namespace Melnotor.Automation.JalveRa
         /// </summary>
         orange = 0x00a5ff,
         juhwang = 0x3a84ff,
-        aqua = 0x00ffff,
+        aqua = 0xffff00,
         /// <summary>
-        /// Aqua, fuchsia, maroon, navy, olive, purple and teal read as RGB, so in BGR order their
-        /// colours come out with red and blue swapped.
+        /// Aqua, fuchsia, maroon, navy, olive, purple and teal are given in BGR order, like the
+        /// other members.
         /// </summary>
         fuchsia = 0xff00ff,
         gray = 0x808080,
-        maroon = 0x800000,
-        navy = 0x000080,
-        olive = 0x808000,
+        maroon = 0x000080,
+        navy = 0x800000,
+        olive = 0x008080,
         purple = 0x800080,
         silver = 0xc0c0c0,
-        teal = 0x008080,
-        yellow = 0xffff00
+        teal = 0x808000,
+        yellow = 0x00ffff
     }
 }
