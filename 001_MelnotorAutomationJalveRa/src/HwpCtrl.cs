@@ -31,7 +31,7 @@ namespace Melnotor.Automation.JalveRa {
         internal string GetText () {
             // The text is a bracketed type name, and reading Type here may resolve and cache the
             // type.
-            text = "[" + type.ToString () + "]";
+            text = "[" + Type.ToString () + "]";
             return text;
         }
         /// <summary>
@@ -125,6 +125,7 @@ namespace Melnotor.Automation.JalveRa {
         internal bool TreatAsChar {
             set {
                 hwp.Run (Act.ShapeObjDialog, code.code, PsetShapeObjDialog.TreatAsChar, value);
+                treatAsChar = value;
             }
             get {
                 // The value is fetched from the document only on the first read, and later reads
@@ -153,8 +154,36 @@ namespace Melnotor.Automation.JalveRa {
                 // asking the document.
                 numberingType = value;
                 dynamic p = code.Properties;
-                // Written codes: figure 1, table 2, equation 3. Every other value, including page
-                // and note kinds, is written as 0.
+                if (Type == HwpElemType.autoNum || Type == HwpElemType.newNum) {
+                    // Automatic and new numbers keep their kind in NumType, read back by GetNumberingType.
+                    switch (numberingType) {
+                    case HwpNumberingType.page:
+                        p.SetItem ("NumType", 0);
+                        break;
+                    case HwpNumberingType.footNote:
+                        p.SetItem ("NumType", 1);
+                        break;
+                    case HwpNumberingType.endNote:
+                        p.SetItem ("NumType", 2);
+                        break;
+                    case HwpNumberingType.figure:
+                        p.SetItem ("NumType", 3);
+                        break;
+                    case HwpNumberingType.table:
+                        p.SetItem ("NumType", 4);
+                        break;
+                    case HwpNumberingType.equation:
+                        p.SetItem ("NumType", 5);
+                        break;
+                    default:
+                        numberingType = HwpNumberingType.unDefined;
+                        break;
+                    }
+                    code.Properties = p;
+                    return;
+                }
+                // For other controls the written codes are: figure 1, table 2, equation 3. Every
+                // other value, including page and note kinds, is written as 0.
                 switch (numberingType) {
                 case HwpNumberingType.figure:
                     p.SetItem ("NumberingType", 1);
