@@ -58,7 +58,7 @@ namespace Melnotor.Automation.JalveRa
                 var item2 = item.CreateItemSet("ShapeDrawImageAttr", "DrawImageAttr");
                 var unit = JalveRa.MiliToHwpUnit(value);
                 item2.SetItem("InsideMarginTop", unit);   // 글자 안쪽여백 - 위쪽
-                item.SetItem("OutsideMarginBottom", value);  //글자 바깥쪽여백 - 아래쪽
+                item.SetItem("OutsideMarginTop", unit);  //글자 바깥쪽여백 - 위쪽
 
                 // The edited set takes effect only when it is assigned back to Properties.
                 code.Properties = item;
@@ -72,7 +72,7 @@ namespace Melnotor.Automation.JalveRa
                 dynamic item = code.Properties;
                 var item2 = item.CreateItemSet("ShapeDrawImageAttr", "DrawImageAttr");
                 item2.SetItem("InsideMarginBottom", JalveRa.MiliToHwpUnit(value));   // 글자 안쪽여백 - 아래쪽
-                item.SetItem("OutsideMarginBottom", value);  //글자 바깥쪽여백 - 아래쪽
+                item.SetItem("OutsideMarginBottom", JalveRa.MiliToHwpUnit(value));  //글자 바깥쪽여백 - 아래쪽
 
                 // Without this write-back, the margin changes on the fetched set are not applied.
                 code.Properties = item;
