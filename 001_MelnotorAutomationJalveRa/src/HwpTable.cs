@@ -451,7 +451,7 @@ namespace Melnotor.Automation.JalveRa
         /// </summary>
         /// <param name="n">셀 줄수. 음수는 확장, 양수는 축소</param>
         public void TableResizeCellUp(int n = 1) =>
-         TableCellBlockRun(Act.TableResizeUp, n);
+         TableCellBlockRun(Act.TableResizeCellUp, n);
 
 
         /// <summary>
@@ -459,7 +459,7 @@ namespace Melnotor.Automation.JalveRa
         /// </summary>
         /// <param name="n">셀 줄수. 음수는 확장, 양수는 축소</param>
         public void TableResizeCellDown(int n = 1) =>
-      TableCellBlockRun(Act.TableResizeDown, n);
+      TableCellBlockRun(Act.TableResizeCellDown, n);
 
         #endregion
 
