@@ -562,8 +562,8 @@ namespace Melnotor.Automation.JalveRa
             {
                 //한줄씩 읽기
                 retVal = GetText(out text);
-                // If the text cannot be searched, the method returns 0 without calling
-                // ReleaseScan.
+                // If the text cannot be searched, the scan is released and the method returns
+                // 0.
                 try
                 {
                     //string compare
@@ -571,6 +571,7 @@ namespace Melnotor.Automation.JalveRa
                 }
                 catch (Exception)  //글자가 아닌 문자로 된 공문서도 있음.
                 {
+                    ReleaseScan();
                     return 0; //찾지 못했음
                 }
 
@@ -618,6 +619,7 @@ namespace Melnotor.Automation.JalveRa
                 }
                 catch (Exception)
                 {
+                    ReleaseScan();
                     return 0; //찾지 못했음
                 }
 
@@ -975,7 +977,7 @@ namespace Melnotor.Automation.JalveRa
             hwp.GetFieldList(0, 3); //누름틀 스트링 리스트 초기화
             string fieldNames = hwp.GetFieldList(1, 3); // 필드 이름을 리스트로 가져옴. 누름틀이름{{index}}\x02필드이름{{index}}..., 구분자 \x02, index는 이름별로 부여되고 1부터 시작
             hwp.GetFieldList(2, 3); //누름틀 스트링 리스트 초기화
-            string[] fieldNamesArray = fieldNames.Split('\x02');
+            string[] fieldNamesArray = fieldNames.Split(new[] { '\x02' }, StringSplitOptions.RemoveEmptyEntries);
             return fieldNamesArray;
         }
 
