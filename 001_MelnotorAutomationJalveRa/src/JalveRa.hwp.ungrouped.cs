@@ -115,9 +115,9 @@ namespace Melnotor.Automation.JalveRa
         internal void CreateActionAndParameterSetAndSubset(Act action, dynamic Pset_itemid, Pset setId, bool getDefaultSet = true, bool getDefaultSubSet = false)
         {
             CreateActionAndParameterSet(action, getDefaultSet);
-            // Checks the item before creating the subset so a wrong item id gives a clear
-            // ArgumentException.
-            if (SetItemExist(Pset_itemid))
+            // When defaults are loaded, checks the item before creating the subset so a wrong
+            // item id gives a clear ArgumentException.
+            if (!getDefaultSet || SetItemExist(Pset_itemid))
             {
                 CreateSubset(Pset_itemid, setId, getDefaultSubSet);
             }
