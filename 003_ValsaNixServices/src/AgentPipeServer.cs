@@ -35,7 +35,8 @@ public sealed class AgentPipeServer : IDisposable
         // A second Start while the listener is alive is ignored.
         if (_listenThread != null) return;
         _cts = new CancellationTokenSource();
-        _listenThread = new Thread(() => ListenLoop(_cts.Token)) { IsBackground = true, Name = "AgentPipeServer" };
+        var token = _cts.Token;
+        _listenThread = new Thread(() => ListenLoop(token)) { IsBackground = true, Name = "AgentPipeServer" };
         _listenThread.Start();
         OnLog?.Invoke("에이전트 파이프 서버 시작");
     }
