@@ -79,6 +79,11 @@ public class BalancePlannerTests
             .Select(c => c.IssueIds.Single()));
         Assert.Equal(["i03"], BalancePlanner.Candidates(Planned, issues, Defaults, issueIds: new HashSet<string> { "i03" })
             .Select(c => c.IssueIds.Single()));
+        // A figure below its balanced size may grow toward it.
+        var small = Doc("a", Para("p0", 1, 0, 20), Figure("p1", 1, 20, 20,
+            new BalancePicture(BaseHeightMm: 40, BaseWidthMm: 80, HeightMm: 20, WidthMm: 40, Balanced: new BalanceBase(80, 40))));
+        var grows = BalancePlanner.Candidates(small, BalanceRules.Check(small, Defaults), Defaults).Single().Actions.Single();
+        Assert.Equal(("picture.size", 30.0), (grows.Lever, (double)grows.Value["heightMm"]!));
 
         // Applied together: the plan reaching the latest paragraph first; a later plan touching a
         // paragraph already claimed is skipped whole.

@@ -64,7 +64,7 @@ public static class BalancePlanner
             // 균형 크기에서 더 멀어지는 그림 크기 변경 — 본문 밖으로 넘친 그림은 예외
             if (a.Lever == "picture.size" && a.Anchor.Id is { } id && byId.GetValueOrDefault(id)?.Picture is { Balanced: { } bal, HeightMm: { } h }
                 && (double?)a.Value["heightMm"] is { } want
-                && (h < bal.HeightMm - 0.5 && want > h || h > bal.HeightMm + 0.5 && want < h)
+                && (h < bal.HeightMm - 0.5 && want < h || h > bal.HeightMm + 0.5 && want > h)
                 && !issues.Any(i => i.Code is "BL012" or "BL013" && i.Anchor.Id == id))
                 return true;
             // 원래 크기보다 크게 키우는 변경
