@@ -109,7 +109,7 @@ public static class CellBoxLlm
     /// <para>Waits for the browser's callback on a loopback port until the given timeout
     /// (ten minutes by default) or the cancellation ends the wait.</para>
     /// </summary>
-    public static async Task<CellBoxAccount> SignInAsync(TimeSpan? timeout = null, CancellationToken cancel = default)
+    public static async Task<CellBoxAccount> SignInAsync(TimeSpan? timeout = null, CancellationToken cancel = default, Action<string>? announce = null)
     {
         // Loopback, on a port the OS picks and we hand Cellbox, with a random state so a
         // page we did not open cannot answer for us.
@@ -125,8 +125,9 @@ public static class CellBoxLlm
             if (!OpenBrowser(url))
             {
                 // Opening the browser is best-effort, not the login. Announce the page,
-                // never a token.
-                throw new InvalidOperationException($"브라우저를 열지 못했습니다. 이 주소를 브라우저에 붙여 넣으세요: {url}");
+                // never a token, to the caller when it shows one, and keep waiting for it.
+                string notice = $"브라우저를 열지 못했습니다. 이 주소를 브라우저에 붙여 넣으세요: {url}";
+                if (announce is null) Console.Error.WriteLine(notice); else announce(notice);
             }
 
             // Links, so a cancel or timeout from elsewhere also ends the wait for the

@@ -587,7 +587,7 @@ public sealed partial class AssistantViewModel : ObservableObject
             if (CellBoxLlm.Account is null)
             {
                 var waiting = Notice("브라우저에서 셀박스에 로그인해 주세요.", "셀박스 로그인");
-                await CellBoxLlm.SignInAsync();
+                await CellBoxLlm.SignInAsync(announce: notice => waiting.Text = notice);
                 waiting.Text = "로그인했습니다.";
             }
             // Consent is recorded only after sign-in succeeds. A failed sign-in leaves Consent
