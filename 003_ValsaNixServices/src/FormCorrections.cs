@@ -394,7 +394,7 @@ public static class FormCorrections
         if (string.IsNullOrEmpty(from)) return;
         // The receipt is stored under the new path before the old file is deleted, so a failure at
         // this point still leaves one copy.
-        try { Locked(() => { var r = Load(ReceiptFile(from)); if (r == null) return false; r.Path = Path.GetFullPath(to); Store(ReceiptFile(to), r); File.Delete(ReceiptFile(from)); return true; }); Watch(to); }
+        try { Locked(() => { var r = Load(ReceiptFile(from)); if (r == null) return false; r.Path = Path.GetFullPath(to); Store(ReceiptFile(to), r); if (ReceiptFile(to) != ReceiptFile(from)) File.Delete(ReceiptFile(from)); return true; }); Watch(to); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
@@ -679,7 +679,7 @@ public static class FormCorrections
                 to = g.Key.To,
                 paragraphs = g.Count(),
                 forms = g.Select(x => x.s.Form).Distinct().Count(),
-                roles = g.GroupBy(x => x.s.Role).ToDictionary(r => r.Key, r => r.Count())
+                roles = g.GroupBy(x => x.s.Role ?? "").ToDictionary(r => r.Key, r => r.Count())
             })
             .OrderByDescending(x => x.paragraphs)
             .Take(30)

@@ -95,6 +95,17 @@ public sealed class NeutralToolDispatchTests : IDisposable
         var corrections = Ok("get_form_corrections", new JsonObject { ["days"] = 999, ["form"] = "t0-" + Guid.NewGuid().ToString("N") });
         Assert.Equal((365, 0), ((int)corrections["days"]!, (int)corrections["total"]!));
         Assert.Empty(corrections["recent"]!.AsArray());
+        // A style correction on a paragraph with no role counts under an empty role.
+        var saved = Environment.GetEnvironmentVariable("JALVERA_FORM_CORRECTIONS_DIR");
+        Environment.SetEnvironmentVariable("JALVERA_FORM_CORRECTIONS_DIR", _dir.FullName);
+        try
+        {
+            File.WriteAllText(PathOf($"{DateTime.Now:yyyy-MM}.jsonl"), new JsonObject { ["at"] = DateTime.Now, ["form"] = "t0-x", ["kind"] = "style",
+                ["changes"] = new JsonArray(new JsonObject { ["field"] = "bold", ["from"] = "false", ["to"] = "true" }) }.ToJsonString() + "\n");
+            var roles = Ok("get_form_corrections", new JsonObject { ["form"] = "t0-x" })["top"]!.AsArray().Single()!["roles"]!;
+            Assert.Equal(1, (int)roles[""]!);
+        }
+        finally { Environment.SetEnvironmentVariable("JALVERA_FORM_CORRECTIONS_DIR", saved); }
 
         // resolve_ref looks the ID up on this PC and says so when it is not there.
         Assert.StartsWith("이 PC에 저장된 문단 ID가 아닙니다: h3k_p07_9mbr:45(본문)",
