@@ -115,7 +115,7 @@ public sealed class HancomLiveDocumentHandle : ILiveDocumentHandle
     {
         // The page from the status indicator is treated as unknown when it is zero or when the
         // call fails.
-        try { _app.hwp.KeyIndicator(out _, out _, out var page, out _, out _, out _, out _, out _); return page > 0 ? page : null; } catch { return null; }
+        try { ValidateIdentity(); _app.hwp.KeyIndicator(out _, out _, out var page, out _, out _, out _, out _, out _); return page > 0 ? page : null; } catch { return null; }
     }
     public int? PageCount
     {
