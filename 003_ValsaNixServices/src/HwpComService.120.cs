@@ -43,9 +43,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             var handles = new Dictionary<int, int>();
             for (int c = 0; c < table.Cols; c++)
             {
-                // Each column is moved through the first row-0 cell that starts in it. A column
-                // with no such cell gets no handle and is reported as stuck.
-                var p = table.Cells.Where(k => k.Col == c && k.Row == 0).OrderBy(k => k.Index).FirstOrDefault();
+                // Each column is moved through the first cell, from the top row down, whose right
+                // border is that column's right line. A column with no such cell gets no handle and
+                // is reported as stuck.
+                var p = table.Cells.Where(k => k.Col + k.ColSpan - 1 == c).OrderBy(k => k.Row).ThenBy(k => k.Index).FirstOrDefault();
                 if (p is not null)
                 {
                     handles[c] = binding.Positions[(tableIndex, p.Index)].List;
@@ -135,8 +136,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     !chosen.Contains(c) || stuck.Contains(c))).ToList();
 
             // The spread ignores stuck columns because they were never moved.
-            double spread = Math.Round(chosen.Where(c => !stuck.Contains(c)).Max(c => (double)after[c])
-                                       - chosen.Where(c => !stuck.Contains(c)).Min(c => (double)after[c]), 1);
+            double spread = chosen.Any(c => !stuck.Contains(c))
+                ? Math.Round(chosen.Where(c => !stuck.Contains(c)).Max(c => (double)after[c])
+                                       - chosen.Where(c => !stuck.Contains(c)).Min(c => (double)after[c]), 1)
+                : 0;
 
             var notes = new List<string>();
             if (mode == "equal")
