@@ -61,6 +61,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         {
         }
         var written = 0;
+        _circledNumIndex = 0;
         try
         {
             foreach (var node in ast.Nodes)
@@ -75,6 +76,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         written++;
                         break;
                     case TableNode tableNode:
+                        _circledNumIndex = 0;
                         RenderTableNode(hwp, tableNode, styles.TableId);
                         written++;
                         break;
@@ -102,6 +104,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         int sNormal,
         int sBody)
     {
+        if (p.Type != ParagraphType.ListCircledNum) _circledNumIndex = 0;
         switch (p.Type)
         {
             case ParagraphType.BlankLine:
@@ -153,7 +156,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
             case ParagraphType.ListCircledNum:
                 SetStyleUnlessSame(hwp, sBody);
-                ApplyBullet(hwp, '\u2460');
+                // Circled numbers run from U+2460 to U+2473; items past the twentieth keep the last one.
+                ApplyBullet(hwp, (char)('\u2460' + Math.Min(_circledNumIndex++, 19)));
                 WriteInlineSpans(hwp, p.Spans);
                 RemoveBullet(hwp);
                 SetStyleUnlessSame(hwp, sNormal);
@@ -261,6 +265,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     }
 
     public MarkdownStyles? LastMarkdownStyles { get; private set; }
+
+    private int _circledNumIndex;
 
     private static HwpDocument? FindDocument(JalveRa hwp, int documentId)
     {
