@@ -31,10 +31,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         if (cell0 != null && binding?.Positions.TryGetValue((t.Index, cell0.Index), out var pos) == true)
         {
             ((dynamic)hwp).SetPos(pos.List, 0, 0);
-            spilled = Tall(t);
+            spilled = CellHeight(hwp);
         }
         ((dynamic)hwp).SetPos(0, next.BodyIndex.Value, 0);
-        var after = Tall(t);
+        var after = CellHeight(hwp);
         // If the first row already spans pages before the cursor moves and the height grows once
         // it sits after the table, that paragraph has spilled to the next page, so the remaining
         // room cannot be measured.
