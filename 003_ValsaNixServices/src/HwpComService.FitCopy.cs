@@ -189,7 +189,8 @@ public partial class HwpComService
             }
             sizes[key] = n - 1;
         }
-        return true;
+        // Block cells left over after every table cell has been matched mean the table has grown.
+        return sizes.Values.All(v => v == 0);
     }
 
     /// <summary>

@@ -69,5 +69,7 @@ public sealed class HwpmlBlockTests
         // Two equal cells need two block cells.
         Assert.False(HwpComService.SameCellSizes(Block(A), table with { Cells = [C(0, 0, 20000, 1000), C(0, 0, 20000, 1000)] }));
         Assert.False(HwpComService.SameCellSizes(A + B, table));
+        // A block that has grown a cell since the copy was made.
+        Assert.False(HwpComService.SameCellSizes(Block(A, B, B.Replace("ColAddr=\"1\" RowAddr=\"0\"", "ColAddr=\"1\" RowAddr=\"1\"")), table));
     }
 }
