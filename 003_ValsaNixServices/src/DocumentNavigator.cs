@@ -188,7 +188,7 @@ public static class DocumentNavigator
         var pos = Math.Clamp(head.Level + 1, 1, 10);
         // The first paragraph at a level takes the numbering's start value and later ones add one;
         // e.g. start 3 gives 3, 4, 5.
-        count[pos] = count[pos] == 0 ? level.Start : count[pos] + 1;        // 시작 번호는 첫 줄에만 적용하고 이어서 늘린다
+        count[pos] = count[pos] == 0 ? Math.Max(level.Start, 1) : count[pos] + 1;        // 시작 번호는 첫 줄에만 적용하고 이어서 늘린다
         // Deeper counters are reset so the next lower-level paragraph begins again from its own
         // start value.
         for (var i = pos + 1; i <= 10; i++) count[i] = 0;

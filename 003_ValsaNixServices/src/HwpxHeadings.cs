@@ -169,9 +169,9 @@ public static class HwpxHeadings
                 }
                 var at = Math.Clamp(heading.Level + 1, 1, 10);   // 0-9 to counter slots 1-10
                 // The first hit on a slot takes the level's start, and later hits add one. With
-                // start 1 the heads read 1, 2, 3. With start 0 the first head shows 0 in the
-                // counter, but Format raises it to 1.
-                count[at] = count[at] == 0 ? level.Start : count[at] + 1;
+                // start 1 the heads read 1, 2, 3. With start 0 the first head stores 1 in the
+                // counter, the value Format would show for 0, so a zero counter still means unhit.
+                count[at] = count[at] == 0 ? Math.Max(level.Start, 1) : count[at] + 1;
                 // Deeper levels go back to zero, so the next sub-head under a new parent starts
                 // again from its start.
                 for (var n = at + 1; n <= 10; n++) count[n] = 0;
