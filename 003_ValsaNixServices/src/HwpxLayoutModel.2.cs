@@ -115,6 +115,7 @@ public sealed partial class HwpxLayoutModel {
                     // Setting merged to "2" stops the next loop step from taking this paragraph
                     // again, because the check above needs "1".
                     next.SetAttributeValue("merged", "2");
+                    next.Remove();
                 }
             foreach (var p in root.Descendants(Hp + "p").ToList())
             {
