@@ -288,7 +288,7 @@ public sealed partial class McpPipeServer : IDisposable
                         : "결재 통과(error 0)."
                     : "공문서로 보지 않아 결재검토 지적은 참고용입니다(근거: 강한 근거 1 또는 약한 근거 2 — basis)."
             },
-            overflowCount = all.Count,
+            overflowCount = all.Count - items.Count,
             skipped = counts,
             warningsTruncated = total > items.Count ? total - items.Count : (int?)null,
             items = all,
