@@ -103,9 +103,9 @@ public sealed partial class McpPipeServer : IDisposable
             // A tableIndex with no list names a whole table, so every stored cell in that table
             // counts as touched.
             if (ToInt(w?["tableIndex"]) is int t2 && ToInt(w?["list"]) is null) tables.Add(t2);
-            // A paragraph with a list is inside a table cell, so only list-less paragraphs count
-            // as body paragraphs.
-            if (ToInt(w?["paragraph"]) is int p && ToInt(w?["list"]) is null) body.Add(p);
+            // A paragraph with a non-zero list is inside a table cell, so only paragraphs with no
+            // list or list 0 count as body paragraphs.
+            if (ToInt(w?["paragraph"]) is int p && ToInt(w?["list"]) is null or 0) body.Add(p);
         }
         if (tool == "find_replace")
             foreach (var ch in (result?["changes"] as JsonArray) ?? new JsonArray()) Add(ch);
