@@ -30,10 +30,10 @@ public sealed partial class McpPipeServer : IDisposable
             .Where(p => shown(p.Page))
             .Select(p =>
             {
-                // A page with no body, or with a blank first block, yields no entry. Only non-null
+                // A page with no body yields no entry. Only non-null
                 // entries are kept.
                 var top = Body(p).FirstOrDefault();
-                if (top == null || Blank(top)) return (object?)null;
+                if (top == null) return (object?)null;
                 return new
                 {
                     rule = "BL033",
