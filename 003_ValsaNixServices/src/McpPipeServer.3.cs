@@ -277,8 +277,9 @@ namespace ValsaNix.Services
             // Start is idempotent: a second call while the listener thread exists does nothing.
             if (_listenThread != null) return;
             _cts = new CancellationTokenSource();
-            _staQueue = new BlockingCollection<Action>();
-            _staThread = new Thread(() => StaLoop(_staQueue, _cts.Token))
+            var token = _cts.Token;
+            var queue = _staQueue = new BlockingCollection<Action>();
+            _staThread = new Thread(() => StaLoop(queue, token))
             {
                 IsBackground = true,
                 Name = "McpSta",
@@ -287,7 +288,7 @@ namespace ValsaNix.Services
             // be set before Start, or the call throws.
             _staThread.SetApartmentState(ApartmentState.STA);
             _staThread.Start();
-            _listenThread = new Thread(() => ListenLoop(_cts.Token)) { IsBackground = true, Name = "McpPipeServer" };
+            _listenThread = new Thread(() => ListenLoop(token)) { IsBackground = true, Name = "McpPipeServer" };
             _listenThread.Start();
             OnLog?.Invoke(_requireAuth ? "MCP 서버 시작 (인증 파이프)" : "MCP 서버 시작: " + _pipeName);
         }
@@ -367,6 +368,8 @@ namespace ValsaNix.Services
                 }
             }
             catch (OperationCanceledException) { }
+            // Stop may dispose the queue while a job is still running here.
+            catch (ObjectDisposedException) { }
         }
 
         private StaRun? _staRunning => _staQueue is { } q && _staRuns.TryGetValue(q, out var box) ? box.Value : null;
