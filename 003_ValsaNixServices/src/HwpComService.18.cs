@@ -39,7 +39,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         dynamic selected = native.CurSelectedCtrl;
         // FindCtrl must select a table with the same anchor, or the caption would be entered on a
         // different table.
-        if (selected is null || (string)selected.CtrlID != "tbl" || OriginalFormComRunner.Anchor(selected.GetAnchorPos(0)) != expected) throw new InvalidOperationException("캡션의 표 선택을 확인하지 못했습니다.");
+        if (selected is null || (string)selected.CtrlID != "tbl" || !expected.Equals(OriginalFormComRunner.Anchor(selected.GetAnchorPos(0)))) throw new InvalidOperationException("캡션의 표 선택을 확인하지 못했습니다.");
         // Cancel drops the control selection so MovePos starts from a plain cursor.
         native.HAction.Run("Cancel");
         native.SetPos(expected.Item1, expected.Item2, expected.Item3);
@@ -54,7 +54,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         // body.
         if (olp == target.List || olp == expected.Item1) throw new InvalidOperationException("표 캡션 위치를 확인하지 못했습니다.");
         dynamic currentCaption = native.ParentCtrl;
-        if (currentCaption is null || (string)currentCaption.CtrlID != "tbl" || OriginalFormComRunner.Anchor(currentCaption.GetAnchorPos(0)) != expected) throw new InvalidOperationException("현재 캡션이 대상 표에 속하는지 확인하지 못했습니다.");
+        if (currentCaption is null || (string)currentCaption.CtrlID != "tbl" || !expected.Equals(OriginalFormComRunner.Anchor(currentCaption.GetAnchorPos(0)))) throw new InvalidOperationException("현재 캡션이 대상 표에 속하는지 확인하지 못했습니다.");
         // The caption list found here replaces the stored list and is selected as an ordinary text
         // line.
         SelectLayoutTextLine(native, target with { List = olp, IsTableCaption = false });

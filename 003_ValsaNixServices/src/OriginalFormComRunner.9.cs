@@ -62,7 +62,7 @@ public sealed partial class OriginalFormComRunner
         if (list!=start.Anchor.List || para_!=start.Anchor.Para || offset!=start.Anchor.Offset)
         {
           hwp.SetPos(p,0,0);dynamic parent=hwp.ParentCtrl;
-          if (parent == null || ((string)parent.CtrlID)!="tbl" || Anchor(parent.GetAnchorPos(0))!=start.Anchor)continue;
+          if (parent == null || ((string)parent.CtrlID)!="tbl" || !start.Anchor.Equals(Anchor(parent.GetAnchorPos(0))))continue;
         }
         // Column letters are read as bijective base 26, so "A" is 0 and "AA" is 26.
         int col=parsed.Groups[1].Value.Aggregate(0,(n,ch)=>n*26+ch-'A'+1)-1;
