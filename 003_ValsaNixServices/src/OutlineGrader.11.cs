@@ -241,7 +241,7 @@ public static partial class OutlineGrader
 
                 var atOwn = PdfPrecisePlacement.InkRuns(pdf, v.Page, (page.Width, page.Height), page.Print ?? default,
                         ownX - 2, ownX + pw + 2, top - 1, top + h + 1, h + 0.5, 0.5, 150, false, 0)
-                    .Where(q => q.Item2 > top && q.Item1 < top + h && q.Item3 > px + pw)
+                    .Where(q => q.Item2 > top && q.Item1 < top + h && (q.Item3 > px + pw || q.Item4 < px))
                     .ToList();
                 if (atOwn.Count == 0) return v;
                 double inkLeft = atOwn.Min(q => q.Item3);
