@@ -80,10 +80,9 @@ public static partial class OutlineGrader
             var post = TextlessPages(pdf, outline);
             if (post is { Count: > 0 })
             {
-                // The All over outline does not look at p, so either every textless page is tagged
-                // or none is: that holds only when every outline page has some non-whitespace
+                // A textless page is tagged only when its own outline page has some non-whitespace
                 // extracted text.
-                var textless = post.Where(p => outline.All(o => ExtractedText(data.Pages, outline, o.Page).Any(ch => !char.IsWhiteSpace(ch))))
+                var textless = post.Where(p => ExtractedText(data.Pages, outline, p).Any(ch => !char.IsWhiteSpace(ch)))
                     .ToHashSet();
                 if (textless.Count > 0) all = all.Select(v => textless.Contains(v.Page) ? v with { Other = "rule=G10 · " + v.Other } : v).ToList();
             }
