@@ -17,6 +17,8 @@ public static partial class PageOutlineBuilder
             return ([], null);
         List<OutlineFootnote> notes = [];
         List<HwpxCaption> bodies = [];
+        List<int> owners = [];
+        int ordinal = 0;
         double NotesHeight() => notes.Sum(n => n.HeightMm);
         double? CarryAnchor(OutlineFootnote n) =>
             anchorBottoms is not null && (anchorBottoms.TryGetValue($"{n.ParagraphKey}#{n.AnchorLine}", out double bottom)
@@ -24,6 +26,7 @@ public static partial class PageOutlineBuilder
         foreach (int i in IndexOf(model).WithNotes)
         {
             HwpxLayoutParagraph p = model.Paragraphs[i];
+            ordinal++;
             LayoutAuditParagraph summary = audit[i];
             foreach (HwpxFootnote note in p.Notes)
             {
@@ -62,6 +65,7 @@ public static partial class PageOutlineBuilder
                     notes.Add(new OutlineFootnote(note.Mark, where, key, summary.ComList, summary.ComParagraph,
                         note.Lines, Mm(note.Height)) { AnchorLine = line, NumberShown = note.NumberShown });
                     bodies.Add(note.Body);
+                    owners.Add(ordinal);
                 }
             }
         }
@@ -70,7 +74,7 @@ public static partial class PageOutlineBuilder
             // Both lists are reordered through one index list so notes[i] and bodies[i] stay
             // paired. OrderBy is stable, so notes on the same anchor line keep their collection
             // order.
-            List<int> order = [.. Enumerable.Range(0, notes.Count).OrderBy(i => notes[i].AnchorLine)];
+            List<int> order = [.. Enumerable.Range(0, notes.Count).OrderBy(i => owners[i]).ThenBy(i => notes[i].AnchorLine)];
             List<OutlineFootnote> reordered = [.. order.Select(i => notes[i])];
             List<HwpxCaption> reordered2 = [.. order.Select(i => bodies[i])];
             notes.Clear(); notes.AddRange(reordered);
