@@ -65,10 +65,10 @@ namespace ValsaNix.Services
                     if (NestedRowPagesOwnCells && anchor.Count > 0
                         && inner.Cells.Any(c => c.RowSpan == 1 && c.Row > r))
                     {
-                        var row0 = r;
+                        var page0 = anchor.Min();
                         pages = anchor.Concat(inner.Cells.Where(c => c.RowSpan == 1 && c.Row >= r)
                                                          .SelectMany(c => (lines.GetValueOrDefault(c.Index) ?? new())
-                                                                          .Where(l => l.Item2 >= row0)
+                                                                          .Where(l => l.Item2 >= page0)
                                                                           .Select(l => l.Item2))).ToList();
                     }
                     if (NestedRowsHoldDeep && building is { } bd)
