@@ -440,9 +440,9 @@ public static class PageRender
     public static string FileName(string document, int page, string crop, string format)
     {
         var stem = SafeName(Path.GetFileNameWithoutExtension(document));
-        // The name contains only the time of day to the second, so two renders of the same page
-        // and crop in the same second will get the same name.
-        return $"{stem}-p{page}{(crop == "page" ? "" : "-" + crop)}-{DateTime.Now:HHmmss}.{format}";
+        // The name contains the time of day to the second plus a random part, so two renders of
+        // the same page and crop in the same second get different names.
+        return $"{stem}-p{page}{(crop == "page" ? "" : "-" + crop)}-{DateTime.Now:HHmmss}-{Guid.NewGuid().ToString("N")[..8]}.{format}";
     }
 
     private static string SafeName(string name)
