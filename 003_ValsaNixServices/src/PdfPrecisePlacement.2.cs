@@ -241,8 +241,9 @@ namespace ValsaNix.Services
                     foreach (var strip in mine.Where(s => s.Item4 - s.Item2 < floor
                         && (s.Item3 - s.Item1 >= 350 || mine.Count(o => o.Item2 < s.Item2 + 5 && s.Item4 - s.Item2 < o.Item4 - o.Item2 && OverlapX(o, s) * 2 >= s.Item3 - s.Item1) >= 2)))
                         smallLines.Add((sheet.Number, strip.Item1, strip.Item2));
+                    var before = mine.ToList();
                     mine.RemoveAll(s => s.Item4 - s.Item2 < floor
-                        && (s.Item3 - s.Item1 >= 350 || mine.Count(o => o.Item2 < s.Item2 + 5 && s.Item4 - s.Item2 < o.Item4 - o.Item2 && OverlapX(o, s) * 2 >= s.Item3 - s.Item1) >= 2));
+                        && (s.Item3 - s.Item1 >= 350 || before.Count(o => o.Item2 < s.Item2 + 5 && s.Item4 - s.Item2 < o.Item4 - o.Item2 && OverlapX(o, s) * 2 >= s.Item3 - s.Item1) >= 2));
                 }
                 if (BandSmallStrips)
                     mine.RemoveAll(s => s.Item4 - s.Item2 < 2.5 || s.Item4 - s.Item2 > 3.5);
