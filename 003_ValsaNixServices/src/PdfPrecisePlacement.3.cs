@@ -104,8 +104,8 @@ private static List<(double, double, double, double)> Tiles(
                     0.5 * Math.Min(parts[i].x1 - parts[i].x0, parts[j].x1 - parts[j].x0))
                     group[g(j)] = g(i);
         foreach (var strip in Enumerable.Range(0, parts.Count)
-                     .GroupBy(g).Where(k => (k.Min(h => parts[h].y0) -
-                                             k.Max(h => parts[h].y1) - 0.1) *
+                     .GroupBy(g).Where(k => (k.Max(h => parts[h].y1) -
+                                             k.Min(h => parts[h].y0) - 0.1) *
                                             (k.Max(h => parts[h].x1) -
                                              k.Min(h => parts[h].x0)) >= 1))
         {
