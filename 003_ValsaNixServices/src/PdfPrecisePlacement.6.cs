@@ -40,9 +40,9 @@ public static partial class PdfPrecisePlacement
                 // MinPiece is a floor on the advance, so a zero-width glyph still tolerates some
                 // backward overlap.
                 var advance = Math.Max(MinPiece, Math.Abs(previous.EndBaseLine.X - previous.StartBaseLine.X));
-                // A same letter at nearly the same X (within 1) is an overstrike copy. It goes to
+                // A same letter at nearly the same X (within 1) is an overstrike copy. It skips
                 // the layer that already has one, so the two copies stay in separate layers.
-                if (previous.Value == current.Value && Math.Abs(previous.StartBaseLine.X - x) < 1) { target = layer; break; }
+                if (previous.Value == current.Value && Math.Abs(previous.StartBaseLine.X - x) < 1) continue;
                 var gap = x - previous.EndBaseLine.X;
                 // The letter goes to the layer whose last glyph ends closest before it. A gap down
                 // to -0.75 advance still counts as continuation. For example, with an advance of
