@@ -282,7 +282,11 @@ public sealed class HancomDock : IDisposable
         if (hwnd != _hancom || idObject != OBJID_WINDOW) return;
         switch (e)
         {
-            case EVENT_OBJECT_DESTROY: Undock(); break;
+            case EVENT_OBJECT_DESTROY:
+                Undock();
+                // Hancom may close while minimised; the editor hidden with it is shown again.
+                if (!IsWindowVisible(_self)) ShowWindow(_self, SW_SHOWNOACTIVATE);
+                break;
             case EVENT_SYSTEM_MINIMIZESTART:
                 // The editor hides while Hancom is minimised; the dock is kept.
                 ShowWindow(_self, SW_HIDE);
