@@ -24,17 +24,17 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             try
             {
                 List<(int, int, int)> sectionStarts = SectionStarts(hwp);
-                foreach (var (sec, xmlSec, xmlBase) in sectionStarts)
+                foreach (var (sec, firstParagraph, paragraphs) in sectionStarts)
                 {
-                    hwp.SetPos(0, xmlSec, 0);
+                    hwp.SetPos(0, firstParagraph, 0);
                     var current = ReadOutlineNumberingAtCaret(hwp);
 
-                    int? anchorPara = FirstOutlineParagraph(hwp, xmlSec, xmlBase);
+                    int? anchorPara = FirstOutlineParagraph(hwp, firstParagraph, paragraphs);
                     if (anchorPara is not int anchor)
                     {
                         // A section with no outline paragraph is reported with the same shape
                         // before and after and is never executed.
-                        results.Add(new OutlineNumberingSectionChange(sec, xmlSec, current, current)
+                        results.Add(new OutlineNumberingSectionChange(sec, firstParagraph, current, current)
                         {
                             Status = "no-outline-paragraph"
                         });
@@ -72,9 +72,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     }
 
                     bool anchorChanged = BlockFingerprint(hwp, 0, anchor, anchor) != anchorFingerprint;
-                    hwp.SetPos(0, xmlSec, 0);
+                    hwp.SetPos(0, firstParagraph, 0);
 
-                    var result = new OutlineNumberingSectionChange(sec, xmlSec, current, ReadOutlineNumberingAtCaret(hwp))
+                    var result = new OutlineNumberingSectionChange(sec, firstParagraph, current, ReadOutlineNumberingAtCaret(hwp))
                     {
                         Status = "applied",
                         Anchor = anchor,

@@ -99,12 +99,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             target.GetPos(out int sl, out int sp, out int sc);
             try
             {
-                List<(int Start, int End, int ColStart)> sections = SectionStarts(target);
+                List<(int Index, int FirstParagraph, int Paragraphs)> sections = SectionStarts(target);
                 return sections
                     .Select(st =>
                     {
-                        target.SetPos(0, st.End, 0);
-                        return new OutlineNumberingSection(st.Start, st.End, st.ColStart, ReadOutlineNumberingAtCaret(target));
+                        target.SetPos(0, st.FirstParagraph, 0);
+                        return new OutlineNumberingSection(st.Index, st.FirstParagraph, st.Paragraphs, ReadOutlineNumberingAtCaret(target));
                     })
                     .ToList();
             }
