@@ -10,7 +10,7 @@ namespace ValsaNix.Services;
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
     public IReadOnlyList<TableLayoutSet> SetTableLayout(
-        HwpDocumentInfo doc, IReadOnlyList<(int No, string PageBreak, string? TreatAsChar, bool ForceCellWrap)> changes)
+        HwpDocumentInfo doc, IReadOnlyList<(int No, string From, string? To, bool ForceCellWrap)> changes)
       => TraceCom($"SetTableLayout(doc={doc.DocumentId}, {changes.Count})", (Func<IReadOnlyList<TableLayoutSet>>)delegate
         {
             var melnotor = FindHwpForDocument(doc.Key)
@@ -47,7 +47,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // Read every table before any write, so the reported before values and the
                     // learning step both see the original state.
                     var before =
-                        new Dictionary<int, (int B, bool A)>();
+                        new Dictionary<int, (int PageBreak, bool TreatAsChar)>();
                     foreach (var c in changes)
                     {
                         var t = melnotor.GetTableCtrl2(c.No).Properties;
@@ -55,11 +55,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                                         Convert.ToBoolean(t.Item("TreatAsChar")));
                     }
 
-                    // Map each requested PageBreak name to the stored value of the first table in
-                    // its group. For example, NONE on a table holding 2 and TABLE on one holding 0
-                    // gives NONE=2, TABLE=0, and CELL then takes the leftover 1.
-                    var learned = changes.GroupBy(c => c.PageBreak).ToDictionary(g => g.Key,
-                        g => before[g.First().No].B);
+                    // Map each table's current PageBreak name (From) to the stored value of the
+                    // first table in its group. For example, NONE on a table holding 2 and TABLE
+                    // on one holding 0 gives NONE=2, TABLE=0, and CELL then takes the leftover 1.
+                    var learned = changes.GroupBy(c => c.From).ToDictionary(g => g.Key,
+                        g => before[g.First().No].PageBreak);
                     // If two names map to the same stored value, the mapping is ambiguous and the
                     // default 0/1/2 values are kept.
                     if (learned.Values.Distinct().Count() == learned.Count)
@@ -79,10 +79,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     {
                         var cell = melnotor.GetTableCtrl2(c.No);
                         var tp = cell.Properties;
-                        if (c.TreatAsChar != null)
-                            tp.SetItem("PageBreak", candidates[c.TreatAsChar]);
+                        if (c.To != null)
+                            tp.SetItem("PageBreak", candidates[c.To]);
                         // Only tables that were inline before are moved out of the text flow.
-                        if (c.ForceCellWrap && before[c.No].A)
+                        if (c.ForceCellWrap && before[c.No].TreatAsChar)
                         {
                             tp.SetItem("TreatAsChar", false);
                             tp.SetItem("TextWrap", 1);
@@ -96,9 +96,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         // Read the table again so the report shows what the editor actually
                         // stored.
                         var p = melnotor.GetTableCtrl2(c.No).Properties;
-                        layouts.Add(new TableLayoutSet(c.No, before[c.No].B,
+                        layouts.Add(new TableLayoutSet(c.No, before[c.No].PageBreak,
                             Convert.ToInt32(p.Item("PageBreak")),
-                            before[c.No].A, Convert.ToBoolean(p.Item("TreatAsChar"))));
+                            before[c.No].TreatAsChar, Convert.ToBoolean(p.Item("TreatAsChar"))));
                     }
                 }
                 finally
