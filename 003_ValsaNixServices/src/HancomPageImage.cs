@@ -18,9 +18,9 @@ public static class HancomPageImage
     /// 문단마다 글줄 상자를 하나로 묶는다.
     /// 표에서는 반복 제목 칸이 아닌 셀만 본다(반복 제목 칸은 다른 칸의 내용을 베낀 것이다).
     /// </summary>
-    public static List<(int ParaNo, int Parts, string Key, double Left, double Top, double Width, double Height, (int Lines, bool InCell, int? Table, int? Cell, double MinX) Meta)> Paragraphs(PageOutline page)
+    public static List<(int List, int Paragraph, string Key, double Left, double Top, double Width, double Height, (int Lines, bool InCell, int? Table, int? Cell, double MinX) Meta)> Paragraphs(PageOutline page)
     {
-        var found = new List<(int ParaNo, int Parts, string Key, double Left, double Top, double Width, double Height, (int Lines, bool InCell, int? Table, int? Cell, double MinX) Meta)>();
+        var found = new List<(int List, int Paragraph, string Key, double Left, double Top, double Width, double Height, (int Lines, bool InCell, int? Table, int? Cell, double MinX) Meta)>();
         foreach (var block in page.Blocks)
         {
             if (block.Kind == "표")

@@ -281,8 +281,8 @@ namespace ValsaNix.Services
                 {
                     // Lines are grouped per (list, paragraph) across all pages, because one
                     // paragraph can span several pages.
-                    if (!paraLines.TryGetValue((p.ParaNo, p.Parts), out var one))
-                        paraLines[(p.ParaNo, p.Parts)] = one = [];
+                    if (!paraLines.TryGetValue((p.List, p.Paragraph), out var one))
+                        paraLines[(p.List, p.Paragraph)] = one = [];
                     one.Add((outline.Page, p.Key, p.Item4, p.Item5, p.Item6, p.Item7,
                         outline.BodyLeft, outline.BodyWidth));
                 }

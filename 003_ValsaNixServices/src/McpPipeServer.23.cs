@@ -108,7 +108,7 @@ namespace ValsaNix.Services
                 // Only paragraphs whose box overlaps the final area get a number, so the labels
                 // match what is visible in the picture.
                 var shown = paragraphs.Where(p => Overlaps(p.Item4, p.Item5, p.Item6, p.Item7, area.x, area.y, area.x + area.width, area.y + area.height)).ToList();
-                var refIds = IssueRefs(doc, layout, shown.Select(p => (pdf.Page, p.Key, p.ParaNo, p.Parts)));
+                var refIds = IssueRefs(doc, layout, shown.Select(p => (pdf.Page, p.Key, p.List, p.Paragraph)));
                 var cellIds = layout.Items.Where(p => p.ComList is not null && p.ComParagraph is not null).GroupBy(p => (p.ComList!.Value, p.ComParagraph!.Value)).ToDictionary(g => g.Key, g => g.First().Text);
                 int n = 0;
                 foreach (var row in shown)
