@@ -26,24 +26,24 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows {
                             : e)
                         .ToList();
 
-                    // 번호 시뮬레이션으로 라벨이 정해지는 항목은 결과에 바로 기록한다.
+                    // 번호 시뮬레이션에서 번호를 달지 못한 항목은 그 까닭을 결과에 바로 기록한다.
                     if (edits.Any(e => e.Numbering != "keep")) {
                         dynamic dyn = hwp.hwp.hwp;
                         string allText = dyn.GetTextFile("HWPML2X", "");
-                        // Numbering is worked out from the whole document's text at once. Edits
-                        // whose label comes out of this run are recorded as done and never reach
-                        // ApplyOne, checkpointing or the label check.
+                        // Numbering is tried on a copy of the whole document's text at once. Edits
+                        // whose numbering the copy refused are recorded with the reason and never
+                        // reach ApplyOne, checkpointing or the label check.
                         var assigned = OutlineNumberingSimulation.Run(allText, edits, null);
                         var remaining = new List<OutlineEdit>();
                         foreach (var edit in edits) {
                             if (edit.Numbering != "keep") {
-                                var label = assigned[edit.Id];
-                                // A null label means the run could not settle this item, so it
-                                // falls through and is applied per paragraph like a "keep" edit.
-                                if (label != null) {
+                                var skipReason = assigned[edit.Id];
+                                // A null reason means the numbering applied on the copy, so the
+                                // edit falls through and is applied per paragraph like a "keep" edit.
+                                if (skipReason != null) {
                                     results.Add(new OutlineEditResult(edit.Id, edit.Paragraph,
                                         Array.Empty<string>(),
-                                        new[] { ("numbering", label) }));
+                                        new[] { ("numbering", skipReason) }));
                                     continue;
                                 }
                             }
