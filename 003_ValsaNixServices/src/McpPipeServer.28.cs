@@ -15,31 +15,31 @@ public sealed partial class McpPipeServer : IDisposable
 
     private sealed record PictureRow(int List, int Paragraph, int Picture, int? TableIndex, int? CellIndex, int? Page, double? WidthMm, double? HeightMm, string Source);
 
-    private sealed partial class btj
+    private sealed partial class InsertAfterFormat
     {
         internal InsertAfterResult Insert()
         {
             IReadOnlyList<InsertLineSpec> list = null;
-            if (styled || xoc.lineArgs != null)
+            if (styled || insertAfter.lineArgs != null)
             {
                 // Styles are read from the document only for styled inserts. For an unstyled
                 // insert with lineArgs the list is empty, so any "style" key goes to
                 // ResolveStyleArg with nothing to match.
-                IReadOnlyList<HwpStyleInfo> styles = ((!styled) ? Array.Empty<HwpStyleInfo>() : xoc.native.ParagraphStyles(xoc.doc));
-                JsonNode jsonNode = xoc.arguments?["style"];
+                IReadOnlyList<HwpStyleInfo> styles = ((!styled) ? Array.Empty<HwpStyleInfo>() : insertAfter.native.ParagraphStyles(insertAfter.doc));
+                JsonNode jsonNode = insertAfter.arguments?["style"];
                 int? all = ((jsonNode != null) ? new int?(McpPipeServer.ResolveStyleArg(styles, jsonNode).Id) : ((int?)null));
                 // Line endings are normalised so that "\r\n", a lone "\r" and "\n" all split into
                 // the same lines; a mixed "a\r\nb\rc" yields three lines.
-                string s = xoc.content.Replace("\r\n", "\n").Replace('\r', '\n');
+                string s = insertAfter.content.Replace("\r\n", "\n").Replace('\r', '\n');
                 // A single leading and a single trailing newline are dropped only when no per-line
                 // arguments are given, because with lineArgs the index i must stay aligned with
                 // the caller's array. For example, "\nA\nB\n" becomes the two lines "A" and "B".
-                if (xoc.lineArgs == null && s.StartsWith('\n'))
+                if (insertAfter.lineArgs == null && s.StartsWith('\n'))
                 {
                     s = s[1..];
                 }
 
-                if (xoc.lineArgs == null && s.EndsWith('\n'))
+                if (insertAfter.lineArgs == null && s.EndsWith('\n'))
                 {
                     s = s[..^1];
                 }
@@ -48,7 +48,7 @@ public sealed partial class McpPipeServer : IDisposable
                 // string. Interior blank lines are kept as empty paragraphs.
                 list = s.Split('\n').Select((string text, int i) =>
                 {
-                    JsonNode lineStyle = xoc.lineArgs?[i]?["style"];
+                    JsonNode lineStyle = insertAfter.lineArgs?[i]?["style"];
                     // A per-line style overrides the document-wide "style" argument, and a line
                     // without its own style falls back to that shared id, which may be null.
                     int? style = lineStyle != null ? new int?(McpPipeServer.ResolveStyleArg(styles, lineStyle).Id) : all;
@@ -67,25 +67,25 @@ public sealed partial class McpPipeServer : IDisposable
                 }).ToList();
             }
 
-            HwpComService native = xoc.native;
-            HwpDocumentInfo doc = xoc.doc;
-            string marker = xoc.marker;
-            InsertScope scope = xoc.scope;
-            string content = xoc.content;
+            HwpComService native = insertAfter.native;
+            HwpDocumentInfo doc = insertAfter.doc;
+            string marker = insertAfter.marker;
+            InsertScope scope = insertAfter.scope;
+            string content = insertAfter.content;
             bool hanging = this.hanging;
             int? color = this.color;
             bool colorHead = this.colorHead;
             ParagraphShapeRequest paraShape = this.paraShape;
             bool answerStyle = this.answerStyle;
             IReadOnlyList<InsertLineSpec> lines = list;
-            // The capture delegate is cached on xoc, so a repeated Insert on the same state reuses
+            // The capture delegate is cached on insertAfter, so a repeated Insert on the same state reuses
             // one closure. It records the undo "before" image of a single paragraph.
-            Func<int, int, UndoBlockBefore> captureBefore = xoc.xnz ?? (xoc.xnz = (int list, int para) => xoc.native.CaptureUndoBefore(xoc.doc, list, para, para));
+            Func<int, int, UndoBlockBefore> captureBefore = insertAfter.captureBefore ?? (insertAfter.captureBefore = (int list, int para) => insertAfter.native.CaptureUndoBefore(insertAfter.doc, list, para, para));
             InsertAfterResult insertAfterResult = native.InsertAfter(doc, marker, scope, content, hanging, color, colorHead, paraShape, answerStyle, lines, captureBefore);
             // An undo "after" image is taken only when exactly one insert happened and a
             // before-image exists. In every other case, including zero or several inserts,
-            // xoc.undo is reset to null.
-            xoc.undo = (insertAfterResult.Inserted == 1 && insertAfterResult.UndoBefore is { } undoBefore) ? xoc.native.CaptureUndoAfter(xoc.doc, undoBefore) : null;
+            // insertAfter.undo is reset to null.
+            insertAfter.undo = (insertAfterResult.Inserted == 1 && insertAfterResult.UndoBefore is { } undoBefore) ? insertAfter.native.CaptureUndoAfter(insertAfter.doc, undoBefore) : null;
             return insertAfterResult;
         }
     }
@@ -908,7 +908,7 @@ public sealed partial class McpPipeServer : IDisposable
         }
     }
 
-    private sealed partial class bxb
+    private sealed partial class LiveAttachState
     {
         public JsonNode args;
 

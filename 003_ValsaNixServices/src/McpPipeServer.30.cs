@@ -13,7 +13,7 @@ namespace ValsaNix.Services;
 
 public sealed partial class McpPipeServer : IDisposable
 {
-    private sealed partial class byv
+    private sealed partial class BalanceRead
     {
         /// <summary>
         /// Runs one full audit of the open document and checks it against the profile. Each native
@@ -28,16 +28,16 @@ public sealed partial class McpPipeServer : IDisposable
             lineChars.Clear();
             // The layout audit gets a fixed 180000 ms (three minutes), longer than the
             // find/replace timeout the other reads use.
-            var auditV = yaj.RunOnSta(() => native.AuditLayout(doc), 180000);
+            var auditV = server.RunOnSta(() => native.AuditLayout(doc), 180000);
             // remembered for the *_plan tools' page/line rendering
             lastReport = auditV;
-            var outlineV = yaj.RunOnSta(() => native.GetOutline(doc),
-                yaj.FindReplaceTimeoutMs);
-            var tablesV = yaj.RunOnSta(() => native.TableSummaries(doc),
-                yaj.FindReplaceTimeoutMs);
+            var outlineV = server.RunOnSta(() => native.GetOutline(doc),
+                server.FindReplaceTimeoutMs);
+            var tablesV = server.RunOnSta(() => native.TableSummaries(doc),
+                server.FindReplaceTimeoutMs);
 
-            var factsV = yaj.RunOnSta(() => native.BalanceFacts(doc),
-                yaj.FindReplaceTimeoutMs);
+            var factsV = server.RunOnSta(() => native.BalanceFacts(doc),
+                server.FindReplaceTimeoutMs);
             // The audit, outline, tables and facts are read one after another, so they describe
             // the same document only if nothing edits it in between.
             var bcase = ValsaNix.Services.Balance.BalanceCaseExport.From(auditV, outlineV, tablesV, id,
@@ -77,7 +77,7 @@ public sealed partial class McpPipeServer : IDisposable
     private sealed class DeleteScope
     {
         public int para;
-        public McpPipeServer.byv scope;
+        public McpPipeServer.BalanceRead scope;
 
         public DeleteScope() { }
 

@@ -64,13 +64,13 @@ public sealed partial class McpPipeServer : IDisposable
                 new ParagraphShapeRequest(
                     (string?)x?["align"] is { } lineAlign ? (int?)ParagraphShapeRequest.AlignCode(lineAlign) : null,
                     (double?)x?["indent"], (double?)x?["leftMargin"])).ToList();
-            var insert = new btj
+            var insert = new InsertAfterFormat
             {
-                xoc = new InsertAfterScope { native = native, doc = doc, arguments = arguments, lineArgs = lineArgs, content = content, marker = marker, scope = scope },
+                insertAfter = new InsertAfterScope { native = native, doc = doc, arguments = arguments, lineArgs = lineArgs, content = content, marker = marker, scope = scope },
                 styled = styled, lineShapes = lineShapes, hanging = hanging, color = color, colorHead = colorHead, paraShape = paraShape, answerStyle = answerStyle,
             };
             InsertAfterResult ins = RunOnSta(insert.Insert, FindReplaceTimeoutMs);
-            undo = insert.xoc.undo;
+            undo = insert.insertAfter.undo;
             splitTail = ins.SplitTail;
             styleApplied = ins.StyleApplied;
             paragraphShape = ReportAlign(align, ins.ParagraphShapes);

@@ -7,11 +7,11 @@ namespace ValsaNix.Services;
 // 균형조판 도구가 함께 쓰는 읽기·인자 풀이.
 public sealed partial class McpPipeServer
 {
-    /// <summary>열린 문서를 한 번 읽어 균형조판 판(BalanceCase)과 진단을 낸다(byv.BuildCase). lineChars는 줄 글자 수를 받는다.</summary>
+    /// <summary>열린 문서를 한 번 읽어 균형조판 판(BalanceCase)과 진단을 낸다(BalanceRead.BuildCase). lineChars는 줄 글자 수를 받는다.</summary>
     private (BalanceCase Case, List<BalanceIssue> Issues) ReadBalance(HwpComService native, HwpDocumentInfo doc,
         int? from, int? to, BalanceProfile profile, Dictionary<string, IReadOnlyList<int>> lineChars, out LayoutAuditReport? lastReport)
     {
-        var read = new byv { yaj = this, native = native, doc = doc, id = profile.Id, from = from, to = to, profile = profile, lineChars = lineChars };
+        var read = new BalanceRead { server = this, native = native, doc = doc, id = profile.Id, from = from, to = to, profile = profile, lineChars = lineChars };
         var result = read.BuildCase();
         lastReport = read.lastReport;
         return result;

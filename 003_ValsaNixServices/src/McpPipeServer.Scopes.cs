@@ -17,13 +17,13 @@ public sealed partial class McpPipeServer
         public string content;
         public string marker;
         public InsertScope scope;
-        public Func<int, int, UndoBlockBefore> xnz;
+        public Func<int, int, UndoBlockBefore> captureBefore;
         public UndoBlockState undo;
     }
 
-    private sealed partial class btj
+    private sealed partial class InsertAfterFormat
     {
-        public InsertAfterScope xoc;
+        public InsertAfterScope insertAfter;
         public bool styled;
         public List<ParagraphShapeRequest> lineShapes;
         public bool hanging;
@@ -34,9 +34,9 @@ public sealed partial class McpPipeServer
     }
 
     /// <summary>균형조판 한 번 읽기(ReadBalance)의 인자와 결과.</summary>
-    private sealed partial class byv
+    private sealed partial class BalanceRead
     {
-        public McpPipeServer yaj;
+        public McpPipeServer server;
         public HwpComService native;
         public HwpDocumentInfo doc;
         public string id;
