@@ -7,16 +7,16 @@ namespace ValsaNix.Services;
 
 public static partial class PageOutlineBuilder
 {
-    private sealed partial class cos
+    private sealed partial class CellPieceScope
     {
         internal bool IsNestedTableHere(HwpxTable t)
         {
-            cph tableScope = new cph();
-            tableScope.adcc = this;
+            NestedTableLines tableScope = new NestedTableLines();
+            tableScope.piece = this;
             tableScope.t = t;
             // Only tables nested directly in the current cell of the current outer table count;
             // tables elsewhere in the document are never matched.
-            if (tableScope.t.ParentTable == acyk.acxf.table.Index && tableScope.t.ParentCell == acyk.cell.Index)
+            if (tableScope.t.ParentTable == cellScope.outer.table.Index && tableScope.t.ParentCell == cellScope.cell.Index)
             {
                 // With WithinSavedFloatsOnly set, inline (TreatAsChar) tables are excluded and
                 // only floating ones can pass.
@@ -25,9 +25,9 @@ public static partial class PageOutlineBuilder
                     if (WithinSavedTablesHere && !tableScope.t.TreatAsChar)
                     {
                         // A floating nested table counts here only when at least one of its cell
-                        // lines was paged onto this page; the delegate is cached in acyr so it is
+                        // lines was paged onto this page; the delegate is cached in isOnPage so it is
                         // built once per scope.
-                        return tableScope.t.Cells.SelectMany(tableScope.adcd).Any(acyr ??= IsOnPage);
+                        return tableScope.t.Cells.SelectMany(tableScope.PagedLinesOf).Any(isOnPage ??= IsOnPage);
                     }
 
                     return true;
@@ -44,26 +44,26 @@ public static partial class PageOutlineBuilder
 
         internal bool HasRowTopOnPage(int r)
         {
-            return acyk.acxf.rowTop.ContainsKey((r, page));
+            return cellScope.outer.rowTop.ContainsKey((r, page));
         }
 
         internal bool NestedTableRunsPastPage(HwpxTable t)
         {
-            cpl tableScope = new cpl();
-            tableScope.adci = this;
+            NestedTablePages tableScope = new NestedTablePages();
+            tableScope.piece = this;
             tableScope.t = t;
-            if (tableScope.t.ParentTable == acyk.acxf.table.Index && tableScope.t.ParentCell == acyk.cell.Index && !tableScope.t.TreatAsChar)
+            if (tableScope.t.ParentTable == cellScope.outer.table.Index && tableScope.t.ParentCell == cellScope.cell.Index && !tableScope.t.TreatAsChar)
             {
                 // Pages come from two sources per cell and are merged before testing, so a table
                 // whose lines and nested content land on different pages is still seen as spanning
                 // them.
-                List<int> pages = tableScope.t.Cells.SelectMany(tableScope.adcj).Select(cjw.abjn ??= cjw.abaj.abxb)
-                    .Concat(tableScope.t.Cells.SelectMany(tableScope.adck)).ToList();
+                List<int> pages = tableScope.t.Cells.SelectMany(tableScope.PagedLinesOf).Select(PageSelectors.pageOfNestedLine ??= PageSelectors.Instance.PageOfNestedLine)
+                    .Concat(tableScope.t.Cells.SelectMany(tableScope.NestedPagesOf)).ToList();
                 // The table must touch this page first; a table lying wholly on later pages does
                 // not count as running past this one.
                 if (pages != null && pages.Contains(page))
                 {
-                    return pages.Any(acys ??= IsLaterPage);
+                    return pages.Any(isLaterPage ??= IsLaterPage);
                 }
             }
 
@@ -82,18 +82,18 @@ public static partial class PageOutlineBuilder
 
         internal bool NestedCellRunsPastPage(HwpxTable t)
         {
-            if (t.ParentTable == acyk.acxf.table.Index && t.ParentCell == acyk.cell.Index && !t.TreatAsChar)
+            if (t.ParentTable == cellScope.outer.table.Index && t.ParentCell == cellScope.cell.Index && !t.TreatAsChar)
             {
                 return t.Cells.Any(c =>
                 {
                     // Line pages are computed from the row's first-page entry, so the result
                     // depends on where the outer row started.
-                    List<int> pages = PagedLines(acyk.acxf.model, acyk.acxf.audit, t, c, acyk.acxf.first[acyk.row]).Select(l => l.Item2).ToList();
+                    List<int> pages = PagedLines(cellScope.outer.model, cellScope.outer.audit, t, c, cellScope.outer.first[cellScope.row]).Select(l => l.Item2).ToList();
                     if (pages != null && pages.Contains(page))
                     {
                         // True only when a cell both has a line on this page and has another line
                         // on a later page, i.e. the cell is split at this page break.
-                        return pages.Any(acyt ??= pg => pg > page);
+                        return pages.Any(isLaterLinePage ??= pg => pg > page);
                     }
 
                     return false;
@@ -136,15 +136,15 @@ public static partial class PageOutlineBuilder
 
         internal bool TableRunsPastPage(HwpxTable t)
         {
-            cpo tableScope = new cpo();
-            tableScope.adcp = this;
+            AnyTableLines tableScope = new AnyTableLines();
+            tableScope.piece = this;
             tableScope.t = t;
             // Same test as NestedTableRunsPastPage but without the parent or floating checks, so
             // it applies to any table passed in.
-            List<int> pages = tableScope.t.Cells.SelectMany(tableScope.adcq).Select(cjw.abjv ??= cjw.abaj.abxj).ToList();
+            List<int> pages = tableScope.t.Cells.SelectMany(tableScope.PagedLinesOf).Select(PageSelectors.pageOfLine ??= PageSelectors.Instance.PageOfLine).ToList();
             if (pages != null && pages.Contains(page))
             {
-                return pages.Any(acyu ??= IsLaterPageNumber);
+                return pages.Any(isLaterPageNumber ??= IsLaterPageNumber);
             }
 
             return false;
@@ -157,11 +157,11 @@ public static partial class PageOutlineBuilder
 
         internal bool NestedTableTouchesPage(HwpxTable t)
         {
-            if (t.ParentTable == acyk.acxf.table.Index && t.ParentCell == acyk.cell.Index)
+            if (t.ParentTable == cellScope.outer.table.Index && t.ParentCell == cellScope.cell.Index)
             {
                 // Inline and floating nested tables both count here, unlike the other nested
                 // checks, which exclude TreatAsChar tables.
-                return t.Cells.Any(c => NestedPages(acyk.acxf.model, acyk.acxf.audit, t, c).Contains(page));
+                return t.Cells.Any(c => NestedPages(cellScope.outer.model, cellScope.outer.audit, t, c).Contains(page));
             }
 
             return false;
@@ -172,7 +172,7 @@ public static partial class PageOutlineBuilder
             // A line on the next page counts as a continuation only if the same paragraph already
             // has a line on this page, so paragraphs that start fresh on the next page are
             // excluded.
-            return l.Page == page + 1 && acyk.cellLines.Any(h => h.Page == page && h.ParagraphKey == l.ParagraphKey);
+            return l.Page == page + 1 && cellScope.cellLines.Any(h => h.Page == page && h.ParagraphKey == l.ParagraphKey);
         }
 
         internal bool CarriedToNextPage(CellLine l)
@@ -181,7 +181,7 @@ public static partial class PageOutlineBuilder
         }
     }
 
-    private sealed class cot
+    private sealed class CellPlacementScope
     {
         public List<int> spanned;
 
@@ -213,11 +213,11 @@ public static partial class PageOutlineBuilder
 
         public List<HwpxTable> tailTables;
 
-        public PageOutlineBuilder.cos adag;
+        public PageOutlineBuilder.CellPieceScope piece;
 
         internal bool IsRowBeyondSpan((int, int) k)
         {
-            if (k.Item2 == adag.page)
+            if (k.Item2 == piece.page)
             {
                 // Assumes spanned is non-empty and sorted ascending; its last entry is taken as
                 // the lowest row the fragment covers.
@@ -231,17 +231,17 @@ public static partial class PageOutlineBuilder
         {
             // The usable height is the cell height minus top and bottom margins, e.g. 5000 - 500 -
             // 500 leaves 4000; a line whose top is at 4000 or more is treated as outside the cell.
-            return l.Seg.VertPos < cellHeight - adag.acyk.cell.MarginTop - adag.acyk.cell.MarginBottom;
+            return l.Seg.VertPos < cellHeight - piece.cellScope.cell.MarginTop - piece.cellScope.cell.MarginBottom;
         }
 
         internal bool OverflowsCell(CellLine l)
         {
-            return l.Seg.VertPos >= cellHeight - adag.acyk.cell.MarginTop - adag.acyk.cell.MarginBottom;
+            return l.Seg.VertPos >= cellHeight - piece.cellScope.cell.MarginTop - piece.cellScope.cell.MarginBottom;
         }
 
         internal bool StaysInCell(CellLine l)
         {
-            return l.Seg.VertPos < cellHeight - adag.acyk.cell.MarginTop - adag.acyk.cell.MarginBottom;
+            return l.Seg.VertPos < cellHeight - piece.cellScope.cell.MarginTop - piece.cellScope.cell.MarginBottom;
         }
 
         internal bool IsInOpening(HwpxPicture q)
@@ -281,7 +281,7 @@ public static partial class PageOutlineBuilder
 
         internal bool ContinuesHereLater(CellLine l)
         {
-            return l.Page > adag.page && here.Any(h => h.ParagraphKey == l.ParagraphKey);
+            return l.Page > piece.page && here.Any(h => h.ParagraphKey == l.ParagraphKey);
         }
 
         internal bool IsInOpener(HwpxPicture q)
@@ -293,7 +293,7 @@ public static partial class PageOutlineBuilder
 
         internal bool IsInlineTableHere(HwpxTable t)
         {
-            if (t.ParentTable == adag.acyk.acxf.table.Index && t.ParentCell == adag.acyk.cell.Index && t.TreatAsChar)
+            if (t.ParentTable == piece.cellScope.outer.table.Index && t.ParentCell == piece.cellScope.cell.Index && t.TreatAsChar)
             {
                 return here.Min(l => l.Seg.VertPos) >= 3000 || here.Any(l => l.ParagraphKey?.EndsWith($"/p{t.AnchorParagraph}") ?? false);
             }
@@ -304,12 +304,12 @@ public static partial class PageOutlineBuilder
         internal bool LeavesTableAside((HwpxTable, List<int>) x)
         {
             // A table with no lines on this page is always left aside.
-            if (!x.Item2.Contains(adag.page))
+            if (!x.Item2.Contains(piece.page))
             {
                 return true;
             }
 
-            if (x.Item2.All(adag.acyo ??= pg => pg == adag.page))
+            if (x.Item2.All(piece.isThisPage ??= pg => pg == piece.page))
             {
                 CellLine? anchorLine = here.FirstOrDefault(l => l.ParagraphKey?.EndsWith($"/p{x.Item1.AnchorParagraph}") ?? false);
                 // For a table wholly on this page, the test is whether lines here reach down to
@@ -332,7 +332,7 @@ public static partial class PageOutlineBuilder
 
         internal bool NestedTableLetsCentre(HwpxTable t)
         {
-            if (t.ParentTable == adag.acyk.acxf.table.Index && t.ParentCell == adag.acyk.cell.Index)
+            if (t.ParentTable == piece.cellScope.outer.table.Index && t.ParentCell == piece.cellScope.cell.Index)
             {
                 if (!CentreFragmentBesideNestedTable || here.Any(l => l.ParagraphKey?.EndsWith($"/p{t.AnchorParagraph}") ?? false))
                 {
@@ -340,8 +340,8 @@ public static partial class PageOutlineBuilder
                     // WholeNestedLetsCentre says.
                     if (NestedElsewhereLetsCentre && !t.TreatAsChar)
                     {
-                        var lines = t.Cells.SelectMany(c => PagedLines(adag.acyk.acxf.model, adag.acyk.acxf.audit, t, c, adag.acyk.acxf.first[adag.acyk.row]));
-                        if (!lines.Any(adag.acyp ??= l => l.Item2 == adag.page))
+                        var lines = t.Cells.SelectMany(c => PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]));
+                        if (!lines.Any(piece.isLineOnPage ??= l => l.Item2 == piece.page))
                         {
                             return false;
                         }
@@ -352,7 +352,7 @@ public static partial class PageOutlineBuilder
                         // With WholeNestedLetsCentre set, centring is allowed only when the
                         // table's lines span more than one positive page number; lines on page 0
                         // or below are ignored.
-                        return t.Cells.SelectMany(c => PagedLines(adag.acyk.acxf.model, adag.acyk.acxf.audit, t, c, adag.acyk.acxf.first[adag.acyk.row]))
+                        return t.Cells.SelectMany(c => PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]))
                             .Where(l => l.Item2 > 0)
                             .Select(l => l.Item2)
                             .Distinct()
@@ -369,20 +369,20 @@ public static partial class PageOutlineBuilder
         internal int? NestedTablesBottom()
         {
             int bottom = 0;
-            IReadOnlyList<HwpxTable> tables = CellTables(adag.acyk.acxf.model, adag.acyk.acxf.table.Index, adag.acyk.cell.Index);
-            Func<HwpxTable, bool> floating = adag.acyk.acxm ??= nested =>
-                nested.ParentTable == adag.acyk.acxf.table.Index && nested.ParentCell == adag.acyk.cell.Index && !nested.TreatAsChar;
+            IReadOnlyList<HwpxTable> tables = CellTables(piece.cellScope.outer.model, piece.cellScope.outer.table.Index, piece.cellScope.cell.Index);
+            Func<HwpxTable, bool> floating = piece.cellScope.floating ??= nested =>
+                nested.ParentTable == piece.cellScope.outer.table.Index && nested.ParentCell == piece.cellScope.cell.Index && !nested.TreatAsChar;
             foreach (HwpxTable t in tables.Where(floating))
             {
-                List<int> pages = t.Cells.SelectMany(c => PagedLines(adag.acyk.acxf.model, adag.acyk.acxf.audit, t, c, adag.acyk.acxf.first[adag.acyk.row]))
+                List<int> pages = t.Cells.SelectMany(c => PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]))
                     .Select(l => l.Item2)
                     .Distinct()
                     .ToList();
-                if (pages.Contains(adag.page))
+                if (pages.Contains(piece.page))
                 {
                     // null means the bottom cannot be fixed: the table continues onto another
                     // page, or below its anchor paragraph has no line here.
-                    if (pages.Any(adag.acyq ??= pg => pg != adag.page))
+                    if (pages.Any(piece.isOtherPage ??= pg => pg != piece.page))
                     {
                         return null;
                     }
@@ -406,7 +406,7 @@ public static partial class PageOutlineBuilder
 
         internal bool IsAnchoredAtFirst(HwpxTable t)
         {
-            if (t.ParentTable == adag.acyk.acxf.table.Index && t.ParentCell == adag.acyk.cell.Index && !t.TreatAsChar)
+            if (t.ParentTable == piece.cellScope.outer.table.Index && t.ParentCell == piece.cellScope.cell.Index && !t.TreatAsChar)
             {
                 return firstKey.EndsWith($"/p{t.AnchorParagraph}");
             }
@@ -416,16 +416,16 @@ public static partial class PageOutlineBuilder
 
         internal bool IsEarlierTableOnPage(HwpxTable t)
         {
-            if (t.ParentTable == adag.acyk.acxf.table.Index && t.ParentCell == adag.acyk.cell.Index && !t.TreatAsChar && t.AnchorParagraph < firstParagraph)
+            if (t.ParentTable == piece.cellScope.outer.table.Index && t.ParentCell == piece.cellScope.cell.Index && !t.TreatAsChar && t.AnchorParagraph < firstParagraph)
             {
-                List<int> pages = t.Cells.SelectMany(c => PagedLines(adag.acyk.acxf.model, adag.acyk.acxf.audit, t, c, adag.acyk.acxf.first[adag.acyk.row]))
+                List<int> pages = t.Cells.SelectMany(c => PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]))
                     .Select(l => l.Item2)
                     .ToList();
                 // Counts only tables anchored before the first paragraph that began on an earlier
                 // page and still have lines on this page.
-                if (pages != null && pages.Count > 0 && pages.Min() < adag.page)
+                if (pages != null && pages.Count > 0 && pages.Min() < piece.page)
                 {
-                    return pages.Contains(adag.page);
+                    return pages.Contains(piece.page);
                 }
             }
 
@@ -437,10 +437,10 @@ public static partial class PageOutlineBuilder
             // Vertical positions are shifted by shift and made relative to origin, so the
             // fragment's first line lands at the cell top on each page; Slide moves x by a
             // fraction of the line width.
-            OutlineLine line = new OutlineLine(x + Mm(adag.acyk.cell.MarginLeft + l.Seg.HorzPos) + Mm(l.Seg.HorzSize) * l.Slide,
-                cellY + Mm(adag.acyk.cell.MarginTop + shift + l.Seg.VertPos - origin), Mm(l.Seg.HorzSize), Mm(l.Seg.VertSize), l.Fill)
+            OutlineLine line = new OutlineLine(x + Mm(piece.cellScope.cell.MarginLeft + l.Seg.HorzPos) + Mm(l.Seg.HorzSize) * l.Slide,
+                cellY + Mm(piece.cellScope.cell.MarginTop + shift + l.Seg.VertPos - origin), Mm(l.Seg.HorzSize), Mm(l.Seg.VertSize), l.Fill)
             {
-                Baseline = cellY + Mm(adag.acyk.cell.MarginTop + shift + l.Seg.VertPos - origin + l.Seg.Baseline),
+                Baseline = cellY + Mm(piece.cellScope.cell.MarginTop + shift + l.Seg.VertPos - origin + l.Seg.Baseline),
                 Text = l.Text,
                 InkOffset = Mm(l.Seg.HorzSize) * l.Slide,
                 List = l.List,
@@ -454,13 +454,13 @@ public static partial class PageOutlineBuilder
             // The paragraph index is parsed from the text after the last "/p" in the key; if
             // parsing fails or no paragraph is found, Shadow stays null.
             line = line with { Shadow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int shadowIndex)
-                          && CellParagraph(adag.acyk.acxf.model, adag.acyk.acxf.table.Index, adag.acyk.cell.Index, shadowIndex) is { } shadowParagraph
-                ? TextShadowAt(adag.acyk.acxf.model, shadowParagraph, l.Seg)
+                          && CellParagraph(piece.cellScope.outer.model, piece.cellScope.outer.table.Index, piece.cellScope.cell.Index, shadowIndex) is { } shadowParagraph
+                ? TextShadowAt(piece.cellScope.outer.model, shadowParagraph, l.Seg)
                 : null };
             // Same lookup as Shadow; any failure leaves Hollow false.
             line = line with { Hollow = int.TryParse(l.ParagraphKey.Substring(l.ParagraphKey.LastIndexOf("/p", StringComparison.Ordinal) + 2), out int hollowIndex)
-                          && CellParagraph(adag.acyk.acxf.model, adag.acyk.acxf.table.Index, adag.acyk.cell.Index, hollowIndex) is { } hollowParagraph
-                          && HollowAt(adag.acyk.acxf.model, hollowParagraph, l.Seg) };
+                          && CellParagraph(piece.cellScope.outer.model, piece.cellScope.outer.table.Index, piece.cellScope.cell.Index, hollowIndex) is { } hollowParagraph
+                          && HollowAt(piece.cellScope.outer.model, hollowParagraph, l.Seg) };
             return line;
         }
 
@@ -500,10 +500,10 @@ public static partial class PageOutlineBuilder
         }
     }
 
-    private sealed partial class cou
+    private sealed partial class PieceTableScope
     {
         public HwpxTable t;
 
-        public PageOutlineBuilder.cos adbb;
+        public PageOutlineBuilder.CellPieceScope piece;
     }
 }

@@ -292,9 +292,9 @@ public static partial class PageOutlineBuilder
                 // A piece after the cell's first page counts from its own first line.
                 int origin = here.Count > 0 && all.Any(l => l.Page < page) ? here.Min(l => l.Seg.VertPos) : 0;
                 double x = pieceLeft + Mm(CellX(table, cell, cols)), cellY = pieceTop + Mm(cellTop);
-                var place = new cot
+                var place = new CellPlacementScope
                 {
-                    adag = new cos { page = page, acyk = new CellSplitScope { acxf = scope, cell = cell, row = cell.Row, cellLines = all } },
+                    piece = new CellPieceScope { page = page, cellScope = new CellSplitScope { outer = scope, cell = cell, row = cell.Row, cellLines = all } },
                     here = here, x = x, cellY = cellY, origin = origin,
                 };
                 var paragraphs = CellParagraphs(model, table.Index, cell.Index);

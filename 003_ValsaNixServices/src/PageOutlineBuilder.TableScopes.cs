@@ -32,68 +32,68 @@ public static partial class PageOutlineBuilder
     /// <summary>One cell of a split table.</summary>
     private sealed class CellSplitScope
     {
-        internal TableSplitScope acxf = null!;
+        internal TableSplitScope outer = null!;
         internal HwpxCell cell = null!;
         internal int row;
         internal List<CellLine> cellLines = new();
-        internal Func<HwpxTable, bool>? acxm;
+        internal Func<HwpxTable, bool>? floating;
     }
 
     /// <summary>One cell of a split table on one page.</summary>
-    private sealed partial class cos
+    private sealed partial class CellPieceScope
     {
         internal int page;
-        internal CellSplitScope acyk = null!;
-        internal Func<int, bool>? acyo;
-        internal Func<PagedLine, bool>? acyp;
-        internal Func<int, bool>? acyq;
-        internal Func<PagedLine, bool>? acyr;
-        internal Func<int, bool>? acys;
-        internal Func<int, bool>? acyt;
-        internal Func<int, bool>? acyu;
+        internal CellSplitScope cellScope = null!;
+        internal Func<int, bool>? isThisPage;
+        internal Func<PagedLine, bool>? isLineOnPage;
+        internal Func<int, bool>? isOtherPage;
+        internal Func<PagedLine, bool>? isOnPage;
+        internal Func<int, bool>? isLaterPage;
+        internal Func<int, bool>? isLaterLinePage;
+        internal Func<int, bool>? isLaterPageNumber;
     }
 
     /// <summary>A nested table's cells as paged lines from the row's first page.</summary>
-    private sealed class cph
+    private sealed class NestedTableLines
     {
-        internal cos adcc = null!;
+        internal CellPieceScope piece = null!;
         internal HwpxTable t = null!;
 
-        internal IEnumerable<PagedLine> adcd(HwpxCell c) =>
-            PagedLines(adcc.acyk.acxf.model, adcc.acyk.acxf.audit, t, c, adcc.acyk.acxf.first[adcc.acyk.row]);
+        internal IEnumerable<PagedLine> PagedLinesOf(HwpxCell c) =>
+            PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]);
     }
 
     /// <summary>A nested table's pages: its cells' paged lines and the tables nested deeper.</summary>
-    private sealed class cpl
+    private sealed class NestedTablePages
     {
-        internal cos adci = null!;
+        internal CellPieceScope piece = null!;
         internal HwpxTable t = null!;
 
-        internal IEnumerable<PagedLine> adcj(HwpxCell c) =>
-            PagedLines(adci.acyk.acxf.model, adci.acyk.acxf.audit, t, c, adci.acyk.acxf.first[adci.acyk.row]);
+        internal IEnumerable<PagedLine> PagedLinesOf(HwpxCell c) =>
+            PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]);
 
-        internal IEnumerable<int> adck(HwpxCell c) => NestedPages(adci.acyk.acxf.model, adci.acyk.acxf.audit, t, c);
+        internal IEnumerable<int> NestedPagesOf(HwpxCell c) => NestedPages(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c);
     }
 
     /// <summary>Any table's cells as paged lines from the row's first page.</summary>
-    private sealed class cpo
+    private sealed class AnyTableLines
     {
-        internal cos adcp = null!;
+        internal CellPieceScope piece = null!;
         internal HwpxTable t = null!;
 
-        internal IEnumerable<PagedLine> adcq(HwpxCell c) =>
-            PagedLines(adcp.acyk.acxf.model, adcp.acyk.acxf.audit, t, c, adcp.acyk.acxf.first[adcp.acyk.row]);
+        internal IEnumerable<PagedLine> PagedLinesOf(HwpxCell c) =>
+            PagedLines(piece.cellScope.outer.model, piece.cellScope.outer.audit, t, c, piece.cellScope.outer.first[piece.cellScope.row]);
     }
 
     /// <summary>Cached page selectors of paged lines.</summary>
-    private sealed class cjw
+    private sealed class PageSelectors
     {
-        internal static readonly cjw abaj = new();
-        internal static Func<PagedLine, int>? abjn;
-        internal static Func<PagedLine, int>? abjv;
+        internal static readonly PageSelectors Instance = new();
+        internal static Func<PagedLine, int>? pageOfNestedLine;
+        internal static Func<PagedLine, int>? pageOfLine;
 
-        internal int abxb(PagedLine l) => l.Item2;
-        internal int abxj(PagedLine l) => l.Item2;
+        internal int PageOfNestedLine(PagedLine l) => l.Item2;
+        internal int PageOfLine(PagedLine l) => l.Item2;
     }
 
     /// <summary>One cell on one page while its pushed pictures are measured.</summary>
