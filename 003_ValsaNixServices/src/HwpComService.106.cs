@@ -20,7 +20,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         public int userList;
 
-        public HwpComService.ala outer;
+        public HwpComService.MemoFindScope outer;
 
         public Func<(int A, int B, int C, int D), bool> filter;
 
@@ -62,7 +62,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             return false;
         }
 
-        internal ba<int, int, int, string, string> ToMatchContext((int A, int B, int C, int D) m)
+        internal MatchContext<int, int, int, string, string> ToMatchContext((int A, int B, int C, int D) m)
         {
             string text = HwpComService.ParagraphText(h, m.A, m.B, out var startOffset, out var _);
             // Offsets in m are absolute; subtracting the paragraph's start offset makes them
@@ -77,7 +77,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             // The after-text stops at the paragraph end, so a match near the end yields a shorter
             // or empty tail.
             string after = text.Substring(end, Math.Min(text.Length, end + 40) - end);
-            return new ba<int, int, int, string, string>(m.A, m.B, start, before, after);
+            return new MatchContext<int, int, int, string, string>(m.A, m.B, start, before, after);
         }
 
         internal int LastParagraphOf(int l)
@@ -85,7 +85,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             return HwpComService.LastParagraph(h, l);
         }
 
-        internal void SelectRange(int from, int to, ref HwpComService.alc a, ref HwpComService.ald b)
+        internal void SelectRange(int from, int to, ref HwpComService.FoundRange a, ref HwpComService.InsertedLine b)
         {
             // Selection stays within the single paragraph b.linePara; a failed selection throws
             // instead of colouring the wrong text.
@@ -95,7 +95,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             }
         }
 
-        internal void ColorRange(int from, int to, int value, ref HwpComService.alc a, ref HwpComService.ald b)
+        internal void ColorRange(int from, int to, int value, ref HwpComService.FoundRange a, ref HwpComService.InsertedLine b)
         {
             // An empty or reversed range is skipped, so nothing is selected and no colour is
             // applied.
@@ -172,11 +172,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         internal IReadOnlyList<AddMemoResult> AddMemos()
         {
-            HwpComService.alu state = new HwpComService.alu();
+            HwpComService.MemoInsert state = new HwpComService.MemoInsert();
             state.outer = this;
             // This fails early when no open document matches the key, before any memo is added.
             state.hwp = HwpComService.FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            return HwpComService.OnActiveDocument(state.hwp, doc.DocumentId, new Func<IReadOnlyList<AddMemoResult>>(state.ozj));
+            return HwpComService.OnActiveDocument(state.hwp, doc.DocumentId, new Func<IReadOnlyList<AddMemoResult>>(state.InsertMemos));
         }
 
         internal int ParagraphAt(int i)
@@ -187,7 +187,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private sealed partial class alu
+    private sealed partial class MemoInsert
     {
         public Melnotor.Automation.JalveRa.JalveRa hwp;
 

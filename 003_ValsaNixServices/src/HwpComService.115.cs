@@ -10,13 +10,13 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    private sealed class aoq
+    private sealed class MemoPool
     {
         public IReadOnlyList<HwpMemo> memos;
 
         public HashSet<HwpMemo> used;
 
-        internal ParagraphInfo peb(ParagraphInfo r)
+        internal ParagraphInfo AttachMemos(ParagraphInfo r)
         {
             HwpComService.MemoAttacher attacher = new HwpComService.MemoAttacher();
             attacher.owner = this;
@@ -39,7 +39,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     {
         public ParagraphInfo r;
 
-        public HwpComService.aoq owner;
+        public HwpComService.MemoPool owner;
 
         internal ParagraphControl AttachMemo(ParagraphControl c)
         {
@@ -76,7 +76,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private sealed class aox
+    private sealed class ParagraphTextRequest
     {
         public HwpDocumentInfo doc;
 
@@ -94,7 +94,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         public int? color;
 
-        public HwpComService pem;
+        public HwpComService service;
 
         public bool colorHead;
 
@@ -104,27 +104,27 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         public int? maxLines;
 
-        internal (ParagraphFit Fit, bool TextRewritten, HangingIndentResult Indent, ParagraphShapeChange? ParaShape, List<StyleFix> StyleFixes) pen()
+        internal (ParagraphFit Fit, bool TextRewritten, HangingIndentResult Indent, ParagraphShapeChange? ParaShape, List<StyleFix> StyleFixes) Run()
         {
-            HwpComService.aoy aoy = new HwpComService.aoy();
-            aoy.peo = this;
+            HwpComService.ParagraphTextJob job = new HwpComService.ParagraphTextJob();
+            job.request = this;
             // Throws when no open Hangul document matches the document key. The job then stops
             // before anything in the document is touched.
-            aoy.hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            return OnActiveDocument(aoy.hwp, doc.DocumentId, aoy.pep);
+            job.hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
+            return OnActiveDocument(job.hwp, doc.DocumentId, job.Fit);
         }
     }
 
-    private sealed partial class aoy
+    private sealed partial class ParagraphTextJob
     {
         public Melnotor.Automation.JalveRa.JalveRa hwp;
 
-        public HwpComService.aox peo;
+        public HwpComService.ParagraphTextRequest request;
 
-        internal (ParagraphFit Fit, bool TextRewritten, HangingIndentResult Indent, ParagraphShapeChange? ParaShape, List<StyleFix> StyleFixes) pep()
+        internal (ParagraphFit Fit, bool TextRewritten, HangingIndentResult Indent, ParagraphShapeChange? ParaShape, List<StyleFix> StyleFixes) Fit()
         {
-            return peo.pem.FitParagraph(peo.doc, peo.list, peo.paragraph, peo.text, peo.color, peo.colorHead, peo.maxLines,
-                peo.answerStyle, peo.keepCommon, peo.hangingIndent, peo.paraShape, peo.expectedText);
+            return request.service.FitParagraph(request.doc, request.list, request.paragraph, request.text, request.color, request.colorHead, request.maxLines,
+                request.answerStyle, request.keepCommon, request.hangingIndent, request.paraShape, request.expectedText);
         }
     }
 }

@@ -109,11 +109,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         internal ParagraphMatch Find()
         {
             return this.service.OnDocumentKeepingCaret<HwpComService.ParagraphMatch>(this.doc, h => {
-              HwpComService.aqh aqhh;
-              aqhh.h = h;
-              aqhh.prints = new Dictionary<int, string?>();
-              aqhh.emptyText = this.text == LayoutParagraphReference.TextPrint("");
-              if (this.PrintAt(this.paragraph, ref aqhh) != null && this.MatchesAt(this.paragraph, ref aqhh))
+              HwpComService.PrintCache cache;
+              cache.h = h;
+              cache.prints = new Dictionary<int, string?>();
+              cache.emptyText = this.text == LayoutParagraphReference.TextPrint("");
+              if (this.PrintAt(this.paragraph, ref cache) != null && this.MatchesAt(this.paragraph, ref cache))
               {
                 return new HwpComService.ParagraphMatch("verified", this.list, this.paragraph, new int?());
               }
@@ -131,11 +131,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 {
                   if (p >= 0)
                   {
-                    if (PrintAt(p, ref aqhh) != null)
+                    if (PrintAt(p, ref cache) != null)
                     {
                       flag = true;
 
-                      if (MatchesAt(p, ref aqhh))
+                      if (MatchesAt(p, ref cache))
                         return new HwpComService.ParagraphMatch("moved", this.list, p, new int?(this.paragraph));
                     }
                   }
@@ -154,7 +154,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         /// Prints are cached per index, including null for an index that throws ArgumentException,
         /// so each paragraph is read at most once per lookup.
         /// </summary>
-        internal string? PrintAt(int p, ref HwpComService.aqh a)
+        internal string? PrintAt(int p, ref HwpComService.PrintCache a)
         {
             if (p < 0)
                 return (string) null;
@@ -180,7 +180,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         /// the same as empty; a non-empty one needs only one side, so it still matches after a
         /// neighbour was edited.
         /// </summary>
-        internal bool MatchesAt(int p, ref HwpComService.aqh a)
+        internal bool MatchesAt(int p, ref HwpComService.PrintCache a)
         {
             if (PrintAt(p, ref a) != this.text)
                 return false;
@@ -214,8 +214,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 
         internal RowHeightsResult Apply()
         {
-            HwpComService.aqp aqpp = new HwpComService.aqp();
-            aqpp.request = this;
+            HwpComService.RowHeightsJob job = new HwpComService.RowHeightsJob();
+            job.request = this;
             // Validation runs before the document is looked up, so a bad option fails with a
             // message without touching any open window.
             switch (this.mode)
@@ -254,8 +254,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                         throw new ArgumentException("targetHeightMm은 0보다 커야 합니다.");
                     // The caller gets an InvalidOperationException rather than an
                     // ArgumentException, so an unopened document is kept apart from bad options.
-                    aqpp.hwp = HwpComService.FindHwpForDocument(this.doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-                    return HwpComService.OnActiveDocument<RowHeightsResult>(aqpp.hwp, this.doc.DocumentId, new Func<RowHeightsResult>(aqpp.phv));
+                    job.hwp = HwpComService.FindHwpForDocument(this.doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
+                    return HwpComService.OnActiveDocument<RowHeightsResult>(job.hwp, this.doc.DocumentId, new Func<RowHeightsResult>(job.ApplyHeights));
                 // Any mode other than equal or fixed, including null, is rejected.
                 default:
                     throw new ArgumentException("mode는 equal 또는 fixed입니다.");
@@ -263,14 +263,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private sealed partial class aqp
+    private sealed partial class RowHeightsJob
     {
         public JalveRa hwp;
 
         public HwpComService.RowHeightsRequest request;
 
         /// <summary>Sets the row heights on the document Apply has made active.</summary>
-        internal RowHeightsResult phv()
+        internal RowHeightsResult ApplyHeights()
         {
             return request.service.ApplyRowHeightsOn(hwp, request.doc, request.tableIndex, request.rows, request.mode!,
                 request.heightMm, request.fitPage, request.targetHeightMm);

@@ -8,49 +8,49 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    private sealed partial class atm
+    private sealed partial class RowDeleteJob
     {
         internal TableRowDeleteResult DeleteRows()
         {
             dynamic a = hwp.hwp.hwp;
             a.GetPos(out int num, out int num2, out int num3);
             HwpComService.CellBinding cellBinding;
-            using (HancomRedraw.Suspend(ppd.doc.FileName))
+            using (HancomRedraw.Suspend(request.doc.FileName))
             {
-                cellBinding = ppd.pov.BindCells(hwp, ppd.doc.Key);
+                cellBinding = request.service.BindCells(hwp, request.doc.Key);
             }
             List<OriginalFormTable> tables = cellBinding.Snapshot.Tables;
-            if (ppd.tableIndex < 0 || ppd.tableIndex >= tables.Count)
+            if (request.tableIndex < 0 || request.tableIndex >= tables.Count)
             {
-                throw new ArgumentException($"표 {ppd.tableIndex}이(가) 없습니다. 문서의 표는 {tables.Count}개입니다(get_tables).");
+                throw new ArgumentException($"표 {request.tableIndex}이(가) 없습니다. 문서의 표는 {tables.Count}개입니다(get_tables).");
             }
-            OriginalFormTable originalFormTable = tables[ppd.tableIndex];
-            if (ppd.row < 0 || ppd.row + ppd.count > originalFormTable.Rows)
+            OriginalFormTable originalFormTable = tables[request.tableIndex];
+            if (request.row < 0 || request.row + request.count > originalFormTable.Rows)
             {
-                throw new ArgumentException($"표 {ppd.tableIndex}은(는) {originalFormTable.Rows}행입니다(row 0~{originalFormTable.Rows - 1}).");
+                throw new ArgumentException($"표 {request.tableIndex}은(는) {originalFormTable.Rows}행입니다(row 0~{originalFormTable.Rows - 1}).");
             }
             // At least one row must remain. Deleting three rows of a three-row table is refused
             // even though the range check passed.
-            if (ppd.count >= originalFormTable.Rows)
+            if (request.count >= originalFormTable.Rows)
             {
-                throw new InvalidOperationException($"표 {ppd.tableIndex}의 모든 행({originalFormTable.Rows}행)을 지울 수는 없습니다. 한 행은 남겨야 합니다.");
+                throw new InvalidOperationException($"표 {request.tableIndex}의 모든 행({originalFormTable.Rows}행)을 지울 수는 없습니다. 한 행은 남겨야 합니다.");
             }
             List<OriginalFormCell> list = (from c in originalFormTable.Cells
-                                           where c.Row >= ppd.row && c.Row < ppd.row + ppd.count
+                                           where c.Row >= request.row && c.Row < request.row + request.count
                                            orderby c.Index
                                            select c).ToList();
             string value = string.Join(" | ", (from c in list
                                                select c.Text.Replace("\n", " ")).ToList());
             // Guards against deleting rows that changed since the caller read them. The texts are
             // compared as the joined, normalized cells of the whole range.
-            if (HwpComService.NormalizeCellText(value) != HwpComService.NormalizeCellText(ppd.expectedText))
+            if (HwpComService.NormalizeCellText(value) != HwpComService.NormalizeCellText(request.expectedText))
             {
-                throw new InvalidDataException($"표 {ppd.tableIndex} {ppd.row}행{((ppd.count > 1) ? $"~{ppd.row + ppd.count - 1}행" : "")}은(는) \"{HwpComService.Clip(value)}\"입니다. expectedText와 다르니 get_tables로 다시 읽으세요.");
+                throw new InvalidDataException($"표 {request.tableIndex} {request.row}행{((request.count > 1) ? $"~{request.row + request.count - 1}행" : "")}은(는) \"{HwpComService.Clip(value)}\"입니다. expectedText와 다르니 get_tables로 다시 읽으세요.");
             }
             List<int> list2 = new List<int>();
             // Rows are deleted from the last one upward, so each deletion leaves the rows above
             // it, whose positions are already collected, where they were.
-            for (int num4 = ppd.row + ppd.count - 1; num4 >= ppd.row; num4--)
+            for (int num4 = request.row + request.count - 1; num4 >= request.row; num4--)
             {
                 int rowIndex = num4;
                 // The anchor is the leftmost cell that starts in this row. A row whose cells are
@@ -59,8 +59,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 OriginalFormCell originalFormCell = (from c in originalFormTable.Cells
                                                      where c.Row == rowIndex
                                                      orderby c.Col
-                                                     select c).FirstOrDefault() ?? throw new InvalidOperationException($"표 {ppd.tableIndex} {rowIndex}행에는 그 행에서 시작하는 칸이 없습니다(모두 위 행에서 합쳐진 칸). 합친 칸을 나누거나 위 행을 지우세요.");
-                list2.Add(cellBinding.Positions[(ppd.tableIndex, originalFormCell.Index)].List);
+                                                     select c).FirstOrDefault() ?? throw new InvalidOperationException($"표 {request.tableIndex} {rowIndex}행에는 그 행에서 시작하는 칸이 없습니다(모두 위 행에서 합쳐진 칸). 합친 칸을 나누거나 위 행을 지우세요.");
+                list2.Add(cellBinding.Positions[(request.tableIndex, originalFormCell.Index)].List);
             }
             int num5 = 0;
             try
@@ -92,37 +92,37 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 }
                 // After a partial delete and undo, the cached cell positions no longer match the
                 // document, so they are dropped whether or not an error occurred.
-                ppd.pov.InvalidateCellBindings(ppd.doc.Key);
+                request.service.InvalidateCellBindings(request.doc.Key);
                 throw;
             }
-            ppd.pov.InvalidateCellBindings(ppd.doc.Key);
+            request.service.InvalidateCellBindings(request.doc.Key);
             // The caret position after deletion is taken before the snapshot read, and it is
             // passed to LeaveCaret along with the position saved at the start.
             a.GetPos(out int num7, out int num8, out int num9);
-            List<OriginalFormTable> list3 = HwpComService.ReadHwpxSnapshotFile(hwp, ppd.doc.DocumentId, "jalvera_rows", (string path) => new OriginalFormReader().ReadStructure(path, false), "HWPX", "lock:false").Tables;
+            List<OriginalFormTable> list3 = HwpComService.ReadHwpxSnapshotFile(hwp, request.doc.DocumentId, "jalvera_rows", (string path) => new OriginalFormReader().ReadStructure(path, false), "HWPX", "lock:false").Tables;
             List<string> remainingTexts = (from c in originalFormTable.Cells
-                                           where c.Row < ppd.row || c.Row >= ppd.row + ppd.count
+                                           where c.Row < request.row || c.Row >= request.row + request.count
                                            select OriginalFormJob.Normalize(c.Text)).ToList();
-            OriginalFormTable? originalFormTable2 = ((ppd.tableIndex < list3.Count) ? list3[ppd.tableIndex] : null);
+            OriginalFormTable? originalFormTable2 = ((request.tableIndex < list3.Count) ? list3[request.tableIndex] : null);
             // The result is accepted only if the table still exists, lost exactly count rows, and
             // the untouched cells' normalized texts pass IsSubsequence against the new table's
             // texts. Otherwise every deletion is undone.
-            if (originalFormTable2 == null || originalFormTable2.Rows != originalFormTable.Rows - ppd.count || !HwpComService.IsSubsequence(remainingTexts, (from c in originalFormTable2.Cells
+            if (originalFormTable2 == null || originalFormTable2.Rows != originalFormTable.Rows - request.count || !HwpComService.IsSubsequence(remainingTexts, (from c in originalFormTable2.Cells
                                                                                                                                                            select OriginalFormJob.Normalize(c.Text)).ToList()))
             {
                 for (int num10 = 0; num10 < num5; num10++)
                 {
                     a.HAction.Run("Undo");
                 }
-                throw new InvalidDataException($"표 {ppd.tableIndex}에서 행을 지웠지만 남은 표가 예상과 달라 되돌렸습니다" + $"({originalFormTable.Rows}행 → {originalFormTable2?.Rows.ToString() ?? "?"}행). 한글에서 확인하세요.");
+                throw new InvalidDataException($"표 {request.tableIndex}에서 행을 지웠지만 남은 표가 예상과 달라 되돌렸습니다" + $"({originalFormTable.Rows}행 → {originalFormTable2?.Rows.ToString() ?? "?"}행). 한글에서 확인하세요.");
             }
             HwpComService.LeaveCaret(a, (num7, num8, num9), (num, num2, num3));
             // Cells that start in a deleted row and span past the range survive one row shorter.
             // Their presence only adds a note to the result.
             List<OriginalFormCell> list4 = (from c in list
-                                            where c.Row + c.RowSpan > ppd.row + ppd.count
+                                            where c.Row + c.RowSpan > request.row + request.count
                                             select c).ToList();
-            return new TableRowDeleteResult(ppd.tableIndex, ppd.row, ppd.count, originalFormTable.Rows, originalFormTable2.Rows, tables.Count, list3.Count, (from c in list
+            return new TableRowDeleteResult(request.tableIndex, request.row, request.count, originalFormTable.Rows, originalFormTable2.Rows, tables.Count, list3.Count, (from c in list
                                                                                                                                                           select HwpComService.Clip(c.Text.Replace("\n", " "))).ToList(), (list4.Count > 0) ? "지운 행에서 시작해 아래로 합쳐진 칸은 한 행 짧아진 채 글과 함께 남았습니다." : null);
         }
     }
@@ -163,7 +163,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             }
             session.clock = Stopwatch.StartNew();
             session.hwp = HwpComService.FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-            return HwpComService.OnActiveDocument<TableColumnFitResult>(session.hwp, doc.DocumentId, new Func<TableColumnFitResult>(session.ppj));
+            return HwpComService.OnActiveDocument<TableColumnFitResult>(session.hwp, doc.DocumentId, new Func<TableColumnFitResult>(session.FitColumns));
         }
     }
 
@@ -176,7 +176,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public ColumnFitRequest request;
     }
 
-    private sealed partial class atq
+    private sealed partial class ColumnFitState
     {
         public StringBuilder stages;
 

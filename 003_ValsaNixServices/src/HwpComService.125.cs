@@ -16,7 +16,7 @@ namespace ValsaNix.Services
 
             public string before;
 
-            public HwpComService.atz outer;
+            public HwpComService.CellCheckScope outer;
 
             internal bool MatchesBefore()
             {
@@ -239,8 +239,8 @@ namespace ValsaNix.Services
 
             internal TableRowFitResult Fit()
             {
-                auy scope = new auy();
-                scope.psn = this;
+                RowFitSession scope = new RowFitSession();
+                scope.request = this;
                 // The error message gives the allowed range as 0 to 12, which must stay in step
                 // with MatchContextChars.
                 if (paddingSteps < 0 || paddingSteps > MatchContextChars)
@@ -250,7 +250,7 @@ namespace ValsaNix.Services
                 // Fails early when the document is no longer open, before any work is queued on
                 // it.
                 scope.hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다.");
-                return OnActiveDocument<TableRowFitResult>(scope.hwp, doc.DocumentId, scope.pso);
+                return OnActiveDocument<TableRowFitResult>(scope.hwp, doc.DocumentId, scope.FitRows);
             }
 
             internal bool FitsTarget(HwpxLayoutModel m, int pages)
@@ -275,11 +275,11 @@ namespace ValsaNix.Services
             }
         }
 
-        private sealed partial class auy
+        private sealed partial class RowFitSession
         {
             public Melnotor.Automation.JalveRa.JalveRa hwp;
 
-            public HwpComService.RowFitScope psn;
+            public HwpComService.RowFitScope request;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace ValsaNix.Services;
 
 public partial class HwpComService : IHwpComService, IHwpDocumentWindows
 {
-    private sealed partial class auz
+    private sealed partial class RowFitState
     {
         internal bool IsPageBlank(int p)
         {
@@ -124,7 +124,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    private sealed partial class awi
+    private sealed partial class AnchorPosition
     {
         public (int, int, int) anchor;
     }

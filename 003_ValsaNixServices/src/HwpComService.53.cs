@@ -223,8 +223,8 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             var rows = OnActiveDocument(hwp, doc.DocumentId, () => this.ReadParagraphsOnActiveDocument(hwp, list, from, to));
             // 메모가 든 문단이 있으면 저장본의 메모를 읽어 그 번호와 글을 붙인다.
             if (!rows.Any(r => r.Controls?.Any(c => c.Type == "memo") == true)) return rows;
-            var attach = new aoq { memos = ReadHwpxSnapshot(hwp, doc.DocumentId, "jalvera_memo", ReadMemos), used = new() };
-            return rows.Select(attach.peb).ToList();
+            var attach = new MemoPool { memos = ReadHwpxSnapshot(hwp, doc.DocumentId, "jalvera_memo", ReadMemos), used = new() };
+            return rows.Select(attach.AttachMemos).ToList();
         });
     }
 }

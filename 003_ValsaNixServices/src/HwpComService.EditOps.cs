@@ -6,7 +6,7 @@ namespace ValsaNix.Services
 {
     public partial class HwpComService
     {
-        private sealed partial class auz
+        private sealed partial class RowFitState
         {
             public HwpxLayoutModel model;
 
@@ -28,16 +28,16 @@ namespace ValsaNix.Services
 
             public HwpxLayoutModel fresh;
 
-            public auy psp;
+            public RowFitSession session;
 
-            public Func<HwpxCell, bool> psq;
+            public Func<HwpxCell, bool> emptyFilter;
 
-            internal void psr(string path)
+            internal void ReadModel(string path)
             {
                 model = HwpxLayoutModel.Read(path);
             }
 
-            internal bool pss(int r)
+            internal bool IsRowOutOfRange(int r)
             {
                 if (r >= 0)
                 {
@@ -46,19 +46,19 @@ namespace ValsaNix.Services
                 return true;
             }
 
-            internal string pst(HwpxCell c)
+            internal string ReadCellText(HwpxCell c)
             {
                 return HwpComService.CellText(model, table.Index, c.Index);
             }
 
-            internal bool psu(HwpxCell c)
+            internal bool IsEmptyCell(HwpxCell c)
             {
                 return string.IsNullOrWhiteSpace(textOf[c.Index]);
             }
 
-            internal void psv(int padding)
+            internal void ResizeRows(int padding)
             {
-                using (HancomRedraw.Suspend(psp.psn.doc.FileName))
+                using (HancomRedraw.Suspend(session.request.doc.FileName))
                 {
                     foreach (var target in targets)
                     {
@@ -95,9 +95,9 @@ namespace ValsaNix.Services
                                 // num4 records the height at the end of shrinking, before any
                                 // padding is added back.
                                 int num4 = num2;
-                                // When psp.psn.rows holds entries, padding always runs; otherwise
+                                // When session.request.rows holds entries, padding always runs; otherwise
                                 // it only runs while the row is below its starting height.
-                                bool flag = psp.psn.rows != null && psp.psn.rows.Count > 0;
+                                bool flag = session.request.rows != null && session.request.rows.Count > 0;
                                 for (int k = 0; k < padding && (flag || num2 < num); k++)
                                 {
                                     (h as dynamic).HAction.Run("TableResizeDown");
@@ -141,21 +141,21 @@ namespace ValsaNix.Services
                 }
             }
 
-            internal bool psw(HwpxLayoutModel m)
+            internal bool HasSameTexts(HwpxLayoutModel m)
             {
                 // The table must keep its row and cell counts before texts are compared position
                 // by position.
-                if (psp.psn.tableIndex >= m.Tables.Count || m.Tables[psp.psn.tableIndex].Rows != table.Rows || m.Tables[psp.psn.tableIndex].Cells.Count != table.Cells.Count)
+                if (session.request.tableIndex >= m.Tables.Count || m.Tables[session.request.tableIndex].Rows != table.Rows || m.Tables[session.request.tableIndex].Cells.Count != table.Cells.Count)
                 {
                     return false;
                 }
 
                 // Cell texts are compared in cell order with the texts taken before resizing; any
                 // difference fails the check.
-                return m.Tables[psp.psn.tableIndex].Cells.Select((HwpxCell c) => HwpComService.CellText(m, m.Tables[psp.psn.tableIndex].Index, c.Index)).SequenceEqual(textsBefore);
+                return m.Tables[session.request.tableIndex].Cells.Select((HwpxCell c) => HwpComService.CellText(m, m.Tables[session.request.tableIndex].Index, c.Index)).SequenceEqual(textsBefore);
             }
 
-            internal RowHeightFit psx((int src, int dst, bool allowDown) t)
+            internal RowHeightFit ToRowHeightFit((int src, int dst, bool allowDown) t)
             {
                 (int height, int ended, int spanned) value;
                 return new RowHeightFit(
@@ -166,12 +166,12 @@ namespace ValsaNix.Services
                     t.allowDown ? "아래로 합친 칸으로 줄였습니다. 같은 칸이 걸친 다른 행 높이도 바뀌었을 수 있습니다." : null);
             }
 
-            internal (HwpxCell cell, List<HwpxLayoutParagraph> ps) psy(HwpxCell c)
+            internal (HwpxCell cell, List<HwpxLayoutParagraph> ps) WithParagraphs(HwpxCell c)
             {
                 return (cell: c, ps: fresh.Paragraphs.Where((HwpxLayoutParagraph p) => p.TableIndex == now.Index && p.CellIndex == c.Index).ToList());
             }
 
-            internal bool psz((HwpxCell c, int span) x)
+            internal bool CoversFittedRow((HwpxCell c, int span) x)
             {
                 if (x.span > 0)
                 {

@@ -66,49 +66,49 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     private sealed class RowDeleteRequest
     {
         public HwpDocumentInfo doc;
-        public HwpComService pov;
+        public HwpComService service;
         public int tableIndex;
         public int row;
         public int count;
         public string expectedText;
     }
 
-    private sealed partial class atm
+    private sealed partial class RowDeleteJob
     {
         public Melnotor.Automation.JalveRa.JalveRa hwp;
-        public RowDeleteRequest ppd;
+        public RowDeleteRequest request;
     }
 
     // ---- 메모 넣기
 
-    private sealed class alv
+    private sealed class MemoInsertScope
     {
         public IReadOnlyList<HwpMemo> before;
         public object h;
         public int[] lists;
         public int memosBefore;
-        public alu ozk;
+        public MemoInsert insert;
 
         /// <summary>요청은 리스트 번호가 큰 것부터 넣는다.</summary>
-        internal int ozl(int i) => lists[i];
+        internal int ListAt(int i) => lists[i];
 
         /// <summary>넣기 전 사본에 없던 메모.</summary>
-        internal bool ozm(HwpMemo memo) => !before.Any(b => b.Id == memo.Id);
+        internal bool IsNewMemo(HwpMemo memo) => !before.Any(b => b.Id == memo.Id);
 
         /// <summary>되돌리기가 끝났는지: 메모 수가 넣기 전과 같다.</summary>
-        internal bool ozn() => MemoControls(h).Count == memosBefore;
+        internal bool IsMemoCountRestored() => MemoControls(h).Count == memosBefore;
     }
 
-    private sealed class alx
+    private sealed class MemoRequestMatch
     {
         public int i;
-        public alv ozp;
+        public MemoInsertScope scope;
 
         /// <summary>요청 i 의 메모: 그 내용을 담고 찾은 글에 붙었으며, 칸을 준 요청이면 그 칸에 있다.</summary>
-        internal bool ozq(HwpMemo memo)
+        internal bool IsRequestedMemo(HwpMemo memo)
         {
-            MemoRequest request = ozp.ozk.outer.requests[i];
-            return OriginalFormJob.Normalize(memo.Text) == OriginalFormJob.Normalize(ozp.ozk.outer.texts[i])
+            MemoRequest request = scope.insert.outer.requests[i];
+            return OriginalFormJob.Normalize(memo.Text) == OriginalFormJob.Normalize(scope.insert.outer.texts[i])
                 && OriginalFormJob.Normalize(memo.AnchorText ?? "") == OriginalFormJob.Normalize(request.Find ?? "")
                 && (request.TableIndex is null || memo.Table == request.TableIndex && memo.Cell == request.CellIndex);
         }
@@ -125,25 +125,25 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// <summary>점검 하나가 읽어 둔 사본과 시간.</summary>
     private sealed class AuditSnapshot
     {
-        public AuditDocument osb;
+        public AuditDocument audit;
         public Melnotor.Automation.JalveRa.JalveRa hwp;
         public HwpxLayoutModel model;
         /// <summary>칸 리스트를 모두 방문해 구한다(순서로 찾지 못했을 때).</summary>
-        public Func<Dictionary<(int, int), int>> osq;
+        public Func<Dictionary<(int, int), int>> visitCellLists;
         public long snapshotMs;
         public List<string> pageTexts;
         public string laidOut;
         public string snapshotNote;
     }
 
-    private sealed partial class aij
+    private sealed partial class AuditRun
     {
-        public AuditSnapshot osz;
+        public AuditSnapshot snapshot;
         public bool orderMiss;
         public IReadOnlyList<LayoutAuditParagraph> estimated;
     }
 
-    private struct aik
+    private struct LapClock
     {
         public Stopwatch step;
     }
@@ -171,38 +171,38 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         public UndoBlockState? undo;
     }
 
-    // ---- 표 행 높이 맞춤 (FitTableRowsCore → RowFitScope.Fit → auy.pso)
+    // ---- 표 행 높이 맞춤 (FitTableRowsCore → RowFitScope.Fit → RowFitSession.FitRows)
 
-    private sealed partial class auy
+    private sealed partial class RowFitSession
     {
         /// <summary>
         /// 행마다 대표 칸으로 내용 최소 높이까지 줄인 뒤 여백 단계만큼 늘리고(even 이면 여백 없이 줄인 뒤
         /// Distribute 로 고르게 늘린다), 사본으로 칸 글과 표 모양이 그대로인지 확인한다. 어긋나면 모두 되돌린다.
         /// </summary>
-        internal TableRowFitResult pso()
+        internal TableRowFitResult FitRows()
         {
-            var s = new auz { psp = this, h = hwp.hwp.hwp, heights = new() };
+            var s = new RowFitState { session = this, h = hwp.hwp.hwp, heights = new() };
             dynamic h = s.h;
             h.GetPos(out int list0, out int para0, out int pos0);
-            int tableIndex = psn.tableIndex;
+            int tableIndex = request.tableIndex;
             CellBinding binding;
-            using (HancomRedraw.Suspend(psn.doc.FileName))
-                binding = psn.service.BindCells(hwp, psn.doc.Key, s.psr, null);
+            using (HancomRedraw.Suspend(request.doc.FileName))
+                binding = request.service.BindCells(hwp, request.doc.Key, s.ReadModel, null);
             if (tableIndex < 0 || tableIndex >= s.model.Tables.Count)
                 throw new ArgumentException($"표 {tableIndex}이(가) 없습니다. 문서의 표는 {s.model.Tables.Count}개입니다(get_tables).");
             s.table = s.model.Tables[tableIndex];
-            if (psn.rows is { } asked && asked.Any(s.pss))
+            if (request.rows is { } asked && asked.Any(s.IsRowOutOfRange))
                 throw new ArgumentException($"표 {tableIndex}은(는) {s.table.Rows}행입니다(row 0~{s.table.Rows - 1}).");
             int pagesBefore = Pages(h);
-            s.textsBefore = s.table.Cells.Select(s.pst).ToList();
+            s.textsBefore = s.table.Cells.Select(s.ReadCellText).ToList();
             s.textOf = s.table.Cells.Zip(s.textsBefore).ToDictionary(p => p.First.Index, p => p.Second);
-            s.psq = s.psu;
+            s.emptyFilter = s.IsEmptyCell;
 
             // Named rows are de-duplicated and sorted; none means every row of the table.
-            bool named = psn.rows is { Count: > 0 };
+            bool named = request.rows is { Count: > 0 };
             var skipped = new List<RowFitSkip>();
             s.targets = new();
-            foreach (int r in named ? psn.rows.Distinct().Order() : Enumerable.Range(0, s.table.Rows))
+            foreach (int r in named ? request.rows.Distinct().Order() : Enumerable.Range(0, s.table.Rows))
             {
                 var row = new RowFilter { r = r };
                 // The row is moved through a cell that starts and ends in it; only a row without one
@@ -211,23 +211,23 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 if (cell is null) { skipped.Add(new RowFitSkip(r, "이 행에서 시작하는 칸이 없습니다(모두 위 행에서 합쳐진 칸).")); continue; }
                 // Rows holding an empty cell are left alone only in whole-table mode. Naming the row
                 // in rows makes it shrink anyway.
-                if (!named && s.table.Cells.Where(row.CoversRow).Any(s.psq))
+                if (!named && s.table.Cells.Where(row.CoversRow).Any(s.emptyFilter))
                 { skipped.Add(new RowFitSkip(r, "빈 칸(채울 자리)이 있어 그대로 두었습니다. rows에 넣으면 줄입니다.")); continue; }
                 if (!binding.Positions.TryGetValue((tableIndex, cell.Index), out var position))
                 { skipped.Add(new RowFitSkip(r, "칸 위치를 찾지 못했습니다.")); continue; }
                 s.targets.Add((r, position.List, cell.RowSpan > 1));
             }
 
-            bool even = psn.distribute == "even";
-            s.psv(even ? 0 : psn.paddingSteps);
-            psn.service.InvalidateCellBindings(psn.doc.Key);
+            bool even = request.distribute == "even";
+            s.ResizeRows(even ? 0 : request.paddingSteps);
+            request.service.InvalidateCellBindings(request.doc.Key);
             h.GetPos(out int list1, out int para1, out int pos1);
-            s.fresh = ReadHwpxSnapshotFile(hwp, psn.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
-            if (!s.psw(s.fresh))
+            s.fresh = ReadHwpxSnapshotFile(hwp, request.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
+            if (!s.HasSameTexts(s.fresh))
             {
                 // Every row changed counts as one undo unit, so this puts the table back as it was.
                 for (int u = 0; u < s.units; u++) h.HAction.Run("Undo");
-                psn.service.InvalidateCellBindings(psn.doc.Key);
+                request.service.InvalidateCellBindings(request.doc.Key);
                 try { h.SetPos(list0, para0, pos0); } catch { }
                 throw new InvalidDataException($"표 {tableIndex}의 행 높이를 줄인 뒤 칸 글이나 표 모양이 달라져 되돌렸습니다. 한글에서 확인하세요.");
             }
@@ -242,54 +242,54 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                 int? room = null;
                 string? roomReason = null;
                 // A height target alone needs no page room.
-                if (psn.targetHeightMm is null || psn.targetPages is not null)
-                    (room, roomReason) = psn.service.RoomOnPage(s.h, s.fresh, s.fresh.Tables[tableIndex], binding);
+                if (request.targetHeightMm is null || request.targetPages is not null)
+                    (room, roomReason) = request.service.RoomOnPage(s.h, s.fresh, s.fresh.Tables[tableIndex], binding);
                 // Millimetres to HWP units, floored so the target is never overshot.
-                int? limit = psn.targetHeightMm is { } cap ? (int)Math.Floor(cap * 7200d / 25.4) : null;
+                int? limit = request.targetHeightMm is { } cap ? (int)Math.Floor(cap * 7200d / 25.4) : null;
                 if (room is { } clip) limit = Math.Min(limit ?? int.MaxValue, tableAfter + clip);
                 if (limit is null) evenLimit = roomReason ?? "남은 높이를 모름";
                 else
                 {
-                    string reached = psn.targetHeightMm is { } goalMm && (int)Math.Floor(goalMm * 7200d / 25.4) == limit
+                    string reached = request.targetHeightMm is { } goalMm && (int)Math.Floor(goalMm * 7200d / 25.4) == limit
                         ? "목표 높이에 닿음" : "쪽 끝에 닿음";
                     // Rows moved through a merged-down cell keep their minimum height.
                     (evenSteps, evenLimit) = Distribute(s.h, s.targets.Where(t => !t.allowDown).ToList(), s.heights,
                         tableAfter, limit.Value, Pages(s.h), reached);
-                    psn.service.InvalidateCellBindings(psn.doc.Key);
-                    s.fresh = ReadHwpxSnapshotFile(hwp, psn.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
+                    request.service.InvalidateCellBindings(request.doc.Key);
+                    s.fresh = ReadHwpxSnapshotFile(hwp, request.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
                     pagesAfter = Pages(h);
                 }
             }
-            else if ((psn.targetHeightMm is not null || psn.targetPages is not null)
-                     && !psn.FitsTarget(s.fresh, pagesAfter) && psn.paddingSteps > 0 && s.targets.Count > 0)
+            else if ((request.targetHeightMm is not null || request.targetPages is not null)
+                     && !request.FitsTarget(s.fresh, pagesAfter) && request.paddingSteps > 0 && s.targets.Count > 0)
             {
                 // A target missed with padding is tried again at the content minimum.
-                s.psv(0);
+                s.ResizeRows(0);
                 paddingDropped = true;
-                psn.service.InvalidateCellBindings(psn.doc.Key);
-                s.fresh = ReadHwpxSnapshotFile(hwp, psn.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
+                request.service.InvalidateCellBindings(request.doc.Key);
+                s.fresh = ReadHwpxSnapshotFile(hwp, request.doc.DocumentId, "jalvera_rows", HwpxLayoutModel.Read, "HWPX", "lock:false");
                 pagesAfter = Pages(h);
             }
 
             LeaveCaret(s.h, (list1, para1, pos1), (list0, para0, pos0));
             s.now = s.fresh.Tables[tableIndex];
-            var results = s.targets.Select(s.psx).ToList();
+            var results = s.targets.Select(s.ToRowHeightFit).ToList();
             // Empty paragraphs after a cell's last text (a cell keeps one paragraph), in cells over
             // the fitted rows: deleting them shrinks the row further.
-            var trailing = s.now.Cells.Select(s.psy)
+            var trailing = s.now.Cells.Select(s.WithParagraphs)
                 .Select(x => (x.cell, span: x.ps.Count - Math.Max(1, x.ps.FindLastIndex(p => !string.IsNullOrWhiteSpace(p.Text.Replace("\uFEFF", ""))) + 1)))
-                .Where(x => s.psz(x))
+                .Where(x => s.CoversFittedRow(x))
                 .Select(x => new TrailingEmpty(x.cell.Index, x.cell.Row, x.cell.Col, x.span))
                 .ToList();
 
-            bool? fits = psn.targetHeightMm is not null || psn.targetPages is not null ? psn.FitsTarget(s.fresh, pagesAfter) : null;
+            bool? fits = request.targetHeightMm is not null || request.targetPages is not null ? request.FitsTarget(s.fresh, pagesAfter) : null;
             double tableBefore = HwpunitToMm(Tall(s.table));
             double tableAfterMm = HwpunitToMm(Tall(s.now));
             // 0.05 mm absorbs rounding from the unit conversion.
-            bool heightFits = psn.targetHeightMm is not { } want || tableAfterMm <= want + 0.05;
+            bool heightFits = request.targetHeightMm is not { } want || tableAfterMm <= want + 0.05;
             // Pages past the page target count as spill only when none of them holds text.
             List<int>? blankPages = null;
-            if (psn.targetPages is { } maxPages && pagesAfter > maxPages)
+            if (request.targetPages is { } maxPages && pagesAfter > maxPages)
             {
                 var past = Enumerable.Range(maxPages + 1, pagesAfter - maxPages).ToList();
                 if (past.All(s.IsPageBlank)) blankPages = past;
@@ -302,20 +302,20 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             string? note = fits switch
             {
                 false when heightFits && blankPages is not null =>
-                    $"표는 목표 안입니다(표 {tableAfterMm} mm{(psn.targetHeightMm is { } t2 ? $" ≤ {t2} mm" : "")}). {psn.targetPages}쪽 뒤로 넘친 것은 글 없는 빈 문단뿐입니다" +
+                    $"표는 목표 안입니다(표 {tableAfterMm} mm{(request.targetHeightMm is { } t2 ? $" ≤ {t2} mm" : "")}). {request.targetPages}쪽 뒤로 넘친 것은 글 없는 빈 문단뿐입니다" +
                     (blankParagraphs.Count <= 0
                         ? "."
-                        : $": 문서 끝 빈 문단 list 0 paragraph {(blankParagraphs.Count > 2 && blankParagraphs[^1] - blankParagraphs[0] == blankParagraphs.Count - 1 ? $"{blankParagraphs[0]}~{blankParagraphs[^1]}" : string.Join(",", blankParagraphs))}을(를) delete_paragraph로 지우면 {psn.targetPages}쪽이 됩니다(뒤에서부터)."),
-                false => $"목표에 이르지 못했습니다(표 {tableAfterMm} mm{(psn.targetHeightMm is { } goal && !heightFits ? $", 목표 {goal} mm보다 {Math.Round(tableAfterMm - goal, 1)} mm 큼" : "")}, {pagesAfter}쪽). 행은 내용 최소 높이입니다: 글을 줄이거나 글자·줄 간격·셀 여백을 줄이세요"
+                        : $": 문서 끝 빈 문단 list 0 paragraph {(blankParagraphs.Count > 2 && blankParagraphs[^1] - blankParagraphs[0] == blankParagraphs.Count - 1 ? $"{blankParagraphs[0]}~{blankParagraphs[^1]}" : string.Join(",", blankParagraphs))}을(를) delete_paragraph로 지우면 {request.targetPages}쪽이 됩니다(뒤에서부터)."),
+                false => $"목표에 이르지 못했습니다(표 {tableAfterMm} mm{(request.targetHeightMm is { } goal && !heightFits ? $", 목표 {goal} mm보다 {Math.Round(tableAfterMm - goal, 1)} mm 큼" : "")}, {pagesAfter}쪽). 행은 내용 최소 높이입니다: 글을 줄이거나 글자·줄 간격·셀 여백을 줄이세요"
                          + (trailing.Count > 0 ? ", 칸 끝 빈 문단(trailingEmpty)을 지우면 더 줄어듭니다" : "") + ".",
                 _ when even && evenSteps is null => $"고르게 늘리지 않았습니다: {evenLimit}",
                 _ when even => $"행마다 내용 최소 높이 위에 Ctrl+↓를 고르게 더했습니다(행 사이 차이는 1단계 이하, {evenLimit}). 행별 높이는 rows[].heightAfterMm, 내용 최소 높이는 rows[].minimumMm.{(s.targets.Any(t => t.allowDown) ? " 아래로 합친 칸이 시작하는 행은 최소 높이로 두었습니다." : "")}",
                 _ => s.units == 0 && s.targets.Count > 0 ? "모든 행이 이미 내용에 맞는 높이입니다." : null
             };
             return new TableRowFitResult(tableIndex, results, skipped, tableBefore, tableAfterMm, pagesBefore, pagesAfter,
-                psn.paddingSteps, paddingDropped, fits, trailing.Count > 0 ? trailing : null, note)
+                request.paddingSteps, paddingDropped, fits, trailing.Count > 0 ? trailing : null, note)
             {
-                HeightReached = psn.targetHeightMm is not null ? heightFits : null,
+                HeightReached = request.targetHeightMm is not null ? heightFits : null,
                 BlankPagesSpill = blankPages,
                 EvenSteps = evenSteps,
                 EvenLimit = evenLimit,
@@ -323,7 +323,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }
     }
 
-    // ---- 표 열 너비 맞춤 (RunTableColumnFit → ColumnFitRequest.Run → ColumnFitSession.ppj)
+    // ---- 표 열 너비 맞춤 (RunTableColumnFit → ColumnFitRequest.Run → ColumnFitSession.FitColumns)
 
     private sealed partial class ColumnFitSession
     {
@@ -332,10 +332,10 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         /// 그대로인지 확인한다. optimize 면 외톨이 줄이 남은 열을 1 mm씩 넓혀 다시 보고, 끝으로 행 높이를
         /// rowHeights 대로 맞춘다. 칸 글이나 표 모양이 달라지면 모두 되돌린다.
         /// </summary>
-        internal TableColumnFitResult ppj()
+        internal TableColumnFitResult FitColumns()
         {
             ColumnFitRequest r = request;
-            var a = new atq { session = this, stages = new StringBuilder(), mark = clock.ElapsedMilliseconds };
+            var a = new ColumnFitState { session = this, stages = new StringBuilder(), mark = clock.ElapsedMilliseconds };
             object com = hwp.hwp.hwp;
             dynamic h = com;
             h.GetPos(out int list0, out int para0, out int pos0);

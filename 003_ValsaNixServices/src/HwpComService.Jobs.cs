@@ -32,12 +32,12 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         return result;
     }
 
-    /// <summary>표 행 지우기: <see cref="atm.DeleteRows"/>를 열린 문서에서 돌린다.</summary>
+    /// <summary>표 행 지우기: <see cref="RowDeleteJob.DeleteRows"/>를 열린 문서에서 돌린다.</summary>
     private TableRowDeleteResult RunTableRowDelete(HwpDocumentInfo doc, int tableIndex, int row, int count, string expectedText)
     {
-        var job = new atm
+        var job = new RowDeleteJob
         {
-            ppd = new RowDeleteRequest { doc = doc, pov = this, tableIndex = tableIndex, row = row, count = count, expectedText = expectedText },
+            request = new RowDeleteRequest { doc = doc, service = this, tableIndex = tableIndex, row = row, count = count, expectedText = expectedText },
             hwp = FindHwpForDocument(doc.Key) ?? throw new InvalidOperationException("열린 한컴한글 문서를 찾을 수 없습니다."),
         };
         return OnActiveDocument(job.hwp, doc.DocumentId, job.DeleteRows);
@@ -73,7 +73,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
         }.Apply();
 
     /// <summary>구간 시계: 지난 구간의 밀리초를 돌려주고 새 구간을 시작한다.</summary>
-    private static long hkc(ref aik lap)
+    private static long TakeLap(ref LapClock lap)
     {
         long ms = lap.step.ElapsedMilliseconds;
         lap.step.Restart();

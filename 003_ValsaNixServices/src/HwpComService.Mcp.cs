@@ -21,10 +21,10 @@ public partial class HwpComService
     public (ParagraphFit Fit, bool Applied, HangingIndentResult? HangingIndent, ParagraphShapeChange? ParaShape, List<StyleFix>? Styles)
         SetParagraphText(HwpDocumentInfo doc, int list, int paragraph, string text, int? color, bool colorHead,
             int? maxLines, bool answerStyle, bool keepCommon, bool hangingIndent, ParagraphShapeRequest? paraShape, string expectedText)
-        => new aox
+        => new ParagraphTextRequest
         {
-            pem = this, doc = doc, list = list, paragraph = paragraph, text = text, color = color, colorHead = colorHead,
+            service = this, doc = doc, list = list, paragraph = paragraph, text = text, color = color, colorHead = colorHead,
             maxLines = maxLines, answerStyle = answerStyle, keepCommon = keepCommon, hangingIndent = hangingIndent,
             paraShape = paraShape!, expectedText = expectedText,
-        }.pen();
+        }.Run();
 }

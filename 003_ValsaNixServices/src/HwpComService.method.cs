@@ -57,14 +57,14 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// </summary>
     internal static string? Shorten(string? s) => s is null ? null : (s.Length <= 60 ? s : s[..60] + "…");
 
-    private static int? CachedBodyParagraph(int list, ref avs a)
+    private static int? CachedBodyParagraph(int list, ref BodyParagraphCache a)
     {
         // Unlike TryAdd, the lookup result is stored even when it is null, so a list with no body
         // paragraph is looked up only once per cache.
         if (!a.cache.TryGetValue(list, out var b)) return a.cache[list] = BodyParagraphOf(a.h, list);
         return b;
     }
-    private static (int Ref, int List)? NearestBodyParagraph(int list, ref avs a)
+    private static (int Ref, int List)? NearestBodyParagraph(int list, ref BodyParagraphCache a)
     {
         // Probes from list (raised to at least 1) up to, but not including, list + ListGap, and
         // returns the first list that maps to a body paragraph together with that paragraph.
@@ -75,7 +75,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
     /// A list with no body paragraph nearby counts as at or after the start, so such lists are
     /// never filtered out.
     /// </summary>
-    private static bool IsAtOrAfterStart(int list, ref avs a) { var s = NearestBodyParagraph(list, ref a); return s is null || s.Value.List >= a.from; }
+    private static bool IsAtOrAfterStart(int list, ref BodyParagraphCache a) { var s = NearestBodyParagraph(list, ref a); return s is null || s.Value.List >= a.from; }
 
     private sealed class CellBinding
     {
