@@ -8,15 +8,15 @@ namespace ValsaNix.Services;
 
 public static partial class OutlineGrader
 {
-    private sealed partial class che
+    private sealed partial class PageGradeScope
     {
         // Judges a line by the ink of the paths and images inside its box.
         internal GradeVerdict? OwnInk(OutlineLine line, string where, string text)
         {
             // The widened box reaches 2 units past both the nominal box and the drawn span on
             // every side, so ink that sits slightly off the line still counts as belonging to it.
-            var scope = new cja();
-            scope.aaut = this;
+            var scope = new OwnInkScope();
+            scope.pageScope = this;
             scope.line = line;
             // Fill is clamped to 0..1, so the drawn width never exceeds Width; with Width 100 and
             // Fill 0.6 the expected ink spans 60 units from Left.
@@ -26,14 +26,14 @@ public static partial class OutlineGrader
             scope.t = scope.line.Top - 2;
             scope.b = scope.line.Top + scope.line.Height + 2;
             // Any text run matching this line means it is graded by its letters, not here.
-            if (runs.Select((x, ri) => (x, ri)).Any(scope.aauu))
+            if (runs.Select((x, ri) => (x, ri)).Any(scope.MatchesRun))
                 return null;
-            var images = (aaos.aaml.images?.GetValueOrDefault(aaos.page.Page) ?? new())
+            var images = (gradedPage.core.images?.GetValueOrDefault(gradedPage.page.Page) ?? new())
                 .Select(i => (i.Item1, i.Item2, i.Item3, i.Item4))
-                .Where(scope.aauv)
+                .Where(scope.LiesInBox)
                 .ToList();
-            var paths = aaos.aaml.paths?.GetValueOrDefault(aaos.page.Page) ?? new();
-            var pieces = paths.Where(scope.aauv).Concat(images).ToList();
+            var paths = gradedPage.core.paths?.GetValueOrDefault(gradedPage.page.Page) ?? new();
+            var pieces = paths.Where(scope.LiesInBox).Concat(images).ToList();
             if (pieces.Count == 0)
                 return null;
             double inkLeft = pieces.Min(q => q.Item1), inkRight = pieces.Max(q => q.Item3);
@@ -84,7 +84,7 @@ public static partial class OutlineGrader
             string centreImage = OwnInkCentreInkRows && scope.line.Align == "CENTER" && Math.Abs(dx) > 2
                 && Math.Abs(dy) <= 2 && images.Count > 0 ? "centre-img · " : "";
             // Vertical offset takes precedence over horizontal; both use a tolerance of 2 units.
-            return new GradeVerdict(Math.Abs(dy) > 2 ? "y" : Math.Abs(dx) > 2 ? "x" : "ok-ink", aaos.page.Page, where, dy, dx, text,
+            return new GradeVerdict(Math.Abs(dy) > 2 ? "y" : Math.Abs(dx) > 2 ? "x" : "ok-ink", gradedPage.page.Page, where, dy, dx, text,
                 $"{startRule}{centreRule}{centreImage}ink {pieces.Count} pieces {inkLeft:F1}–{inkRight:F1} × {inkTop:F1}–{inkBottom:F1}",
                 scope.line.Left, scope.line.Top, Math.Max(0.5, drawn), scope.line.Height);
         }
@@ -92,7 +92,7 @@ public static partial class OutlineGrader
         // Judges a line whose text is only partly drawn as letters, the rest as paths or images.
         internal GradeVerdict? PartInk(OutlineLine line, string where, string text)
         {
-            var scope = new cgu();
+            var scope = new PartInkScope();
             scope.line = line;
             double drawn = scope.line.Width * Math.Clamp(scope.line.Fill, 0, 1);
             scope.l = Math.Min(scope.line.BoxLeft, scope.line.Left) - 2;
@@ -102,7 +102,7 @@ public static partial class OutlineGrader
             // Whitespace is dropped on both sides so letters can be matched to the expected text
             // by simple prefix or suffix tests.
             string wanted = new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray());
-            var lineRuns = runs.Where(scope.aamq).ToList();
+            var lineRuns = runs.Where(scope.RunInBox).ToList();
             var letters = new List<(char c, double l, double r)>();
             foreach (var run in lineRuns)
             {
@@ -126,11 +126,11 @@ public static partial class OutlineGrader
                 return null;
             scope.ts = letters[0].l;
             scope.te = letters[letters.Count - 1].r;
-            var paths = (aaos.aaml.paths?.GetValueOrDefault(aaos.page.Page) ?? new()).Where(scope.aamr);
-            var images = aaos.aaml.images?.GetValueOrDefault(aaos.page.Page) ?? new();
+            var paths = (gradedPage.core.paths?.GetValueOrDefault(gradedPage.page.Page) ?? new()).Where(scope.LiesInBox);
+            var images = gradedPage.core.images?.GetValueOrDefault(gradedPage.page.Page) ?? new();
             var pieces = paths
-                .Concat(images.Select(i => (i.Item1, i.Item2, i.Item3, i.Item4)).Where(scope.aamr))
-                .Where(scope.aams)
+                .Concat(images.Select(i => (i.Item1, i.Item2, i.Item3, i.Item4)).Where(scope.LiesInBox))
+                .Where(scope.OnRestSide)
                 .ToList();
             if (pieces.Count == 0)
                 return null;
@@ -151,7 +151,7 @@ public static partial class OutlineGrader
             // within 2 units of the drawn span.
             if (Math.Abs(dx) > 2 || Math.Abs(from - scope.line.Left) > 2 || Math.Abs(to - (scope.line.Left + drawn)) > 2)
                 return null;
-            return new GradeVerdict("ok-ink", aaos.page.Page, where, 0, dx, text,
+            return new GradeVerdict("ok-ink", gradedPage.page.Page, where, 0, dx, text,
                 $"rule=PARTINK · letters '{read}' {scope.ts:F1}–{scope.te:F1}, pieces {pieces.Count} from {from:F1} to {to:F1}",
                 scope.line.Left, scope.line.Top, Math.Max(0.5, drawn), scope.line.Height);
         }
@@ -176,15 +176,15 @@ public static partial class OutlineGrader
         internal bool IsUsed((int r, int i) e) => used[e.Item1][e.Item2];
     }
 
-    private sealed class chf
+    private sealed class RunUse
     {
         public int r;
-        public chd outer;
+        public LineWord outer;
 
-        internal bool IsUsed(int i) => outer.aaoi.aanj.used[r][i];
+        internal bool IsUsed(int i) => outer.lineScope.pageScope.used[r][i];
     }
 
-    private sealed class chh
+    private sealed class GlyphNear
     {
         public (double, double, char, int, int) glyph;
 
@@ -196,46 +196,46 @@ public static partial class OutlineGrader
             p.Item3 == glyph.Item3 && Math.Abs(p.Item1 - glyph.Item1) < 0.6;
     }
 
-    private sealed class chk
+    private sealed class WordStart
     {
         public double start;
-        public chd outer;
+        public LineWord outer;
     }
 
-    private sealed class chl
+    private sealed class HeadInkScope
     {
         public double headFrom;
-        public chk outer;
+        public WordStart outer;
 
         internal IEnumerable<double?> HeadInk(int r) =>
-            Enumerable.Range(0, outer.outer.aaoi.aanj.runs[r].Item2.Length)
-                .Where(i => !char.IsWhiteSpace(outer.outer.aaoi.aanj.runs[r].Item2[i])
-                    && outer.outer.aaoi.aanj.runs[r].Item3[i] >= headFrom - 2
-                    && outer.outer.aaoi.aanj.runs[r].Item3[i] < outer.start - 0.1)
-                .Select(i => (double?)outer.outer.aaoi.aanj.runs[r].Item3[i]);
+            Enumerable.Range(0, outer.outer.lineScope.pageScope.runs[r].Item2.Length)
+                .Where(i => !char.IsWhiteSpace(outer.outer.lineScope.pageScope.runs[r].Item2[i])
+                    && outer.outer.lineScope.pageScope.runs[r].Item3[i] >= headFrom - 2
+                    && outer.outer.lineScope.pageScope.runs[r].Item3[i] < outer.start - 0.1)
+                .Select(i => (double?)outer.outer.lineScope.pageScope.runs[r].Item3[i]);
     }
 
-    private sealed class cho
+    private sealed class StartRunUse
     {
         public int r;
-        public chk outer;
+        public WordStart outer;
 
-        internal bool IsUsed(int i) => outer.outer.aaoi.aanj.used[r][i];
+        internal bool IsUsed(int i) => outer.outer.lineScope.pageScope.used[r][i];
     }
 
-    private sealed class chq
+    private sealed class LetterCompare
     {
         public int at;
-        public cho outer;
+        public StartRunUse outer;
 
         internal bool Differs(int i) =>
-            !(outer.outer.outer.aaoi.aanj.runs[outer.r].Item2[at + i] == outer.outer.outer.text[i]);
+            !(outer.outer.outer.lineScope.pageScope.runs[outer.r].Item2[at + i] == outer.outer.outer.text[i]);
     }
 
-    private sealed class cht
+    private sealed class RunRead
     {
         public string read;
-        public chd outer;
+        public LineWord outer;
 
         /// <summary>
         /// Positions holding an unreadable character match any expected character; s plus the
@@ -246,7 +246,7 @@ public static partial class OutlineGrader
                 .All(i => read[s + i] == outer.wanted[i] || Unreadable(read[s + i]));
     }
 
-    private sealed partial class chv
+    private sealed partial class LineBandScope
     {
         public bool objects;
         public bool inCell;
@@ -259,7 +259,7 @@ public static partial class OutlineGrader
         public PdfPrecisePlacement.LineBand main;
         public PdfPrecisePlacement.LineBand withPaths;
         public PdfPrecisePlacement.LineBand band;
-        public chd outer;
+        public LineWord outer;
 
         // Vertical offset of a band from the line: by top, or by baseline when objects are drawn.
         internal double Offset(PdfPrecisePlacement.LineBand b)
@@ -268,8 +268,8 @@ public static partial class OutlineGrader
             // band bottom is compared with the baseline, as object heights differ from text
             // heights.
             if (!objects)
-                return b.InkTop - BandInkBelowTop - outer.aaoi.line.Top;
-            return b.InkBottom - BandInkBelowBaseline - outer.aaoi.line.Baseline;
+                return b.InkTop - BandInkBelowTop - outer.lineScope.line.Top;
+            return b.InkBottom - BandInkBelowBaseline - outer.lineScope.line.Baseline;
         }
 
         // The band cut down to the segments inside the cell or the box; null when none remain.
@@ -297,11 +297,11 @@ public static partial class OutlineGrader
 
         internal double AlignMiss(PdfPrecisePlacement.LineBand b)
         {
-            return outer.aaoi.line.Align switch
+            return outer.lineScope.line.Align switch
             {
-                "CENTER" => Math.Abs((b.InkLeft + b.InkRight) / 2 - (outer.aaoi.line.Left + drawnWidth / 2)),
-                "RIGHT" => b.Segments.Min(g => Math.Abs(g.Item2 - (outer.aaoi.line.Left + drawnWidth))),
-                _ => b.Segments.Min(g => Math.Abs(g.Item1 - outer.aaoi.line.Left)),
+                "CENTER" => Math.Abs((b.InkLeft + b.InkRight) / 2 - (outer.lineScope.line.Left + drawnWidth / 2)),
+                "RIGHT" => b.Segments.Min(g => Math.Abs(g.Item2 - (outer.lineScope.line.Left + drawnWidth))),
+                _ => b.Segments.Min(g => Math.Abs(g.Item1 - outer.lineScope.line.Left)),
             };
         }
 
@@ -314,7 +314,7 @@ public static partial class OutlineGrader
             && Math.Min(wide.InkBottom, narrow.InkBottom) - Math.Max(wide.InkTop, narrow.InkTop) >= 0.6 * (narrow.InkBottom - narrow.InkTop);
 
         internal double OwnOverlap(PdfPrecisePlacement.LineBand b) =>
-            Math.Max(0, Math.Min(b.InkRight, outer.aaoi.line.Left + drawnWidth) - Math.Max(b.InkLeft, outer.aaoi.line.Left));
+            Math.Max(0, Math.Min(b.InkRight, outer.lineScope.line.Left + drawnWidth) - Math.Max(b.InkLeft, outer.lineScope.line.Left));
 
         /// <summary>
         /// The band covering this line's own drawn span is kept over one that barely touches it;
@@ -334,7 +334,7 @@ public static partial class OutlineGrader
         internal double Miss(PdfPrecisePlacement.LineBand b) => Math.Abs(Offset(b));
 
         internal bool NearAndSlim(PdfPrecisePlacement.LineBand b) =>
-            Math.Abs(Offset(b)) <= 2 && b.InkBottom - b.InkTop <= 1.5 * outer.aaoi.line.Height;
+            Math.Abs(Offset(b)) <= 2 && b.InkBottom - b.InkTop <= 1.5 * outer.lineScope.line.Height;
 
         internal bool SharesDrawn(PdfPrecisePlacement.LineBand b) =>
             OwnOverlap(b) >= 0.5 * Math.Min(drawnWidth, b.InkRight - b.InkLeft);
@@ -342,8 +342,8 @@ public static partial class OutlineGrader
         internal double MissInLine(PdfPrecisePlacement.LineBand b) => Math.Abs(Offset(b));
 
         internal bool NearAndInLine(PdfPrecisePlacement.LineBand b) =>
-            Math.Abs(Offset(b)) <= 2 && b.InkTop <= outer.aaoi.line.Top + outer.aaoi.line.Height
-            && b.InkBottom >= outer.aaoi.line.Top;
+            Math.Abs(Offset(b)) <= 2 && b.InkTop <= outer.lineScope.line.Top + outer.lineScope.line.Height
+            && b.InkBottom >= outer.lineScope.line.Top;
 
         /// <summary>
         /// A band must be at least 10 wide, or the BandInkBelowTop share of the drawn width when
@@ -378,18 +378,18 @@ public static partial class OutlineGrader
                 >= 0.6 * Math.Min(b.InkBottom - b.InkTop, main.InkBottom - main.InkTop);
 
         internal bool SegmentLeftOfMain((double, double) s) =>
-            s.Item2 <= main.InkLeft + 0.3 && s.Item1 >= outer.aaoi.line.BoxLeft - 2;
+            s.Item2 <= main.InkLeft + 0.3 && s.Item1 >= outer.lineScope.line.BoxLeft - 2;
 
         internal bool PieceOverWithPaths((double, double, double, double) q) =>
             q.Item3 > withPaths.InkLeft + 0.3 && q.Item1 < withPaths.InkRight - 0.3;
 
         internal bool SegmentBeforeBand((double, double) s) =>
-            s.Item1 >= outer.aaoi.line.Left - 2 && s.Item1 < band.InkLeft - 0.3;
+            s.Item1 >= outer.lineScope.line.Left - 2 && s.Item1 < band.InkLeft - 0.3;
 
         internal bool PieceBeforeBand(((double, double, double, double), (double, double, double, double)?) x) =>
-            x.Item1.Item2 >= outer.aaoi.line.Top - 0.5
-            && x.Item1.Item4 <= outer.aaoi.line.Top + outer.aaoi.line.Height + 0.5
-            && x.Item1.Item1 >= outer.aaoi.line.Left - 2
+            x.Item1.Item2 >= outer.lineScope.line.Top - 0.5
+            && x.Item1.Item4 <= outer.lineScope.line.Top + outer.lineScope.line.Height + 0.5
+            && x.Item1.Item1 >= outer.lineScope.line.Left - 2
             && x.Item1.Item1 < band.InkLeft - 0.3
             && x.Item1.Item3 <= band.InkLeft + 1.5;
     }

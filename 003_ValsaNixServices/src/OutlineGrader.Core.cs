@@ -23,12 +23,12 @@ public static partial class OutlineGrader
         foreach (var page in outline)
         {
             var runs = data.Lines?.GetValueOrDefault(page.Page) ?? new();
-            var scope = new che
+            var scope = new PageGradeScope
             {
                 runs = runs,
                 used = runs.Select(r => new bool[r.FlatKey.Length]).ToList(),
                 pageBands = data.Bands?.GetValueOrDefault(page.Page) ?? new(),
-                aaos = new cgs { page = page, aaml = core },
+                gradedPage = new GradedPage { page = page, core = core },
             };
             // Longer lines go first, so a short line cannot take the letters of a longer one.
             var lines = page.Blocks.SelectMany(b => b.LineBoxes.Select(l => (Line: l, Where: b.Location, Cell: (OutlineCell?)null))
@@ -63,55 +63,55 @@ public static partial class OutlineGrader
     }
 
     // Each picture of the page against the printed images, through the picture scope.
-    private static IEnumerable<GradeVerdict> PictureVerdicts(PageOutline page, che scope, PdfAnalysisData data)
+    private static IEnumerable<GradeVerdict> PictureVerdicts(PageOutline page, PageGradeScope scope, PdfAnalysisData data)
     {
         var onPage = (data.Images?.GetValueOrDefault(page.Page) ?? new())
             .Select(i => ((double, double, double, double))(i.Left, i.Top, i.Right, i.Bottom)).ToList();
-        var pictures = new cid { page = page, aary = scope.aaos };
-        var images = new cie { aasb = pictures, pageBandBoxes = scope.pageBands, onPage = onPage };
+        var pictures = new PagePictures { page = page, gradedPage = scope.gradedPage };
+        var images = new PageImages { pictures = pictures, pageBandBoxes = scope.pageBands, onPage = onPage };
         // Images lying inside a line band are the band's letter strips, not pictures.
-        images.bandImages = onPage.Where(images.aasd).ToHashSet();
-        var own = onPage.Where(images.aase).ToList();
+        images.bandImages = onPage.Where(images.LiesInBand).ToHashSet();
+        var own = onPage.Where(images.IsNotBandImage).ToList();
         var pageInk = data.ImageInk?.GetValueOrDefault(page.Page);
         foreach (var block in page.Blocks)
             foreach (var (picture, where) in block.Pictures.Select(p => (p, block.Location))
                          .Concat(block.Cells.SelectMany(c => c.Pictures.Select(p => (p, block.Location + " " + c.Address)))))
             {
-                var pic = new cii { aasl = images, where = where, picture = picture };
+                var pic = new GradedPicture { images = images, where = where, picture = picture };
                 var mine = (picture.Left, picture.Top, picture.Left + picture.Width, picture.Top + picture.Height);
                 // Equations are drawn as letters and paths: they are not graded by images.
                 if (picture.Kind == "수식")
                 {
-                    yield return pic.aasm("pic-skip", 0, 0, $"outline {mine.Item1:F1},{mine.Item2:F1}-{mine.Item3:F1},{mine.Item4:F1} · equation");
+                    yield return pic.Verdict("pic-skip", 0, 0, $"outline {mine.Item1:F1},{mine.Item2:F1}-{mine.Item3:F1},{mine.Item4:F1} · equation");
                     continue;
                 }
-                var match = new cij { aasn = pic, ownImages = own, picFired = new(), mineBox = mine, pdfBox = mine, pageInk = pageInk };
-                var found = match.aaso(picture.Left, picture.Top, picture.Width, picture.Height, picture.Crop, picture.Clipped,
+                var match = new PictureMatch { pic = pic, ownImages = own, picFired = new(), mineBox = mine, pdfBox = mine, pageInk = pageInk };
+                var found = match.FindImage(picture.Left, picture.Top, picture.Width, picture.Height, picture.Crop, picture.Clipped,
                     picture.Images.Count > 1);
                 if (found is not { } f)
                 {
-                    yield return pic.aasm("pic-none", 0, 0, $"outline {mine.Item1:F1},{mine.Item2:F1}-{mine.Item3:F1},{mine.Item4:F1} · no printed image");
+                    yield return pic.Verdict("pic-none", 0, 0, $"outline {mine.Item1:F1},{mine.Item2:F1}-{mine.Item3:F1},{mine.Item4:F1} · no printed image");
                     continue;
                 }
                 var (verdict, _, placed, box) = f;
-                yield return pic.aasm(verdict, box.Item2 - placed.Item2, box.Item1 - placed.Item1,
+                yield return pic.Verdict(verdict, box.Item2 - placed.Item2, box.Item1 - placed.Item1,
                     $"outline {box.Item1:F1},{box.Item2:F1}-{box.Item3:F1},{box.Item4:F1} pdf {placed.Item1:F1},{placed.Item2:F1}-{placed.Item3:F1},{placed.Item4:F1}"
                     + (match.picFired.Count > 0 ? " · " + string.Join("+", match.picFired) : ""));
             }
     }
 
-    private sealed partial class che
+    private sealed partial class PageGradeScope
     {
         // One line: its letters on the page's text rows, else the page's ink bands, else the paths
         // and images in its box.
         internal GradeVerdict Line(OutlineLine line, string where, OutlineCell? cell, bool xCounted)
         {
             string text = line.Text ?? "";
-            var word = new chd { aaoi = new LineScope { line = line, aanj = this }, text = text, wanted = Clean(text) };
+            var word = new LineWord { lineScope = new LineScope { line = line, pageScope = this }, text = text, wanted = Clean(text) };
             double drawn = line.Width * Math.Clamp(line.Fill, 0, 1);
             string align = line.Align ?? "LEFT";
             GradeVerdict Verdict(string verdict, double dy, double dx, string other) =>
-                new(verdict, aaos.page.Page, where, dy, dx, text, other, line.Left, line.Top, Math.Max(0.5, drawn), line.Height);
+                new(verdict, gradedPage.page.Page, where, dy, dx, text, other, line.Left, line.Top, Math.Max(0.5, drawn), line.Height);
             if (CellClippedApart && line.CellClipped)
                 return Verdict("clipped", 0, 0, $"cell clips the line {align}");
             if (UnprintedFieldApart && line.UnprintedField)
@@ -124,8 +124,8 @@ public static partial class OutlineGrader
             (int Run, int At, double Score)? best = null;
             for (int r = 0; r < runs.Count; r++)
             {
-                var read = new cht { read = runs[r].FlatKey, outer = word };
-                var free = new chf { r = r, outer = word };
+                var read = new RunRead { read = runs[r].FlatKey, outer = word };
+                var free = new RunUse { r = r, outer = word };
                 for (int s = 0; s + word.wanted.Length <= read.read.Length; s++)
                 {
                     if (!read.MatchesAt(s) || Enumerable.Range(s, word.wanted.Length).Any(free.IsUsed)) continue;
@@ -173,13 +173,13 @@ public static partial class OutlineGrader
 
         // The band of the line: the bands cut to its cell or box, the nearest one free on the
         // line, a wider or own-span band preferred, joined with the bands at the same offset.
-        private (double Dy, double Dx, string Other)? Band(chd word, OutlineCell? cell, double drawn, string align)
+        private (double Dy, double Dx, string Other)? Band(LineWord word, OutlineCell? cell, double drawn, string align)
         {
-            var line = word.aaoi.line;
+            var line = word.lineScope.line;
             if (pageBands.Count == 0) return null;
-            var scope = new chv
+            var scope = new LineBandScope
             {
-                outer = word, aaqi = word, drawnWidth = Math.Max(0.5, drawn),
+                outer = word, word = word, drawnWidth = Math.Max(0.5, drawn),
                 objects = line.LeadingObjectWidth > 0 || line.InlineAdvance > 0,
                 inCell = cell != null, cellFrom = cell?.Left ?? 0, cellTo = cell != null ? cell.Left + cell.Width : 0,
                 boxFrom = line.BoxLeft - 2, boxTo = line.BoxLeft + line.Width + 2,
