@@ -7,7 +7,7 @@ namespace ValsaNix.Services;
 // insert_after와 균형조판 읽기의 람다가 함께 쓰는 값.
 public sealed partial class McpPipeServer
 {
-    /// <summary>insert_after의 인자와 결과(btj가 읽고 쓴다).</summary>
+    /// <summary>insert_after의 인자와 결과(InsertAfterFormat이 읽고 쓴다).</summary>
     private sealed class InsertAfterScope
     {
         public HwpComService native;
