@@ -1,6 +1,0 @@
-
-namespace ValsaNix.Services;
-
-public partial class HwpComService : IHwpComService, IHwpDocumentWindows
-{
-}

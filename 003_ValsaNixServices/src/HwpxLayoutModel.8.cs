@@ -1,5 +1,0 @@
-namespace ValsaNix.Services;
-
-public sealed partial class HwpxLayoutModel
-{
-}

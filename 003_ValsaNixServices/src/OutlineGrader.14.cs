@@ -1,5 +1,0 @@
-namespace ValsaNix.Services;
-
-public static partial class OutlineGrader
-{
-}
