@@ -14,10 +14,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
             Clip(OneLine(Cp949Fix(ParagraphText((object)hwp, 0, s.FirstParagraph, out _, out _)))), PageSetupAt(hwp, s.FirstParagraph)))
         .ToList();
 
-    // ---- MergeSection — 섹션 합치기(K-20H7, 결정 0.2.40.0055/0.2.41.0063; 0.2.50.0075에서 추가). ----
+    // ---- MergeSection — 섹션 합치기. ----
     // 개별 섹션(sectionIndex: 로컬)의 맨 앞 줄바꿈을 지워 앞 구역에 붙인다 — DeleteCtrl(첫 문단에서 구역 정의).
     // 바꾸기와 같은 냉정함으로(커밋 없이), 구역·문단 수나 이웃 문단의 글이 달라지면 자동 되돌림.
-    // stage_status: local_inspection=안전 변경(운영은 G8 승인 후).
     public MergeSectionResult MergeSection(HwpDocumentInfo doc, int sectionIndex, string? expectedFirstText, bool dryRun)
         => TraceCom($"MergeSection(doc={doc.DocumentId}, s{sectionIndex}, dry={dryRun})", () =>
         {
@@ -38,7 +37,7 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     {
                         throw new ArgumentException("구역이 하나뿐이라 합칠 구역이 없습니다.");
                     }
-                    // 구역 0은 원본의 맨 앞 구역이라 합칠 대상이 아니다(원본 로컬 번호; 0.2.50.0075).
+                    // 구역 0은 원본의 맨 앞 구역이라 합칠 대상이 아니다(원본 로컬 번호).
                     if (sectionIndex < 1 || sectionIndex >= before.Count)
                     {
                         throw new ArgumentException($"sectionIndex는 1~{before.Count - 1}입니다(그 구역을 앞 구역에 합침; 구역은 0~{before.Count - 1}).");

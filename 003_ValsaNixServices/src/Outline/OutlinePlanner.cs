@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 
 public static class OutlinePlanner
 {
-	// v0.2.3 PR-C (#24 导出层)。分析结果不变式。
+	// 分析结果不变式。
 	public static OutlinePlan Plan(List<OutlineFeature> blocks, Dictionary<string, OutlinePlace> places,
 		OutlineResult result, IReadOnlyList<OutlineOverride> overrides,
 		IReadOnlyList<OutlineLevelStyleRecord>? levelStyles = null)
@@ -26,7 +26,7 @@ public static class OutlinePlanner
 			// Only a set style field marks the style as user-defined; a record carrying just a
 			// marker kind changes MarkerKindSource, not Source.
 			var user = s != null && (s.StyleName ?? s.Face ?? (object?)s.SizePt ?? s.Bold) != null;
-			// v0.2.4 PR-C：“用户定过”不只看 StyleRecord——markerKind 自己是一条独立生效的
+			// “用户定过”不只看 StyleRecord——markerKind 自己是一条独立生效的
 			// OutlineLevelStyleRecord，也是用户定的（见 OL071）。
 			return new OutlinePlanLevel(l.Level,
 				s?.MarkerKind ?? l.MarkerKind,
@@ -176,7 +176,7 @@ public static class OutlinePlanner
 		return "plan:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString()))).ToLowerInvariant()[..16];
 	}
 
-	// v0.2.3 PR-F3：队列里的歧义项。
+	// 队列里的歧义项。
 	public static List<JsonObject> SuggestionRequests(List<OutlineFeature> blocks, OutlineResult result)
 	{
 		var requests = new List<JsonObject>();
