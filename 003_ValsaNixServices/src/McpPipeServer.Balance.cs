@@ -40,7 +40,7 @@ public sealed partial class McpPipeServer
         return codes;
     }
 
-    /// <summary>방안 묶음(McpPipeServer+BalancePlan.cs)이 쓰는 도움.</summary>
+    /// <summary>방안 묶음(McpPipeServer.BalancePlanning.cs)이 쓰는 도움.</summary>
     private static class BalancePlan
     {
         /// <summary>방안들의 id 배열(bundles·bundleRejected의 planIds).</summary>
