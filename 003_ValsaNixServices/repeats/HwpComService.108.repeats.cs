@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.108.cs, lines 137-322: DeleteMemoAsync: nothing calls it; delete_memo runs through DeleteMemo (HwpComService.40) and DeleteMemoInDocument (HwpComService.109). It needs DoesMemoOverlap, DumpControls, HwpEditMode, OnUndo, a settable JalveRa.EditMode and a three-value DeleteMemoResult, which exist nowhere
+// ---- from src/HwpComService.108.cs, lines 137-322: DeleteMemoAsync: nothing calls it; delete_memo runs through DeleteMemo (HwpComService.MemoEdits) and DeleteMemoInDocument (HwpComService.DeleteMemo). It needs DoesMemoOverlap, DumpControls, HwpEditMode, OnUndo, a settable JalveRa.EditMode and a three-value DeleteMemoResult, which exist nowhere
 public async Task<DeleteMemoResult> DeleteMemoAsync(HwpDocumentInfo doc, int number, string expectedText, CancellationToken ct)
     {
         return await Task.Run(() =>

@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of another generation of the code.
 
-// ---- from src/HwpComService.11.cs, lines 191-244: SetCellText write through CapturePageAnchor/SnapshotStyle/InsertPlainStyled/FlushIndentLog/UndoBlock(snapshot,…) (another generation; the cell is now written by FormCellWrite.WriteCell, HwpComService.124)
+// ---- from src/HwpComService.11.cs, lines 191-244: SetCellText write through CapturePageAnchor/SnapshotStyle/InsertPlainStyled/FlushIndentLog/UndoBlock(snapshot,…) (another generation; the cell is now written by FormCellWrite.WriteCell, HwpComService.FormCellWrite)
             InCell(doc, tableIndex, cellIndex, (hwp, _, _) =>
             {
                 var actual = (string)CellText(hwp);

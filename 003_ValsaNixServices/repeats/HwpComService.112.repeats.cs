@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.112.cs, lines 10-85: CommitPicturePlacedScoped: nothing calls it; pictures go in through InsertImage (HwpComService.23) and insert_image refuses captions in this version (McpPipeServer.Handlers). It needs JalveRa.CreateScoped(threadName).Run and a PlacePicture taking uint? sizes, which exist nowhere
+// ---- from src/HwpComService.112.cs, lines 10-85: CommitPicturePlacedScoped: nothing calls it; pictures go in through InsertImage (HwpComService.SaveAndClose) and insert_image refuses captions in this version (McpPipeServer.Handlers). It needs JalveRa.CreateScoped(threadName).Run and a PlacePicture taking uint? sizes, which exist nowhere
     /// <summary>
     /// 그림 넣기와 캡션 붙이기, 캡션이 놓인 쪽 확인을 한 번의 한글 접속 안에서 수행합니다.
     /// 그림을 넣은 뒤 그 앵커 위치에서 그림을 골라 캡션을 붙이고, 캡션 문단의 목록 번호와 본문을 돌려줍니다.

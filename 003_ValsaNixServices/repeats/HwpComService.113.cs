@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.113.cs, lines 1-158: ReadParagraphs, the private body of the public one in HwpComService.53.cs (that one is kept; callers in McpPipeServer.11 need it public)
+// ---- from src/HwpComService.113.cs, lines 1-158: ReadParagraphs, the private body of the public one in HwpComService.PageNumberMap.cs (that one is kept; callers in McpPipeServer.ParagraphsAndCaptions need it public)
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.117.cs, lines 21-34: the body DeleteParagraph ran on the document: it calls CountAttachedControls, DeleteAttachments and SelectMarkedToken, which exist nowhere, and builds a DeleteParagraphResult of another shape; DeleteParagraphCore (HwpComService.118) does the job and gives the result McpPipeServer reads (neighbours, note, emptyNumbered, objectsOnly)
+// ---- from src/HwpComService.117.cs, lines 21-34: the body DeleteParagraph ran on the document: it calls CountAttachedControls, DeleteAttachments and SelectMarkedToken, which exist nowhere, and builds a DeleteParagraphResult of another shape; DeleteParagraphCore (HwpComService.DeleteParagraphCore) does the job and gives the result McpPipeServer reads (neighbours, note, emptyNumbered, objectsOnly)
             if (list < 0 || paragraph < 0) throw new InvalidOperationException("삭제 위치가 올바르지 않습니다.");
             var before = ParagraphText(hwp, list, paragraph, out _, out _);
             // A mismatch aborts before anything is removed, so a stale position never deletes the

@@ -1,6 +1,6 @@
 // Left out of the build (see README): a block of HwpComService.126.cs from another generation.
 
-// ---- from src/HwpComService.126.cs, lines 15-227: FitTableRows overload called by nothing (fit_table_rows calls the one in HwpComService.88); it measures rows by inserting a memo into the document and needs about 15 members that exist nowhere (a hwp field, SetBinding, ExpectCellText, RowTargetsMatch, TargetsMet, RowFitEx, HwpRowHeightConverter, BlankOnlyParagraph, NonzeroY, HwpxCell.List/Column...). The same job runs through FitTableRowsCore -> RowFitScope.Fit -> RowFitSession.FitRows (HwpComService.Jobs.cs) with the closure RowFitState (HwpComService.EditOps.cs)
+// ---- from src/HwpComService.126.cs, lines 15-227: FitTableRows overload called by nothing (fit_table_rows calls the one in HwpComService.FitTableRows); it measures rows by inserting a memo into the document and needs about 15 members that exist nowhere (a hwp field, SetBinding, ExpectCellText, RowTargetsMatch, TargetsMet, RowFitEx, HwpRowHeightConverter, BlankOnlyParagraph, NonzeroY, HwpxCell.List/Column...). The same job runs through FitTableRowsCore -> RowFitScope.Fit -> RowFitSession.FitRows (HwpComService.Jobs.cs) with the closure RowFitState (HwpComService.EditOps.cs)
     public TableRowFitResult FitTableRows(HwpDocumentInfo doc, int tableIndex, IReadOnlyList<int>? rows,
         string distribute, double? targetHeightMm, int? targetPages, int paddingSteps)
     {

@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of another generation of the code.
 
-// ---- from src/HwpComService.33.cs, lines 84-99: SetHeader through EnsureInHand/Active/EditHeaderFooter/GuardedUndo (another generation; SetHeader now runs InsertHeaderCopies, HwpComService.103)
+// ---- from src/HwpComService.33.cs, lines 84-99: SetHeader through EnsureInHand/Active/EditHeaderFooter/GuardedUndo (another generation; SetHeader now runs InsertHeaderCopies, HwpComService.HeaderCopies)
             EnsureInHand(doc);
             object hwp = Active;
             var list = ResolveSectionIndex(hwp, doc.Section);

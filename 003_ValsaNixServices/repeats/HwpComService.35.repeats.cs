@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of another generation of the code.
 
-// ---- from src/HwpComService.35.cs, lines 166-310: InsertAfter body through LockDocument/MarkerPositionAt/InsertAfterTypingText/SwinSize/SwinColor (another generation; InsertAfter now runs the InsertAfter core of HwpComService.105)
+// ---- from src/HwpComService.35.cs, lines 166-310: InsertAfter body through LockDocument/MarkerPositionAt/InsertAfterTypingText/SwinSize/SwinColor (another generation; InsertAfter now runs the InsertAfter core of HwpComService.InsertAfter)
             {
                 dynamic acton = hwp.hwp.hwp;
                 acton.GetPos(out int beforeList, out int beforePara, out int beforePos);

@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of another generation of the code.
 
-// ---- from src/HwpComService.40.cs, lines 272-293: DeleteMemo through WithHwpApp/OriginalFormJob.LoadForCom/SerializeThroughCom (another generation; DeleteMemo now runs DeleteMemoInDocument, HwpComService.109)
+// ---- from src/HwpComService.40.cs, lines 272-293: DeleteMemo through WithHwpApp/OriginalFormJob.LoadForCom/SerializeThroughCom (another generation; DeleteMemo now runs DeleteMemoInDocument, HwpComService.DeleteMemo)
             () => WithHwpApp(hwp =>
             {
                 var saved = OriginalFormJob.LoadForCom(hwp, doc.FilePath);
@@ -24,7 +24,7 @@
                 return new DeleteMemoResult(result.Outcome, result.Binding, memo.Number, memo.Text, memo.AnchorText, help);
             }));
 
-// ---- from src/HwpComService.40.cs, lines 61-118: AddMemos through WithHwpApp/OriginalFormJob.LoadForCom/SerializeThroughCom (another generation; AddMemos now runs AddMemoState.AddMemos, HwpComService.106/.107)
+// ---- from src/HwpComService.40.cs, lines 61-118: AddMemos through WithHwpApp/OriginalFormJob.LoadForCom/SerializeThroughCom (another generation; AddMemos now runs AddMemoState.AddMemos, HwpComService.MemoInsertStates/.InsertMemos)
             () => WithHwpApp(hwp =>
             {
                 OriginalFormJob.LoadForCom(hwp, doc.FilePath);

@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of another generation of the code.
 
-// ---- from src/HwpComService.50.cs, lines 48-93: SetOutlineNumbering through HwpObject.ChangeShape/ExecuteArch with a 2-argument OutlineNumberingSectionChange (another generation; now ChangeOutlineNumberingInDocument, HwpComService.109)
+// ---- from src/HwpComService.50.cs, lines 48-93: SetOutlineNumbering through HwpObject.ChangeShape/ExecuteArch with a 2-argument OutlineNumberingSectionChange (another generation; now ChangeOutlineNumberingInDocument, HwpComService.DeleteMemo)
             () =>
             {
                 var hwp = FindHwpForDocument(doc.Key)

@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.74.cs, lines 39-56: SetColumnWidths(doc, tableIndex, cols, mode, widthMm): a body of another generation (calls ListsFor, TablePositionReader, RunTableAction, RunCellBlockAction, HonorTheTypedWidth and returns a tuple for a ColumnWidthsResult); the working SetColumnWidths is the one of HwpComService.120.cs
+// ---- from src/HwpComService.74.cs, lines 39-56: SetColumnWidths(doc, tableIndex, cols, mode, widthMm): a body of another generation (calls ListsFor, TablePositionReader, RunTableAction, RunCellBlockAction, HonorTheTypedWidth and returns a tuple for a ColumnWidthsResult); the working SetColumnWidths is the one of HwpComService.ColumnWidths.cs
     public ColumnWidthsResult SetColumnWidths(HwpDocumentInfo doc, int tableIndex, IReadOnlyCollection<int> cols, string mode, double? widthMm) =>
         TraceCom($"SetColumnWidths(doc={doc.DocumentId}, t{tableIndex}, {mode})", () => WithDocument(doc.DocumentId, (object h) =>
         {

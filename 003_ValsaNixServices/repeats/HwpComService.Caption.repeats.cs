@@ -1,6 +1,6 @@
 // Left out of the build (see README): blocks of HwpComService.Caption.cs from another generation.
 
-// ---- from src/HwpComService.Caption.cs, lines 189-304: SetCaption's body through the directed-verification archive machinery (about 40 members that exist nowhere, a CaptionChange(backup, verification) that does not match the record); SetCaption now runs ChangeCaptionOnDocument (HwpComService.111), the COM path that returns CaptionChange(Kind, Index, List, Before, After, Status) { Undo }
+// ---- from src/HwpComService.Caption.cs, lines 189-304: SetCaption's body through the directed-verification archive machinery (about 40 members that exist nowhere, a CaptionChange(backup, verification) that does not match the record); SetCaption now runs ChangeCaptionOnDocument (HwpComService.ChangeCaption), the COM path that returns CaptionChange(Kind, Index, List, Before, After, Status) { Undo }
         {
             if (EffectiveMethod() == EditMethod.DirectXml)
             {
@@ -118,7 +118,7 @@
             }
         });
 
-// ---- from src/HwpComService.Caption.cs, lines 307-340: InsertImageWithCaption, called by nothing, through the in-place archive machinery that exists nowhere; pictures are placed by InsertImage (HwpComService.23)
+// ---- from src/HwpComService.Caption.cs, lines 307-340: InsertImageWithCaption, called by nothing, through the in-place archive machinery that exists nowhere; pictures are placed by InsertImage (HwpComService.SaveAndClose)
     /// <summary>그림을 캡션과 함께 넣거나, 지정한 그림을 바꾼다.</summary>
     public (int? NumberBefore, string Text, string Caption, PicturePlacement Picture)
         InsertImageWithCaption(HwpDocumentInfo doc, string imagePath,

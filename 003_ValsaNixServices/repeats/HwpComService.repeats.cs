@@ -1,19 +1,19 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/HwpComService.cs, lines 90-90: IsWindowVisible, declared again in HwpComService.75.cs
+// ---- from src/HwpComService.cs, lines 90-90: IsWindowVisible, declared again in HwpComService.HancomScanAndSelection.cs
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
 
-// ---- from src/HwpComService.cs, lines 88-88: GetWindowThreadProcessId, declared again in HwpComService.75.cs
+// ---- from src/HwpComService.cs, lines 88-88: GetWindowThreadProcessId, declared again in HwpComService.HancomScanAndSelection.cs
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
 
-// ---- from src/HwpComService.cs, lines 70-71: HancomPictureDpi and CaptionReserveMm, declared again in HwpComService.65.cs
+// ---- from src/HwpComService.cs, lines 70-71: HancomPictureDpi and CaptionReserveMm, declared again in HwpComService.PlacePicture.cs
     private const double HancomPictureDpi = 96d;
     private const double CaptionReserveMm = 15d;
 
-// ---- from src/HwpComService.cs, lines 58-58: OutlineNumberingLevels, declared again in HwpComService.21.cs
+// ---- from src/HwpComService.cs, lines 58-58: OutlineNumberingLevels, declared again in HwpComService.ReplaceAllAndCreate.cs
     public const int OutlineNumberingLevels = 10;
 
-// ---- from src/HwpComService.cs, lines 31-36: FitStop, declared again in HwpComService.28.cs
+// ---- from src/HwpComService.cs, lines 31-36: FitStop, declared again in HwpComService.TextMatches.cs
     /// <summary>
     /// FitStop is thread-static, so a stop callback set on one thread is seen only by fitting work
     /// running on that same thread.
@@ -21,32 +21,32 @@
     [ThreadStatic]
     internal static Func<bool> FitStop;
 
-// ---- from src/HwpComService.cs, lines 30-30: MatchContextChars, declared again in HwpComService.28.cs
+// ---- from src/HwpComService.cs, lines 30-30: MatchContextChars, declared again in HwpComService.TextMatches.cs
     private const int MatchContextChars = 12;
 
-// ---- from src/HwpComService.cs, lines 28-28: _ht without its value, declared with it in HwpComService.28.cs
+// ---- from src/HwpComService.cs, lines 28-28: _ht without its value, declared with it in HwpComService.TextMatches.cs
     private static readonly XNamespace _ht;
 
-// ---- from src/HwpComService.cs, lines 24-24: _hh without its value, declared with it in HwpComService.25.cs
+// ---- from src/HwpComService.cs, lines 24-24: _hh without its value, declared with it in HwpComService.ActivationAndSnapshots.cs
     private static readonly XNamespace _hh;
 
-// ---- from src/HwpComService.25.cs, lines 17-17: OutlineNumberingLevels, declared again in HwpComService.21.cs
+// ---- from src/HwpComService.25.cs, lines 17-17: OutlineNumberingLevels, declared again in HwpComService.ReplaceAllAndCreate.cs
     public const int OutlineNumberingLevels = 10;
 
-// ---- from src/HwpComService.76.cs, lines 16-16: _cellBindings, declared again in HwpComService.97.cs
+// ---- from src/HwpComService.76.cs, lines 16-16: _cellBindings, declared again in HwpComService.OutlineAndTextUnits.cs
     private readonly Dictionary<HwpDocumentKey, CellBinding> _cellBindings = [];
 
-// ---- from src/HwpComService.21.cs, lines 12-13: _createdApps, declared again in HwpComService.97.cs
+// ---- from src/HwpComService.21.cs, lines 12-13: _createdApps, declared again in HwpComService.OutlineAndTextUnits.cs
     // 이 프로그램이 CreateDocument로 띄운 한글 인스턴스의 PID.
     private readonly ConcurrentDictionary<int, byte> _createdApps = new();
 
-// ---- from src/HwpComService.98.cs, lines 54-54: StripWhitespace, declared again in HwpComService.97.cs
+// ---- from src/HwpComService.98.cs, lines 54-54: StripWhitespace, declared again in HwpComService.OutlineAndTextUnits.cs
     internal static string StripWhitespace(string s) => new(s.Where(c => !char.IsWhiteSpace(c)).ToArray());
 
 // ---- from src/HwpComService.ColumnFit.cs, lines 58-58: RowHeight, declared again in HwpComService.method.cs
     private static int RowHeight(HwpxTable t, int r) => t.Cells.Where(c => c.Row == r && c.RowSpan <= 1).Select(c => (int?)c.Height).Max() ?? 0;
 
-// ---- from src/HwpComService.56.cs, lines 31-95: DeleteParagraph, the other body of the one in HwpComService.117.cs (that one is kept)
+// ---- from src/HwpComService.56.cs, lines 31-95: DeleteParagraph, the other body of the one in HwpComService.DeleteParagraph.cs (that one is kept)
     public DeleteParagraphResult DeleteParagraph(HwpDocumentInfo doc, int list, int paragraph,
         string expectedText, bool pictures = false, bool objects = false) =>
         TraceCom($"DeleteParagraph(doc={doc.DocumentId}, {list}:{paragraph})",

@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 228-786: a second version of the commands of MainViewModel.2-.5 that calls members declared nowhere
+// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 228-786: a second version of the commands of MainViewModel.DocumentCommands, .AgentAndRecent, .PageLayout and .Panel that calls members declared nowhere
     // ── 커맨드 ─────────────────────────────────────────────────────────────
 
     [RelayCommand(CanExecute = nameof(IsNotBusy))]
@@ -570,7 +570,7 @@
     private HwpNode? _prevSelectedNode;
 
 
-// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 142-151: UpdateSnapshot, declared again in MainViewModel.3.cs (that one uses the services the tree has)
+// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 142-151: UpdateSnapshot, declared again in MainViewModel.AgentAndRecent.cs (that one uses the services the tree has)
     private void UpdateSnapshot(string path, int? docId = null)
     {
         // The same snapshot instance is handed to both pipe servers, so the two bridge endpoints
@@ -582,11 +582,11 @@
     }
 
 
-// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 49-50: TimingLine, declared again in MainViewModel.5.cs
+// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 49-50: TimingLine, declared again in MainViewModel.Panel.cs
     private sealed partial record TimingLine(string Kind, string Label, double SourceMb, long TotalMs, bool Ok, DateTime Time);
 
 
-// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 40-45: _activitySummary and _activityRunning, declared again in MainViewModel.2.cs and MainViewModel.cs
+// ---- from src/ValsaNix/ViewModels/MainViewModel.7.cs, lines 40-45: _activitySummary and _activityRunning, declared again in MainViewModel.DocumentCommands.cs and MainViewModel.cs
     [ObservableProperty]
     private string _activitySummary = "";
 
@@ -594,7 +594,7 @@
     private bool _activityRunning;
 
 
-// ---- from src/ValsaNix/ViewModels/MainViewModel.8.cs, lines 8-12: a partial TimingLine for the one in MainViewModel.5.cs
+// ---- from src/ValsaNix/ViewModels/MainViewModel.8.cs, lines 8-12: a partial TimingLine for the one in MainViewModel.Panel.cs
 public partial class MainViewModel : ObservableObject
 {
     private sealed partial record TimingLine;

@@ -1,5 +1,5 @@
-// Not compiled: blocks of McpPipeServer.17.cs from another generation of LiveDocumentManager.
-// ---- from src/McpPipeServer.17.cs, lines 380-406: read switch of ExecLiveDocument calls LiveDocumentManager.Ranges/Inspect/PreviewRewrite and a value-returning Navigate that the manager does not have; LiveTool (McpPipeServer.29.cs) does the same job with the manager's AuthoredRanges/InspectLayout/Preview/Navigate
+// Not compiled: blocks of McpPipeServer.LiveDocument.cs from another generation of LiveDocumentManager.
+// ---- from src/McpPipeServer.17.cs, lines 380-406: read switch of ExecLiveDocument calls LiveDocumentManager.Ranges/Inspect/PreviewRewrite and a value-returning Navigate that the manager does not have; LiveTool (McpPipeServer.OriginalForm.cs) does the same job with the manager's AuthoredRanges/InspectLayout/Preview/Navigate
         var value = RunOnSta(() =>
         {
             return name switch

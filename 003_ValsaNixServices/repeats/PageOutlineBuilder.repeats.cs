@@ -1,6 +1,6 @@
 // Left out of the build (see README): pieces that repeat members kept elsewhere.
 
-// ---- from src/PageOutlineBuilder.4.cs, lines 147-258: PicturesOn and VerticalInlinePictures, another generation of the picture model (HwpxPicture X/Y/Nested/ParentIndex/ChildOfGroup/GroupIndex/RelativeTo/Page, HwpxCell.MapParagraph/Margins, yields HwpxPicture as OutlinePicture); BodyPicturesOn now goes through CellPictures (PageOutlineBuilder.13), the same job on the current model
+// ---- from src/PageOutlineBuilder.4.cs, lines 147-258: PicturesOn and VerticalInlinePictures, another generation of the picture model (HwpxPicture X/Y/Nested/ParentIndex/ChildOfGroup/GroupIndex/RelativeTo/Page, HwpxCell.MapParagraph/Margins, yields HwpxPicture as OutlinePicture); BodyPicturesOn now goes through CellPictures (PageOutlineBuilder.CellPictures), the same job on the current model
     /// <summary>TEST seam. Yields (kind, picture) for picture-like objects on
     /// the page. image and ole in the flow: a container's own body emits
     /// them (its graphics are compare-irrelevant, 23-9, 5-person); inline,
