@@ -43,7 +43,7 @@ public sealed class HwpxReadingTests : TempFolder
     [Fact]
     public void Layout_context_gives_the_text_width_font_and_line_spacing_of_a_paragraph()
     {
-        var path = Write(PathOf("a.hwpx"), First("첫") + P("본문 글", charPr: 1) + Table(["가", "나"]));
+        var path = Write(PathOf("a.hwpx"), First("첫") + P("본문 글", charPr: 1) + Table(["가", "나"]) + P("", charPr: 1, inner: "<hp:t>본문<hp:lineBreak/>글<hp:tab/>끝</hp:t>"));
 
         var body = HwpxLayoutContextReader.Read(path, 0, 1);
 
@@ -58,6 +58,8 @@ public sealed class HwpxReadingTests : TempFolder
         Assert.Equal("나", cell.Text);
         // (20000 cell - 2 × 500 table inner margins - 1500 paragraph margin) / 75.
         Assert.Equal(17500 / 75.0, cell.Style.WidthPx, 3);
+        // A line break and a tab inside the text element stand where they are in it.
+        Assert.Equal("본문\n글\t끝", HwpxLayoutContextReader.Read(path, 0, 3).Text);
     }
 
     [Fact]
