@@ -158,9 +158,12 @@
 
             var paragraphs = await Task.Run(() =>
                 RunOnStaThread(() => _hwpService.GetParagraphs(doc, cacheParagraphs: false)));
-            // A null result means nothing was read. The method returns without clearing the busy
-            // status here.
-            if (paragraphs is null) return;
+            // A null result means nothing was read; the busy status is cleared all the same.
+            if (paragraphs is null)
+            {
+                SetStatus();
+                return;
+            }
             _cachedParagraphs = paragraphs;
             _cachedParagraphsKey = cacheKey;
             ApplyStructure(doc, paragraphs);
