@@ -444,8 +444,8 @@ namespace Melnotor.Automation.JalveRa
                 SetItem(PsetCharShape.SpacingUser, jaGan);
                 SetItem(PsetCharShape.SpacingOther, jaGan);
             }
-            // Only a width ratio from 10 to 20 is applied; other values leave the current ratio.
-            if (jangPyeong >= 10 && jangPyeong <= 20)
+            // Only a width ratio from 50 to 200 percent is applied; other values leave the current ratio.
+            if (jangPyeong >= 50 && jangPyeong <= 200)
             {
                 SetItem(PsetCharShape.RatioHangul, jangPyeong);
                 SetItem(PsetCharShape.RatioLatin, jangPyeong);
