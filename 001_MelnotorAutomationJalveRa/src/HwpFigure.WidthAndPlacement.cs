@@ -72,6 +72,8 @@ namespace Melnotor.Automation.JalveRa
             hwp.SetRemoveItem("ShapeType");
 
             hwp.SetItem("HeightRelTo", 2);
+            hwp.SetItem("Width", width);
+            hwp.SetItem("Height", height);
             hwp.GetItem("ShapeType");
 
             return hwp.Act_Execute_set();
