@@ -315,8 +315,8 @@ public partial class MainViewModel : ObservableObject
     private string BuildAgentUri(HwpDocumentInfo? doc)
     {
         if (_pipeServer == null || AgentToken == null) return string.Empty;
-        // The file name is inserted as is, with no escaping.
-        var filePart = !string.IsNullOrEmpty(doc?.FileName) ? $"&file={doc.FileName}" : string.Empty;
+        // The file name is escaped, so spaces, '&', '#' and '=' stay inside its query value.
+        var filePart = !string.IsNullOrEmpty(doc?.FileName) ? $"&file={Uri.EscapeDataString(doc.FileName)}" : string.Empty;
         return $"bckhwp://connect?pipe={_pipeServer.PipeName}&token={AgentToken}{filePart}";
     }
 
