@@ -62,11 +62,12 @@
                 hwp.hwp.Execute("MoveDown");
                 hwp.hwp.Execute("MoveParaBegin");
                 int end = MeasureHeight();
+                hwp.hwp.GetPos(out _, out var p1, out var o1);
                 while (true)
                 {
                     hwp.hwp.Execute("MoveDown");
                     hwp.hwp.GetPos(out _, out var p2, out var o2);
-                    if (p2 != para0 || o2 != pos0) end = MeasureHeight();
+                    if ((p2 != para0 || o2 != pos0) && (p2 != p1 || o2 != o1)) { end = MeasureHeight(); (p1, o1) = (p2, o2); }
                     else break;
                 }
                 hwp.hwp.Execute("MoveParaBegin");
