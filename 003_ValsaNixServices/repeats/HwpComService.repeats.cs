@@ -93,11 +93,11 @@
                     if (item is not true) continue;
                     HwpComLayer.Invoke(hwp, "SelectCtrlFront");
                     // Each pass reselects the control in front of the caret and stops once the
-                    // code reads zero; controls of another kind are selected rather than deleted.
+                    // code reads zero; a control of another kind is left in place and ends the pass.
                     while ((uint)HwpComLayer.Invoke<int>(hwp, "GetCtrlCode") != 0u)
                     {
                         if (HwpComLayer.Invoke<string>(hwp, "GetCtrlID") == kind) HwpComLayer.Invoke(hwp, "DeleteCtrl");
-                        else HwpComLayer.Invoke(hwp, "Select");
+                        else break;
                         HwpComLayer.Invoke(hwp, "SelectCtrlFront");
                     }
                 }
