@@ -166,9 +166,10 @@ public async Task<DeleteMemoResult> DeleteMemoAsync(HwpDocumentInfo doc, int num
                     try
                     {
                         // Deletion may leave up to three undo entries (delete, repositioning, memo
-                        // list), so three Undo calls are made. The snapshot check below decides
-                        // whether that was enough.
-                        for (var attempt = 0; attempt < 3; attempt++)
+                        // list), so three Undo calls are made once the delete has run (landed is
+                        // set); a failure before it undoes nothing. The snapshot check below
+                        // decides whether that was enough.
+                        for (var attempt = 0; landed != null && attempt < 3; attempt++)
                             doc2.HAction.Run("Undo");
                         var now = ReadHwpxSnapshot(hwp, doc.DocumentId, "jalvera_memo", ReadMemos);
                         var nowKeys = now.Select(m => (m.Text, m.AnchorText));
