@@ -53,7 +53,7 @@
 
                     // For example, text with two markers splits into three pieces, so three runs
                     // are expected once restore is done.
-                    var expectedRuns = text.Split(InsertToken.Marker).Length;
+                    var expectedRuns = comText.Split(InsertToken.Marker).Length;
                     // Each pass replaces the last marker, so earlier marker positions stay valid
                     // while the text after them grows.
                     while (true)
