@@ -81,7 +81,7 @@
                 if (whole) HwpComLayer.Invoke(hwp, "DeleteBlock");
                 else
                 {
-                    if (!HwpComLayer.Move(hwp, moveLineEnd)) throw new InvalidOperationException("Cannot move to paragraph start.");
+                    HwpComLayer.MoveTo(hwp, list, paragraph, 0);
                     if (!HwpComLayer.Move(hwp, selectLineEnd)) throw new InvalidOperationException("Cannot select paragraph text.");
                     HwpComLayer.DeleteSelection(hwp);
                     if (!HwpComLayer.Move(hwp, moveParaNext)) throw new InvalidOperationException("Cannot move to next paragraph.");
