@@ -53,9 +53,10 @@
             () => ExecuteOnHwpAsync(hwp =>
             {
                 // A paragraph that is blank but carries outline, paragraph numbering or a bullet
-                // is refused here, so the caller gets the advice text instead of a deletion.
+                // is refused here unless expectedText is "", as the advice text asks, so the
+                // caller gets that advice instead of a deletion.
                 var empty = EmptyNumbered(hwp, list, paragraph);
-                if (empty != null) throw new ToolInputException(empty.Reason);
+                if (empty != null && expectedText != "") throw new ToolInputException(empty.Reason);
 
                 // The first-letter shape is captured only when a tool request is running, and
                 // before any move, so it reflects the paragraph as it was.
