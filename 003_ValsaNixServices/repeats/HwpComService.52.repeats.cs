@@ -45,6 +45,7 @@
                 if (after)
                 {
                     hwp.SetPos(0, paragraph, 0);
+                    hwp.HAction.Run("MoveParaEnd");
                     if (!hwp.HAction.Run("BreakPageColumn") || !hwp.HAction.Run("MoveLineEnd"))
                         throw new InvalidOperationException("문단 끝에서 줄바꿈 삽입에 실패했습니다.");
                 }
