@@ -159,12 +159,13 @@
         var now = fresh!.Tables[tableIndex];
         var results = targets.Select(t =>
         {
-            var (cell, lines) = now.Cells.First(c => c.Index == t.row);
+            var first = now.Cells.Where(c => c.Row == t.row).OrderBy(c => c.Column).First();
+            var (cell, lines) = first;
             var visible = lines.Where(p => p.Text.Length > 0).ToList();
             string? skipped = null;
             if (heights.TryGetValue(t.row, out var h) && RowFitEx.HasSpill(h.last, h.grow, paddingSteps))
                 skipped = t.rowSpan ? "아래로 합쳐진 칸(rowSpan)이 걸려 건너뛰었습니다." : "빈 문단의 캐럿이 칸 끝 차례를 지나가 건너뛰었습니다.";
-            return new RowHeightFit(t.row, HwpRowHeightConverter.ParagraphMinHeightMm(cell), RowFitEx.PerfectlyFitsRow(visible, textOf.GetValueOrDefault(t.row)), skipped);
+            return new RowHeightFit(t.row, HwpRowHeightConverter.ParagraphMinHeightMm(cell), RowFitEx.PerfectlyFitsRow(visible, textOf.GetValueOrDefault(first.Index)), skipped);
         }).ToList();
 
         // Lists cells whose paragraphs are all empty and number more than one, as a hint that
