@@ -62,11 +62,12 @@
                 hwp.hwp.Execute("MoveDown");
                 hwp.hwp.Execute("MoveParaBegin");
                 int end = MeasureHeight();
+                hwp.hwp.GetPos(out _, out var p1, out var o1);
                 while (true)
                 {
                     hwp.hwp.Execute("MoveDown");
                     hwp.hwp.GetPos(out _, out var p2, out var o2);
-                    if (p2 != para0 || o2 != pos0) end = MeasureHeight();
+                    if ((p2 != para0 || o2 != pos0) && (p2 != p1 || o2 != o1)) { end = MeasureHeight(); (p1, o1) = (p2, o2); }
                     else break;
                 }
                 hwp.hwp.Execute("MoveParaBegin");
@@ -158,12 +159,13 @@
         var now = fresh!.Tables[tableIndex];
         var results = targets.Select(t =>
         {
-            var (cell, lines) = now.Cells.First(c => c.Index == t.row);
+            var first = now.Cells.Where(c => c.Row == t.row).OrderBy(c => c.Column).First();
+            var (cell, lines) = first;
             var visible = lines.Where(p => p.Text.Length > 0).ToList();
             string? skipped = null;
             if (heights.TryGetValue(t.row, out var h) && RowFitEx.HasSpill(h.last, h.grow, paddingSteps))
                 skipped = t.rowSpan ? "아래로 합쳐진 칸(rowSpan)이 걸려 건너뛰었습니다." : "빈 문단의 캐럿이 칸 끝 차례를 지나가 건너뛰었습니다.";
-            return new RowHeightFit(t.row, HwpRowHeightConverter.ParagraphMinHeightMm(cell), RowFitEx.PerfectlyFitsRow(visible, textOf.GetValueOrDefault(t.row)), skipped);
+            return new RowHeightFit(t.row, HwpRowHeightConverter.ParagraphMinHeightMm(cell), RowFitEx.PerfectlyFitsRow(visible, textOf.GetValueOrDefault(first.Index)), skipped);
         }).ToList();
 
         // Lists cells whose paragraphs are all empty and number more than one, as a hint that

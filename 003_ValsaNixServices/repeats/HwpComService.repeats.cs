@@ -53,9 +53,10 @@
             () => ExecuteOnHwpAsync(hwp =>
             {
                 // A paragraph that is blank but carries outline, paragraph numbering or a bullet
-                // is refused here, so the caller gets the advice text instead of a deletion.
+                // is refused here unless expectedText is "", as the advice text asks, so the
+                // caller gets that advice instead of a deletion.
                 var empty = EmptyNumbered(hwp, list, paragraph);
-                if (empty != null) throw new ToolInputException(empty.Reason);
+                if (empty != null && expectedText != "") throw new ToolInputException(empty.Reason);
 
                 // The first-letter shape is captured only when a tool request is running, and
                 // before any move, so it reflects the paragraph as it was.
@@ -81,7 +82,7 @@
                 if (whole) HwpComLayer.Invoke(hwp, "DeleteBlock");
                 else
                 {
-                    if (!HwpComLayer.Move(hwp, moveLineEnd)) throw new InvalidOperationException("Cannot move to paragraph start.");
+                    HwpComLayer.MoveTo(hwp, list, paragraph, 0);
                     if (!HwpComLayer.Move(hwp, selectLineEnd)) throw new InvalidOperationException("Cannot select paragraph text.");
                     HwpComLayer.DeleteSelection(hwp);
                     if (!HwpComLayer.Move(hwp, moveParaNext)) throw new InvalidOperationException("Cannot move to next paragraph.");
@@ -93,11 +94,11 @@
                     if (item is not true) continue;
                     HwpComLayer.Invoke(hwp, "SelectCtrlFront");
                     // Each pass reselects the control in front of the caret and stops once the
-                    // code reads zero; controls of another kind are selected rather than deleted.
+                    // code reads zero; a control of another kind is left in place and ends the pass.
                     while ((uint)HwpComLayer.Invoke<int>(hwp, "GetCtrlCode") != 0u)
                     {
                         if (HwpComLayer.Invoke<string>(hwp, "GetCtrlID") == kind) HwpComLayer.Invoke(hwp, "DeleteCtrl");
-                        else HwpComLayer.Invoke(hwp, "Select");
+                        else break;
                         HwpComLayer.Invoke(hwp, "SelectCtrlFront");
                     }
                 }
