@@ -107,7 +107,7 @@ namespace ValsaNix.Services
                             $"지운 문단 {list}:{paragraph}을(를) 다시 넣지 못했습니다. 한글에서 Ctrl+Z로 되살리세요.");
                     }
                     // 삽입으로 늘어난 개체(표·그림·도형 등)를 그 수만큼 앞에서부터 지운다
-                    var controls = SectionControls(h, list, owner, paragraph + 1);
+                    var controls = SectionControls(h, list, owner, guard + 1);
                     // Only the count added by the insert is deleted, taken from the front of the
                     // freshly read list. Example: 2 controls before and 5 after deletes
                     // controls[0] through controls[2].
