@@ -281,8 +281,9 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // paragraph, because the original offset belongs to the first.
                     seenChange.Add((matchList, newPara, newPara == matchPara ? matchStart : 0, newEnd));
                     // The scope paragraph follows the end of a multi-paragraph replacement, so
-                    // later matches in the split text still count as in scope.
-                    if (outer.scopeParagraph is { } currentScope && matchList == outer.scopeList && matchPara == currentScope) outer.scopeParagraph = newPara;
+                    // later matches in the split text still count as in scope. The fast path's
+                    // spans run last first and lie before the replacement, so its scope stays.
+                    if (answerStyleSpans is null && outer.scopeParagraph is { } currentScope && matchList == outer.scopeList && matchPara == currentScope) outer.scopeParagraph = newPara;
                     int? stopParaNumber = newPara == matchPara ? null : newPara;
                     if (cellAt.TryGetValue(matchList, out var changedCell))
                     {
