@@ -285,6 +285,11 @@ public partial class HwpComService : IHwpComService, IHwpDocumentWindows
                     // spans run last first and lie before the replacement, so its scope stays.
                     if (answerStyleSpans is null && outer.scopeParagraph is { } currentScope && matchList == outer.scopeList && matchPara == currentScope) outer.scopeParagraph = newPara;
                     int? stopParaNumber = newPara == matchPara ? null : newPara;
+                    // The fast path's spans run last first, so the changes already recorded lie
+                    // after this one in the same paragraph and move with the text it wrote.
+                    if (answerStyleSpans is not null)
+                        for (int k = 0; k < changes.Count; k++)
+                            changes[k] = changes[k] with { Paragraph = changes[k].Paragraph + newPara - matchPara, Start = changes[k].Start + newEnd - matchEnd, End = changes[k].EndParagraph is null ? changes[k].End + newEnd - matchEnd : changes[k].End, EndParagraph = changes[k].EndParagraph + newPara - matchPara };
                     if (cellAt.TryGetValue(matchList, out var changedCell))
                     {
                         var withStart = cellBinding?.Snapshot.Targets.FirstOrDefault(t => t.TableIndex == changedCell.Item1 && t.CellIndex == changedCell.Item2);
