@@ -84,4 +84,16 @@ public sealed class OutlinePlanTests : IDisposable
         Assert.Equal(first, Plan(Document("b.hwpx")).Plan.PlanId);
         Assert.NotEqual(first, Plan(Document("c.hwpx", second: "2. 본문")).Plan.PlanId);
     }
+
+    [Fact]
+    public void A_pinned_record_reads_back_as_it_was_written()
+    {
+        // by, source and request key come from the tool's arguments as free text; the hint may be absent.
+        var pinned = new OutlineOverride(BalanceFingerprint.Of("맺음 말씀"), null, "heading", 1, false, "llm-suggestion", "req 1", "홍 길동", "2024-01-01T10:00:00");
+        var read = Assert.Single(OutlineRecords.Read(OutlineRecords.Append("memo", pinned)));
+        Assert.Equal((pinned.Fingerprint, 1, "llm-suggestion", "req 1", "홍 길동"), (read.Fingerprint, read.Level, read.Source, read.RequestKey, read.By));
+
+        var style = new OutlineLevelStyleRecord(2, "개요 2", null, 13, true, "홍 길동", "2024-01-03");
+        Assert.Equal("홍 길동", Assert.Single(OutlineRecords.ReadLevelStyles(OutlineRecords.AppendLevelStyle("memo", style))).By);
+    }
 }

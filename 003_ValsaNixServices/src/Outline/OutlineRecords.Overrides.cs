@@ -12,7 +12,7 @@ public static class OutlineRecords
     /// this field order.
     /// </summary>
     private static readonly Regex Line = new(
-        @"^melnotor:outline (\S+) fp=(\S+) op=(\S+)(?: lv=([0-9]+))? sub=([01]) src=(\S+)(?: rk=(\S+))? by=(\S+) at=(\S+)\s*$",
+        @"^melnotor:outline (\S*) fp=(\S*) op=(\S+)(?: lv=([0-9]+))? sub=([01]) src=(\S*)(?: rk=(\S*))? by=(\S*) at=(\S*)\s*$",
         RegexOptions.Multiline);
 
     public static List<OutlineOverride> Read(string? description)
@@ -24,16 +24,19 @@ public static class OutlineRecords
         // Line endings are folded to "\n" first because in Multiline mode "$" matches only before
         // "\n", so a trailing "\r" would otherwise be left before it.
         return Line.Matches(description.Replace("\r\n", "\n").Replace('\r', '\n')).Select(m => new OutlineOverride(
-            m.Groups[2].Value, m.Groups[1].Value, m.Groups[3].Value,
+            m.Groups[2].Value, Uri.UnescapeDataString(m.Groups[1].Value), m.Groups[3].Value,
             m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : null,
-            m.Groups[5].Value == "1", m.Groups[6].Value,
-            m.Groups[7].Success ? m.Groups[7].Value : null, m.Groups[8].Value, m.Groups[9].Value)).ToList();
+            m.Groups[5].Value == "1", Uri.UnescapeDataString(m.Groups[6].Value),
+            m.Groups[7].Success ? Uri.UnescapeDataString(m.Groups[7].Value) : null, Uri.UnescapeDataString(m.Groups[8].Value), m.Groups[9].Value)).ToList();
     }
 
-    /// <summary>One override line, in the same positional shape the parser reads.</summary>
+    /// <summary>
+    /// One override line, in the same positional shape the parser reads. Hint, source, request key
+    /// and by are escaped as FormatLevelStyle escapes style and face, and a null one is left empty.
+    /// </summary>
     public static string Format(OutlineOverride o) =>
-        $"melnotor:outline {o.Hint} fp={o.Fingerprint} op={o.Op}{(o.Level != null ? $" lv={o.Level}" : "")} sub={(o.Subtree ? 1 : 0)} src={o.Source}" +
-        $"{(o.RequestKey != null ? " rk=" + o.RequestKey : "")} by={o.By} at={o.At}";
+        $"melnotor:outline {Uri.EscapeDataString(o.Hint ?? "")} fp={o.Fingerprint} op={o.Op}{(o.Level != null ? $" lv={o.Level}" : "")} sub={(o.Subtree ? 1 : 0)} src={Uri.EscapeDataString(o.Source ?? "")}" +
+        $"{(o.RequestKey != null ? " rk=" + Uri.EscapeDataString(o.RequestKey) : "")} by={Uri.EscapeDataString(o.By ?? "")} at={o.At}";
 
     /// <summary>Pins a paragraph through the 설명 blackboard convention, below its other lines.</summary>
     public static string Append(string? description, OutlineOverride o)
@@ -51,7 +54,7 @@ public static class OutlineRecords
     /// repeated key such as two style= pairs.
     /// </summary>
     private static readonly Regex StyleLine = new(
-        @"^melnotor:outline-style lv=([0-9]+)((?: (?:style|face|size|bold|kind)=\S+)*) by=(\S+) at=(\S+)\s*$",
+        @"^melnotor:outline-style lv=([0-9]+)((?: (?:style|face|size|bold|kind)=\S+)*) by=(\S*) at=(\S+)\s*$",
         RegexOptions.Multiline);
 
     public static List<OutlineLevelStyleRecord> ReadLevelStyles(string? description)
@@ -60,7 +63,7 @@ public static class OutlineRecords
         foreach (Match m in StyleLine.Matches(Lines(description)))
         {
             // Split on the first '=' only, so an escaped value keeps any '=' it holds; values are
-            // unescaped because FormatLevelStyle escapes style and face.
+            // unescaped because FormatLevelStyle escapes style and face (and by).
             var pairs = m.Groups[2].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
             result.Add(new OutlineLevelStyleRecord(
@@ -68,14 +71,14 @@ public static class OutlineRecords
                 pairs.GetValueOrDefault("style"), pairs.GetValueOrDefault("face"),
                 pairs.TryGetValue("size", out var sz) && double.TryParse(sz, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null,
                 pairs.TryGetValue("bold", out var b) ? b == "1" : null,
-                m.Groups[3].Value, m.Groups[4].Value) { MarkerKind = pairs.GetValueOrDefault("kind") });
+                Uri.UnescapeDataString(m.Groups[3].Value), m.Groups[4].Value) { MarkerKind = pairs.GetValueOrDefault("kind") });
         }
         return result;
     }
 
     /// <summary>The persisted line for one level's paste style (style name, face, size, bold, marker kind).</summary>
     public static string FormatLevelStyle(OutlineLevelStyleRecord r) =>
-        $"melnotor:outline-style lv={r.Level}{(r.StyleName != null ? " style=" + Uri.EscapeDataString(r.StyleName) : "")}{(r.Face != null ? " face=" + Uri.EscapeDataString(r.Face) : "")}{(r.SizePt != null ? " size=" + r.SizePt.Value.ToString(CultureInfo.InvariantCulture) : "")}{(r.Bold != null ? $" bold={(r.Bold.Value ? 1 : 0)}" : "")}{(r.MarkerKind != null ? " kind=" + r.MarkerKind : "")} by={r.By} at={r.At}";
+        $"melnotor:outline-style lv={r.Level}{(r.StyleName != null ? " style=" + Uri.EscapeDataString(r.StyleName) : "")}{(r.Face != null ? " face=" + Uri.EscapeDataString(r.Face) : "")}{(r.SizePt != null ? " size=" + r.SizePt.Value.ToString(CultureInfo.InvariantCulture) : "")}{(r.Bold != null ? $" bold={(r.Bold.Value ? 1 : 0)}" : "")}{(r.MarkerKind != null ? " kind=" + r.MarkerKind : "")} by={Uri.EscapeDataString(r.By ?? "")} at={r.At}";
 
     /// <summary>Pins/updates one level's paste style, replacing that level's earlier line.</summary>
     public static string AppendLevelStyle(string? description, OutlineLevelStyleRecord r)
