@@ -41,10 +41,10 @@ public static partial class PageOutlineBuilder
             // unknown.
             var linePage = k < audit[index].Lines.Count ? audit[index].Lines[k].Page : 0;
             // For a floating picture anchored to the page or paper, the page comes from the last
-            // audited line that starts after the control position, provided that line has a known
-            // page.
+            // audited line that starts at or before the control position (the line holding it),
+            // provided that line has a known page.
             if (FloatingPageFromHoldingLine && !picture.Inline && picture.VertRelTo is "PAGE" or "PAPER" && picture.ControlPosition >= 0 &&
-                audit[index].Lines.LastOrDefault(l => l.Start > picture.ControlPosition) is { Page: > 0 } holding)
+                audit[index].Lines.LastOrDefault(l => l.Start <= picture.ControlPosition) is { Page: > 0 } holding)
                 linePage = holding.Page;
             // Pictures on another page are dropped. Pictures with an unknown page (0) are kept on
             // every page.

@@ -81,6 +81,23 @@ public sealed class PageLayoutTests(LayoutCase doc)
         Assert.True(right.Left > left.Left + left.Width);
     }
 
+    [Fact]
+    public void A_page_anchored_picture_stays_on_the_page_of_the_line_holding_it()
+    {
+        // The picture's control opens the paragraph, on its first line; the second line starts page 2.
+        var picture = LayoutFiles.Picture(14173, 7087, 2000, 1000).Replace("vertRelTo=\"PARA\"", "vertRelTo=\"PAGE\"");
+        var model = HwpxLayoutModel.Read(LayoutFiles.WriteHwpx(doc.PathOf("page-anchored.hwpx"), null,
+            LayoutFiles.P("Title line", LayoutFiles.Line(0, 0), objects: LayoutFiles.Section()) +
+            LayoutFiles.P("Anchor paragraph that runs over two pages", LayoutFiles.Line(0, 60000) + LayoutFiles.Line(30, 0), objects: picture)));
+        PageOutlineBuilder.FloatingPageFromHoldingLine = true;
+        try
+        {
+            var pages = PageOutlineBuilder.Build(model, DocumentLayoutAudit.Estimate(model, null, null));
+            Assert.Equal([1, 0], pages.Take(2).Select(p => p.Blocks.Sum(b => b.Pictures.Count)));
+        }
+        finally { PageOutlineBuilder.FloatingPageFromHoldingLine = false; }
+    }
+
     private sealed class Tolerance(double within) : IEqualityComparer<double>
     {
         public bool Equals(double a, double b) => Math.Abs(a - b) <= within;
