@@ -202,4 +202,22 @@ public sealed class NeutralToolDispatchTests : IDisposable
         var live = LayoutParagraphReference.Issue(document, 3, "s0/body/4", report with { Items = [body] }, address: (0, 4));
         Assert.Throws<NotSupportedException>(() => _server.ResolveLive(new HwpDocumentInfo(1, document, "report.hwpx", _dir.FullName), live));
     }
+
+    [Fact]
+    public void A_paragraph_number_picks_one_of_the_stored_ids_that_share_a_shown_code()
+    {
+        var document = PathOf("shared.hwpx");
+        var report = new LayoutAuditReport(document, [], 0, 0, 0, 0, 0, 0, 0, 0, []);
+        var doc = LayoutParagraphReference.EncodeNumber(LayoutParagraphReference.DocumentNumber(document, _dir.FullName));
+        var folder = Path.Combine(_dir.FullName, "h", doc);
+        // Two body paragraphs as Issue stores them, under codes that begin alike as colliding codes do.
+        foreach (var (para, code) in new[] { (4, "abcd1"), (7, "abcd2") })
+        {
+            LayoutParagraphReference.Issue(document, 3, $"s0/body/{para}", report, directory: _dir.FullName, address: (0, para));
+            File.Move(Directory.GetFiles(folder).Single(f => !Path.GetFileName(f).StartsWith("abcd")), Path.Combine(folder, code + ".json"));
+        }
+
+        Assert.Equal("s0/body/7", (string?)LayoutParagraphReference.Load($"h{doc}_p03_abcd:7", _dir.FullName)!["paragraphKey"]);
+        Assert.Throws<ArgumentException>(() => LayoutParagraphReference.Load($"h{doc}_p03_abcd", _dir.FullName));
+    }
 }
